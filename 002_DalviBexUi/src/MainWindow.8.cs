@@ -1,0 +1,98 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using DalviBex.Rdzen;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Xml.Linq;
+using System.Security.Cryptography;
+using System.IO.Compression;
+using Avalonia.Layout;
+using Avalonia.Platform.Storage;
+using Avalonia.Media.TextFormatting;
+using Avalonia.Threading;
+
+namespace DalviBex.Ui;
+
+public partial class MainWindow : Window
+{
+    private static void azr(WorkFeature f, ref mc zbior)
+    {
+        if (f.Skladowe != null) { foreach (var s in f.Skladowe) azr(s, ref zbior); return; }
+        if (!f.TypPunktowy) return;
+        string et = f.Atrybuty?.GetValueOrDefault("etykieta") ?? f.Numer ?? "";
+        string? rs = f.Atrybuty?.GetValueOrDefault("rzednaDna");
+        double? rz = (!string.IsNullOrEmpty(rs)
+            && double.TryParse(rs, NumberStyles.Float, CultureInfo.InvariantCulture, out var x)) ? x : (double?)null;
+        foreach (var ring in f.Pierscienie)
+            foreach (var c in ring)
+                zbior.punkty.Add((et, c, f.MiejscaWysokosci, rz));
+    }
+
+    private async void azs(object? sender, RoutedEventArgs e)
+    {
+        var o = _aktywny;
+        if (o is not null) await KopiujDoRoboczej(new[] { o });
+    }
+
+    private async void azt(object? sender, RoutedEventArgs e) => await KopiujDoRoboczej(ObiektyBloku());
+    internal static string azu(ObiektGml o, string n)
+        => o.Element.Descendants().FirstOrDefault(x => x.Name.LocalName == n)?.Value.Trim() ?? "";
+
+    internal static string azw(string tn)
+        => tn.Contains(':') ? tn : "ms:" + tn;
+
+    internal static IEnumerable<int> azx(int pierwszy, int ile)
+    {
+        yield return pierwszy;
+        for (int j = 0; j < ile; j++) if (j != pierwszy) yield return j;
+    }
+
+    private void bah(ref no wynik)
+    {
+        if (wynik.szczegoly != null && wynik.szczegoly.Count > 0)
+            new OknoWlasciwosci(string.Join("\n\n", wynik.szczegoly), "Błędy w plikach GML").Show(this);
+    }
+
+    private void bak(MenuItem? menu, IReadOnlyList<string> lista)
+    {
+        if (menu is null) return;
+        menu.Items.Clear();
+        int i = 1;
+        foreach (var sciezka in lista)
+        {
+            var pozycja = new MenuItem { Header = $"{i}  {Path.GetFileName(sciezka)}" };
+            ToolTip.SetTip(pozycja, sciezka);
+            pozycja.Click += (_, _) => Dispatcher.UIThread.Post(async () => await OtworzZListy(sciezka));
+            menu.Items.Add(pozycja); i++;
+        }
+        menu.IsEnabled = lista.Count > 0;
+    }
+
+    private void bal(object? sender, RoutedEventArgs e)
+        => OtworzSerwis(AdresMojGeoportal());
+
+    private void bam(object? sender, RoutedEventArgs e)
+        => OtworzSerwis(AdresEmapa());
+
+    private void ban(object? sender, RoutedEventArgs e)
+        => OtworzSerwis(AdresGeoportal());
+
+    private void bao(object? sender, RoutedEventArgs e)
+        => OnPokazWGeoportalu(null, new RoutedEventArgs());
+    internal static string bap(JsonObject o, string klucz)
+        => o[klucz]?.ToString() ?? "";
+
+    private static string baq(string klucz, ref of kontekst, ref og wiersz)
+        => int.TryParse(bap(wiersz.p, klucz), out var v) ? v.ToString("N0", kontekst.pl) : "—";
+}
