@@ -67,7 +67,7 @@ public partial class MainWindow : Window
 
             List<BudowniczyGeometrii.Czesc> czesci = [new BudowniczyGeometrii.Czesc(new List<Wspolrzedna> { punkt })];
             StylGeometrii styl = new(srsName, "EPSG::9651");
-            element = BudowniczyGeometrii.Wstaw(element, czesci, RodzinaRys.Punkt,
+            element = BudowniczyGeometrii.Wstaw(element, czesci, RodzajGeom.Punktowy,
                 _katGeometrii.Klasa(baza.ToString(), "GES_Rzedna"), styl);
             List<string>? kolejnosc = _katGeometrii.Klasa(baza.ToString(), "GES_Rzedna")?.Kolejnosc;
             ObiektGml rzedna = sesja.Dodaj(element, idZbioru, teraz, root, kolejnosc);

@@ -274,7 +274,7 @@ public partial class MainWindow : Window
     private async Task<Dictionary<Baza, string>?> PobierzIdentyfikatoryZEziudp()
     {
         var (klient, sufiksy) = KonfiguracjaEziudp();
-        var czytane = new[] { Baza.EGiB, Baza.GESUT, Baza.BDOT500 };
+        var czytane = new[] { Baza.EGiB, Baza.GESUT, Baza.BDOT };
         try
         {
             // 1) TERYT z identyfikatora zbioru zapisanego w projekcie (bez końcówki).

@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         if (e.KeyModifiers == KeyModifiers.Shift && e.Key == Key.D) { PunktZDomiaruProstokatnego(); e.Handled = true; return; }
         if (e.KeyModifiers == KeyModifiers.Shift && e.Key == Key.P) { OnPodzialOdcinka(null, new RoutedEventArgs()); e.Handled = true; return; }
         if (e.KeyModifiers == KeyModifiers.Shift && e.Key == Key.I && _mapa.RysujePoligon) { _mapa.DodajEnklaweRysowana(); _mapa.Focus(); e.Handled = true; return; }
-        if (e.KeyModifiers == KeyModifiers.None && e.Key == Key.V && _aktywny?.Baza == Baza.BdotOT) { if (_mapa.AktywnyPunkt is not null) { DodajRzedna(); e.Handled = true; return; } }   // V = rzędna w aktywnym punkcie
+        if (e.KeyModifiers == KeyModifiers.None && e.Key == Key.V && _aktywny?.Baza == Baza.GESUT) { if (_mapa.AktywnyPunkt is not null) { DodajRzedna(); e.Handled = true; return; } }   // V = rzędna w aktywnym punkcie
         if (e.Key == Key.E && e.KeyModifiers.HasFlag(KeyModifiers.Shift))     // Shift+E — atrybuty tworzonego obiektu, jeszcze w trakcie rysowania
             if (_mapa.TworzonyKod is { } tworzony)
             { AtrybutySzkicu(tworzony, _mapa.SzkicTworzonego()); e.Handled = true; return; }

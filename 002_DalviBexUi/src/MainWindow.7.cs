@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         (RolaMaterialZasobu, "inny materiał zasobu",            false), // ścieżka bez wyboru elementu
     ];
 
-    private static readonly Baza[] BazyPowiatoweWms = [Baza.Pakiet, Baza.EwidencyjnaMap, Baza.Gesut];
+    private static readonly Baza[] BazyPowiatoweWms = [Baza.Pakiet, Baza.EwidencyjnaMap, Baza.GESUT];
 
     private static readonly Dictionary<string, string[]> KlasyZwiazaneZBudynkiem = new(StringComparer.Ordinal)
     {

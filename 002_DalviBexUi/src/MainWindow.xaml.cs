@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         }
 
         // Rzędna w punkcie — w podmenu punktu.
-        if (obiekt is { Baza: DalviBex.Rdzen.Baza.bbo })
+        if (obiekt is { Baza: DalviBex.Rdzen.Baza.GESUT })
         {
             punkt.Items.Add(new Separator());
             var rzedna = new MenuItem { Header = "Dodaj rzędną w tym punkcie", InputGesture = new KeyGesture(Key.V) };

@@ -23,7 +23,7 @@ public partial class MainWindow
         if (bledy > 0)
         {
             new OknoPotwierdzenie("Raport — plik wymaga poprawy", $"Kontrola znalazła {Polszczyzna.DoMowy(bledy, "błąd", "błędy", "błędów")} w EGiB. Raport opisywałby stan, który nie przeszedłby do ośrodka — między innymi relacje działka → punkty graniczne uzgadniane są dopiero przy zapisie.\n\nUruchom Kontrole → Kompleksowe sprawdzenie plików albo zapisz plik GML, a potem powtórz.", "Rozumiem", "", false).Pokaz(this);
-            PelnaKontrola(Baza.Egib, true); return null;
+            PelnaKontrola(Baza.EGiB, true); return null;
         }
         var dzialki = sesja.Aktywne.Where(o => o.NazwaKlasy == "EGB_DzialkaEwidencyjna").ToList();
         var usuniete = wb.Graf.Obiekty.Where(o => o.NazwaKlasy == "EGB_DzialkaEwidencyjna" && o.Cykl.KoniecObiekt != null && !dzialki.Any(a => a.Tozsamosc.Equals(o.Tozsamosc))).ToList();
@@ -45,7 +45,7 @@ public partial class MainWindow
 
     private async Task<bool> WykazPunktowGranicznychZDanych(bool doOperatu)
     {
-        var sesja = _obszar.Sesja(Baza.Egib); var wb = sesja == null ? null : _obszar.Wczytana(Baza.Egib);
+        var sesja = _obszar.Sesja(Baza.EGiB); var wb = sesja == null ? null : _obszar.Wczytana(Baza.EGiB);
         if (sesja == null || wb == null) { _status.Text = "Baza EGiB nie jest wczytana."; Dzwiek.Blad(); return false; }
         var pkBloku = _mapa.BlokGmlId.ToHashSet(StringComparer.Ordinal);
         var punktyBloku = _obszar.WszystkieAktywne.Where(o => o.NazwaKlasy == "EGB_PunktGraniczny" && pkBloku.Contains(o.GmlId)).ToList();
@@ -62,7 +62,7 @@ public partial class MainWindow
         {
             int bledy = KontrolaKompleksowa.Sprawdz(wb, _schematAtr, _katGeometrii, KonfiguracjaSystemowa.SkalowanieOpisuMin, KonfiguracjaSystemowa.SkalowanieOpisuMax, PierscienieZakresuPracy()).Count(u => u.Waga == WagaUsterki.Blad);
             if (bledy > 0)
-            { await new OknoPotwierdzenie("Raport — plik wymaga poprawy", $"Kontrola znalazła {Polszczyzna.DoMowy(bledy, "błąd", "błędy", "błędów")} w EGiB. Relacje działka → punkty graniczne uzgadniane są dopiero przy zapisie, więc wykaz opisywałby stan, którego w pliku jeszcze nie ma.\n\nUruchom Kontrole → Kompleksowe sprawdzenie plików albo zapisz plik GML, a potem powtórz.", "Rozumiem", "", false).Pokaz(this); PelnaKontrola(Baza.Egib, true); return false; }
+            { await new OknoPotwierdzenie("Raport — plik wymaga poprawy", $"Kontrola znalazła {Polszczyzna.DoMowy(bledy, "błąd", "błędy", "błędów")} w EGiB. Relacje działka → punkty graniczne uzgadniane są dopiero przy zapisie, więc wykaz opisywałby stan, którego w pliku jeszcze nie ma.\n\nUruchom Kontrole → Kompleksowe sprawdzenie plików albo zapisz plik GML, a potem powtórz.", "Rozumiem", "", false).Pokaz(this); PelnaKontrola(Baza.EGiB, true); return false; }
             var dzialki = sesja.Aktywne.Where(o => o.NazwaKlasy == "EGB_DzialkaEwidencyjna").ToList();
             var usuniete = wb.Graf.Obiekty.Where(o => o.NazwaKlasy == "EGB_DzialkaEwidencyjna" && o.Cykl.KoniecObiekt != null && !dzialki.Any(a => a.Tozsamosc.Equals(o.Tozsamosc))).ToList();
             if (dzialki.Count == 0 && usuniete.Count == 0) { await PustyWykaz("Wykaz współrzędnych punktów granicznych", "W danych nie zaszły zmiany umożliwiające wygenerowanie wykazu zmian."); return false; }
@@ -154,7 +154,7 @@ public partial class MainWindow
         var zliczenia = new System.Collections.Generic.Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var o in _obszar.WszystkieAktywne)
         {
-            if (o.Baza != Baza.GestiaSieci) continue;
+            if (o.Baza != Baza.GESUT) continue;
             string wart = o.Element.Elements().FirstOrDefault(x => x.Name.LocalName == "wladajacy")?.Value.Trim() ?? "";
             if (wart.Length > 0) zliczenia[wart] = zliczenia.GetValueOrDefault(wart) + 1;
         }

@@ -90,14 +90,14 @@ public static class BudowniczyWarstw3D
         var czesci = ParserGeometrii.CzesciGeometrii(o.Element);
         switch (ParserGeometrii.Rodzaj(o.Element))
         {
-            case RodzajGeom.Wielokat:
+            case RodzajGeom.Powierzchniowy:
                 foreach (var (ext, inner) in BudowniczyBryl.Wielokaty(czesci))
                 {
                     el.Pierscienie.Add(BudowniczyBryl.Na3D(ext, 0));
                     foreach (var k in inner) el.Pierscienie.Add(BudowniczyBryl.Na3D(k, 0));
                 }
                 break;
-            case RodzajGeom.Linia:
+            case RodzajGeom.Liniowy:
                 foreach (var (_, w) in czesci)
                 {
                     var wezly = w.Select(p => new Wierzcholek3(p.Item1.Y, p.Item1.X, 0)).ToArray();

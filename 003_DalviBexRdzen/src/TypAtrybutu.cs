@@ -28,7 +28,7 @@ sealed public class TypAtrybutu
     /// <summary>Lista wartości do wyboru.</summary>
     public IReadOnlyList<string>? DoWyboru() => Rodzaj switch
     {
-        RodzajAtrybutu.Logiczna => Logiczne,
+        RodzajAtrybutu.Logiczny => Logiczne,
         RodzajAtrybutu.Slownik => Wartosci is { Count: > 0 } ? Wartosci : null,
         _ => null
     };

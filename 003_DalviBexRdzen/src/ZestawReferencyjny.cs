@@ -63,7 +63,7 @@ public sealed class ZestawReferencyjny
         foreach (var o in _obiekty)
         {
             var s = Stan(o);
-            if (s is StanZmiany.Dodany or StanZmiany.Zmieniony)
+            if (s is StanZmiany.Nowy or StanZmiany.Zmieniony)
                 lista.Add(o);
         }
         return lista;
