@@ -178,7 +178,7 @@ public static class PrzyjecieDzialek
     }
 
     /// <summary>Test punktu w wielokącie (parzystość przecięć).</summary>
-    private static bool Wewnatrz(IReadOnlyList<Wspolrzedna> obrys, Wspolrzedna p)
+    internal static bool Wewnatrz(IReadOnlyList<Wspolrzedna> obrys, Wspolrzedna p)
     {
         var wewnatrz = false;
         for (int i = 0, j = obrys.Count - 1; i < obrys.Count; j = i++)
