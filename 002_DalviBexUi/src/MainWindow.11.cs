@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             pozycja.Click += (_, _) =>
             {
                 var f = _mapa.WybranaFigura;
-                if (f != null && f.Rodzaj == RodzajFeatury.Poligon)
+                if (f != null && f.Rodzaj == RodzajFeatury.Wielokat)
                 {
                     _mapa.RozpocznijEnklawe(f);
                     return;

@@ -22,9 +22,9 @@ public partial class MainWindow : Window
 
         string opisF = f.Rodzaj switch
         {
-            RodzajFeatury.Punktowy => "punkt",
-            RodzajFeatury.Liniowy => "linia",
-            RodzajFeatury.Powierzchniowy => "poligon",
+            RodzajFeatury.Punkt => "punkt",
+            RodzajFeatury.Linia => "linia",
+            RodzajFeatury.Wielokat => "poligon",
             RodzajFeatury.MultiPunkt => "multipunkt",
             RodzajFeatury.MultiLiniowy => "multilinia",
             RodzajFeatury.MultiPowierzchniowy => "multipoligon",
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
             miPunkt.Items.Add(miWys);
 
             // Podział obiektu w aktywnym wierzchołku: poligon cięciwą, linia na dwie.
-            if (f.TypPowierzchniowy || f.Rodzaj == RodzajFeatury.Liniowy)
+            if (f.TypPowierzchniowy || f.Rodzaj == RodzajFeatury.Linia)
             {
                 var miPodz = new MenuItem { Header = f.TypPowierzchniowy ? "Podziel obiekt od tego punktu…" : "Podziel obiekt w tym punkcie",
                                             IsEnabled = _mapa.MaAktywnyPunkt };
@@ -372,7 +372,7 @@ public partial class MainWindow : Window
         }
 
         // Punkt osnowy wchodzący w skład sprawozdania technicznego. Tylko w wersji z modułem operatu.
-        if (FunkcjeWersji.OperatDostepny && f.Rodzaj == RodzajFeatury.Punktowy && OsnowaSprawozdania.Osnowa(f.Kod))
+        if (FunkcjeWersji.OperatDostepny && f.Rodzaj == RodzajFeatury.Punkt && OsnowaSprawozdania.Osnowa(f.Kod))
         {
             var miSpraw = new MenuItem { Header = f.WSprawozdaniu ? "Usuń ze sprawozdania" : "Dodaj do sprawozdania" };
             ToolTip.SetTip(miSpraw, "Punkt osnowy, na którym wykonano pomiar kontrolny — trafia do punktu 10 sprawozdania technicznego.");

@@ -36,8 +36,8 @@ public partial class MainWindow
         // Figury powierzchniowe z warstw roboczych w bloku.
         foreach (var wf in _mapa.BlokWorkData)
         {
-            IEnumerable<WorkFeature> skladowe = wf.Rodzaj == RodzajFeatury.FigPow ? new[] { wf }
-                : wf.Rodzaj == RodzajFeatury.FigPowZlozona ? wf.Skladowe ?? new List<WorkFeature>()
+            IEnumerable<WorkFeature> skladowe = wf.Rodzaj == RodzajFeatury.Wielokat ? new[] { wf }
+                : wf.Rodzaj == RodzajFeatury.MultiPowierzchniowy ? wf.Skladowe ?? new List<WorkFeature>()
                 : System.Array.Empty<WorkFeature>();
             foreach (var skl in skladowe)
             {

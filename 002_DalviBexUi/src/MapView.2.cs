@@ -175,11 +175,11 @@ public sealed partial class MapView : Panel
                         if (wyciecie != null) punktyNaWierzchu.Add(rysujMarker);
                         else rysujMarker();
                         // Opisy punktu kolorem i wysokością opisu figury.
-                        if (opisy && f.Rodzaj == RodzajFeatury.Wezel && f.Punkty.Count > 0)
+                        if (opisy && f.Rodzaj == RodzajFeatury.Punkt && f.Punkty.Count > 0)
                             RysujOpisyPunktu(ctx, f, pedzelOpisu, wysOpisuPx, rozmiarPunktu);
                         else if (opisy && TekstEtykiety(f) is string et && f.Punkty.Count > 0)
                         {
-                            if (f.Rodzaj == RodzajFeatury.Wezel)
+                            if (f.Rodzaj == RodzajFeatury.Punkt)
                             {
                                 // Opis przy węźle: w punkcie opisu albo obok punktu figury; kąt obraca oś wyrównania.
                                 var pr = OpisEkran(f) ?? Ekran(f.Punkty[0]);

@@ -20,7 +20,7 @@ public sealed class OknoNowaWarstwa : Window
     public GrupaWarstwy Grupa { get; private set; }
 
     // Geometria, jaką warstwa ma mieć na start, domyślnie linia.
-    public RodzajFeatury Geometria { get; private set; } = RodzajFeatury.LineStringZ;
+    public RodzajFeatury Geometria { get; private set; } = RodzajFeatury.Linia;
 
     public OknoNowaWarstwa(string nazwaDomyslna = "Rysunek", GrupaWarstwy grupaStart = GrupaWarstwy.Rysunek)
     {
@@ -66,10 +66,10 @@ public sealed class OknoNowaWarstwa : Window
         panel.Children.Add(new TextBlock { Text = "Geometria na start:", Foreground = szary, Margin = new(0, 6, 0, 0) });
         var rodzaje = new[]
         {
-            (RodzajFeatury.PointZ,      "Punkt"),
-            (RodzajFeatury.MultiPointZ, "Multipunkt"),
-            (RodzajFeatury.LineStringZ, "Linia"),
-            (RodzajFeatury.PolygonZ,    "Poligon"),
+            (RodzajFeatury.Punkt,       "Punkt"),
+            (RodzajFeatury.MultiPunkt,  "Multipunkt"),
+            (RodzajFeatury.Linia,       "Linia"),
+            (RodzajFeatury.Wielokat,    "Poligon"),
         };
         var lista = new ComboBox
         {

@@ -56,7 +56,7 @@ public static class OpisyPunktu
     public static List<OpisPunktu> Dla(WorkFeature f)
     {
         var wynik = new List<OpisPunktu>();
-        if (f.Rodzaj != RodzajKsztaltu.Punkt || f.Czolowka || f.LiniaPomiarowa) return wynik;
+        if (f.Rodzaj != RodzajFeatury.Punkt || f.Czolowka || f.LiniaPomiarowa) return wynik;
 
         var etykieta = TekstEtykiety(f);
         var numer = string.IsNullOrWhiteSpace(f.Numer) ? null : f.Numer;
