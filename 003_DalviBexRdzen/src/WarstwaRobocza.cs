@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace DalviBex.Rdzen;
 
 /// <summary>Grupa warstw roboczych, której przycisk rządzi widocznością warstwy.</summary>
@@ -47,6 +49,8 @@ public sealed class WarstwaRobocza
     /// <summary>Rejestr usługi, z której warstwę pobrano (np. „BDSOG”); null dla danych własnych.</summary>
     public string? Rejestr { get; set; }
 
+    /// <summary>Wygląd punktów, linii i powierzchni warstwy.</summary>
+    public Styl Styl { get; set; } = new();
     /// <summary>Czy rysować opisy figur.</summary>
     public bool Opisy { get; set; } = true;
     /// <summary>Wysokość opisu na ekranie [px]; 0 — domyślna.</summary>
@@ -71,10 +75,14 @@ public sealed class WarstwaRobocza
     /// <summary>Czy figura tej warstwy jest widoczna.</summary>
     public bool Widac(WorkFeature f) => Widoczna;
 
-    /// <summary>Przejmuje ustawienia opisów i markerów innej warstwy.</summary>
+    /// <summary>Kształt markera punktu warstwy (figura bez własnego kształtu).</summary>
+    public KsztaltSymbolu KsztaltDla(WorkFeature f) => KsztaltSymbolu.Krzyz;
+
+    /// <summary>Przejmuje styl (jako kopię) oraz ustawienia opisów i markerów innej warstwy.</summary>
     public void PrzejmijWyglad(WarstwaRobocza w)
     {
         if (ReferenceEquals(w, this)) return;
+        Styl = JsonSerializer.Deserialize<Styl>(JsonSerializer.Serialize(w.Styl))!;
         Opisy = w.Opisy;
         OpisEkranPx = w.OpisEkranPx;
         OpisWysokoscMm = w.OpisWysokoscMm;

@@ -134,6 +134,9 @@ public sealed class StylFigury
     /// <summary>Wysokość opisu [mm papieru]; null — jak warstwa.</summary>
     public double? WysokoscOpisuMm { get; set; }
 
+    /// <summary>Kształt markera punktu; null — jak warstwa.</summary>
+    public KsztaltSymbolu? Ksztalt { get; set; }
+
     /// <summary>Czy cokolwiek w wyglądzie ustawiono.</summary>
-    public bool CosUstawione => WysokoscOpisuMm is not null;
+    public bool CosUstawione => WysokoscOpisuMm is not null || Ksztalt is not null;
 }
