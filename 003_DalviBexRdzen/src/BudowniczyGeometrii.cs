@@ -50,7 +50,7 @@ public static class BudowniczyGeometrii
                 : new XElement(G + "MultiPoint", punkty.Select(p => new XElement(G + "pointMember",
                     new XElement(G + "Point", NoweId(), new XElement(G + "pos", Pos([p]))))));
         }
-        geometria.AddFirst(NoweId(), new XAttribute("srsName", zH ? styl.SrsName3D : styl.SrsName));
+        geometria.Add(NoweId(), new XAttribute("srsName", zH ? styl.SrsName3D : styl.SrsName));
         if (zH) geometria.Add(new XAttribute("srsDimension", 3));
 
         var nazwa = klasa?.Geometria?.Wlasciwosc ?? "geometria";

@@ -27,7 +27,7 @@ public static class CzytnikGml
         XDocument dok;
         using (var s = new MemoryStream(bajty))
             dok = XDocument.Load(s, Opcje);
-        return Podziel(dok, schemat, Path.GetFileName(sciezka), MaBom(bajty), awaryjnie);
+        return Podziel(dok, schemat, Path.GetFileName(sciezka), bajty is [0xEF, 0xBB, 0xBF, ..], awaryjnie);
     }
 
     /// <summary>Wczytuje jedną bazę z tekstu GML (np. zapisanego w projekcie); przy kilku bazach — pierwszą.</summary>
@@ -66,7 +66,7 @@ public static class CzytnikGml
             znane.Add(zDeklaracji);
         }
         if (znane.Count == 1)
-            return [new WczytanaBaza(dok, znane[0], nazwa, bom)];
+            return [new WczytanaBaza(dok, znane[0], nazwa) { Bom = bom }];
 
         // Kilka baz w jednym pliku: dokument na każdą bazę, z kopią korzenia i jego deklaracjami;
         // obiekty spoza znanych przestrzeni nazw (np. prezentacji) trafiają do pierwszej bazy.
@@ -76,8 +76,11 @@ public static class CzytnikGml
             var korzen = new XElement(dok.Root.Name, dok.Root.Attributes());
             foreach (var (el, o) in bazy)
                 if ((o ?? znane[0]).Baza == opis.Baza)
-                    korzen.Add(new XElement(Ns.Gml + "featureMember", new XElement(el)));
-            wynik.Add(new WczytanaBaza(new XDocument(dok.Declaration, korzen), opis, nazwa, bom));
+                {
+                    el.Remove(); // przeniesienie, nie kopia: element zachowuje numer wiersza
+                    korzen.Add(new XElement(Ns.Gml + "featureMember", el));
+                }
+            wynik.Add(new WczytanaBaza(new XDocument(dok.Declaration, korzen), opis, nazwa) { Bom = bom });
         }
         return wynik;
     }
@@ -105,6 +108,4 @@ public static class CzytnikGml
 
     private static bool DataCyklu(string n) =>
         n is "startObiekt" or "startWersjaObiekt" or "koniecWersjaObiekt" or "koniecObiekt" or "wersjaId";
-
-    private static bool MaBom(byte[] b) => b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF;
 }

@@ -10,14 +10,14 @@ namespace DalviBex.Rdzen;
 /// </summary>
 public sealed class WczytanaBaza
 {
-    private readonly bool _bom;
+    /// <summary>Czy plik zaczynał się znakiem BOM — zapis bez zmian ma go oddać.</summary>
+    internal bool Bom;
 
-    public WczytanaBaza(XDocument dokument, OpisSchematu opis, string nazwa, bool bom = false)
+    public WczytanaBaza(XDocument dokument, OpisSchematu opis, string nazwa)
     {
         Dokument = dokument;
         Opis = opis;
         Nazwa = nazwa;
-        _bom = bom;
         Graf = new GrafReferencji(CzytnikGml.Obiekty(dokument).Select(e => new ObiektGml(e, opis.Baza)));
         dokument.Changed += (_, _) => Graf.Uniewaznij();
     }
@@ -46,22 +46,23 @@ public sealed class WczytanaBaza
     {
         var kodowanie = Dokument.Declaration?.Encoding is { Length: > 0 } nazwa
             ? Encoding.GetEncoding(nazwa) : Encoding.UTF8;
-        if (kodowanie is UTF8Encoding) kodowanie = new UTF8Encoding(_bom);
-        var ustawienia = new XmlWriterSettings
-        {
-            Encoding = kodowanie,
-            OmitXmlDeclaration = Dokument.Declaration == null,
-            NewLineHandling = NewLineHandling.None,
-        };
-        using var w = XmlWriter.Create(strumien, ustawienia);
-        Dokument.Save(w);
+        if (kodowanie is UTF8Encoding) kodowanie = new UTF8Encoding(Bom);
+        using var w = new StreamWriter(strumien, kodowanie, leaveOpen: true);
+        Zapisz(w);
     }
 
     /// <summary>Dokument jako tekst GML (np. do zapisu w projekcie).</summary>
     public string Tekst()
     {
-        using var s = new MemoryStream();
-        Zapisz(s);
-        return new UTF8Encoding(false).GetString(s.ToArray()).TrimStart('\uFEFF');
+        var w = new StringWriter();
+        Zapisz(w);
+        return w.ToString();
+    }
+
+    private void Zapisz(TextWriter w)
+    {
+        if (Dokument.Declaration != null) w.Write(Dokument.Declaration);
+        using (var x = XmlWriter.Create(w, new XmlWriterSettings { OmitXmlDeclaration = true, NewLineHandling = NewLineHandling.None }))
+            Dokument.Save(x);
     }
 }
