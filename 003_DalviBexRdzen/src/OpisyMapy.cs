@@ -135,11 +135,11 @@ public static class BudowniczyOpisow
         if (czesci.Count == 0) return (null, 0, tekst);
         switch (ParserGeometrii.Rodzaj(el))
         {
-            case RodzajGeom.Wielokat:
+            case RodzajGeom.Powierzchniowy:
                 var pier = czesci.Select(c => ZnakiProceduralne.Otwarty(c.Punkty)).Where(r => r.Count >= 3).ToList();
                 if (pier.Count > 0) return (PunktWewnetrzny(pier), 0, tekst);
                 break;
-            case RodzajGeom.Linia:
+            case RodzajGeom.Liniowy:
                 (Wspolrzedna a, Wspolrzedna b, double d) naj = default;
                 foreach (var (_, l) in czesci)
                     for (int i = 1; i < l.Count; i++)

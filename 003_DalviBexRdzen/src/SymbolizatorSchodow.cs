@@ -80,7 +80,7 @@ public static class SymbolizatorScianyOporowej
         var r = new Render { Widoczna = true };
         double m = MetryNaMm(skala, cfg.SkalaBazowa);
         var pier = Pierscienie(el);
-        bool powierzchnia = ParserGeometrii.Rodzaj(el) == RodzajGeom.Wielokat && pier.Count > 0;
+        bool powierzchnia = ParserGeometrii.Rodzaj(el) == RodzajGeom.Powierzchniowy && pier.Count > 0;
         if (powierzchnia)
         {
             var p = pier[0];
