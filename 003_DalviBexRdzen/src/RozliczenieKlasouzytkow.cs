@@ -26,7 +26,7 @@ public static class RozliczenieKlasouzytkow
         return new WarstwaTnaca(o.Element, Pod(o.Element, "OFU"), "", "");
     }
 
-    private static string Pod(XElement el, string n)
+    internal static string Pod(XElement el, string n)
         => el.Elements().FirstOrDefault(e => e.Name.LocalName == n)?.Value?.Trim() ?? "";
 
     public static Wynik Policz(ObiektGml dzialka,
