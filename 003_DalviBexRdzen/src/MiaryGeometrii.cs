@@ -81,7 +81,8 @@ public static class MiaryGeometrii
         return suma;
     }
 
-    /// <summary>Skala odwzorowania w środku wierzchołków; null, gdy ich brak albo układu nie rozpoznano.</summary>
+    /// <summary>Skala odwzorowania w środku obwiedni punktów; null, gdy ich brak albo układu nie rozpoznano.</summary>
     private static double? Skala(IReadOnlyList<Wspolrzedna> punkty) =>
-        punkty.Count == 0 ? null : TransformacjaPL.Skala(new(punkty.Average(p => p.X), punkty.Average(p => p.Y)));
+        punkty.Count == 0 ? null
+        : TransformacjaPL.Skala(new((punkty.Min(p => p.X) + punkty.Max(p => p.X)) / 2, (punkty.Min(p => p.Y) + punkty.Max(p => p.Y)) / 2));
 }
