@@ -38,9 +38,13 @@ public static class RejestrSchematow
     public static OpisSchematu? DlaPrzestrzeni(XNamespace ns) =>
         Dane.FirstOrDefault(d => d.PrzestrzenNazw == ns.NamespaceName)?.Opis;
 
-    /// <summary>Liczba miejsc dziesiętnych współrzędnych obiektów klasy (3 dla klasy nieznanej).</summary>
+    /// <summary>Liczba miejsc dziesiętnych współrzędnych obiektów klasy (3 dla klasy spoza baz).</summary>
     public static int Miejsca(string nazwaKlasy) =>
-        Klasa(nazwaKlasy) is { } k ? k.Klasa.Miejsca ?? k.Baza.Miejsca : 3;
+        Klasa(nazwaKlasy) is { } k ? k.Klasa.Miejsca ?? k.Baza.Miejsca : BazaKlasy(nazwaKlasy)?.Miejsca ?? 3;
+
+    /// <summary>Baza klasy z prefiksu nazwy (np. <c>GES_</c>), także dla klas, których dane nie opisują.</summary>
+    internal static DaneBazy? BazaKlasy(string nazwaKlasy) =>
+        Dane.FirstOrDefault(d => nazwaKlasy.StartsWith(d.PrefiksKlas, StringComparison.Ordinal));
 
     /// <summary>Współrzędna zaokrąglona do podanej liczby miejsc (wysokość bez zmian).</summary>
     public static Wspolrzedna Zaokraglij(Wspolrzedna w, int miejsca) =>
@@ -74,6 +78,7 @@ internal sealed class DaneBazy
     public Baza Baza { get; init; }
     public string PrzestrzenNazw { get; init; } = "";
     public string Prefiks { get; init; } = "";
+    public string PrefiksKlas { get; init; } = "";
     public int Miejsca { get; init; } = 2;
     public List<DaneKlasy> Klasy { get; init; } = [];
 

@@ -38,6 +38,6 @@ public sealed class SchematAtrybutow
     public IReadOnlySet<string> NieDoPowielenia(string baza, string klasa) =>
         Atrybuty(baza, klasa).Where(a => a.Typ.NiePowielaj).Select(a => a.Nazwa).ToHashSet(StringComparer.Ordinal);
 
-    /// <summary>Baza, do której schemat zalicza klasę, albo null.</summary>
-    public Baza? BazaKlasy(string klasa) => RejestrSchematow.Klasa(klasa)?.Baza.Baza;
+    /// <summary>Baza, do której schemat zalicza klasę (po prefiksie nazwy), albo null.</summary>
+    public Baza? BazaKlasy(string klasa) => RejestrSchematow.BazaKlasy(klasa)?.Baza;
 }
