@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using DalviBex.Rdzen;
-using DalviBex.Rdzen.RendererSvg;
+using static DalviBex.Rdzen.RendererSvg;
 
 namespace DalviBex.Ui;
 

@@ -339,7 +339,7 @@ public sealed partial class OknoKreatorWydruku : Window
         var p = new ElementPieczatki
         {
             Czyja = czyja,
-            Nazwa = NowaNazwa(czyja == CzyjaPieczatka.Wykonawcy ? "Pieczątka wykonawcy" : "Pieczątka geodety",
+            Nazwa = NowaNazwa(czyja == CzyjaPieczatka.Wykonawca ? "Pieczątka wykonawcy" : "Pieczątka geodety",
                                e => e is ElementPieczatki x && x.Czyja == czyja),
         };
         DopasujPieczatke(p);

@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using DalviBex.Rdzen;
-using DalviBex.Rdzen.RendererSvg;
+using static DalviBex.Rdzen.RendererSvg;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -98,7 +98,7 @@ namespace DalviBex.Rdzen
             ElementObrazu => "Obraz",
             ElementWykazuGruntowego => "Wykaz zmian gruntowych",
             ElementTabelki => "Tabelka",
-            ElementPieczatki x => x.Czyja == CzyjaPieczatka.Wykonawcy
+            ElementPieczatki x => x.Czyja == CzyjaPieczatka.Wykonawca
                                     ? "Pieczątka wykonawcy" : "Pieczątka geodety",
             _ => "Element",
         };

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 namespace DalviBex.Rdzen;
-public readonly record struct Pismo(KrojPisma Kroj, bool Pogrubienie, bool Kursywa){
+public readonly record struct Pismo(KrojPisma Kroj, bool Pogrubienie, bool Kursywa = false){
 public static readonly IReadOnlyDictionary<string, string> Dodatkowe=new Dictionary<string, string>{
 ["F4"]="Helvetica-Oblique",
 ["F5"]= "Helvetica-BoldOblique",

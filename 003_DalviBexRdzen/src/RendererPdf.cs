@@ -60,6 +60,134 @@ public static partial class RendererPdf
         return pdf.Zapisz(katalog, inf);
     }
 
+    /// <summary>Strony mapy do wstawienia w PDF: strumienie treści, obrazy przez nie wywoływane i słowniki
+    /// rzutni z georeferencją (pusty — bez).</summary>
+    public sealed record StronyMapy(List<string> Strony, List<(string Nazwa, ObrazPdf Obraz)> Zasoby, List<string> Georeferencje);
+
+    /// <summary>Wydruk mapy jako gotowy plik PDF (arkusz na stronę).</summary>
+    public static byte[] Renderuj(IEnumerable<ObiektGml> obiekty, RendererSvg.OpcjeWydruku opcje)
+    {
+        var st = RenderujStrony(obiekty, opcje, "R");
+        return ZlozPdf(st.Strony, opcje.SzerokoscMm * StronaPdf.PunktyNaMm, opcje.WysokoscMm * StronaPdf.PunktyNaMm,
+            st.Georeferencje, opcje.Nazwa, true, st.Zasoby);
+    }
+
+    /// <summary>Wydruk mapy jako treści stron PDF; obrazy nazwane od <paramref name="prefiksZasobow"/>.</summary>
+    public static StronyMapy RenderujStrony(IEnumerable<ObiektGml> obiekty, RendererSvg.OpcjeWydruku opcje, string prefiksZasobow)
+    {
+        var wynik = new StronyMapy([], [], []);
+        foreach (var s in RendererSvg.Rysuj(obiekty, opcje))
+        {
+            var t = new StringBuilder();
+            DoPdf(t, s.Elementy, s.H, prefiksZasobow, wynik.Zasoby);
+            wynik.Strony.Add(t.ToString());
+            wynik.Georeferencje.Add(opcje.Georeferencja && opcje.Epsg > 0 ? Rzutnia(s, opcje.Epsg) : "");
+        }
+        return wynik;
+    }
+
+    /// <summary>Znak umowny w punkcie (<paramref name="cxPt"/>, <paramref name="cyPt"/>) strony PDF (oś y w górę), wpisany w
+    /// kwadrat <paramref name="rozmiarMm"/>, obrócony o <paramref name="obrotRad"/> (dodatni — zgodnie z ruchem wskazówek
+    /// zegara); grubości kresek razy <paramref name="skala"/>.</summary>
+    public static void ZnakDoPdf(StringBuilder t, ZnakUmowny znak, double cxPt, double cyPt, double rozmiarMm, double obrotRad, double skala)
+    {
+        var el = new List<RendererSvg.Element>();
+        // strona „o wysokości 0”: y kartki = −y PDF
+        RendererSvg.Znak(el, znak, cxPt / StronaPdf.PunktyNaMm, -cyPt / StronaPdf.PunktyNaMm, rozmiarMm, obrotRad, skala);
+        DoPdf(t, el, 0, "", []);
+    }
+
+    private static string L(double v) => StronaPdf.L(v);
+
+    private static string Rgb(uint argb, string op) =>
+        $"{L(((argb >> 16) & 0xFF) / 255.0)} {L(((argb >> 8) & 0xFF) / 255.0)} {L((argb & 0xFF) / 255.0)} {op}";
+
+    /// <summary>Stan przezroczystości (GS1–GS10) dla alfy koloru; pusty dla kryjącego.</summary>
+    private static string Przezroczystosc(double krycie) =>
+        krycie >= 0.999 ? "" : $"/GS{Math.Clamp((int)Math.Round(krycie * 10), 1, 10)} gs ";
+
+    /// <summary>Elementy rysunku (mm kartki od góry) jako operatory PDF na stronie o wysokości <paramref name="h"/> mm.</summary>
+    private static void DoPdf(StringBuilder t, List<RendererSvg.Element> elementy, double h, string prefiks, List<(string, ObrazPdf)> zasoby)
+    {
+        const double k = StronaPdf.PunktyNaMm;
+        string P((double X, double Y) p) => $"{L(p.X * k)} {L((h - p.Y) * k)}";
+        string Droga(List<List<(double X, double Y)>> czesci, bool zamknieta)
+        {
+            var sb = new StringBuilder();
+            foreach (var c in czesci)
+            {
+                for (int i = 0; i < c.Count; i++) sb.Append(P(c[i])).Append(i == 0 ? " m " : " l ");
+                if (zamknieta) sb.Append("h ");
+            }
+            return sb.ToString();
+        }
+        string Malowanie(uint? wyp, uint? obrys, double gr)
+        {
+            var sb = new StringBuilder(Przezroczystosc(((wyp ?? obrys ?? 0xFF000000) >> 24) / 255.0));
+            if (wyp is { } w) sb.Append(Rgb(w, "rg")).Append(' ');
+            if (obrys is { } o) sb.Append(Rgb(o, "RG")).Append($" {L(gr * k)} w 1 j 1 J ");
+            return sb.ToString();
+        }
+        string Operator(uint? wyp, uint? obrys, bool parzyste) =>
+            wyp != null && obrys != null ? (parzyste ? "B*" : "B") : wyp != null ? (parzyste ? "f*" : "f") : "S";
+        foreach (var e in elementy)
+        {
+            switch (e)
+            {
+                case RendererSvg.Przyciecie p:
+                    t.Append("q ").Append(Droga(p.Obrys, true)).Append("W* n\n");
+                    break;
+                case RendererSvg.KoniecPrzyciecia:
+                    t.Append("Q\n");
+                    break;
+                case RendererSvg.Sciezka p:
+                    if (p.Wypelnienie == null && p.Obrys == null) break;
+                    var wyp = p.Zamknieta ? p.Wypelnienie : null;
+                    t.Append("q ").Append(Malowanie(wyp, p.Obrys, p.GruboscMm));
+                    if (p.KreskaMm is { Length: > 0 } kr) t.Append($"[{string.Join(" ", kr.Select(d => L(d * k)))}] 0 d ");
+                    t.Append(Droga(p.Czesci, p.Zamknieta)).Append(Operator(wyp, p.Obrys, true)).Append(" Q\n");
+                    break;
+                case RendererSvg.Kolo c:
+                    double r = c.R, b = r * 0.5522847498;
+                    (double, double) Q(double dx, double dy) => (c.X + dx, c.Y + dy);
+                    t.Append("q ").Append(Malowanie(c.Wypelnienie, c.Obrys, c.GruboscMm))
+                     .Append($"{P(Q(r, 0))} m {P(Q(r, b))} {P(Q(b, r))} {P(Q(0, r))} c {P(Q(-b, r))} {P(Q(-r, b))} {P(Q(-r, 0))} c ")
+                     .Append($"{P(Q(-r, -b))} {P(Q(-b, -r))} {P(Q(0, -r))} c {P(Q(b, -r))} {P(Q(r, -b))} {P(Q(r, 0))} c h ")
+                     .Append(Operator(c.Wypelnienie, c.Obrys, false)).Append(" Q\n");
+                    break;
+                case RendererSvg.Napis n:
+                    if (n.Tekst.Length == 0) break;
+                    double x = n.X * k - n.Wyrownanie * StronaPdf.Szerokosc(n.Tekst, n.Pt, n.Pismo) / 2;
+                    t.Append("q ").Append(Przezroczystosc((n.Kolor >> 24) / 255.0));
+                    StronaPdf.Kawalkami(t, n.Tekst, x, (h - n.Y) * k, n.Pt, n.Pismo, Rgb(n.Kolor, "").TrimEnd());
+                    t.Append("Q\n");
+                    break;
+                case RendererSvg.Obraz o:
+                    if (ObrazPdf.ZDowolnychBajtow(o.Bajty) is not { } obraz) break;
+                    string nazwa = $"{prefiks}I{zasoby.Count + 1}";
+                    zasoby.Add((nazwa, obraz));
+                    double lgx = o.LG.X * k, lgy = (h - o.LG.Y) * k, ldx = o.LD.X * k, ldy = (h - o.LD.Y) * k;
+                    t.Append("q ").Append(Przezroczystosc(o.Krycie))
+                     .Append($"{L(o.PG.X * k - lgx)} {L((h - o.PG.Y) * k - lgy)} {L(lgx - ldx)} {L(lgy - ldy)} {L(ldx)} {L(ldy)} cm /{nazwa} Do Q\n");
+                    break;
+            }
+        }
+    }
+
+    /// <summary>Rzutnia okna mapy z miarą geograficzną: rogi okna w WGS 84 (GeoPDF, ISO 32000-2).</summary>
+    private static string Rzutnia(RendererSvg.Strona s, int epsg)
+    {
+        const double k = StronaPdf.PunktyNaMm;
+        var (x0, y0, x1, y1) = s.Okno;
+        var gpts = string.Join(" ", s.RogiTerenu.Select(p => TransformacjaPL.DoWgs84Epsg(p, epsg))
+            .Select(g => $"{g.Lat.ToString("0.#########", System.Globalization.CultureInfo.InvariantCulture)} " +
+                         $"{g.Lon.ToString("0.#########", System.Globalization.CultureInfo.InvariantCulture)}"));
+        return $"<< /Type /Viewport /Name (Mapa) /BBox [{L(x0 * k)} {L((s.H - y1) * k)} {L(x1 * k)} {L((s.H - y0) * k)}] " +
+               "/Measure << /Type /Measure /Subtype /GEO /Bounds [0 0 0 1 1 1 1 0] /LPTS [0 0 0 1 1 1 1 0] " +
+               $"/GPTS [{gpts}] /GCS << /Type /GEOGCS /EPSG 4326 /WKT (GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\"," +
+               "SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433]]) >> >> >>";
+    }
+
     /// <summary>Zasoby pism F1–F13 z nazwami bazowymi (F3 — Symbol).</summary>
     private static IEnumerable<(string Zasob, string Nazwa)> Pisma()
     {

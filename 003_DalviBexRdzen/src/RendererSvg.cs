@@ -43,7 +43,7 @@ public static partial class RendererSvg
         public bool Podzialka { get; init; }
         /// <summary>Krzyże siatki kwadratów co 10 cm kartki.</summary>
         public bool SiatkaKwadratow { get; init; }
-        /// <summary>Krzyże siatki grubsze, z opisem współrzędnych.</summary>
+        /// <summary>Krzyże siatki grubszą kreską.</summary>
         public bool SiatkaWyroznienie { get; init; }
         /// <summary>Nagłówek nad oknem mapy — wiersze z polami wydruku (<see cref="PolaWydruku"/>).</summary>
         public string Naglowek { get; init; } = "";
@@ -90,4 +90,271 @@ public static partial class RendererSvg
     /// <summary>Obraz z georeferencją: bajty PNG/JPEG pokrywające prostokąt terenu <paramref name="Zakres"/>
     /// (X północna, Y wschodnia).</summary>
     public sealed record ArkuszPodkladu(byte[] Bajty, Obwiednia Zakres);
+
+    private static readonly CultureInfo Ci = CultureInfo.InvariantCulture;
+    private static string L(double v) => v.ToString("0.###", Ci);
+
+    /// <summary>Wydruk jako SVG — kartka w milimetrach; przy kilku arkuszach kolejne elementy &lt;svg&gt;.</summary>
+    public static string RenderujWydruk(IEnumerable<ObiektGml> obiekty, OpcjeWydruku opcje)
+    {
+        var sb = new StringBuilder();
+        var strony = Rysuj(obiekty, opcje);
+        for (int i = 0; i < strony.Count; i++) DoSvg(sb, strony[i], i);
+        return sb.ToString();
+    }
+
+    // ---- rysunek strony: elementy w mm kartki od lewego górnego rogu ----
+
+    internal abstract record Element;
+    /// <summary>Łamane (zamknięte — wielokąt z otworami, wypełniany parzysto-nieparzyście).</summary>
+    internal sealed record Sciezka(List<List<(double X, double Y)>> Czesci, bool Zamknieta, uint? Wypelnienie, uint? Obrys,
+        double GruboscMm, double[]? KreskaMm = null) : Element;
+    internal sealed record Kolo(double X, double Y, double R, uint? Wypelnienie, uint? Obrys, double GruboscMm) : Element;
+    /// <summary>Napis od linii bazowej <see cref="Y"/>; wyrównanie 0 — od X, 1 — środkiem, 2 — do X.</summary>
+    internal sealed record Napis(string Tekst, double X, double Y, double Pt, Pismo Pismo, uint Kolor, int Wyrownanie = 0) : Element;
+    /// <summary>Obraz rozpięty na równoległoboku: lewy górny, prawy górny i lewy dolny róg.</summary>
+    internal sealed record Obraz(byte[] Bajty, (double X, double Y) LG, (double X, double Y) PG, (double X, double Y) LD, double Krycie) : Element;
+    /// <summary>Początek przycięcia do obrysu (kończy je <see cref="KoniecPrzyciecia"/>).</summary>
+    internal sealed record Przyciecie(List<List<(double X, double Y)>> Obrys) : Element;
+    internal sealed record KoniecPrzyciecia : Element;
+
+    /// <summary>Strona wydruku: kartka, elementy i prostokąt okna mapy z jego rogami w terenie (do georeferencji).</summary>
+    internal sealed record Strona(double W, double H, List<Element> Elementy, (double X0, double Y0, double X1, double Y1) Okno,
+        Wspolrzedna[] RogiTerenu);
+
+    private const uint Czarny = 0xFF000000, Bialy = 0xFFFFFFFF;
+    private static readonly Pismo Helvetica = new(KrojPisma.Helvetica, false, false);
+
+    /// <summary>Rysunek wszystkich arkuszy wydruku.</summary>
+    internal static List<Strona> Rysuj(IEnumerable<ObiektGml> obiekty, OpcjeWydruku o)
+    {
+        var lista = obiekty as IReadOnlyList<ObiektGml> ?? obiekty.ToList();
+        IReadOnlyList<Wspolrzedna> srodki = o.Arkusze is { Count: > 0 } a ? a : [o.Srodek];
+        return srodki.Select((s, i) => RysujArkusz(lista, o, s, i, srodki.Count)).ToList();
+    }
+
+    private static Strona RysujArkusz(IReadOnlyList<ObiektGml> obiekty, OpcjeWydruku o, Wspolrzedna srodek, int nr, int stron)
+    {
+        double W = o.SzerokoscMm, H = o.WysokoscMm;
+        double x0 = o.MarginesLewyMm, y0 = o.MarginesGornyMm, x1 = W - o.MarginesPrawyMm, y1 = H - o.MarginesDolnyMm;
+        double cx = (x0 + x1) / 2, cy = (y0 + y1) / 2, m = Math.Max(1, o.Skala) / 1000.0;   // metrów terenu na mm
+        double th = o.ObrotStopni * Math.PI / 180, cos = Math.Cos(th), sin = Math.Sin(th);
+        (double X, double Y) Na(Wspolrzedna p)
+        {
+            double dx = (p.Y - srodek.Y) / m, dy = -(p.X - srodek.X) / m;
+            return (cx + cos * dx + sin * dy, cy - sin * dx + cos * dy);
+        }
+        Wspolrzedna WTeren(double x, double y)
+        {
+            double ex = x - cx, ey = y - cy, dx = cos * ex - sin * ey, dy = sin * ex + cos * ey;
+            return new Wspolrzedna(srodek.X - dy * m, srodek.Y + dx * m);
+        }
+        var el = new List<Element>();
+        List<List<(double, double)>> Prostokat(double a, double b, double c, double d) => [[(a, b), (c, b), (c, d), (a, d)]];
+        if (!o.BezTla) el.Add(new Sciezka(Prostokat(0, 0, W, H), true, Bialy, null, 0));
+
+        // treść w oknie mapy (i w wycinku)
+        el.Add(new Przyciecie(Prostokat(x0, y0, x1, y1)));
+        if (o.Maska is { Count: > 0 } maska) el.Add(new Przyciecie(maska.Select(r => r.Select(Na).ToList()).ToList()));
+        void Rastry(IReadOnlyList<ArkuszPodkladu>? rastry, double krycie)
+        {
+            foreach (var r in rastry ?? [])
+            {
+                var z = r.Zakres;
+                el.Add(new Obraz(r.Bajty, Na(new(z.MaxX, z.MinY)), Na(new(z.MaxX, z.MaxY)), Na(new(z.MinX, z.MinY)), krycie));
+            }
+        }
+        Rastry(o.Podklady, Math.Clamp(o.KryciePodkladu, 0, 1));
+        Rastry(o.PodkladyWms, 1);
+        Rastry(o.Obrazy, 1);
+        var pominiete = o.FiguryPodmienione is { Count: > 0 } f ? new HashSet<string>(f, StringComparer.Ordinal) : null;
+        foreach (var ob in obiekty)
+        {
+            if (pominiete?.Contains(ob.GmlId) == true) continue;
+            switch (ParserGeometrii.Rodzaj(ob.Element))
+            {
+                case RodzajGeom.Powierzchniowy:
+                    var pierscienie = ParserGeometrii.Piercienie(ob.Element).Where(r => r.Count > 1).Select(r => r.Select(Na).ToList()).ToList();
+                    if (pierscienie.Count > 0) el.Add(new Sciezka(pierscienie, true, null, Czarny, 0.18));
+                    break;
+                case RodzajGeom.Liniowy:
+                    var linie = ParserGeometrii.CzesciGeometrii(ob.Element).Where(c => c.Punkty.Count > 1)
+                        .Select(c => c.Punkty.Select(p => Na(p.Wsp)).ToList()).ToList();
+                    if (linie.Count > 0) el.Add(new Sciezka(linie, false, null, Czarny, 0.18));
+                    break;
+                default:
+                    foreach (var c in ParserGeometrii.CzesciGeometrii(ob.Element))
+                        foreach (var p in c.Punkty) { var q = Na(p.Wsp); el.Add(new Kolo(q.X, q.Y, 0.35, Czarny, null, 0)); }
+                    break;
+            }
+        }
+        if (o.Przekreslenia is { Count: > 0 } prz)
+            el.Add(new Sciezka(prz.Select(s => new List<(double, double)> { Na(s.S1), Na(s.S2) }).ToList(), false, null, o.KolorPrzekreslenia, 0.25));
+        if (o.SiatkaKwadratow) Siatka(el, o, Na, WTeren(x0, y0), WTeren(x1, y0), WTeren(x1, y1), WTeren(x0, y1), (x0, y0, x1, y1));
+        if (o.Maska is { Count: > 0 }) el.Add(new KoniecPrzyciecia());
+        el.Add(new KoniecPrzyciecia());
+
+        // dodatki wokół okna
+        if (o.Obramowanie && o.SzerokoscRamkiMm > 0)
+            el.Add(new Sciezka(Prostokat(x0, y0, x1, y1), true, null, Czarny, o.SzerokoscRamkiMm));
+        if (o.Podzialka) Podzialka(el, o.Skala, x0 + 5, y1 - 5);
+        if (o.StrzalkaPolnocy && StrzalkaPolnocy.Znak is { } znak)
+            Znak(el, znak, x1 - 10, y0 + 12, 14, -th, 1);
+        var pismo = Helvetica;
+        string Pola(string w) => PolaWydruku.Podstaw(w, o, nr, stron);
+        IEnumerable<string> Wiersze(string t) => Pola(t.Replace("\r\n", "\n")).Split('\n');
+        if (o.Naglowek.Length > 0)
+        {
+            var w = Wiersze(o.Naglowek).ToList();
+            double pt = o.NaglowekRozmiarMm * StronaPdf.PunktyNaMm, krok = o.NaglowekRozmiarMm * 1.2;
+            for (int i = 0; i < w.Count; i++)
+                el.Add(new Napis(w[i], x0, y0 - 1.5 - (w.Count - 1 - i) * krok, pt, pismo, Czarny));
+        }
+        double yPod = y1 + 1.5;
+        if (o.Stopka.Length > 0)
+        {
+            double pt = o.StopkaRozmiarMm * StronaPdf.PunktyNaMm;
+            foreach (var w in Wiersze(o.Stopka))
+                el.Add(new Napis(w, x0, yPod += o.StopkaRozmiarMm, pt, pismo, Czarny));
+        }
+        if (o.Metryczka)
+        {
+            var czesci = new[] { $"Skala 1:{o.Skala}", o.Uklad, o.Bazy, o.NumerPracy, "wydruk " + Pola("{data}") }.Where(c => c.Length > 0);
+            el.Add(new Napis(string.Join("  ·  ", czesci) + (stron > 1 ? $"  ·  arkusz {nr + 1}/{stron}" : ""),
+                x1, y1 + 1.5 + 2, 2 * StronaPdf.PunktyNaMm, pismo, Czarny, 2));
+        }
+        foreach (var n in o.NapisyWzorca ?? [])
+            foreach (var (w, i) in Wiersze(n.Tekst).Select((w, i) => (w, i)))
+                el.Add(new Napis(w, n.XMm, n.YMm + i * n.RozmiarPt * 1.2 / StronaPdf.PunktyNaMm, n.RozmiarPt, pismo, n.Kolor));
+        return new Strona(W, H, el, (x0, y0, x1, y1), [WTeren(x0, y1), WTeren(x0, y0), WTeren(x1, y0), WTeren(x1, y1)]);
+    }
+
+    /// <summary>Krzyże siatki kwadratów co 10 cm kartki (co skala/10 m terenu), ramiona po 2 mm.</summary>
+    private static void Siatka(List<Element> el, OpcjeWydruku o, Func<Wspolrzedna, (double X, double Y)> na,
+        Wspolrzedna a, Wspolrzedna b, Wspolrzedna c, Wspolrzedna d, (double X0, double Y0, double X1, double Y1) okno)
+    {
+        double krok = Math.Max(1, o.Skala) / 10.0;
+        var rogi = new[] { a, b, c, d };
+        double minX = rogi.Min(p => p.X), maxX = rogi.Max(p => p.X), minY = rogi.Min(p => p.Y), maxY = rogi.Max(p => p.Y);
+        var krzyze = new List<List<(double, double)>>();
+        double th = o.ObrotStopni * Math.PI / 180, ux = Math.Cos(th) * 2, uy = -Math.Sin(th) * 2;   // ramię wschodnie, 2 mm
+        for (double x = Math.Ceiling(minX / krok) * krok; x <= maxX; x += krok)
+            for (double y = Math.Ceiling(minY / krok) * krok; y <= maxY; y += krok)
+            {
+                var (px, py) = na(new Wspolrzedna(x, y));
+                if (px < okno.X0 || px > okno.X1 || py < okno.Y0 || py > okno.Y1) continue;
+                krzyze.Add([(px - ux, py - uy), (px + ux, py + uy)]);
+                krzyze.Add([(px + uy, py - ux), (px - uy, py + ux)]);
+            }
+        if (krzyze.Count > 0) el.Add(new Sciezka(krzyze, false, null, Czarny, o.SiatkaWyroznienie ? 0.35 : 0.18));
+    }
+
+    /// <summary>Podziałka liniowa 5 cm (pięć pól na przemian czarnych) od lewego dolnego punktu (mm).</summary>
+    private static void Podzialka(List<Element> el, int skala, double x, double y)
+    {
+        const double dl = 50, wys = 1.2;
+        for (int i = 0; i < 5; i++)
+            el.Add(new Sciezka([[(x + i * 10, y - wys), (x + i * 10 + 10, y - wys), (x + i * 10 + 10, y), (x + i * 10, y)]],
+                true, i % 2 == 0 ? Czarny : Bialy, Czarny, 0.15));
+        double pt = 2 * StronaPdf.PunktyNaMm;
+        el.Add(new Napis("0", x, y - wys - 1, pt, Helvetica, Czarny, 1));
+        el.Add(new Napis($"{(skala * dl / 1000).ToString("0.#", Ci)} m", x + dl, y - wys - 1, pt, Helvetica, Czarny, 1));
+        el.Add(new Napis($"1:{skala}", x + dl + 3, y, pt, Helvetica, Czarny));
+    }
+
+    /// <summary>Znak umowny wpisany w kwadrat <paramref name="rozmiarMm"/> o środku (<paramref name="cx"/>, <paramref name="cy"/>)
+    /// w mm kartki, obrócony o <paramref name="obrotRad"/> (dodatni — zgodnie z ruchem wskazówek zegara); grubości kresek
+    /// razy <paramref name="skala"/>.</summary>
+    internal static void Znak(List<Element> el, ZnakUmowny znak, double cx, double cy, double rozmiarMm, double obrotRad, double skala)
+    {
+        if (znak.Blad != null || znak.Elementy.Count == 0) return;
+        double j = rozmiarMm / Math.Max(znak.CellW, znak.CellH), c = Math.Cos(obrotRad), s = Math.Sin(obrotRad);
+        (double X, double Y) P(double x, double y)
+        {
+            double u = (x - znak.CellW / 2) * j, v = (y - znak.CellH / 2) * j;
+            return (cx + u * c - v * s, cy + u * s + v * c);
+        }
+        foreach (var e in znak.Elementy)
+        {
+            uint? wyp = e.Wypelniony ? Czarny : null;
+            uint? obrys = e.Wypelniony && e.Rodzaj != RodzajElementuZnaku.Linia ? null : Czarny;
+            if (e.Rodzaj == RodzajElementuZnaku.Kolo)
+            {
+                var q = P(e.Punkty[0], e.Punkty[1]);
+                el.Add(new Kolo(q.X, q.Y, e.Promien * j, wyp, obrys, e.GruboscMm * skala));
+                continue;
+            }
+            var pkt = Enumerable.Range(0, e.Punkty.Length / 2).Select(i => P(e.Punkty[2 * i], e.Punkty[2 * i + 1])).ToList();
+            bool zamk = e.Rodzaj == RodzajElementuZnaku.Wielokat;
+            el.Add(new Sciezka([pkt], zamk, zamk ? wyp : null, obrys, e.GruboscMm * skala));
+        }
+    }
+
+    // ---- zapis SVG ----
+
+    private static string Kolor(uint argb) => $"#{argb & 0xFFFFFF:x6}";
+    private static string Krycie(uint argb) => (argb >> 24) is var a and < 255 ? $" opacity=\"{L(a / 255.0)}\"" : "";
+
+    private static string Droga(List<List<(double X, double Y)>> czesci, bool zamknieta)
+    {
+        var sb = new StringBuilder();
+        foreach (var c in czesci)
+        {
+            for (int i = 0; i < c.Count; i++) sb.Append(i == 0 ? "M" : "L").Append(L(c[i].X)).Append(' ').Append(L(c[i].Y)).Append(' ');
+            if (zamknieta) sb.Append("Z ");
+        }
+        return sb.ToString().TrimEnd();
+    }
+
+    private static string Styl(uint? wyp, uint? obrys, double gr) =>
+        $" fill=\"{(wyp is { } w ? Kolor(w) : "none")}\"" + (wyp is { } w2 && (w2 >> 24) < 255 ? $" fill-opacity=\"{L((w2 >> 24) / 255.0)}\"" : "") +
+        (obrys is { } o ? $" stroke=\"{Kolor(o)}\" stroke-width=\"{L(gr)}\" stroke-linejoin=\"round\" stroke-linecap=\"round\"" : "");
+
+    private static void DoSvg(StringBuilder sb, Strona s, int nr)
+    {
+        sb.Append($"<svg xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" width=\"{L(s.W)}mm\" height=\"{L(s.H)}mm\" viewBox=\"0 0 {L(s.W)} {L(s.H)}\">\n");
+        int otwarte = 0, id = 0;
+        foreach (var e in s.Elementy)
+        {
+            switch (e)
+            {
+                case Przyciecie p:
+                    string nazwa = $"w{nr}_{id++}";
+                    sb.Append($"<clipPath id=\"{nazwa}\"><path d=\"{Droga(p.Obrys, true)}\" clip-rule=\"evenodd\"/></clipPath><g clip-path=\"url(#{nazwa})\">\n");
+                    otwarte++;
+                    break;
+                case KoniecPrzyciecia:
+                    sb.Append("</g>\n"); otwarte--;
+                    break;
+                case Sciezka p:
+                    sb.Append($"<path d=\"{Droga(p.Czesci, p.Zamknieta)}\"{Styl(p.Wypelnienie, p.Obrys, p.GruboscMm)}" +
+                              (p.Zamknieta ? " fill-rule=\"evenodd\"" : "") + "/>\n");
+                    break;
+                case Kolo k:
+                    sb.Append($"<circle cx=\"{L(k.X)}\" cy=\"{L(k.Y)}\" r=\"{L(k.R)}\"{Styl(k.Wypelnienie, k.Obrys, k.GruboscMm)}/>\n");
+                    break;
+                case Napis n:
+                    string rodzina = n.Pismo.Kroj switch
+                    {
+                        KrojPisma.Times => "'Times New Roman',Times,serif",
+                        KrojPisma.Courier => "'Courier New',Courier,monospace",
+                        _ => "Helvetica,Arial,sans-serif",
+                    };
+                    string kotwica = n.Wyrownanie switch { 1 => " text-anchor=\"middle\"", 2 => " text-anchor=\"end\"", _ => "" };
+                    sb.Append($"<text x=\"{L(n.X)}\" y=\"{L(n.Y)}\" font-family=\"{rodzina}\" font-size=\"{L(n.Pt / StronaPdf.PunktyNaMm)}\"" +
+                              (n.Pismo.Pogrubienie ? " font-weight=\"bold\"" : "") + (n.Pismo.Kursywa ? " font-style=\"italic\"" : "") +
+                              $" fill=\"{Kolor(n.Kolor)}\"{Krycie(n.Kolor)}{kotwica} xml:space=\"preserve\">{System.Security.SecurityElement.Escape(n.Tekst)}</text>\n");
+                    break;
+                case Obraz o:
+                    string typ = o.Bajty.Length > 1 && o.Bajty[0] == 0xFF && o.Bajty[1] == 0xD8 ? "jpeg" : "png";
+                    sb.Append($"<image x=\"0\" y=\"0\" width=\"1\" height=\"1\" preserveAspectRatio=\"none\" " +
+                              $"transform=\"matrix({L(o.PG.X - o.LG.X)} {L(o.PG.Y - o.LG.Y)} {L(o.LD.X - o.LG.X)} {L(o.LD.Y - o.LG.Y)} {L(o.LG.X)} {L(o.LG.Y)})\"" +
+                              (o.Krycie < 1 ? $" opacity=\"{L(o.Krycie)}\"" : "") +
+                              $" xlink:href=\"data:image/{typ};base64,{Convert.ToBase64String(o.Bajty)}\"/>\n");
+                    break;
+            }
+        }
+        for (; otwarte > 0; otwarte--) sb.Append("</g>\n");
+        sb.Append("</svg>\n");
+    }
 }

@@ -280,7 +280,7 @@ public static class SkladKompozycji
     private static void RysujEtykiete(StringBuilder t, ElementEtykiety e, double H, RendererSvg.OpcjeWydruku? pola,
         KompozycjaWydruku? k = null)
     {
-        string tekst = pola is null ? e.Tekst : PodstawPola(SkaleMap(e.Tekst, k), pola);
+        string tekst = pola is null ? e.Tekst : PodstawPola(SkaleMap(e.Tekst, k), pola.Value);
         if (string.IsNullOrWhiteSpace(tekst) || e.RozmiarPt <= 0) return;
         double rozmiar = e.RozmiarPt;
         var wiersze = WierszeEtykiety(tekst, rozmiar, e.Pismo, e.SzerMm);
