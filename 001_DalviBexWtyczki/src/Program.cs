@@ -70,13 +70,13 @@ public static class Program
                     return Odpowiedz(new WynikWtyczki { Blad = "Puste wejście." });
                 }
 
-                if (zapytanie.WersjaKontraktu != KontraktWtyczki.WersjaKontraktu)
+                if (zapytanie.WersjaKontraktu != KontraktWtyczki.Wersja)
                 {
                     // Rdzeń może pracować na innej wersji kontraktu niż ta wtyczka.
                     return Odpowiedz(new WynikWtyczki
                     {
                         Blad = $"Program wywołujący pracuje na kontrakcie w wersji {zapytanie.WersjaKontraktu}, " +
-                               $"ta wtyczka obsługuje {KontraktWtyczki.WersjaKontraktu}."
+                               $"ta wtyczka obsługuje {KontraktWtyczki.Wersja}."
                     });
                 }
 
