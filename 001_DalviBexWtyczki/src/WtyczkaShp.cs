@@ -58,7 +58,7 @@ public sealed class WtyczkaShp : IWtyczkaImportu
             {
                 Nazwa = "zamienXY",
                 Etykieta = "Zamień X z Y",
-                Rodzaj = RodzajParametru.Prawda,
+                Rodzaj = RodzajParametru.Przelacznik,
                 Domyslna = "nie",
                 Podpowiedz = "Gdy plik zapisano z północą w pierwszej współrzędnej."
             },

@@ -100,7 +100,7 @@ public enum RodzajParametru
     Wybor,
 
     /// <summary>Przełącznik tak/nie.</summary>
-    Prawda,
+    Przelacznik,
 }
 
 /// <summary>

@@ -15,6 +15,9 @@ namespace DalviBex.Rdzen
             // Kolejna wtyczka wbudowana dodaje się tu. Zewnętrzne wchodzą przez Dolacz().
         };
 
+        // Wtyczki programu wtyczek dostarczanego obok DalviBex wchodzą przy pierwszym użyciu rejestru.
+        static RejestrWtyczek() => Dolacz(WtyczkaZewnetrzna.ObokProgramu());
+
         public static IReadOnlyList<IWtyczkaImportu> Wszystkie => Lista;
 
         /// <summary>
