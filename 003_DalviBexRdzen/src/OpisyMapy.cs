@@ -92,11 +92,14 @@ public sealed class OpisMapy
 /// </summary>
 public static class BudowniczyOpisow
 {
-    /// <summary>Czy opisywać numery punktów granicznych.</summary>
-    public static bool OpisPunktowGranicznych { get; set; }
+    /// <summary>
+    /// Opis punktów granicznych (wiersz pierwszy): <c>numer</c> — numer z końca identyfikatora punktu,
+    /// <c>id</c> — cały identyfikator, inna wartość — nazwa atrybutu; pusty — bez opisu.
+    /// </summary>
+    public static string OpisPunktowGranicznych { get; set; } = "";
 
-    /// <summary>Czy punkty graniczne opisywać pełnym identyfikatorem zamiast samego numeru.</summary>
-    public static bool OpisPunktowGranicznych2 { get; set; }
+    /// <summary>Drugi wiersz opisu punktów granicznych, w tej samej postaci.</summary>
+    public static string OpisPunktowGranicznych2 { get; set; } = "";
 
     /// <summary>Wpis katalogu mapy dla obiektu (z jego atrybutami).</summary>
     public static ObiektMapy? Dopasuj(KatalogMapy? katalog, ObiektGml o)
@@ -113,8 +116,12 @@ public static class BudowniczyOpisow
         {
             null => null,
             "@numerDzialki" => Ogon(OpisyMapy.Atrybut(el, "idDzialki")),
-            "@numerPunktu" => !OpisPunktowGranicznych ? null
-                : OpisPunktowGranicznych2 ? OpisyMapy.Atrybut(el, "idPunktu") : Ogon(OpisyMapy.Atrybut(el, "idPunktu")),
+            "@numerPunktu" => string.Join("\n", new[] { OpisPunktowGranicznych, OpisPunktowGranicznych2 }
+                .Select(w => w switch
+                {
+                    "" => "", "numer" => Ogon(OpisyMapy.Atrybut(el, "idPunktu")), "id" => OpisyMapy.Atrybut(el, "idPunktu"),
+                    _ => OpisyMapy.Atrybut(el, w),
+                }).Where(w => w.Length > 0)),
             "@siec" => OpisyMapy.OpisSieci(el),
             "@kondygnacje" => OpisyMapy.Atrybut(el, "liczbaKondygnacjiNadziemnych"),
             "@rzedna" => string.Join("/", OpisyMapy.WierszeRzednej(el, p?.MiejscaDziesietne ?? 2).Wiersze),
