@@ -86,24 +86,22 @@ public class WydrukTesty
                 using var r = new StreamReader(z, Encoding.Latin1);
                 return r.ReadToEnd();
             }
-            // kody pism: WinAnsi (ASCII) z różnicami /Differences — nazwy glifów polskich liter
-            var glify = new Dictionary<string, char>
-            {
-                ["aogonek"] = 'ą', ["cacute"] = 'ć', ["eogonek"] = 'ę', ["lslash"] = 'ł', ["nacute"] = 'ń', ["sacute"] = 'ś',
-                ["zacute"] = 'ź', ["zdotaccent"] = 'ż', ["Aogonek"] = 'Ą', ["Cacute"] = 'Ć', ["Eogonek"] = 'Ę', ["Lslash"] = 'Ł',
-                ["Nacute"] = 'Ń', ["Sacute"] = 'Ś', ["Zacute"] = 'Ź', ["Zdotaccent"] = 'Ż',
-            };
+            // kody pism: WinAnsi (ASCII i Ó, ó) z różnicami /Differences; litery złożone — tekst zastępczy /ActualText
+            var glify = new Dictionary<string, char> { ["Lslash"] = 'Ł', ["lslash"] = 'ł', ["ogonek"] = '˛', ["dotaccent"] = '˙' };
             var kody = new Dictionary<int, char> { [0xD3] = 'Ó', [0xF3] = 'ó' };
             foreach (Match d in Regex.Matches(plik, @"/Differences \[(.*?)\]"))
                 foreach (Match r in Regex.Matches(d.Groups[1].Value, @"(\d+) /(\w+)"))
                     kody[int.Parse(r.Groups[1].Value)] = glify[r.Groups[2].Value];
+            string Napis(string blok) => string.Concat(Regex.Matches(blok, @"/ActualText <FEFF([0-9A-F]+)> >> BDC.*?EMC|\(((?:\\.|[^\\)])*)\)")
+                .Select(m => m.Groups[1].Success
+                    ? Encoding.BigEndianUnicode.GetString(Convert.FromHexString(m.Groups[1].Value))
+                    : new string(Regex.Replace(m.Groups[2].Value, @"\\([0-7]{3}|.)", e => e.Groups[1].Value.Length == 3
+                        ? ((char)Convert.ToInt32(e.Groups[1].Value, 8)).ToString() : e.Groups[1].Value).Select(c => kody.GetValueOrDefault(c, c)).ToArray())));
             foreach (var strona in obiekty.Values.Where(o => o.Contains("/Type /Page ")))
             {
                 var mb = Regex.Match(strona, @"/MediaBox \[0 0 ([\d.]+) ([\d.]+)\]");
                 var tresc = Strumien(Regex.Match(strona, @"/Contents (\d+) 0 R").Groups[1].Value);
-                var teksty = Regex.Matches(tresc, @"\(((?:\\.|[^\\)])*)\) Tj").Select(m => Regex.Replace(m.Groups[1].Value, @"\\([0-7]{3}|.)",
-                        e => e.Groups[1].Value.Length == 3 ? Convert.ToChar(Convert.ToInt32(e.Groups[1].Value, 8)).ToString() : e.Groups[1].Value))
-                    .Select(t => new string(t.Select(c => kody.GetValueOrDefault(c, c)).ToArray())).ToList();
+                var teksty = Regex.Matches(tresc, @"BT (.*?) ET").Select(m => Napis(m.Groups[1].Value)).ToList();
                 Strony.Add((double.Parse(mb.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
                     double.Parse(mb.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), tresc, teksty));
             }
