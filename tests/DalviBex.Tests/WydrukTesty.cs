@@ -65,6 +65,35 @@ public class WydrukTesty
         Assert.Contains(svg.Descendants(s + "path"), p => p.Attribute("d")!.Value == "M25 208.5 L185 208.5 L185 88.5 L25 88.5 L25 208.5 Z");
     }
 
+    [Fact]
+    public void WykazWladajacychSieciamiWPdf()
+    {
+        static string Przewod(string id, string klasa, string siec, string? wladajacy, string wsp) => $"""
+             <gml:featureMember><ges:{klasa} gml:id="{id}">{(wladajacy is null ? "" : $"<ges:wladajacy>{wladajacy}</ges:wladajacy>")}
+              <ges:rodzajSieci>{siec}</ges:rodzajSieci><ges:geometria><gml:LineString gml:id="{id}g"><gml:posList>{wsp}</gml:posList></gml:LineString></ges:geometria>
+             </ges:{klasa}></gml:featureMember>
+            """;
+        var gml = """<?xml version="1.0" encoding="UTF-8"?><gml:FeatureCollection xmlns:gml="http://www.opengis.net/gml/3.2" """ +
+            """xmlns:ges="urn:gugik:specyfikacje:gmlas:geodezyjnaEwidencjaSieciUzbrojeniaTerenu:1.0" gml:id="fc">""" +
+            Przewod("W1", "GES_PrzewodWodociagowy", "w", "Wodociągi Miejskie Sp. z o.o.", "0 0 0 30") +
+            Przewod("W2", "GES_PrzewodWodociagowy", "w", "Wodociągi Miejskie Sp. z o.o.", "0 30 40 30") +
+            Przewod("G1", "GES_PrzewodGazowy", "g", "Gazownia Łódzka", "10 0 10 10") +
+            Przewod("X1", "GES_PrzewodGazowy", "g", null, "20 0 20 10") + "</gml:FeatureCollection>";
+        var d = WykazWladajacych.Zbuduj(Obiekty(gml), "GKN.6640.1.2024");
+
+        var pdf = new Pdf(WykazWladajacych.Pdf(d, pieczatkaGeodety: ["Jan Żółtowski", "upr. nr 123"]));
+
+        var strona = Assert.Single(pdf.Strony);
+        Assert.Equal(210 * PtNaMm, strona.Szer, 0.01);
+        Assert.Equal(297 * PtNaMm, strona.Wys, 0.01);
+        var t = strona.Teksty.Select(x => x.Trim()).ToList();
+        Assert.Contains("WYKAZ PODMIOTÓW WŁADAJĄCYCH SIECIAMI UZBROJENIA TERENU", t);
+        Assert.Equal(["1.", "2", "70", "Wodociągi Miejskie Sp. z o.o.", "wodociągowa"], t.SkipWhile(x => x != "1.").Take(5));
+        Assert.Equal(["2.", "1", "10", "Gazownia Łódzka", "gazowa"], t.SkipWhile(x => x != "2.").Take(5));
+        Assert.Contains("Władających: 2.   Obiektów z wpisanym władającym: 3 z 4 obiektów GESUT.", t);
+        Assert.Contains("Jan Żółtowski", t);
+    }
+
     /// <summary>Strony pliku PDF: rozmiar z /MediaBox, treść (rozpakowana) i napisy odczytane przez kodowanie pism pliku.</summary>
     private sealed class Pdf
     {
