@@ -60,3 +60,32 @@ public sealed class ObiektKartograficzny
 
 /// <summary>Kandydat etykiety do przesunięcia: obiekt, opis na liście, etykieta zapisana (null — położenie domyślne), punkt i kąt.</summary>
 public sealed record KandydatEtykiety(ObiektGml Obiekt, string Opis, EtykietaKartograficzna? Etykieta, Wspolrzedna Punkt, double KatRad);
+
+/// <summary>Kartografia bazy: obiekty PrezentacjaGraficzna pogrupowane wg gml:id przedstawianego obiektu.</summary>
+public sealed class KartografiaBazy
+{
+    public Dictionary<string, List<ObiektKartograficzny>> PoObiekcie { get; } = new(StringComparer.Ordinal);
+
+    /// <summary>Etykiety zapisane dla obiektu (wszystkich jego prezentacji).</summary>
+    public IReadOnlyList<EtykietaKartograficzna> Etykiety(string gmlId)
+        => PoObiekcie.TryGetValue(gmlId, out var l) ? l.SelectMany(o => o.Etykiety).ToList() : [];
+}
+
+/// <summary>Odczyt prezentacji graficznych (etykiet i znaków zapisanych w danych) z dokumentu bazy.</summary>
+public static class KatalogPrezentacji
+{
+    /// <summary>Prezentacje graficzne przestrzeni nazw bazy; null, gdy dokument ich nie ma.</summary>
+    public static KartografiaBazy? Wczytaj(XDocument dokument, OpisSchematu opis)
+    {
+        KartografiaBazy? k = null;
+        foreach (var el in dokument.Descendants(opis.PrzestrzenNazw + "PrezentacjaGraficzna"))
+        {
+            var o = ObiektKartograficzny.Z(el);
+            if (o.ObiektPrzedstawiany is not { Length: > 0 } id) continue;
+            k ??= new KartografiaBazy();
+            if (!k.PoObiekcie.TryGetValue(id, out var lista)) k.PoObiekcie[id] = lista = [];
+            lista.Add(o);
+        }
+        return k;
+    }
+}

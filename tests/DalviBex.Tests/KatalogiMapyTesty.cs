@@ -112,15 +112,21 @@ public class KatalogiMapyTesty
             PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W1", "w-1", """
                 <ges:geometria><gml:LineString gml:id="g2"><gml:posList>0 0 0 30 30 60</gml:posList></gml:LineString></ges:geometria>
                 <ges:srednica>150</ges:srednica><ges:material>PE</ges:material>
-                """));
-        var grafy = CzytnikGml.WczytajPlikWszystkie(PlikiGml.Zapisz(plik), null, false).Select(b => b.Graf).ToList();
+                """),
+            """
+              <gml:featureMember><egb:PrezentacjaGraficzna gml:id="PG1"><egb:obiektPrzedstawiany xlink:href="#D1"/>
+                <egb:etykieta><egb:Etykieta><egb:tekst>123/4</egb:tekst><egb:geometria><gml:Point gml:id="g3"><gml:pos>1 1</gml:pos></gml:Point></egb:geometria><egb:katObrotu>0.5</egb:katObrotu></egb:Etykieta></egb:etykieta>
+              </egb:PrezentacjaGraficzna></gml:featureMember>
+            """);
+        var bazy = CzytnikGml.WczytajPlikWszystkie(PlikiGml.Zapisz(plik), null, false);
+        var grafy = bazy.Select(b => b.Graf).ToList();
         var dz = grafy[0].Znajdz("D1")!;
         var (punkt, kat, tekst) = BudowniczyOpisow.PolozenieDomyslne(dz, BudowniczyOpisow.Dopasuj(Katalog, dz), Katalog.Opisy);
         var p = punkt!.Value;
         Assert.Equal(("123/4", 0.0), (tekst, kat));
         Assert.True(p.X is > 0 and < 20 && p.Y is > 0 and < 20 && (p.X < 2 || p.Y < 2), $"poza działką: {p}");
-        var kandydat = new KandydatEtykiety(dz, "działka", null, p, kat);
-        Assert.Same(dz, kandydat.Obiekt);
+        var zapisana = Assert.Single(KatalogPrezentacji.Wczytaj(bazy[0].Dokument, bazy[0].Opis)!.Etykiety("D1"));
+        Assert.Equal((new Wspolrzedna(1, 1), 0.5, "123/4"), (zapisana.Punkt, zapisana.KatRad, zapisana.Tekst));
 
         var opisy = BudowniczyOpisow.Zbuduj(grafy.SelectMany(g => g.Obiekty), Katalog);
         var przewod = Assert.Single(opisy, o => o.GmlIdObiektu == "W1");
