@@ -157,9 +157,10 @@ public static partial class RendererPdf
                     break;
                 case RendererSvg.Napis n:
                     if (n.Tekst.Length == 0) break;
-                    double x = n.X * k - n.Wyrownanie * StronaPdf.Szerokosc(n.Tekst, n.Pt, n.Pismo) / 2;
-                    t.Append("q ").Append(Przezroczystosc((n.Kolor >> 24) / 255.0));
-                    StronaPdf.Kawalkami(t, n.Tekst, x, (h - n.Y) * k, n.Pt, n.Pismo, Rgb(n.Kolor, "").TrimEnd());
+                    double x = -n.Wyrownanie * StronaPdf.Szerokosc(n.Tekst, n.Pt, n.Pismo) / 2, cos = Math.Cos(n.KatRad), sin = Math.Sin(n.KatRad);
+                    t.Append("q ").Append(Przezroczystosc((n.Kolor >> 24) / 255.0))
+                     .Append($"{L(cos)} {L(sin)} {L(-sin)} {L(cos)} {L(n.X * k)} {L((h - n.Y) * k)} cm ");
+                    StronaPdf.Kawalkami(t, n.Tekst, x, 0, n.Pt, n.Pismo, Rgb(n.Kolor, "").TrimEnd());
                     t.Append("Q\n");
                     break;
                 case RendererSvg.Obraz o:

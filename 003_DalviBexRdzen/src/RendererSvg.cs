@@ -80,8 +80,26 @@ public static partial class RendererSvg
         public IReadOnlyList<ArkuszPodkladu>? PodkladyWms { get; init; }
         /// <summary>Obrazy wstawione do danych roboczych, z georeferencją.</summary>
         public IReadOnlyList<ArkuszPodkladu>? Obrazy { get; init; }
+        /// <summary>Katalog mapy: kolor i grubość kreski obiektów wg klasy i atrybutów.</summary>
+        public KatalogMapy? Katalog { get; init; }
+        /// <summary>Symbolizacja kropkowania powierzchni (z katalogu mapy).</summary>
+        public KonfigSymbolizacji? Kropkowanie { get; init; }
+        /// <summary>Znaki umowne obiektów punktowych: biblioteka znaków i wiązania znaków z klasami.</summary>
+        public BibliotekaZnakow? Znaki { get; init; }
+        public KatalogZnakow? Wiazania { get; init; }
+        /// <summary>Obroty znaków nadane w redakcji mapy: gml:id → kąt w radianach (od osi E ku N).</summary>
+        public IReadOnlyDictionary<string, double>? Redakcja { get; init; }
         public double RozmiarZnakuMm { get; init; } = 2;
         public int SkalaRedakcyjna { get; init; }
+        /// <summary>Opisy obiektów (teksty w terenie, z kątem i wysokością pisma).</summary>
+        public IReadOnlyList<OpisMapy>? Opisy { get; init; }
+        public ParametryOpisow? ParametryOpisow { get; init; }
+        /// <summary>Przewody GESUT na wydruku (false — pominięte).</summary>
+        public bool Przewody { get; init; } = true;
+        /// <summary>Zestawy referencyjne rysowane pod treścią, w swoim kolorze i kryciu (widoczne).</summary>
+        public IReadOnlyList<ZestawReferencyjny>? Referencyjne { get; init; }
+        /// <summary>Warstwy robocze użytkownika idące na wydruk (widoczne), w stylu warstwy.</summary>
+        public IReadOnlyList<WarstwaRobocza>? DaneWlasne { get; init; }
     }
 
     /// <summary>Napis wpisany na kartkę w punkcie (mm od lewego górnego rogu); tekst może mieć pola wydruku.</summary>
@@ -110,8 +128,9 @@ public static partial class RendererSvg
     internal sealed record Sciezka(List<List<(double X, double Y)>> Czesci, bool Zamknieta, uint? Wypelnienie, uint? Obrys,
         double GruboscMm, double[]? KreskaMm = null) : Element;
     internal sealed record Kolo(double X, double Y, double R, uint? Wypelnienie, uint? Obrys, double GruboscMm) : Element;
-    /// <summary>Napis od linii bazowej <see cref="Y"/>; wyrównanie 0 — od X, 1 — środkiem, 2 — do X.</summary>
-    internal sealed record Napis(string Tekst, double X, double Y, double Pt, Pismo Pismo, uint Kolor, int Wyrownanie = 0) : Element;
+    /// <summary>Napis od linii bazowej <see cref="Y"/>; wyrównanie 0 — od X, 1 — środkiem, 2 — do X; obrócony o <see cref="KatRad"/>
+    /// (przeciwnie do ruchu wskazówek zegara) wokół (X, Y).</summary>
+    internal sealed record Napis(string Tekst, double X, double Y, double Pt, Pismo Pismo, uint Kolor, int Wyrownanie = 0, double KatRad = 0) : Element;
     /// <summary>Obraz rozpięty na równoległoboku: lewy górny, prawy górny i lewy dolny róg.</summary>
     internal sealed record Obraz(byte[] Bajty, (double X, double Y) LG, (double X, double Y) PG, (double X, double Y) LD, double Krycie) : Element;
     /// <summary>Początek przycięcia do obrysu (kończy je <see cref="KoniecPrzyciecia"/>).</summary>
@@ -168,25 +187,22 @@ public static partial class RendererSvg
         Rastry(o.PodkladyWms, 1);
         Rastry(o.Obrazy, 1);
         var pominiete = o.FiguryPodmienione is { Count: > 0 } f ? new HashSet<string>(f, StringComparer.Ordinal) : null;
+        foreach (var z in o.Referencyjne ?? [])
+            if (z.Widoczny)
+                foreach (var ob in z.Obiekty)
+                    RysujObiekt(el, o, ob, Na, th, (z.Kolor ?? 0xFF808080) & 0x00FFFFFF | (uint)Math.Round(Math.Clamp(z.Krycie, 0, 1) * 255) << 24);
         foreach (var ob in obiekty)
+            if (pominiete?.Contains(ob.GmlId) != true && (o.Przewody || !ob.NazwaKlasy.StartsWith("GES_Przewod", StringComparison.Ordinal)))
+                RysujObiekt(el, o, ob, Na, th, null);
+        foreach (var w in o.DaneWlasne ?? [])
+            if (w.Widoczna)
+                foreach (var wf in w.Featury) RysujFigure(el, w.Styl, wf, Na);
+        foreach (var op in o.Opisy ?? [])
         {
-            if (pominiete?.Contains(ob.GmlId) == true) continue;
-            switch (ParserGeometrii.Rodzaj(ob.Element))
-            {
-                case RodzajGeom.Powierzchniowy:
-                    var pierscienie = ParserGeometrii.Piercienie(ob.Element).Where(r => r.Count > 1).Select(r => r.Select(Na).ToList()).ToList();
-                    if (pierscienie.Count > 0) el.Add(new Sciezka(pierscienie, true, null, Czarny, 0.18));
-                    break;
-                case RodzajGeom.Liniowy:
-                    var linie = ParserGeometrii.CzesciGeometrii(ob.Element).Where(c => c.Punkty.Count > 1)
-                        .Select(c => c.Punkty.Select(p => Na(p.Wsp)).ToList()).ToList();
-                    if (linie.Count > 0) el.Add(new Sciezka(linie, false, null, Czarny, 0.18));
-                    break;
-                default:
-                    foreach (var c in ParserGeometrii.CzesciGeometrii(ob.Element))
-                        foreach (var p in c.Punkty) { var q = Na(p.Wsp); el.Add(new Kolo(q.X, q.Y, 0.35, Czarny, null, 0)); }
-                    break;
-            }
+            var (x, y) = Na(op.Punkt);
+            double kat = op.KatRad + th, h = op.WysokoscMm;       // linia bazowa pół wysokości pisma pod punktem
+            el.Add(new Napis(op.Tekst, x + Math.Sin(kat) * h / 2, y + Math.Cos(kat) * h / 2, h / 0.716 * StronaPdf.PunktyNaMm,
+                Helvetica, Czarny, 1, kat));
         }
         if (o.Przekreslenia is { Count: > 0 } prz)
             el.Add(new Sciezka(prz.Select(s => new List<(double, double)> { Na(s.S1), Na(s.S2) }).ToList(), false, null, o.KolorPrzekreslenia, 0.25));
@@ -229,6 +245,58 @@ public static partial class RendererSvg
         return new Strona(W, H, el, (x0, y0, x1, y1), [WTeren(x0, y1), WTeren(x0, y0), WTeren(x1, y0), WTeren(x1, y1)]);
     }
 
+    /// <summary>Obiekt GML w kolorze i grubości z katalogu mapy (albo w <paramref name="kolor"/> — zestaw referencyjny);
+    /// punkt — znakiem umownym z wiązania klasy, a bez znaku kółkiem.</summary>
+    private static void RysujObiekt(List<Element> el, OpcjeWydruku o, ObiektGml ob, Func<Wspolrzedna, (double X, double Y)> na,
+        double th, uint? kolor)
+    {
+        var pr = BudowniczyOpisow.Dopasuj(o.Katalog, ob)?.Prezentacja;
+        uint k = kolor ?? pr?.KolorArgb(Czarny) ?? Czarny;
+        double gr = pr?.GruboscMm ?? 0.18;
+        switch (ParserGeometrii.Rodzaj(ob.Element))
+        {
+            case RodzajGeom.Powierzchniowy:
+                var pierscienie = ParserGeometrii.Piercienie(ob.Element).Where(r => r.Count > 1).Select(r => r.Select(na).ToList()).ToList();
+                if (pierscienie.Count > 0) el.Add(new Sciezka(pierscienie, true, null, k, gr));
+                break;
+            case RodzajGeom.Liniowy:
+                var linie = ParserGeometrii.CzesciGeometrii(ob.Element).Where(c => c.Punkty.Count > 1)
+                    .Select(c => c.Punkty.Select(p => na(p.Wsp)).ToList()).ToList();
+                if (linie.Count > 0) el.Add(new Sciezka(linie, false, null, k, gr));
+                break;
+            default:
+                var kod = o.Wiazania?.ZnakDla(ob.Baza, ob.NazwaKlasy, f => f.Pasuje(ob.Atrybut));
+                var znak = kod is null ? null : (o.Znaki ?? BibliotekaZnakow.Wbudowana).Znak(kod);
+                double obrot = th + (o.Redakcja?.GetValueOrDefault(ob.GmlId) ?? 0);
+                foreach (var c in ParserGeometrii.CzesciGeometrii(ob.Element))
+                    foreach (var p in c.Punkty)
+                    {
+                        var (x, y) = na(p.Wsp);
+                        if (znak != null) Znak(el, znak, x, y, pr?.RozmiarMm ?? o.RozmiarZnakuMm, -obrot, 1, k);
+                        else el.Add(new Kolo(x, y, 0.35, k, null, 0));
+                    }
+                break;
+        }
+    }
+
+    /// <summary>Figura warstwy roboczej w stylu warstwy (grubości ekranowe w pikselach — 0,25 mm na piksel).</summary>
+    private static void RysujFigure(List<Element> el, Styl styl, WorkFeature f, Func<Wspolrzedna, (double X, double Y)> na)
+    {
+        foreach (var s in f.Skladowe ?? []) RysujFigure(el, styl, s, na);
+        var czesci = f.Pierscienie.Where(r => r.Count > 0).Select(r => r.Select(na).ToList()).ToList();
+        if (czesci.Count == 0) return;
+        if (f.TypPunktowy)
+            foreach (var (x, y) in czesci.SelectMany(c => c))
+                el.Add(new Kolo(x, y, Math.Max(0.3, styl.Punkt.Rozmiar * 0.125), null, styl.Punkt.KolorArgb, 0.18));
+        else if (f.TypPowierzchniowy)
+        {
+            var pw = styl.Powierzchnia;
+            el.Add(new Sciezka(czesci, true, pw.Wypelnienie == StylWypelnienia.Brak ? null : pw.KolorWypelnienia,
+                pw.Obrys.KolorArgb, pw.Obrys.Grubosc * 0.25));
+        }
+        else el.Add(new Sciezka(czesci, false, null, styl.Linia.KolorArgb, styl.Linia.Grubosc * 0.25));
+    }
+
     /// <summary>Krzyże siatki kwadratów co 10 cm kartki (co skala/10 m terenu), ramiona po 2 mm.</summary>
     private static void Siatka(List<Element> el, OpcjeWydruku o, Func<Wspolrzedna, (double X, double Y)> na,
         Wspolrzedna a, Wspolrzedna b, Wspolrzedna c, Wspolrzedna d, (double X0, double Y0, double X1, double Y1) okno)
@@ -265,7 +333,8 @@ public static partial class RendererSvg
     /// <summary>Znak umowny wpisany w kwadrat <paramref name="rozmiarMm"/> o środku (<paramref name="cx"/>, <paramref name="cy"/>)
     /// w mm kartki, obrócony o <paramref name="obrotRad"/> (dodatni — zgodnie z ruchem wskazówek zegara); grubości kresek
     /// razy <paramref name="skala"/>.</summary>
-    internal static void Znak(List<Element> el, ZnakUmowny znak, double cx, double cy, double rozmiarMm, double obrotRad, double skala)
+    internal static void Znak(List<Element> el, ZnakUmowny znak, double cx, double cy, double rozmiarMm, double obrotRad, double skala,
+        uint kolor = Czarny)
     {
         if (znak.Blad != null || znak.Elementy.Count == 0) return;
         double j = rozmiarMm / Math.Max(znak.CellW, znak.CellH), c = Math.Cos(obrotRad), s = Math.Sin(obrotRad);
@@ -276,8 +345,8 @@ public static partial class RendererSvg
         }
         foreach (var e in znak.Elementy)
         {
-            uint? wyp = e.Wypelniony ? Czarny : null;
-            uint? obrys = e.Wypelniony && e.Rodzaj != RodzajElementuZnaku.Linia ? null : Czarny;
+            uint? wyp = e.Wypelniony ? kolor : null;
+            uint? obrys = e.Wypelniony && e.Rodzaj != RodzajElementuZnaku.Linia ? null : kolor;
             if (e.Rodzaj == RodzajElementuZnaku.Kolo)
             {
                 var q = P(e.Punkty[0], e.Punkty[1]);
@@ -341,6 +410,7 @@ public static partial class RendererSvg
                         _ => "Helvetica,Arial,sans-serif",
                     };
                     string kotwica = n.Wyrownanie switch { 1 => " text-anchor=\"middle\"", 2 => " text-anchor=\"end\"", _ => "" };
+                    if (n.KatRad != 0) kotwica += $" transform=\"rotate({L(-n.KatRad * 180 / Math.PI)} {L(n.X)} {L(n.Y)})\"";
                     sb.Append($"<text x=\"{L(n.X)}\" y=\"{L(n.Y)}\" font-family=\"{rodzina}\" font-size=\"{L(n.Pt / StronaPdf.PunktyNaMm)}\"" +
                               (n.Pismo.Pogrubienie ? " font-weight=\"bold\"" : "") + (n.Pismo.Kursywa ? " font-style=\"italic\"" : "") +
                               $" fill=\"{Kolor(n.Kolor)}\"{Krycie(n.Kolor)}{kotwica} xml:space=\"preserve\">{System.Security.SecurityElement.Escape(n.Tekst)}</text>\n");
