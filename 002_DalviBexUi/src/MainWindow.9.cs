@@ -157,7 +157,7 @@ public partial class MainWindow : Window
         }
     }
 
-    sealed class WczytywanieGml
+    sealed class WczytywaniePlikuGml
     {
         public string? sciezka;
         public MainWindow? okno;

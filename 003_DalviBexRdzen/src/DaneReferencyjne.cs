@@ -16,6 +16,9 @@ public sealed class DaneReferencyjne
     /// <summary>Opcja „pokaż wyłącznie zmiany".</summary>
     public bool TylkoZmiany { get; set; }
 
+    /// <summary>Lista zestawów się zmieniła (dodanie albo usunięcie).</summary>
+    public event EventHandler? Zmieniono;
+
     public IEnumerable<ZestawReferencyjny> BezZmian => _zestawy.Where(z => !z.MaZmiany);
 
     /// <summary>
@@ -26,12 +29,18 @@ public sealed class DaneReferencyjne
     {
         zestaw.Alias = WolnyAlias(zestaw.Alias);
         _zestawy.Add(zestaw);
+        Zmieniono?.Invoke(this, EventArgs.Empty);
         return zestaw;
     }
 
-    public bool Usun(ZestawReferencyjny zestaw) => _zestawy.Remove(zestaw);
+    public bool Usun(ZestawReferencyjny zestaw)
+    {
+        if (!_zestawy.Remove(zestaw)) return false;
+        Zmieniono?.Invoke(this, EventArgs.Empty);
+        return true;
+    }
 
-    public void UsunWszystkie() => _zestawy.Clear();
+    public void UsunWszystkie() { _zestawy.Clear(); Zmieniono?.Invoke(this, EventArgs.Empty); }
 
     public Obwiednia Obwiednia => ZestawReferencyjny.ObwiedniaObiektow(
         _zestawy.Where(z => z.Widoczny).SelectMany(z => z.Obiekty));
