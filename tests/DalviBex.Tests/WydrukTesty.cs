@@ -10,6 +10,7 @@ namespace DalviBex.Tests;
 public class WydrukTesty
 {
     private const double PtNaMm = 72 / 25.4;
+    private static string L(double v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 
     private const string Gml = """
         <?xml version="1.0" encoding="UTF-8"?>
@@ -33,6 +34,9 @@ public class WydrukTesty
         tabelka.Komorki.Add(new KomorkaTabelki { Tekst = "Obręb\t{obreb}" });
         tabelka.Komorki.Add(new KomorkaTabelki { Wiersz = 1, Kolumna = 1, Tekst = "ŁÓDŹ Śródmieście", Pogrubienie = true });
         k.Elementy.Add(tabelka);
+        using (var bitmapa = new SkiaSharp.SKBitmap(4, 2))
+        using (var png = bitmapa.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+            k.Elementy.Add(new ElementObrazu { XMm = 180, YMm = 100, SzerMm = 40, WysMm = 40, Obraz = ObrazOsadzony.Wczytaj(png.ToArray(), out _, out _)! });
         var opcje = new RendererSvg.OpcjeWydruku { PolaDodatkowe = new Dictionary<string, string> { ["obreb"] = "0012" } };
 
         var pdf = new Pdf(SkladKompozycji.Zloz(k, _ => (obiekty, opcje), () => opcje));
@@ -44,9 +48,12 @@ public class WydrukTesty
         Assert.Contains("ŁÓDŹ Śródmieście", strona.Teksty);
         Assert.Contains("Obręb", strona.Teksty);
         Assert.Contains("0012", strona.Teksty);
+        // obraz 4 × 2 px w ramce 40 × 40 mm: 40 × 20 mm, wyśrodkowany w pionie, osadzony jako XObject
+        Assert.Contains($"q {L(40 * PtNaMm)} 0 0 {L(20 * PtNaMm)} {L(180 * PtNaMm)} {L(80 * PtNaMm)} cm /K4 Do Q", strona.Tresc);
+        Assert.Contains("/Subtype /Image /Width 4 /Height 2", pdf.Plik);
         // działka 40 × 30 m w skali 1:500 to prostokąt 80 × 60 mm w środku kadru (95, 80 mm od lewego górnego rogu)
         double x0 = 55 * PtNaMm, x1 = 135 * PtNaMm, yGora = (210 - 50) * PtNaMm, yDol = (210 - 110) * PtNaMm;
-        string P(double x, double y) => $"{x:0.###} {y:0.###}".Replace(',', '.');
+        string P(double x, double y) => $"{L(x)} {L(y)}";
         Assert.Contains($"{P(x0, yDol)} m {P(x1, yDol)} l {P(x1, yGora)} l {P(x0, yGora)} l {P(x0, yDol)} l h", strona.Tresc);
     }
 
@@ -98,10 +105,11 @@ public class WydrukTesty
     private sealed class Pdf
     {
         public readonly List<(double Szer, double Wys, string Tresc, List<string> Teksty)> Strony = new();
+        public readonly string Plik;
 
         public Pdf(byte[] bajty)
         {
-            var plik = Encoding.Latin1.GetString(bajty);
+            var plik = Plik = Encoding.Latin1.GetString(bajty);
             Assert.StartsWith("%PDF-", plik);
             var obiekty = Regex.Matches(plik, @"(\d+) 0 obj\n(.*?)\nendobj", RegexOptions.Singleline)
                 .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
