@@ -310,7 +310,8 @@ public partial class MainWindow
         uklad.Children.Add(menuGlowne);
         uklad.Children.Add(pasek);
         uklad.Children.Add(stan);
-        uklad.Children.Add(new Grid { Children = { _mapa, zatwierdzanie } });
+        // nakładka na mapę: miejsce na przycisk startowy i kafelki ostatnich projektów (wg _mapa.MiejsceNa…)
+        uklad.Children.Add(new Grid { Children = { _mapa, N("NakladkaMapy", new Canvas()), zatwierdzanie } });
         Content = uklad;
 
         // ---------- katalogi, profil i ustawienia mapy ----------
@@ -354,7 +355,7 @@ public partial class MainWindow
         KeyDown += NaKlawisz;
         DragDrop.SetAllowDrop(this, true);
         AddHandler(DragDrop.DragOverEvent, (_, e) =>
-            e.DragEffects = e.Data.Contains(DataFormats.Files) ? DragDropEffects.Copy : DragDropEffects.None);
+            e.DragEffects = e.DataTransfer.Contains(DataFormat.File) ? DragDropEffects.Copy : DragDropEffects.None);
         AddHandler(DragDrop.DropEvent, OnUpuszczenie);
 
         // ---------- zdarzenia mapy i rdzenia ----------
