@@ -6,7 +6,11 @@ public sealed record WierszProjektu(
     string Numer,
     double PoleM2,
     double? PoleEwidHa,
-    bool Reszta);
+    bool Reszta)
+{
+    /// <summary>Pole ewidencyjne działki różni się od pola z geometrii.</summary>
+    public bool Rozniace { get; init; }
+}
 
 public sealed class ParametryPodzialu
 {
@@ -22,7 +26,7 @@ public sealed record DaneDzialkiDzielonej(
     double WspolczynnikRedukcji)
 {
     /// <summary>
-    /// Pole projektowania: pole geometrii pomno¿one przez wspó³czynnik redukcji, gdy
+    /// Pole projektowania: pole geometrii pomnożone przez współczynnik redukcji, gdy
     /// <paramref name="redukcja"/>; inaczej sama geometria.
     /// </summary>
     public double PoleM2(bool redukcja) =>

@@ -76,7 +76,7 @@ namespace DalviBex.Ui
     /// </summary>
     public sealed record DzialkaDoLaczenia(string Numer, string IdDzialki, double? PoleEwHa, string Kw, string Jr);
 
-    public sealed class OknoLaczeniaDzialek : Window
+    public sealed partial class OknoLaczeniaDzialek : Window
     {
         static string _ostatniaWarstwa;
         readonly List<DalviBex.Rdzen.WarstwaRobocza> _warstwy;
@@ -87,7 +87,7 @@ namespace DalviBex.Ui
         public double PoleEwidencyjneHa { get; private set; }
         public DalviBex.Rdzen.WarstwaRobocza Warstwa { get; private set; }
 
-        static Control Wiersz(string[] kom, bool naglowek, IBrush kolor)
+        internal static Control Wiersz(string[] kom, bool naglowek, IBrush? kolor = null)
         {
             var siatka = new Grid { ColumnDefinitions = new ColumnDefinitions("120,*,120") };
             for (int i = 0; i < kom.Length; i++)

@@ -143,7 +143,6 @@ public sealed partial class OknoKreatorWydruku : Window
     private readonly ComboBox _warstwaWykazu;
     private readonly List<string> _warstwyWykazuListy;
     private bool _wStronie;
-    private double _pxNaMm;
     private Chwyt _chwyt;
     private Point _startMm;
     private const double ZasiegDociaganiaPx = 8;

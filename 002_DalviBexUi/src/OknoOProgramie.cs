@@ -146,7 +146,7 @@ public sealed class OknoOProgramie : Window
     {
         var gray = new SolidColorBrush(Color.FromRgb(155, 170, 180));
         var jasnaGraniczna = !CiemneTlo();
-        var iks = jasnaGraniczna ? new SolidColorBrush(Color.FromRgb(22, 34, 43)) : Brushes.White;
+        IBrush iks = jasnaGraniczna ? new SolidColorBrush(Color.FromRgb(22, 34, 43)) : Brushes.White;
         return new TextBlock
         {
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -132,6 +132,12 @@ public sealed class OknoPodsumowaniaPodzialu : Window
         };
     }
 
+    /// <summary>Podsumowanie podziału działki <paramref name="dane"/> z przyciskiem wycofania.</summary>
+    public OknoPodsumowaniaPodzialu(DaneDzialkiDzielonej dane, bool redukcja, IReadOnlyList<WierszProjektu> dzialki,
+        bool wyrownanie, int miejscaPola, Func<Window, Task>? podgladWykazu)
+        : this(dzialki, miejscaPola, "0." + new string('0', miejscaPola), true, podgladWykazu)
+    { if (wyrownanie) _wyrownanie.IsChecked = true; }
+
     private void Zamknij(DecyzjaPodsumowania d)
     {
         _decyzja = d;

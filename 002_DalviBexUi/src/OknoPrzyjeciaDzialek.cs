@@ -13,7 +13,7 @@ namespace DalviBex.Ui;
 /// Modalne okno przyjęcia działek (P-32) — numery i pola ewidencyjne działek wpisywane ręcznie,
 /// po jednym wierszu na działkę, z pokazem sumy pól wobec działki dzielonej.
 /// </summary>
-public sealed class OknoPrzyjeciaDzialek : Window
+public sealed partial class OknoPrzyjeciaDzialek : Window
 {
     private readonly List<TextBox> _numery;
     private readonly List<TextBox> _pola;
