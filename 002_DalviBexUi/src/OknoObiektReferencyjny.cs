@@ -46,7 +46,7 @@ public sealed class OknoObiektReferencyjny : Window
             Margin = new Thickness(12, 10, 12, 0)
         };
         var pc = System.Globalization.CultureInfo.InvariantCulture;
-        var punkty = ParserGeometrii.WspolrzedneZ(obiekt.Element).ToList();
+        var punkty = ParserGeometrii.WspolrzedneZ(obiekt.Element).Select(w => (w, w.H)).ToList();
         var pole = 0.0; var dlugosc = 0.0;
         try { pole = MiaryGeometrii.Pole(obiekt.Element); } catch { }
         try { dlugosc = MiaryGeometrii.Dlugosc(obiekt.Element); } catch { }

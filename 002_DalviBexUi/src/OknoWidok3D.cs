@@ -17,7 +17,7 @@ namespace DalviBex.Ui;
 /// <summary>
 /// Okno widoku 3D: bryły z grafu referencji + warstwy płaskie drapowane na terenie.
 /// </summary>
-public sealed class OknoWidok3D : Window
+public sealed partial class OknoWidok3D : Window
 {
     private readonly IReadOnlyList<GrafReferencji> _grafy;
     private readonly UstawieniaBryl _ust;
@@ -128,7 +128,7 @@ public sealed class OknoWidok3D : Window
         _wynik = BudowniczyBryl.Zbuduj(_grafy, _ust);
         _opisWskazanego = "";
         PrzygotujTeren();
-        _plotno.Ustaw(_wynik, ustawKamere: !zachowajKamere);
+        _plotno.Ustaw(_wynik, resetujKamere: !zachowajKamere);
         BudujMenuWarstw();
         OdswiezStatus();
     }
@@ -192,7 +192,7 @@ public sealed class OknoWidok3D : Window
             _nmtZakres = potrzebny;
             ZastosujTeren(nmt, zasieg);
         }
-        _plotno.Ustaw(_wynik, ustawKamere: false);
+        _plotno.Ustaw(_wynik, resetujKamere: false);
         OdswiezStatus();
     }
 
