@@ -173,7 +173,7 @@ public sealed partial class OknoWidok3D : Window
         string? blad = null;
         try
         {
-            nmt = await TerenNmt.Pobierz(potrzebny, _ust.UkladEPSG);
+            nmt = await TerenNmt.Pobierz(potrzebny, _ust.UkladEPSG, szablon: UslugaNmt.Szablon);
         }
         catch (Exception ex)
         {

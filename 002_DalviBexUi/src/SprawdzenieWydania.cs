@@ -12,17 +12,17 @@ namespace DalviBex.Ui;
 public static class SprawdzenieWydania
 {
     /// Gdzie wisi potwierdzony numer gotowki.
+    /// Adres strony: Konfiguracja/Uslugi/wydania.txt, a bez niego adres wbudowany.
     private static string Adres =>
-        TrybyRobocze.Wlaczony("dev")
-            ? "https://wydania.example/pobierz.php?p=wersja-dev"
-            : "https://wydania.example/pobierz.php?p=wersja";
+        AdresUslugi.Z("wydania.txt", "https://wydania.example/pobierz.php")
+        + (TrybyRobocze.Wlaczony("dev") ? "?p=wersja-dev" : "?p=wersja");
 
     /// Dzien, w ktorym sie pytalismy i co wtedy bylo... przepisane przez ZPamieci/DoPamieci.
     private static string PlikPamieci => Path.Combine(Ustawienia.Folder, "wydanie.txt");
 
     private static readonly TimeSpan Limit = TimeSpan.FromSeconds(4);
 
-    public readonly record struct Wynik(Stan Stan, string NumerZeStrony);
+    public readonly record struct Wynik(Stan Stan, string? NumerZeStrony);
 
     public enum Stan
     {
@@ -44,7 +44,7 @@ public static class SprawdzenieWydania
 
     private static async Task<Wynik> Sprawdz(string naszNumer, bool teraz)
     {
-        string zeStrony = teraz ? null : ZPamieci();
+        string? zeStrony = teraz ? null : ZPamieci();
         if (zeStrony == null)
         {
             zeStrony = await ZeStrony();
@@ -57,7 +57,7 @@ public static class SprawdzenieWydania
     }
 
     /// Co o strzelaniu w strone strony pamieta z dzisiaj... (null = nic nie ma)
-    private static string ZPamieci()
+    private static string? ZPamieci()
     {
         try
         {
@@ -85,7 +85,7 @@ public static class SprawdzenieWydania
         }
     }
 
-    private static async Task<string> ZeStrony()
+    private static async Task<string?> ZeStrony()
     {
         try
         {

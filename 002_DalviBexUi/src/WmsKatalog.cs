@@ -127,7 +127,7 @@ public sealed class WmsUsluga
 }
 
 /// <summary>Katalog usług WMS (plik .wms), pogrupowany w grupy.</summary>
-public sealed class WmsKatalog
+public sealed partial class WmsKatalog
 {
     public readonly List<WmsGrupa> Grupy = [];
     public readonly List<WmsUsluga> Uslugi = [];
