@@ -57,6 +57,6 @@ public sealed class OknoKomunikat : Window
     }
 
     public static void Pokaz(Window? wlasciciel, string tytul, string tresc,
-        IReadOnlyList<(string Napis, string Url)>? odnosniki = null) =>
-        new OknoKomunikat(tytul, tresc, odnosniki: odnosniki).Show(wlasciciel);
+        IReadOnlyList<(string Napis, string Url)>? odnosniki = null)
+        { var o = new OknoKomunikat(tytul, tresc, odnosniki: odnosniki); if (wlasciciel is null) o.Show(); else o.Show(wlasciciel); }
 }

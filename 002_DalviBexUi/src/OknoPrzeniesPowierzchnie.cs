@@ -136,5 +136,8 @@ public sealed class OknoPrzeniesPowierzchnie : Window
         return true;
     }
 
+    /// <summary>Pokazuje okno modalnie; wynik w <see cref="Wynik"/> (null — anulowano).</summary>
+    public System.Threading.Tasks.Task Pokaz(Window wlasciciel) => ShowDialog(wlasciciel);
+
     private void Pokaz(string t) { _blad.Text = t; _blad.IsVisible = true; }
 }

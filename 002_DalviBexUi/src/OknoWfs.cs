@@ -7,7 +7,7 @@ using Avalonia.Layout;
 
 namespace DalviBex.Ui;
 
-public sealed class OknoWfs : Window
+public sealed partial class OknoWfs : Window
 {
     public enum ZakresWfs { ZakresProjektu, Widok, AktywnyObiekt, Promien500m, NumerPunktu }
 

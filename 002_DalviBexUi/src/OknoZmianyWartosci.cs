@@ -151,6 +151,9 @@ public sealed class OknoZmianyWartosci : Window
         return true;
     }
 
+    /// <summary>Pokazuje okno modalnie; wynik w <see cref="Wynik"/> (null — anulowano).</summary>
+    public System.Threading.Tasks.Task Pokaz(Window wlasciciel) => ShowDialog(wlasciciel);
+
     private void Pokaz(string t)
     {
         _blad.Text = t;
