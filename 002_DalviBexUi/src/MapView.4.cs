@@ -328,9 +328,9 @@ public sealed partial class MapView : Panel
             for (int i = 0; i < 4; i++)
                 ctx.DrawLine(pioroRamki, naroznikiOpis[i], naroznikiOpis[(i + 1) % 4]);
             // Linia do kursora ze środka ramki opisu.
-            var srodek = new Point((naroznikiOpis[0].X + naroznikiOpis[2].X) / 2,
+            var srodekOpisu = new Point((naroznikiOpis[0].X + naroznikiOpis[2].X) / 2,
                 (naroznikiOpis[0].Y + naroznikiOpis[2].Y) / 2);
-            ctx.DrawLine(pioroRamki, srodek, _kursorEkran);
+            ctx.DrawLine(pioroRamki, srodekOpisu, _kursorEkran);
             return;
         }
         string? tekst = fo.TekstOpisu();

@@ -144,7 +144,7 @@ public sealed partial class MapView : Panel
     WarstwaRobocza? _rysWarstwa;
     readonly List<Wspolrzedna> _rysWierz = [];
     Narzedzie _narzedzie = Narzedzie.Pomiar;
-    readonly List<(Wspolrzedna p, double? h)> _pktPomiar = [];
+    readonly List<(Wspolrzedna Punkt, double? h)> _pktPomiar = [];
     List<WysokoscWskazana> _wysokosciPomiaru = [];
     ObiektGml? _przesuwany;
     Wspolrzedna? _przesuwanaWsp;
@@ -186,7 +186,7 @@ public sealed partial class MapView : Panel
 
     readonly HashSet<WorkFeature> _podmienioneFigury = [];
 
-    readonly (double bw, double bd, double bs, double bh, double wyspa4)?[] _sloty = new (double, double, double, double, double)?[4];
+    readonly (double bw, double bd, double bs, double bh, double wyspa4)?[] _sloty = new (double, double, double, double, double)?[9];
 
 
     readonly HashSet<string> _podswietl = [];
@@ -212,7 +212,7 @@ public sealed partial class MapView : Panel
 
     const uint KolorKaskady = 0xFFE21111;
     static readonly IPen KaskadaPen = new Pen(new SolidColorBrush(KolorKaskady), 2, new DashStyle([3, 5], 0));
-    static readonly IBrush KaskadaBrush = new SolidColorBrush(KolorKaskady, 0.85);
+    static readonly IBrush KaskadaBrush = new SolidColorBrush(Color.FromUInt32(KolorKaskady), 0.85);
     const double MinKropkaPx = 1.2;
     uint _kolorAktywnego = Kolory.Aktywny, _kolorNowego = Kolory.Nowy, _kolorZmienionego = Kolory.Zmieniony;
     IPen _pioroNowy = null!, _pioroZmieniony = null!;
@@ -317,7 +317,7 @@ public sealed partial class MapView : Panel
     Wycieczka? _wycieczka;
     CelBazy _celBazy;
     bool _wracamyZWycieczki;
-    (Wspolrzedna, Wspolrzedna)? _bazaDomiaru;
+    (Wspolrzedna P1, Wspolrzedna P2)? _bazaDomiaru;
     readonly Dictionary<string, ObiektRys> _rysCache = [];
 
     static readonly HashSet<string> KlasyEGiB = new([
@@ -342,7 +342,7 @@ public sealed partial class MapView : Panel
     readonly Dictionary<ZestawReferencyjny, RysunekZestawu> _rysRef = [];
     readonly List<ObiektRys> _rysUsuniete = [];
     List<OpisMapy>? _opisyUsunietych;
-    readonly ZestawReferencyjny _przebiegUsunietych = [];
+    readonly List<ZestawReferencyjny> _przebiegUsunietych = [];
     string _kluczUsunietych = "";
     readonly List<UkladOpisu> _ukladyRef = [];
     readonly Dictionary<string, List<BlokTekstu>> _przerwyRef = [];
