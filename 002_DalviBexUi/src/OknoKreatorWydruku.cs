@@ -35,7 +35,7 @@ public sealed partial class OknoKreatorWydruku : Window
     private readonly Func<IReadOnlyList<string>> _osoby;
     private readonly Func<IReadOnlyList<string>> _warstwyProjektow;
     private readonly Func<string, List<string>, DalviBex.Rdzen.WykazZmian.TabelaWykazu> _tabela;
-    private readonly Func<UkladWarstw> _ukladZEkranu;
+    private readonly Func<Projekt.UkladWarstw> _ukladZEkranu;
     private readonly ComboBox _tryb;
     private readonly ComboBox _sekcja;
     private readonly Button _wynik;

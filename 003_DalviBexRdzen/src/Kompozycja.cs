@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using UkladWarstw = DalviBex.Rdzen.Projekt.UkladWarstw;
 
 // Kompozycja wydruku i jej elementy — dane bez rzutowania (to należy do wydruku).
 namespace DalviBex.Rdzen
@@ -163,34 +164,6 @@ namespace DalviBex.Rdzen
         // -------- dane --------
         public StylLinii Styl { get; set; }
         public uint? Wypelnienie { get; set; }
-    }
-
-    /// <summary>Układ warstw rysowanych w kadrze mapy: bazy, ukryte i robocze warstwy,
-    /// podkłady oraz zamrożone mapy WMS.</summary>
-    public sealed class UkladWarstw
-    {
-        public List<string> Bazy { get; set; } = new();
-        /// <summary>Wyłączone warstwy baz.</summary>
-        public List<string> UkryteWarstwy { get; set; } = new();
-        public List<string> WarstwyRobocze { get; set; } = new();
-        public bool Podklady { get; set; }
-        public List<WmsZamrozony> Wms { get; set; } = new();
-
-        /// <summary>Krótki opis do listy i okna.</summary>
-        public string Opis()
-        {
-            var czesci = new List<string>();
-            czesci.Add(Bazy.Count > 0
-                ? string.Join(", ", Bazy) + (UkryteWarstwy.Count > 0
-                    ? $" (wyłączonych warstw: {UkryteWarstwy.Count})" : "")
-                : "bez baz");
-            if (WarstwyRobocze.Count > 0)
-                czesci.Add("robocze: " + string.Join(", ", WarstwyRobocze));
-            if (Podklady) czesci.Add("podkład");
-            if (Wms.Count > 0)
-                czesci.Add("WMS: " + string.Join(", ", Wms.Select(w => w.Nazwa)));
-            return string.Join("; ", czesci);
-        }
     }
 
     /// <summary>Zapamiętane ustawienia mapy WMS.</summary>
