@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using DalviBex.Narzedzia;
 using System.Xml.Linq;
 using DalviBex.Rdzen;
 using Avalonia;
