@@ -175,7 +175,7 @@ namespace DalviBex.Ui
                 : null;
             _przekreslicNaWydruku = okno.ZUsunietymi && okno.Przekreslenie && usuniete.Count > 0
                 ? (usuniete, okno.KolorPrzekreslenia) : null;
-            OknoWydruk.ZaproponujUstawienia(okno.KolorNowych, false, Array.Empty<string>());
+            OknoWydruku.ZaproponujUstawienia(okno.KolorNowych, false, Array.Empty<string>());
             if (System.Linq.Enumerable.Any(SkladDefinicjiStron.Wczytaj(), d => string.Equals(d.Nazwa, FormatkaPorownania, StringComparison.OrdinalIgnoreCase)))
                 SkladDefinicjiStron.OstatnioWybrana = FormatkaPorownania;
             _wyjatkiKoloruBloku = null;
