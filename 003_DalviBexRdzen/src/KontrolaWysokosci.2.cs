@@ -195,7 +195,7 @@ public static class KontrolaWysokosci
         }
 
         var zakres = punkty.Select(p => (p.Miejsce.X, p.Miejsce.Y)).ToList();
-        var t = await TerenNmt.PobierzDlaPunktow(zakres, epsg, 60, "https://nmt-kafle.example/data/nmt/{z}/{x}/{y}.png", katalogPamieci, pobieracz, ct);
+        var t = await TerenNmt.PobierzDlaPunktow(zakres, epsg, 60, TerenNmt.Adres, katalogPamieci, pobieracz, ct);
         return Ocen(punkty, t, opcje, wynik);
     }
 
@@ -229,7 +229,7 @@ public static class KontrolaWysokosci
                 Komunikat = komunikat, Miejsce = p.Miejsce,
             });
 
-        wynik.Teren = $"Teren: NMT z kafli nmt-kafle.example, zoom {teren.Zoom}, kafli {teren.KafliWczytanych}/{teren.KafliZadanych}.";
+        wynik.Teren = $"Teren: NMT z kafli {(Uri.TryCreate(TerenNmt.Adres, UriKind.Absolute, out var u) ? u.Host : TerenNmt.Adres)}, zoom {teren.Zoom}, kafli {teren.KafliWczytanych}/{teren.KafliZadanych}.";
         wynik.UwagiTerenu.AddRange(teren.Uwagi);
         return wynik;
     }

@@ -11,6 +11,12 @@ public sealed class TerenNmt
 {
     public const string SzablonAdresu = "https://mojgeoportal.pl/data/nmt/{z}/{x}/{y}.png";
 
+    /// <summary>Adres kafli: pierwszy wiersz „http…” pliku <c>Konfiguracja/Uslugi/nmt.txt</c>, bez niego <see cref="SzablonAdresu"/>.</summary>
+    public static string Adres { get; set; } = File.Exists(Path.Combine(KatalogiAplikacji.KonfiguracjaWbudowana, "Uslugi", "nmt.txt"))
+        ? File.ReadLines(Path.Combine(KatalogiAplikacji.KonfiguracjaWbudowana, "Uslugi", "nmt.txt")).Select(l => l.Trim())
+            .FirstOrDefault(l => l.StartsWith("http", StringComparison.OrdinalIgnoreCase)) ?? SzablonAdresu
+        : SzablonAdresu;
+
     static HttpClient CzyscKlienta()
     {
         var klient = new HttpClient(new HttpClientHandler
@@ -144,11 +150,12 @@ public sealed class TerenNmt
 
     /// <summary>Pobiera prostokąt kafli obejmujący obwiednię z marginesem, zmniejszając zoom, aż zmieści się w limicie; <paramref name="pobieracz"/> domyślnie pobiera przez HTTP z pamięcią podręczną.</summary>
     public static async Task<TerenNmt> Pobierz(Obwiednia zakres, int epsg, double margines = 30,
-        string szablon = SzablonAdresu, string? katalogPamieci = null,
+        string? szablon = null, string? katalogPamieci = null,
         Func<string, int, int, int, Task<byte[]?>>? pobieracz = null,
         CancellationToken ct = default)
     {
         katalogPamieci ??= KatalogPamieci;
+        szablon ??= Adres;
         var naroznikow = new (double n, double e)[]
         {
             (zakres.MinX - margines, zakres.MinY - margines),
@@ -186,11 +193,12 @@ public sealed class TerenNmt
     /// </summary>
     public static async Task<TerenNmt> PobierzDlaPunktow(
         IReadOnlyCollection<(double n, double e)> punkty, int epsg, int maxKafli = 60,
-        string szablon = SzablonAdresu, string? katalogPamieci = null,
+        string? szablon = null, string? katalogPamieci = null,
         Func<string, int, int, int, Task<byte[]?>>? pobieracz = null,
         CancellationToken ct = default)
     {
         katalogPamieci ??= KatalogPamieci;
+        szablon ??= Adres;
         var teren = new TerenNmt(epsg, ZoomMax);
 
         // Kafel każdego punktu, a sąsiedni tylko gdy punkt leży o piksel od brzegu,
