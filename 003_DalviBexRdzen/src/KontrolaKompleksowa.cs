@@ -222,16 +222,19 @@ public static class KontrolaKompleksowa
             if (rodzaj == RodzajGeom.Liniowy && r.Count < 2)
                 Blad("linia o zerowej długości");
             if (rodzaj != RodzajGeom.Powierzchniowy) continue;
+            if (!wewnetrzny)
+            {
+                zewn = null;
+                dziury.Clear();
+            }
             if (r.Count < 4 || !r[0].Blisko(r[^1], 1e-6))
                 Blad("pierścień niedomknięty albo o mniej niż trzech wierzchołkach", r.Count > 0 ? r[0] : null);
+            else if (Samoprzeciecie(r) is { } x)
+                Blad(wewnetrzny ? "obrys enklawy przecina sam siebie" : "obrys przecina sam siebie", x);
             else if (MiaryGeometrii.Powierzchnia(r) < 1e-4)
                 Blad("pierścień o zerowym polu", r[0]);
             else if (!wewnetrzny)
-            {
-                if (Samoprzeciecie(r) is { } x) Blad("obrys przecina sam siebie", x);
                 zewn = r;
-                dziury.Clear();
-            }
             else if (zewn != null && KontrolaPierscieni.SprawdzEnklawe(zewn, dziury, r) is { } powod)
                 Blad(powod, r[0]);
             else dziury.Add(r);
