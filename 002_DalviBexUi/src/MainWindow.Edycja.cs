@@ -251,7 +251,7 @@ public partial class MainWindow
     /// Ustawia atrybut opisowy elementu: usuwa dotychczasowe wartości i wstawia nowe (wiersze = wartości
     /// wielokrotne) w miejscu starych albo według kolejności właściwości klasy.
     /// </summary>
-    private static void UstawAtrybut(XElement el, string nazwa, string wartosc, IReadOnlyList<string>? kolejnosc)
+    private static void UstawAtrybut(XElement el, string nazwa, string wartosc, List<string>? kolejnosc)
     {
         var stare = el.Elements().Where(e => e.Name.LocalName == nazwa && e.Attribute(Ns.Href) == null && !e.HasElements).ToList();
         XNode? przed = stare.LastOrDefault()?.NextNode;

@@ -82,7 +82,10 @@ public partial class MainWindow
     {
         var l = EtykietaStanu(ref _lblSkala, "skala widoku — zmienia ją kółko myszy, +/−, F5");
         if (l is null) return;
-        double skala = _mapa.AktualnaSkala;
+        // mianownik skali z szerokości widoku w terenie i na ekranie
+        var zakres = _mapa.WidocznyZakres();
+        double skala = zakres.Pusta || _mapa.Bounds.Width < 1 ? 0
+            : (zakres.MaxY - zakres.MinY) * 1000 * StandardMapy.PikseleNaMm / _mapa.Bounds.Width;
         l.Text = skala > 0 && double.IsFinite(skala) ? "1:" + Math.Round(skala).ToString("N0", TextUtil.PL) : "";
     }
 
@@ -623,6 +626,7 @@ public partial class MainWindow
     private Canvas? NakladkaMapy()
     {
         if (_nakladkaMapy is not null) return _nakladkaMapy;
+        if (this.FindControl<Canvas>("NakladkaMapy") is { } zUkladu) return _nakladkaMapy = zUkladu;
         if (_mapa.Parent is not Panel obszar) return null;
         _nakladkaMapy = new Canvas();
         obszar.Children.Insert(Math.Min(1, obszar.Children.Count), _nakladkaMapy);
