@@ -102,7 +102,7 @@ public class WydrukTesty
     }
 
     /// <summary>Strony pliku PDF: rozmiar z /MediaBox, treść (rozpakowana) i napisy odczytane przez kodowanie pism pliku.</summary>
-    private sealed class Pdf
+    internal sealed class Pdf
     {
         public readonly List<(double Szer, double Wys, string Tresc, List<string> Teksty)> Strony = new();
         public readonly string Plik;

@@ -1,0 +1,26 @@
+using System.Xml.Linq;
+
+namespace DalviBex.Rdzen;
+
+/// <summary>
+/// Klasoużytki działki ewidencyjnej w GML: właściwości <c>klasouzytek</c> z obiektem EGB_Klasouzytek
+/// (OFU, OZU, OZK, powierzchnia) oraz liczba miejsc po przecinku pól z <c>dokladnoscReprezentacjiPola</c>.
+/// </summary>
+public static class KlasouzytkiDzialki
+{
+    /// <summary>Czy klasa niesie klasoużytki (działka ewidencyjna).</summary>
+    public static bool DotyczyKlasy(string klasa) => klasa == "EGB_DzialkaEwidencyjna";
+
+    /// <summary>Klasoużytki działki w kolejności z pliku.</summary>
+    public static List<Klasouzytek> Czytaj(XElement dzialka) => dzialka.Elements()
+        .Where(e => e.Name.LocalName == "klasouzytek")
+        .Select(e => e.Elements().FirstOrDefault(x => x.Name.LocalName == "EGB_Klasouzytek") ?? e)
+        .Select(k => new Klasouzytek
+        {
+            OFU = RozliczenieKlasouzytkow.Pod(k, "OFU"), OZU = RozliczenieKlasouzytkow.Pod(k, "OZU"),
+            OZK = RozliczenieKlasouzytkow.Pod(k, "OZK"), Powierzchnia = RozliczenieKlasouzytkow.Pod(k, "powierzchnia"),
+        }).ToList();
+
+    /// <summary>Miejsca po przecinku pól w hektarach: dokładność „2” — setne, inaczej dziesięciotysięczne.</summary>
+    public static int MiejscaDlaDokladnosci(string? dokladnosc) => dokladnosc?.Trim() == "2" ? 2 : 4;
+}
