@@ -33,7 +33,10 @@ public partial class MainWindow
             _status.Text = cofnij ? "Nie ma czego cofnąć." : "Nie ma czego ponowić.";
             return;
         }
-        if (_mapa.AktualneNarzedzie != MapView.Narzedzie.Brak) _mapa.UstawNarzedzie(MapView.Narzedzie.Brak);
+        // tryby edycji obiektów GML trzymają wersję sprzed cofnięcia — kończą się; rysowanie trwa dalej
+        if (_mapa.EtykietaObiekt is not null) _mapa.ZakonczPrzesuwanieEtykiety(false);
+        if (_mapa.ObracanyObiekt is not null) _mapa.ZakonczObrotZnaku(false);
+        if (_mapa.AktualneNarzedzie != MapView.Narzedzie.Brak && !RysowanieTrwa()) _mapa.UstawNarzedzie(MapView.Narzedzie.Brak);
         ZamknijMigawkeEtykiet();
         IReadOnlyList<Baza> bazy;
         try { bazy = cofnij ? _obszar.Cofnij() : _obszar.Ponow(); }

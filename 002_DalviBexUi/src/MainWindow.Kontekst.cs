@@ -524,6 +524,38 @@ public partial class MainWindow
         _status.Text = $"Numer księgi {numer} jest w schowku — wklej go w wyszukiwarce ksiąg wieczystych.";
     }
 
+    /// <summary>Usługi WMS włączone jako podkład mapy.</summary>
+    private List<WmsUsluga> _uslugiWms = [];
+    private WmsKatalog? _katalogWms;
+    private bool _wmsPodpiety;
+
+    /// <summary>Przycisk WMS na belce: okno usług sieciowych WMS; wybrane usługi stają się podkładem mapy.</summary>
+    private async void OnWms(object? sender, RoutedEventArgs e)
+    {
+        try { _katalogWms ??= WmsKatalog.WczytajKatalog(); }
+        catch (Exception ex)
+        {
+            Diagnostyka.Loguj(ex, "Katalog WMS");
+            Dzwiek.Blad();
+            _status.Text = "Nie wczytano katalogu usług WMS: " + ex.Message;
+            return;
+        }
+        var okno = new OknoWms(_katalogWms)
+        {
+            Wyswietl = uslugi =>
+            {
+                _uslugiWms = uslugi;
+                _wmsWlaczone = uslugi.Count > 0;
+                _mapa.UstawWms(uslugi);
+                AktualizujMenu();
+                _status.Text = uslugi.Count > 0 ? "Podkład WMS: " + string.Join(", ", uslugi.Select(u => u.Nazwa)) + "." : "Podkład WMS wyłączony.";
+            },
+            PrzywrocDostarczona = () => _katalogWms = WmsKatalog.WczytajKatalog(),
+        };
+        await okno.ShowDialog(this);
+        _mapa.Focus();
+    }
+
     /// <summary>Pozycja „Informacja WMS o tym miejscu”: zapytania GetFeatureInfo włączonych usług dla wskazanego piksela mapy.</summary>
     private MenuItem PozycjaInfoWms(Point pozycja)
     {
@@ -531,7 +563,7 @@ public partial class MainWindow
         var zakres = _mapa.WidocznyZakres();
         int epsg = Ustawienia.UkladEPSG, w = (int)_mapa.Bounds.Width, h = (int)_mapa.Bounds.Height;
         if (!zakres.Pusta && w > 0 && h > 0)
-            foreach (var u in _mapa.UslugiWms.Where(u => u.Zazn && u.WspieraCRS(epsg)))
+            foreach (var u in _uslugiWms.Where(u => u.WspieraCRS(epsg)))
                 if (u.BudujGetFeatureInfo(epsg, zakres.MinY, zakres.MinX, zakres.MaxY, zakres.MaxX, w, h,
                         (int)Math.Round(pozycja.X), (int)Math.Round(pozycja.Y)) is { } url)
                     zapytania.Add((u.Tytul is { Length: > 0 } t ? t : u.Nazwa, url));

@@ -34,6 +34,7 @@ public partial class MainWindow
     private TextBlock? _pasekRysowaniaOpis;
     private StackPanel? _pasekRysowaniaPrzyciski;
     private MenuItem? _miTworzNaWarstwie;
+    private bool _odswiezamPodklad;
 
     // ---------------- tytuł i pasek stanu ----------------
 
@@ -303,7 +304,7 @@ public partial class MainWindow
     /// </summary>
     private void OdswiezKosz()
     {
-        var usuniete = _obszar.Pusty ? [] : ObiektyWykreslone(_obszar.WczytaneBazy.ToArray());
+        List<ObiektGml> usuniete = _obszar.Pusty ? [] : ObiektyWykreslone(_obszar.WczytaneBazy.ToArray());
         var kosz = WarstwyKosza().FirstOrDefault()
                    ?? _obszar.Robocza.Warstwy.FirstOrDefault(w => w.Nazwa == NazwaWarstwyKosza);
         if (kosz is null)
@@ -335,20 +336,29 @@ public partial class MainWindow
     /// <summary>Przełącznik podkładu na belce: zaznaczony, gdy są widoczne rastry lub WMS; klik chowa/pokazuje podkład.</summary>
     private void OdswiezPodklad()
     {
+        if (!_wmsPodpiety)
+        {
+            _wmsPodpiety = true;
+            _btnWms.Click += OnWms;
+            ToolTip.SetTip(_btnWms, "Usługa sieciowa WMS — podkład mapy");
+        }
+        _btnWms.Background = _wmsWlaczone ? PodswietleniePrzycisku : null;
         if (this.FindControl<CheckBox>("CbPodklad") is not { } cb) return;
         var rastry = _obszar.Robocza.Warstwy.Where(w => w.Featury.Any(f => f.Raster is { Length: > 0 })).ToList();
         bool jest = rastry.Count > 0 || _wmsWlaczone;
         cb.IsEnabled = jest;
+        _odswiezamPodklad = true;
         cb.IsChecked = jest && (rastry.Any(w => w.Widoczna) || _wmsWlaczone);
+        _odswiezamPodklad = false;
         if (cb.Tag is null)
         {
             cb.Tag = "podpięty";
             cb.IsCheckedChanged += (_, _) =>
             {
+                if (_odswiezamPodklad) return;
                 bool wl = cb.IsChecked == true;
-                var podklady = _obszar.Robocza.Warstwy.Where(w => w.Featury.Any(f => f.Raster is { Length: > 0 })).ToList();
-                if (podklady.All(w => w.Widoczna == wl)) return;
-                foreach (var w in podklady) w.Widoczna = wl;
+                foreach (var w in _obszar.Robocza.Warstwy.Where(w => w.Featury.Any(f => f.Raster is { Length: > 0 })))
+                    w.Widoczna = wl;
                 _mapa.OdswiezDaneWlasne();
             };
         }
@@ -739,11 +749,7 @@ public partial class MainWindow
     private void PokazPasekRysowania()
     {
         var n = _mapa.AktualneNarzedzie;
-        bool rysuje = _mapa.TworzonyKod is not null || n is MapView.Narzedzie.Figura or MapView.Narzedzie.Otwor
-            or MapView.Narzedzie.Liniowy or MapView.Narzedzie.OtworLiniowy or MapView.Narzedzie.RysujLinie
-            or MapView.Narzedzie.RysujPoligon or MapView.Narzedzie.RysujProstokat or MapView.Narzedzie.RysujOkrag
-            or MapView.Narzedzie.RysujMultipunkt or MapView.Narzedzie.RysujTzwPunkt or MapView.Narzedzie.RysujEnklawe
-            or MapView.Narzedzie.RysujLamana;
+        bool rysuje = RysowanieTrwa();
         string? opis = _mapa.TworzonyKod is { } kod ? $"Tworzenie: {kod.Kod} — {kod.Nazwa}. Z / Enter kończy, Backspace cofa punkt, Esc przerywa, Shift+E — atrybuty."
             : rysuje ? $"Rysowanie na warstwie „{_mapa.AktywnaRysunkowa?.Nazwa}”. Z / Enter kończy figurę, Backspace cofa punkt, Esc anuluje."
             : _mapa.EtykietaObiekt is not null ? "Przesuwanie etykiety: kliknij nowe miejsce. Tab — następna etykieta, Enter albo Esc kończy."
@@ -819,6 +825,13 @@ public partial class MainWindow
             Przycisk("Anuluj", "Zakończ tryb (Esc)", () => { _mapa.UstawNarzedzie(MapView.Narzedzie.Brak); PokazPasekRysowania(); });
         _pasekRysowania!.IsVisible = true;
     }
+
+    /// <summary>Czy trwa rysowanie figury albo tworzenie obiektu GML.</summary>
+    private bool RysowanieTrwa() => _mapa.TworzonyKod is not null || _mapa.AktualneNarzedzie is MapView.Narzedzie.Figura
+        or MapView.Narzedzie.Otwor or MapView.Narzedzie.Liniowy or MapView.Narzedzie.OtworLiniowy or MapView.Narzedzie.RysujLinie
+        or MapView.Narzedzie.RysujPoligon or MapView.Narzedzie.RysujProstokat or MapView.Narzedzie.RysujOkrag
+        or MapView.Narzedzie.RysujMultipunkt or MapView.Narzedzie.RysujTzwPunkt or MapView.Narzedzie.RysujEnklawe
+        or MapView.Narzedzie.RysujLamana;
 
     /// <summary>Menu konstrukcji pod przyciskiem paska rysowania: punkty z konstrukcji geodezyjnych, okręgi, łuki, rastry.</summary>
     private MenuFlyout MenuRysowania()
