@@ -59,6 +59,20 @@ public class KontroleTesty
         Assert.DoesNotContain(KontrolaKompleksowa.Sprawdz(wb, SchematAtrybutow.Wbudowany, new KatalogGeometrii(), 0.5, 2.0, null), u => u.DoUzupelnienia);
     }
 
+    [Fact]
+    public void PoleZabudowyZBlokamiPonadObrys()
+    {
+        string Obrys(string klasa, string id, double x0, double x1, string reszta = "") => PlikiGml.Obiekt(klasa, id, "b-" + id, FormattableString.Invariant(
+            $"<egb:geometria><gml:Polygon gml:id=\"g{id}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} 0 {x0} 10 {x1} 10 {x1} 0 {x0} 0</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>{reszta}"));
+        var graf = CzytnikGml.WczytajZTekstu(PlikiGml.Plik(
+            Obrys("EGB_Budynek", "B1", 0, 10),
+            Obrys("EGB_BlokBudynku", "K1", 10, 12, "<egb:budynekZBlokiemBudynku xlink:href=\"#B1\" />"),    // nawis poza obrysem
+            Obrys("EGB_BlokBudynku", "K2", 2, 4, "<egb:budynekZBlokiemBudynku xlink:href=\"#B1\" />")),     // w obrysie
+            null, "egib", false).Graf;
+        var b1 = graf.Znajdz("B1")!;
+        Assert.Equal("120", MiaryGeometrii.PodpowiedzZGeometrii("EGB_Budynek", "powZabudowy", b1.Element, KontrolaKompleksowa.BlokiPonadObrys(graf, b1)));
+    }
+
     // Punkt odniesienia: 52.2297 N, 21.0122 E w PL-1992.
     private const double X0 = 486757.2095, Y0 = 637382.2044;
 
