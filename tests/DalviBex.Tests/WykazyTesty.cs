@@ -97,4 +97,32 @@ public class WykazyTesty
         Assert.Equal(["12", "0.1200", "RIIIa", "0.1200", "12/1", "0.0400", "RIIIa", "0.0400"], t.SkipWhile(x => x != "12").Take(8));
         Assert.True(d.Tabela().WysMm > 0);
     }
+
+    [Fact]
+    public void WstawieniePolaczeniaZastepujeLaczoneDzialkeLacznaIPrzepinaBudynek()
+    {
+        static string Pkt(string id, double x, double y) => $"""<gml:featureMember><egb:EGB_PunktGraniczny gml:id="{id}"><egb:idPunktu>{id}</egb:idPunktu><egb:geometria><gml:Point gml:id="{id}g"><gml:pos>{x} {y}</gml:pos></gml:Point></egb:geometria></egb:EGB_PunktGraniczny></gml:featureMember>""";
+        static string Ref(params string[] id) => string.Concat(id.Select(i => $"""<egb:punktGranicyDzialki xlink:href="#{i}"/>"""));
+        var r = "<egb:klasouzytek><egb:EGB_Klasouzytek><egb:OFU>R</egb:OFU><egb:OZU>R</egb:OZU><egb:OZK>IIIa</egb:OZK><egb:powierzchnia>0.0100</egb:powierzchnia></egb:EGB_Klasouzytek></egb:klasouzytek>";
+        var gml = Naglowek + Dzialka("D1", "12/1", "JRG1", "0.0100", "0 0 0 10 10 10 10 0 0 0", r + Ref("P1", "P2", "P7", "P5", "P6"))
+            + Dzialka("D2", "12/2", "JRG1", "0.0100", "0 10 0 20 10 20 10 10 0 10", r + Ref("P2", "P3", "P4", "P5", "P7"))
+            + Pkt("P1", 0, 0) + Pkt("P2", 0, 10) + Pkt("P3", 0, 20) + Pkt("P4", 10, 20) + Pkt("P5", 10, 10) + Pkt("P6", 10, 0) + Pkt("P7", 5, 10)
+            + """<gml:featureMember><egb:EGB_Budynek gml:id="B1"><egb:dzialkaZabudowana xlink:href="#D2"/></egb:EGB_Budynek></gml:featureMember></gml:FeatureCollection>""";
+        var wb = CzytnikGml.WczytajZTekstu(gml, null, "t.gml", true);
+        var sesja = new SesjaEdycji(wb);
+        var laczone = new List<ObiektGml> { wb.Graf.Znajdz("D1")!, wb.Graf.Znajdz("D2")! };
+        var laczna = WorkFeature.Poligon([[new(0, 0), new(0, 10), new(0, 20), new(10, 20), new(10, 10), new(10, 0), new(0, 0)]]);
+        laczna.Numer = "12/3";
+        laczna.Atrybuty = new() { ["poleEwidencyjne"] = "0.0200" };
+
+        var w = WstawieniePolaczenia.Wykonaj(sesja, wb.Dokument.Root!, "PL.PZGiK.1.EGIB", laczone, laczna, new KatalogGeometrii(), new DateTime(2025, 3, 1));
+
+        Assert.Equal((1, 6, 1), (w.Przepietych, w.PunktowGranicy, w.PunktowNaZniesionejGranicy));
+        Assert.All(laczone, o => Assert.False(o.Aktywny));
+        Assert.Equal("221208_2.0026.12/3", w.Dzialka.Atrybut("idDzialki"));
+        Assert.Equal("0.0200", KlasouzytkiDzialki.Czytaj(w.Dzialka.Element).Single().Powierzchnia);
+        Assert.Equal("#JRG1", w.Dzialka.Element.Elements().Single(e => e.Name.LocalName == "JRG2").Attribute(Ns.Href)!.Value);
+        var budynek = sesja.Aktywne.Single(o => o.NazwaKlasy == "EGB_Budynek");
+        Assert.Equal("#" + w.Dzialka.GmlId, budynek.Element.Descendants().Single(e => e.Name.LocalName == "dzialkaZabudowana").Attribute(Ns.Href)!.Value);
+    }
 }
