@@ -33,7 +33,10 @@ public partial class MainWindow
             _status.Text = cofnij ? "Nie ma czego cofnąć." : "Nie ma czego ponowić.";
             return;
         }
-        if (_mapa.AktualneNarzedzie != MapView.Narzedzie.Brak) _mapa.UstawNarzedzie(MapView.Narzedzie.Brak);
+        // tryby edycji obiektów GML trzymają wersję sprzed cofnięcia — kończą się; rysowanie trwa dalej
+        if (_mapa.EtykietaObiekt is not null) _mapa.ZakonczPrzesuwanieEtykiety(false);
+        if (_mapa.ObracanyObiekt is not null) _mapa.ZakonczObrotZnaku(false);
+        if (_mapa.AktualneNarzedzie != MapView.Narzedzie.Brak && !RysowanieTrwa()) _mapa.UstawNarzedzie(MapView.Narzedzie.Brak);
         ZamknijMigawkeEtykiet();
         IReadOnlyList<Baza> bazy;
         try { bazy = cofnij ? _obszar.Cofnij() : _obszar.Ponow(); }
@@ -251,7 +254,7 @@ public partial class MainWindow
     /// Ustawia atrybut opisowy elementu: usuwa dotychczasowe wartości i wstawia nowe (wiersze = wartości
     /// wielokrotne) w miejscu starych albo według kolejności właściwości klasy.
     /// </summary>
-    private static void UstawAtrybut(XElement el, string nazwa, string wartosc, IReadOnlyList<string>? kolejnosc)
+    private static void UstawAtrybut(XElement el, string nazwa, string wartosc, List<string>? kolejnosc)
     {
         var stare = el.Elements().Where(e => e.Name.LocalName == nazwa && e.Attribute(Ns.Href) == null && !e.HasElements).ToList();
         XNode? przed = stare.LastOrDefault()?.NextNode;
