@@ -26,55 +26,32 @@ public static class WstawieniePolaczenia
         var uwagi = new List<string>();
         var ic = CultureInfo.InvariantCulture;
         var wzor = laczone[0];
-        var ns = wzor.Element.Name.Namespace;
         var klasa = katalog.Klasa(sesja.Baza.ToString(), wzor.NazwaKlasy);
-        var el = new XElement(ns + wzor.NazwaKlasy);
-
-        // identyfikator: obręb łączonych działek i numer działki łącznej
-        string numer = laczna.TekstOpisu() ?? "";
-        string idWzoru = wzor.Atrybut("idDzialki") ?? "";
-        int k = idWzoru.LastIndexOf('.');
-        el.Add(new XElement(ns + "idDzialki", (k > 0 ? idWzoru[..(k + 1)] : "") + numer));
-        var srs = wzor.Element.Descendants().Select(e => (string?)e.Attribute("srsName")).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "";
-        BudowniczyGeometrii.Wstaw(el, laczna.Pierscienie.Select(p => new BudowniczyGeometrii.Czesc(p)).ToList(),
-            RodzajGeom.Powierzchniowy, klasa, new StylGeometrii(srs, ""));
 
         // księga wieczysta i jednostka rejestrowa przechodzą tylko, gdy są wspólne
         var kw = laczone.Select(o => o.Atrybut("numerKW") ?? "").Distinct().ToList();
-        if (kw.Count == 1 && kw[0].Length > 0) el.Add(new XElement(ns + "numerKW", kw[0]));
-        else if (kw.Count > 1) uwagi.Add("Łączone działki mają różne księgi wieczyste — numerKW działki łącznej uzupełnij ręcznie.");
+        if (kw.Count > 1) uwagi.Add("Łączone działki mają różne księgi wieczyste — numerKW działki łącznej uzupełnij ręcznie.");
+        var jrg = laczone.Select(o => Odnosnik(o.Element, "JRG2")).Distinct().ToList();
+        if (jrg.Count > 1) uwagi.Add("Łączone działki należą do różnych jednostek rejestrowych — JRG2 działki łącznej uzupełnij ręcznie.");
         string pole = laczna.Atrybuty?.GetValueOrDefault("poleEwidencyjne") ?? "";
-        el.Add(new XElement(ns + "poleEwidencyjne", pole));
-        if (wzor.Atrybut("dokladnoscReprezentacjiPola") is { Length: > 0 } dokl)
-            el.Add(new XElement(ns + "dokladnoscReprezentacjiPola", dokl));
         int miejsca = KlasouzytkiDzialki.MiejscaDlaDokladnosci(wzor.Atrybut("dokladnoscReprezentacjiPola"));
         var uzytki = laczone.SelectMany(o => KlasouzytkiDzialki.Czytaj(o.Element))
-            .GroupBy(u => (u.OFU, u.OZU, u.OZK)).Select(g => (g.Key, Pole: g.Sum(u => u.PowierzchniaLiczba ?? 0))).ToList();
-        var domkniete = double.TryParse(pole.Replace(',', '.'), NumberStyles.Float, ic, out var poleHa) && poleHa > 0
-            ? RozliczenieKlasouzytkow.DomknijDoPola(uzytki.Select((u, i) => new PozycjaRozliczenia(i.ToString(ic), u.Pole)), poleHa, miejsca)
-                .Select(p => p.PoleHa).ToList()
-            : uzytki.Select(u => u.Pole).ToList();
-        var kEGB = ns + "EGB_Klasouzytek";
-        for (int i = 0; i < uzytki.Count; i++)
+            .GroupBy(u => (u.OFU, u.OZU, u.OZK)).Select(g => new Klasouzytek
+            {
+                OFU = g.Key.OFU, OZU = g.Key.OZU, OZK = g.Key.OZK,
+                Powierzchnia = g.Sum(u => u.PowierzchniaLiczba ?? 0).ToString(ic),
+            }).ToList();
+        if (double.TryParse(pole.Replace(',', '.'), NumberStyles.Float, ic, out var poleHa) && poleHa > 0)
         {
-            var (ofu, ozu, ozk) = uzytki[i].Key;
-            var ku = new XElement(kEGB, new XElement(ns + "OFU", ofu));
-            if (ozu.Length > 0) ku.Add(new XElement(ns + "OZU", ozu));
-            if (ozk.Length > 0) ku.Add(new XElement(ns + "OZK", ozk));
-            ku.Add(new XElement(ns + "powierzchnia", RozliczenieKlasouzytkow.Ha(domkniete[i], miejsca)));
-            el.Add(new XElement(ns + "klasouzytek", ku));
+            var domkniete = RozliczenieKlasouzytkow.DomknijDoPola(uzytki.Select((u, i) => new PozycjaRozliczenia(i.ToString(ic), u.PowierzchniaLiczba ?? 0)), poleHa, miejsca);
+            for (int i = 0; i < uzytki.Count; i++) uzytki[i].Powierzchnia = RozliczenieKlasouzytkow.Ha(domkniete[i].PoleHa, miejsca);
         }
-        var jrg = laczone.Select(o => Odnosnik(o.Element, "JRG2")).Distinct().ToList();
-        if (jrg.Count == 1 && jrg[0].Length > 0) el.Add(new XElement(ns + "JRG2", new XAttribute(Ns.Href, "#" + jrg[0])));
-        else if (jrg.Count > 1) uwagi.Add("Łączone działki należą do różnych jednostek rejestrowych — JRG2 działki łącznej uzupełnij ręcznie.");
 
         // punkty graniczne: aktywne punkty leżące na obrysie działki łącznej
+        var punkty = PunktyNaObrysie(sesja, laczna);
+        var el = Dzialka(wzor, laczna, pole, uzytki, kw.Count == 1 ? kw[0] : "", jrg.Count == 1 ? jrg[0] : "", punkty, klasa);
         var wierzcholki = laczna.Pierscienie.SelectMany(p => p).ToList();
         bool NaObrysie(Wspolrzedna w) => laczna.Pierscienie.Any(p => PodzialDzialki.NaObrysie(p, w, Tolerancja));
-        var punkty = sesja.Aktywne.Where(o => o.NazwaKlasy == "EGB_PunktGraniczny")
-            .Where(o => ParserGeometrii.PunktWspolrzedna(o.Element) is { } w && NaObrysie(w)).ToList();
-        foreach (var p in punkty)
-            el.Add(new XElement(ns + "punktGranicyDzialki", new XAttribute(Ns.Href, "#" + p.GmlId)));
         int brak = wierzcholki.Count(v => !punkty.Any(p => ParserGeometrii.PunktWspolrzedna(p.Element) is { } w && w.Blisko(v, Tolerancja)));
         if (brak > 0) uwagi.Add($"{brak} wierzchołk(ów) obrysu działki łącznej nie ma punktu granicznego w GML.");
 
@@ -101,6 +78,120 @@ public static class WstawieniePolaczenia
                     foreach (var a in g.Skip(1)) a.Parent!.Remove();
             });
         return new Wynik(nowa, wskazujacy.Count, punkty.Count, naZniesionej, uwagi);
+    }
+
+
+    /// <summary>
+    /// Wynik wstawienia podziału: nowe działki, liczba przepiętych obiektów, wierzchołków bez punktu granicznego
+    /// w GML i uwagi.
+    /// </summary>
+    public sealed record WynikPodzialu(IReadOnlyList<ObiektGml> Dzialki, int Przepietych, int WierzcholkowBezPunktu,
+        IReadOnlyList<string> Uwagi);
+
+    /// <summary>
+    /// Ta sama droga dla podziału: działki projektowane (figury z atrybutami <c>poleEwidencyjne</c> i <c>klasouzytki</c>,
+    /// np. „RIIIa 0.0400; B 0.0100”) stają się nowymi działkami z księgą wieczystą i jednostką rejestrową działki
+    /// macierzystej, macierzysta jest wykreślana, a obiekty wskazujące ją (budynki) wskazują działkę, w której leżą.
+    /// </summary>
+    public static WynikPodzialu WykonajPodzial(SesjaEdycji sesja, XElement root, string idZbioru, ObiektGml macierzysta,
+        IReadOnlyList<WorkFeature> dzialki, KatalogGeometrii katalog, DateTime czas)
+    {
+        if (dzialki.Count < 2) throw new ArgumentException("Podział daje co najmniej dwie działki.", nameof(dzialki));
+        var uwagi = new List<string>();
+        var klasa = katalog.Klasa(sesja.Baza.ToString(), macierzysta.NazwaKlasy);
+        string kw = macierzysta.Atrybut("numerKW") ?? "", jrg = Odnosnik(macierzysta.Element, "JRG2");
+        var wskazujacy = sesja.AktywniWskazujacy(macierzysta);
+        var idMac = sesja.Graf.Wersje(macierzysta.Tozsamosc).Append(macierzysta).Select(o => o.GmlId).ToHashSet(StringComparer.Ordinal);
+        int bezPunktu = 0;
+        var nowe = new List<(ObiektGml O, WorkFeature F)>();
+        foreach (var f in dzialki)
+        {
+            var uzytki = ZOpisu(f.Atrybuty?.GetValueOrDefault("klasouzytki") ?? "");
+            if (uzytki.Count == 0) uwagi.Add($"Działka {f.TekstOpisu()} nie ma rozliczonych użytków — uzupełnij klasoużytki.");
+            var punkty = PunktyNaObrysie(sesja, f);
+            bezPunktu += f.Pierscienie.SelectMany(p => p).Count(v => !punkty.Any(p => ParserGeometrii.PunktWspolrzedna(p.Element) is { } w && w.Blisko(v, Tolerancja)));
+            var el = Dzialka(macierzysta, f, f.Atrybuty?.GetValueOrDefault("poleEwidencyjne") ?? "", uzytki, kw, jrg, punkty, klasa);
+            nowe.Add((sesja.Dodaj(el, idZbioru, czas, root, klasa?.Kolejnosc), f));
+        }
+        if (bezPunktu > 0) uwagi.Add($"{bezPunktu} wierzchołk(ów) działek projektowanych nie ma punktu granicznego w GML — dodaj punkty i ich odnośniki.");
+        sesja.Usun(macierzysta, czas);
+        int przepiete = 0;
+        foreach (var o in wskazujacy)
+        {
+            var w = ParserGeometrii.Wspolrzedne(o.Element);
+            var cel = w.Count == 0 ? null : nowe.FirstOrDefault(n => Wewnatrz(n.F.Pierscienie[0], new Wspolrzedna(w.Average(p => p.X), w.Average(p => p.Y)))).O;
+            if (cel == null) { uwagi.Add($"{o.NazwaKlasy} {o.GmlId} wskazuje działkę dzieloną — wskaż ręcznie nową działkę."); continue; }
+            sesja.Modyfikuj(o, czas, e =>
+            {
+                foreach (var a in e.Descendants().Attributes().Where(a => a.Name.LocalName == "href" && idMac.Contains(a.Value.Trim().TrimStart('#'))))
+                    a.Value = "#" + cel.GmlId;
+            });
+            przepiete++;
+        }
+        return new WynikPodzialu(nowe.Select(n => n.O).ToList(), przepiete, bezPunktu, uwagi);
+    }
+
+    /// <summary>Nowy element działki: identyfikator z obrębu wzoru i numeru figury, geometria figury, księga wieczysta,
+    /// pole, dokładność pola wzoru, klasoużytki, jednostka rejestrowa i odnośniki do punktów granicznych.</summary>
+    private static XElement Dzialka(ObiektGml wzor, WorkFeature f, string pole, IEnumerable<Klasouzytek> uzytki,
+        string kw, string jrg, IEnumerable<ObiektGml> punkty, KlasaGeometrii? klasa)
+    {
+        var ns = wzor.Element.Name.Namespace;
+        var el = new XElement(ns + wzor.NazwaKlasy);
+        string idWzoru = wzor.Atrybut("idDzialki") ?? "";
+        int k = idWzoru.LastIndexOf('.');
+        el.Add(new XElement(ns + "idDzialki", (k > 0 ? idWzoru[..(k + 1)] : "") + (f.TekstOpisu() ?? "")));
+        var srs = wzor.Element.Descendants().Select(e => (string?)e.Attribute("srsName")).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "";
+        BudowniczyGeometrii.Wstaw(el, f.Pierscienie.Select(p => new BudowniczyGeometrii.Czesc(p)).ToList(),
+            RodzajGeom.Powierzchniowy, klasa, new StylGeometrii(srs, ""));
+        if (kw.Length > 0) el.Add(new XElement(ns + "numerKW", kw));
+        el.Add(new XElement(ns + "poleEwidencyjne", pole));
+        if (wzor.Atrybut("dokladnoscReprezentacjiPola") is { Length: > 0 } dokl)
+            el.Add(new XElement(ns + "dokladnoscReprezentacjiPola", dokl));
+        foreach (var u in uzytki)
+        {
+            var ku = new XElement(ns + "EGB_Klasouzytek", new XElement(ns + "OFU", u.OFU));
+            if (u.OZU.Length > 0) ku.Add(new XElement(ns + "OZU", u.OZU));
+            if (u.OZK.Length > 0) ku.Add(new XElement(ns + "OZK", u.OZK));
+            ku.Add(new XElement(ns + "powierzchnia", u.Powierzchnia));
+            el.Add(new XElement(ns + "klasouzytek", ku));
+        }
+        if (jrg.Length > 0) el.Add(new XElement(ns + "JRG2", new XAttribute(Ns.Href, "#" + jrg)));
+        foreach (var p in punkty)
+            el.Add(new XElement(ns + "punktGranicyDzialki", new XAttribute(Ns.Href, "#" + p.GmlId)));
+        return el;
+    }
+
+    /// <summary>Aktywne punkty graniczne leżące na obrysie figury.</summary>
+    private static List<ObiektGml> PunktyNaObrysie(SesjaEdycji sesja, WorkFeature f) =>
+        sesja.Aktywne.Where(o => o.NazwaKlasy == "EGB_PunktGraniczny"
+                                 && ParserGeometrii.PunktWspolrzedna(o.Element) is { } w
+                                 && f.Pierscienie.Any(p => PodzialDzialki.NaObrysie(p, w, Tolerancja))).ToList();
+
+    /// <summary>Klasoużytki z opisu „oznaczenie pole; …” (oznaczenie jak <see cref="Klasouzytek.Oznaczenie"/>).</summary>
+    public static List<Klasouzytek> ZOpisu(string opis)
+    {
+        var wynik = new List<Klasouzytek>();
+        foreach (var czesc in opis.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(czesc,
+                @"^(?:(?<ofu>[^-\s]+)-)?(?<ozu>[^\s]*?)(?<ozk>(?:VI|IV|V|III|II|I)[ab]?z?)?\s+(?<pole>[\d.,]+)$");
+            if (!m.Success) continue;
+            string ofu = m.Groups["ofu"].Value, ozu = m.Groups["ozu"].Value, ozk = m.Groups["ozk"].Value;
+            wynik.Add(ozk.Length == 0 && ofu.Length == 0
+                ? new Klasouzytek { OFU = ozu, Powierzchnia = m.Groups["pole"].Value }
+                : new Klasouzytek { OFU = ofu.Length > 0 ? ofu : ozu, OZU = ozu, OZK = ozk, Powierzchnia = m.Groups["pole"].Value });
+        }
+        return wynik;
+    }
+
+    /// <summary>Czy punkt leży wewnątrz pierścienia (parzystość przecięć).</summary>
+    private static bool Wewnatrz(IReadOnlyList<Wspolrzedna> r, Wspolrzedna p)
+    {
+        bool w = false;
+        for (int i = 0, j = r.Count - 1; i < r.Count; j = i++)
+            if ((r[i].Y > p.Y) != (r[j].Y > p.Y) && p.X < (r[j].X - r[i].X) * (p.Y - r[i].Y) / (r[j].Y - r[i].Y) + r[i].X) w = !w;
+        return w;
     }
 
     private static string Odnosnik(XElement e, string nazwa) =>

@@ -58,11 +58,10 @@ public sealed class Dokument
         double poleMac = mac.PoleHa > 0 ? mac.PoleHa : Math.Round(pola.Sum() / 10000, d.Miejsca);
         if (mac.PoleHa <= 0) uwagi.Add($"Działka {mac.Numer} nie ma pola ewidencyjnego — przyjęto sumę pól działek projektowanych.");
         var ewid = Rozdziel(pola, poleMac, d.Miejsca);
-        var (klas, uz) = Tnace(kontury);
         for (int i = 0; i < projekt.Count; i++)
         {
             var p = new Pozycja { Numer = projekt[i].Numer, PoleHa = ewid[i], Jrg = mac.Jrg };
-            p.Uzytki.AddRange(Uzytki(projekt[i].Pierscienie, pola[i], ewid[i], klas, uz, mac, d.Miejsca, uwagi));
+            p.Uzytki.AddRange(UzytkiDzialki(projekt[i].Pierscienie, pola[i], ewid[i], kontury, mac, d.Miejsca, uwagi));
             d.Po.Add(p);
         }
         return d;
@@ -137,25 +136,32 @@ public sealed class Dokument
                 lista.Select(RozliczenieKlasouzytkow.ZKonturuUzytku).OfType<RozliczenieKlasouzytkow.WarstwaTnaca>().ToList());
     }
 
-    private static IEnumerable<Uzytek> Uzytki(List<List<Wspolrzedna>> pierscienie, double poleM2, double poleHa,
-        List<RozliczenieKlasouzytkow.WarstwaTnaca> klas, List<RozliczenieKlasouzytkow.WarstwaTnaca> uz, Pozycja mac,
-        int miejsca, List<string> uwagi)
+    /// <summary>
+    /// Użytki działki projektowanej o pierścieniach <paramref name="pierscienie"/>: z cięcia konturów klasyfikacyjnych
+    /// i użytków, domknięte do pola <paramref name="poleHa"/>; bez konturów — jedyny użytek działki macierzystej.
+    /// </summary>
+    public static List<Uzytek> UzytkiDzialki(List<List<Wspolrzedna>> pierscienie, double poleM2, double poleHa,
+        IEnumerable<ObiektGml> kontury, Pozycja mac, int miejsca, List<string> uwagi)
     {
+        var (klas, uz) = Tnace(kontury);
         if (klas.Count + uz.Count > 0)
         {
             var w = RozliczenieKlasouzytkow.Policz(pierscienie, klas, uz, miejsca, poleM2, poleHa * 10000);
             if (w.Pozycje.Count > 0)
             {
                 if (w.NiepokryteHa > 0) uwagi.Add($"Część działki projektowanej ({RozliczenieKlasouzytkow.Ha(w.NiepokryteHa, miejsca)} ha) nie leży w konturach.");
-                return RozliczenieKlasouzytkow.DomknijDoPola(w.Pozycje, poleHa, miejsca).Select(p => new Uzytek(p.Oznaczenie, p.PoleHa));
+                return RozliczenieKlasouzytkow.DomknijDoPola(w.Pozycje, poleHa, miejsca).Select(p => new Uzytek(p.Oznaczenie, p.PoleHa)).ToList();
             }
         }
         if (mac.Uzytki.Select(u => u.Oznaczenie).Distinct().Count() == 1)
-            return new[] { new Uzytek(mac.Uzytki[0].Oznaczenie, poleHa) };
+            return [new Uzytek(mac.Uzytki[0].Oznaczenie, poleHa)];
         if (mac.Uzytki.Count > 0)
             uwagi.Add("Brak konturów klasyfikacyjnych i użytków w danych — użytki działek projektowanych nie są ustalone.");
-        return Array.Empty<Uzytek>();
+        return [];
     }
+
+    /// <summary>Opis działki z GML do wykazu (numer, pole, KW, jednostka rejestrowa, użytki).</summary>
+    public static Pozycja ZDzialki(ObiektGml o) => ZGml(o);
 
     private static string Ha(double v, int miejsca) => RozliczenieKlasouzytkow.Ha(v, miejsca);
 

@@ -125,4 +125,31 @@ public class WykazyTesty
         var budynek = sesja.Aktywne.Single(o => o.NazwaKlasy == "EGB_Budynek");
         Assert.Equal("#" + w.Dzialka.GmlId, budynek.Element.Descendants().Single(e => e.Name.LocalName == "dzialkaZabudowana").Attribute(Ns.Href)!.Value);
     }
+
+    [Fact]
+    public void WstawieniePodzialuWykreslaMacierzystaIPrzepinaBudynekDoDzialkiWKtorejLezy()
+    {
+        var gml = Naglowek + Dzialka("D1", "12", "JRG1", "0.0200", "0 0 0 20 10 20 10 0 0 0")
+            + """<gml:featureMember><egb:EGB_Budynek gml:id="B1"><egb:geometria><gml:Polygon gml:id="B1g"><gml:exterior><gml:LinearRing><gml:posList>2 12 2 18 8 18 8 12 2 12</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria><egb:dzialkaZabudowana xlink:href="#D1"/></egb:EGB_Budynek></gml:featureMember></gml:FeatureCollection>""";
+        var wb = CzytnikGml.WczytajZTekstu(gml, null, "t.gml", true);
+        var sesja = new SesjaEdycji(wb);
+        WorkFeature Nowa(string nr, double y0, double y1, string uzytki)
+        {
+            var f = WorkFeature.Poligon([[new(0, y0), new(0, y1), new(10, y1), new(10, y0), new(0, y0)]]);
+            f.Numer = nr;
+            f.Atrybuty = new() { ["poleEwidencyjne"] = "0.0100", ["klasouzytki"] = uzytki };
+            return f;
+        }
+
+        var w = WstawieniePolaczenia.WykonajPodzial(sesja, wb.Dokument.Root!, "PL.PZGiK.1.EGIB", wb.Graf.Znajdz("D1")!,
+            [Nowa("12/1", 0, 10, "S-RIVb 0.0060; B 0.0040"), Nowa("12/2", 10, 20, "RIIIa 0.0100")], new KatalogGeometrii(), new DateTime(2025, 3, 1));
+
+        Assert.False(wb.Graf.Znajdz("D1")!.Aktywny);
+        Assert.Equal(["221208_2.0026.12/1", "221208_2.0026.12/2"], w.Dzialki.Select(d => d.Atrybut("idDzialki")));
+        Assert.Equal(["S-RIVb", "B", "RIIIa"], w.Dzialki.SelectMany(d => KlasouzytkiDzialki.Czytaj(d.Element)).Select(k => k.Oznaczenie));
+        Assert.Equal("GD1G/00012345/6", w.Dzialki[1].Atrybut("numerKW"));
+        Assert.Equal(1, w.Przepietych);
+        var budynek = sesja.Aktywne.Single(o => o.NazwaKlasy == "EGB_Budynek");
+        Assert.Equal("#" + w.Dzialki[1].GmlId, budynek.Element.Descendants().Single(e => e.Name.LocalName == "dzialkaZabudowana").Attribute(Ns.Href)!.Value);
+    }
 }
