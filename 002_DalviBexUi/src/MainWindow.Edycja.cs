@@ -181,6 +181,9 @@ public partial class MainWindow
             UsunRelacje = UsunRelacjeObiektu,
             PrzelaczBlok = (o, wl) => UstawWBloku(o.GmlId, wl),
             PokazKsiege = PokazKsiegeWieczysta,
+            UzgodnijDzialki = UzgodnijDzialkiBudynku,
+            PokazWersjeZOsrodka = PokazWersjeZOsrodka,
+            PrzywrocWersje = PrzywrocWersjeZOsrodka,
         };
         OknoAtrybutow.KatalogMapyStatyczny = _katMapy;
         okno.WskazanoRelacje += gmlId =>
@@ -274,6 +277,97 @@ public partial class MainWindow
             : el.Elements().FirstOrDefault(e => kolejnosc!.IndexOf(e.Name.LocalName) > miejsce);
         if (dalszy is not null) dalszy.AddBeforeSelf(nowe);
         else el.Add(nowe);
+    }
+
+    /// <summary>Wersja obiektu z ośrodka (poprzednia) w osobnym oknie atrybutów tylko do odczytu.</summary>
+    private void PokazWersjeZOsrodka(ObiektGml o)
+    {
+        if (_obszar.SesjaObiektu(o) is not { } sesja || ZmianaRzeczywista.Poprzednia(sesja.Graf, o) is not { } poprzednia)
+        { _status.Text = "Obiekt nie ma wersji poprzedniej."; return; }
+        var okno = new OknoAtrybutow { TylkoOdczyt = true, Schemat = _schematAtr };
+        okno.Buduj(poprzednia, sesja);
+        okno.Title = "Wersja z ośrodka — " + OpisObiektu(poprzednia);
+        okno.Show(this);
+    }
+
+    /// <summary>Obiekt aktywny wraca do treści wersji z ośrodka (atrybuty, geometria, wskazania) — nowa wersja bez zmian rzeczywistych.</summary>
+    private void PrzywrocWersjeZOsrodka()
+    {
+        if (_tylkoPodglad || _aktywny is not { } o || _obszar.SesjaObiektu(o) is not { } sesja) return;
+        var biezacy = sesja.Aktywna(o.Tozsamosc) ?? o;
+        if (ZmianaRzeczywista.Poprzednia(sesja.Graf, biezacy) is not { } poprzednia) { _status.Text = "Obiekt nie ma wersji poprzedniej."; return; }
+        string[] naglowek = ["idIIP", "startObiekt", "startWersjaObiekt", "koniecWersjaObiekt", "koniecObiekt"];
+        var migawka = _obszar.ZacznijFragmenty(o.Baza, false);
+        ObiektGml nowy;
+        try
+        {
+            nowy = sesja.Modyfikuj(biezacy, DateTime.Now, el =>
+            {
+                el.Elements().Where(e => !naglowek.Contains(e.Name.LocalName)).Remove();
+                foreach (var e in poprzednia.Element.Elements().Where(e => !naglowek.Contains(e.Name.LocalName)))
+                {
+                    var kopia = new XElement(e);
+                    foreach (var g in kopia.DescendantsAndSelf().Where(g => g.Attribute(Ns.Gml + "id") != null))
+                        g.SetAttributeValue(Ns.Gml + "id", "geom." + Guid.NewGuid().ToString("D"));
+                    el.Add(kopia);
+                }
+            });
+        }
+        catch (Exception ex) { Diagnostyka.Loguj(ex, "PrzywrocWersje"); Dzwiek.Blad(); _status.Text = "Nie przywrócono wersji: " + ex.Message; return; }
+        finally { _obszar.ZakonczFragmenty(migawka); }
+        if (_obszar.Wczytana(o.Baza) is { } wczytana)
+            wczytana.Kartografia = KatalogPrezentacji.Wczytaj(wczytana.Dokument, wczytana.Opis);
+        _mapa.UniewaznijGeometrie([o.GmlId, nowy.GmlId]);
+        _mapa.UniewaznijOpisy(o.Baza);
+        _mapa.Odswiez(o.Baza);
+        ZaznaczIAktywnyTenObiekt(nowy);
+        _okno?.Buduj(nowy, sesja);
+        _status.Text = "Przywrócono treść wersji z ośrodka (Ctrl+Z cofa).";
+    }
+
+    /// <summary>
+    /// Budynek: relacje <c>dzialkaZabudowana</c> z działkami, z którymi jego obrys ma część wspólną
+    /// (ponad 0,01 m²). Zwraca komunikat dla okna atrybutów — pusty, gdy się udało.
+    /// </summary>
+    private string UzgodnijDzialkiBudynku(ObiektGml budynek)
+    {
+        if (_tylkoPodglad || _obszar.SesjaObiektu(budynek) is not { } sesja) return "Obiekt spoza danych projektu.";
+        var biezacy = sesja.Aktywna(budynek.Tozsamosc) ?? budynek;
+        var obrys = ParserGeometrii.Piercienie(biezacy.Element);
+        if (obrys.Count == 0 || obrys[0].Count == 0) return "Budynek nie ma obrysu.";
+        double x0 = obrys[0][0].X, y0 = obrys[0][0].Y;
+        var figura = PoleCzesciWspolnej.Zbuduj(obrys, y0, x0);
+        if (figura is null) return "Obrys budynku jest zdegenerowany.";
+        var ob = biezacy.Obwiednia;
+        var dzialki = (_obszar.Sesja(Baza.EGiB)?.Aktywne ?? [])
+            .Where(d => d.NazwaKlasy == "EGB_DzialkaEwidencyjna" && !d.Obwiednia.Pusta
+                        && d.Obwiednia.MinX <= ob.MaxX && d.Obwiednia.MaxX >= ob.MinX && d.Obwiednia.MinY <= ob.MaxY && d.Obwiednia.MaxY >= ob.MinY)
+            .Where(d => PoleCzesciWspolnej.Zbuduj(ParserGeometrii.Piercienie(d.Element), y0, x0) is { } fd && PoleCzesciWspolnej.Policz(figura, fd) > 0.01)
+            .Select(d => d.GmlId).ToList();
+        if (dzialki.Count == 0) return "Obrys budynku nie leży na żadnej wczytanej działce.";
+        const string rola = "dzialkaZabudowana";
+        var byly = biezacy.Referencje.Where(r => r.Rola == rola).Select(r => r.CelGmlId).ToHashSet(StringComparer.Ordinal);
+        if (byly.SetEquals(dzialki)) { _status.Text = $"Relacje budynku z działkami są aktualne ({dzialki.Count})."; return ""; }
+        var klasa = _katRelacji.Klasa(budynek.Baza.ToString(), budynek.NazwaKlasy);
+        var migawka = _obszar.ZacznijFragmenty(budynek.Baza, false);
+        ObiektGml nowy;
+        try
+        {
+            nowy = sesja.Modyfikuj(biezacy, DateTime.Now, el =>
+            {
+                el.Elements().Where(e => e.Name.LocalName == rola).Remove();
+                foreach (var id in dzialki)
+                    if (klasa is not null) KatalogRelacji.Wstaw(el, klasa, rola, id);
+                    else el.Add(new XElement(el.Name.Namespace + rola, new XAttribute(Ns.Href, "#" + id)));
+            });
+        }
+        catch (Exception ex) { Diagnostyka.Loguj(ex, "UzgodnijDzialki"); return "Nie utworzono relacji: " + ex.Message; }
+        finally { _obszar.ZakonczFragmenty(migawka); }
+        _mapa.Odswiez(budynek.Baza);
+        ZaznaczIAktywnyTenObiekt(nowy);
+        _okno?.Buduj(nowy, sesja);
+        _status.Text = $"Budynek zabudowuje {Polszczyzna.DoMowy(dzialki.Count, "działkę", "działki", "działek")}: relacje zapisane (Ctrl+Z cofa).";
+        return "";
     }
 
     /// <summary>Usunięcie wskazania (odsyłacza) z obiektu — okno atrybutów, „✕” przy relacji.</summary>
