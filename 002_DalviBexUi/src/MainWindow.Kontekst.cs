@@ -77,12 +77,44 @@ public partial class MainWindow
         _mapa.Focus();
     }
 
-    /// <summary>H — wysokość aktywnego punktu.</summary>
-    private void EdytujWysokoscPunktu()
+    /// <summary>
+    /// H — wysokość aktywnego punktu obiektu GML (okno z podpowiedzią z NMT). Zapisuje się jako trzecia współrzędna:
+    /// w obiekcie punktowym albo w geometrii, która już jest trójwymiarowa — płaskiej linii nie dopisujemy zer w pozostałych punktach.
+    /// </summary>
+    private async void EdytujWysokoscPunktu()
     {
-        if (AktywnyDoZmiany() is null) return;
-        if (!_mapa.MaAktywnyPunkt) { _status.Text = "Najpierw wskaż punkt obiektu (Tab)."; return; }
-        _mapa.UstawWysokoscAktywnegoPunktu();
+        if (_mapa.WybranaFigura is not null && _aktywny is null) { _mapa.UstawWysokoscAktywnegoPunktu(); return; }
+        if (AktywnyDoZmiany() is not { } a || _obszar.SesjaObiektu(a) is not { } sesja || _obszar.Wczytana(a.Baza) is not { } wczytana) return;
+        if (_mapa.AktywnyPunkt is not { } p) { _status.Text = "Najpierw wskaż punkt obiektu (Tab)."; return; }
+        var czesci = ParserGeometrii.CzesciGeometrii(a.Element);
+        var rodzaj = ParserGeometrii.Rodzaj(a.Element);
+        bool punktowy = rodzaj == RodzajGeom.Punktowy && czesci.Sum(c => c.Punkty.Count) == 1;
+        bool trojwymiarowa = czesci.All(c => c.Punkty.All(x => x.Z is not null));
+        if (!punktowy && !trojwymiarowa)
+        { _status.Text = "Geometria obiektu jest płaska — wysokość wpisz w atrybutach (rzędna) albo dodaj rzędną w punkcie (V)."; return; }
+        if (a.Element.Descendants().Any(e => e.Name.Namespace == Ns.Gml && e.Name.LocalName is "Arc" or "ArcString"))
+        { _status.Text = "Obiekt ma łuki — wysokości punktów zmienia się w programie źródłowym."; return; }
+        var okno = new OknoWysokoscPunktu(p.H ?? _mapa.AktywnyPunktH, _mapa.OpisAktywnegoPunktu(), p, Ustawienia.UkladEPSG);
+        if (!await okno.Pokaz(this)) return;
+        if (okno.Wysokosc is null && !punktowy) { _status.Text = "W geometrii trójwymiarowej każdy punkt musi mieć wysokość."; return; }
+        if (!await _mapa.PotwierdzPierwszaZmiane(a)) { _status.Text = "Operacja anulowana."; return; }
+        var nowe = czesci.Select(c => new BudowniczyGeometrii.Czesc(c.Punkty
+            .Select(x => x.Wsp.Blisko(p, 1e-6) ? x.Wsp with { H = okno.Wysokosc } : x.Wsp with { H = x.Z }).ToList())).ToList();
+        var migawka = _obszar.ZacznijFragmenty(a.Baza, false);
+        ObiektGml nowy;
+        try
+        {
+            nowy = sesja.Modyfikuj(sesja.Aktywna(a.Tozsamosc) ?? a, DateTime.Now, el =>
+                BudowniczyGeometrii.Wstaw(el, nowe, rodzaj, _katGeometrii.Klasa(a.Baza.ToString(), a.NazwaKlasy), StylZapisu(wczytana)));
+        }
+        catch (Exception ex) { Diagnostyka.Loguj(ex, "EdytujWysokoscPunktu"); Dzwiek.Blad(); _status.Text = "Nie zapisano wysokości: " + ex.Message; return; }
+        finally { _obszar.ZakonczFragmenty(migawka); }
+        _mapa.UniewaznijGeometrie([a.GmlId, nowy.GmlId]);
+        _mapa.Odswiez(a.Baza);
+        ZaznaczIAktywnyTenObiekt(nowy);
+        _status.Text = okno.Wysokosc is double h
+            ? $"Wysokość punktu: {h.ToString("0.00", CultureInfo.InvariantCulture)} m (Ctrl+Z cofa)."
+            : "Punkt bez wysokości (Ctrl+Z cofa).";
     }
 
     /// <summary>X — wstawia w obrys obiektu aktywnego punkt przecięcia z obiektem wskazanym kursorem.</summary>

@@ -748,6 +748,7 @@ public partial class MainWindow
     /// </summary>
     private void PokazPasekRysowania()
     {
+        PodepnijPrzyciskiZatwierdzania();
         var n = _mapa.AktualneNarzedzie;
         bool rysuje = RysowanieTrwa();
         string? opis = _mapa.TworzonyKod is { } kod ? $"Tworzenie: {kod.Kod} — {kod.Nazwa}. Z / Enter kończy, Backspace cofa punkt, Esc przerywa, Shift+E — atrybuty."
@@ -824,6 +825,24 @@ public partial class MainWindow
         else if (n != MapView.Narzedzie.KontynuacjaGml && n is not (MapView.Narzedzie.EdycjaGranicy or MapView.Narzedzie.GranicaPrzesun or MapView.Narzedzie.GranicaWstaw))
             Przycisk("Anuluj", "Zakończ tryb (Esc)", () => { _mapa.UstawNarzedzie(MapView.Narzedzie.Brak); PokazPasekRysowania(); });
         _pasekRysowania!.IsVisible = true;
+    }
+
+    private bool _zatwierdzaniePodpiete;
+
+    /// <summary>Przyciski nad mapą zatwierdzające albo porzucające kontynuację obiektu i edycję granicy.</summary>
+    private void PodepnijPrzyciskiZatwierdzania()
+    {
+        if (_zatwierdzaniePodpiete) return;
+        _zatwierdzaniePodpiete = true;
+        void Podepnij(string nazwa, Action akcja)
+        {
+            if (this.FindControl<Button>(nazwa) is { } b)
+                b.Click += (_, _) => { akcja(); PokazPasekRysowania(); AktualizujMenu(); AktualizujTytul(); _mapa.Focus(); };
+        }
+        Podepnij("BtnKontOk", () => _mapa.ZakonczKontynuacje(true));
+        Podepnij("BtnKontAnuluj", () => _mapa.ZakonczKontynuacje(false));
+        Podepnij("BtnGranicaOk", () => _mapa.ZakonczEdycjeGranicy(true));
+        Podepnij("BtnGranicaAnuluj", () => _mapa.ZakonczEdycjeGranicy(false));
     }
 
     /// <summary>Czy trwa rysowanie figury albo tworzenie obiektu GML.</summary>
