@@ -49,7 +49,7 @@ public sealed partial class OknoKreatorWydruku : Window
             var srodek = _srodekWidoku();
             i.SrodekN = srodek.X;
             i.SrodekE = srodek.Y;
-            ZdejmijNakladke(odGoraDoDolu: true);
+            ZdejmijNakladke(wymus: true);
             Zmieniono();
             PokazWlasciwosci();
             ZaplanujPodglad();
@@ -147,7 +147,7 @@ public sealed partial class OknoKreatorWydruku : Window
         _cTlo.VerticalAlignment = VerticalAlignment.Center;
         _pTlo.VerticalAlignment = VerticalAlignment.Center;
         _sRamka.Children.Add(Sekcja("Kreska"));
-        _sRamka.Children.Add(Siatka(new[]
+        _sRamka.Children.Add(Siatka(new (string, Control, string?)[]
         {
             ("Kolor", (Control)_pKolorLinii, null),
             ("Grubość [mm]", _nGrubosc, "Zero — bez kreski, samo tło."),
@@ -166,7 +166,7 @@ public sealed partial class OknoKreatorWydruku : Window
         PodepnijKolor(_pKolorLinii, e => (e as ElementRamki)?.KolorLinii,
             (e, k) => { if (e is ElementRamki r) r.KolorLinii = k | 0xFF000000; });
         PodepnijKolor(_pTlo, e => (e as ElementRamki)?.Wypelnienie,
-            (e, k) => { if (e is ElementRamki r) r.Wypelnienie = k; }, odczyt: true);
+            (e, k) => { if (e is ElementRamki r) r.Wypelnienie = k; }, zKryciem: true);
 
         // ---- tekst ----
         foreach (var s in new[] { "do lewej", "do środka", "do prawej" })
@@ -243,7 +243,7 @@ public sealed partial class OknoKreatorWydruku : Window
         _sPieczatka.Children.Add(Sekcja("Pieczątka"));
         _sPieczatka.Children.Add(Siatka(new[] { ("Czyja", (Control)_czyja, (string)null) }));
         _sPieczatka.Children.Add(_wierszOsoby);
-        _sPieczatka.Children.Add(Siatka(new[]
+        _sPieczatka.Children.Add(Siatka(new (string, Control, string?)[]
         {
             ("Wielkość [pt]", (Control)_nPismoPieczatki, null),
             ("Kolor", _pKolorPieczatki, null),
@@ -314,7 +314,7 @@ public sealed partial class OknoKreatorWydruku : Window
         foreach (var s in new[] { "do góry", "do środka", "do dołu" })
             _pionKom.Items.Add(s);
         _sTabelka.Children.Add(Sekcja("Siatka"));
-        _sTabelka.Children.Add(Siatka(new[]
+        _sTabelka.Children.Add(Siatka(new (string, Control, string?)[]
         {
             ("Wierszy", (Control)_nWierszy, null),
             ("Kolumn", _nKolumn, null),
@@ -326,7 +326,7 @@ public sealed partial class OknoKreatorWydruku : Window
         {
             if (Wybrany() is ElementTabelki tab)
             {
-                tab.Wyrownaj(bok: true);
+                tab.Wyrownaj(kolumny: true);
                 PoZmianieTabelki();
             }
         };
@@ -334,7 +334,7 @@ public sealed partial class OknoKreatorWydruku : Window
         {
             if (Wybrany() is ElementTabelki tab)
             {
-                tab.Wyrownaj(bok: false);
+                tab.Wyrownaj(kolumny: false);
                 PoZmianieTabelki();
             }
         };
@@ -370,8 +370,8 @@ public sealed partial class OknoKreatorWydruku : Window
         var scalPrawo = new Button { Content = "Scal w prawo", HorizontalAlignment = HorizontalAlignment.Stretch };
         var scalDol = new Button { Content = "Scal w dół", HorizontalAlignment = HorizontalAlignment.Stretch };
         var rozdziel = new Button { Content = "Rozdziel", HorizontalAlignment = HorizontalAlignment.Stretch };
-        scalPrawo.Click += (_, _) => Scal(pion: true);
-        scalDol.Click += (_, _) => Scal(pion: false);
+        scalPrawo.Click += (_, _) => Scal(wPrawo: true);
+        scalDol.Click += (_, _) => Scal(wPrawo: false);
         rozdziel.Click += (_, _) =>
         {
             if (Wybrany() is ElementTabelki t && WybranaKomorka() is { } k)
@@ -414,7 +414,7 @@ public sealed partial class OknoKreatorWydruku : Window
         _wlasciwosci.Children.Add(_sTabelka);
         PodepnijKolor(_pTloKom,
             _ => WybranaKomorka()?.Tlo ?? 0xFFEEEEEE,
-            (_, k) => { if (WybranaKomorka() is { } kom) kom.Tlo = k | 0xFF000000; }, odczyt: false);
+            (_, k) => { if (WybranaKomorka() is { } kom) kom.Tlo = k | 0xFF000000; }, zKryciem: false);
 
         // wybór komórki lista-i-kartka trzymają wspólny: każda zmiana wraca do drugiej.
         // Zapis w _komW/_komK przed przebudową panelu — ta pyta o WybranaKomorka().
@@ -454,9 +454,9 @@ public sealed partial class OknoKreatorWydruku : Window
             ZaplanujPodglad();
         };
         var podmienPlik = new Button { Content = "Podmień z pliku…", HorizontalAlignment = HorizontalAlignment.Stretch };
-        podmienPlik.Click += async (_, _) => await PodmienObraz(ze_schowka: false);
+        podmienPlik.Click += async (_, _) => await PodmienObraz(zeSchowka: false);
         var podmienSchowek = new Button { Content = "Podmień ze schowka", HorizontalAlignment = HorizontalAlignment.Stretch };
-        podmienSchowek.Click += async (_, _) => await PodmienObraz(ze_schowka: true);
+        podmienSchowek.Click += async (_, _) => await PodmienObraz(zeSchowka: true);
         _sObraz.Children.Add(ksztaltObrazu);
         _sObraz.Children.Add(podmienPlik);
         _sObraz.Children.Add(podmienSchowek);

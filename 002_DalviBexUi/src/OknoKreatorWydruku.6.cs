@@ -70,8 +70,8 @@ public sealed partial class OknoKreatorWydruku : Window
     {
         var pozycje = new List<(ZrodloWycinka, string)>
         {
-            (ZrodloWycinka.CalyKadr, ""),
-            (ZrodloWycinka.Maska, ""),
+            (ZrodloWycinka.Brak, ""),
+            (ZrodloWycinka.MaskaWydruku, ""),
         };
         var wartosci = new List<string>
         {
@@ -195,7 +195,7 @@ public sealed partial class OknoKreatorWydruku : Window
                 if (Wartosc(_nObrotStrzalki) is { } ost) st.ObrotStopni = ((ost % 360) + 360) % 360;
                 break;
         }
-        ZdejmijNakladke(perspektywa: true);
+        ZdejmijNakladke(wymus: true);
         Zmieniono();
         PokazWlasciwosci();             // przepisze pola z przyjętymi (np. przycięte) wartościami
         OdswiezRamki();
@@ -215,7 +215,7 @@ public sealed partial class OknoKreatorWydruku : Window
     /// <summary>Składa kartkę od nowa z bieżących danych okna głównego (Odśwież).</summary>
     private void Odswiez()
     {
-        ZdejmijNakladke(perspektywa: true);
+        ZdejmijNakladke(wymus: true);
         PrzedOdswiezeniem?.Invoke();
         OdswiezWszystko();
         _stan.Text = "Odświeżono — kartka złożona od nowa z bieżących danych projektu.";
@@ -273,7 +273,7 @@ public sealed partial class OknoKreatorWydruku : Window
         bool starePoRamkach = ReferenceEquals(_nakladkaObraz?.Source, starePdf);
         _podglad.Source = wynik;
         _kadryPodgladu = kadry;
-        if (zmiany == _licznikZmian) ZdejmijNakladke(perspektywa: false);
+        if (zmiany == _licznikZmian) ZdejmijNakladke(wymus: false);
         if (!starePoRamkach) starePdf?.Dispose();   // inaczej Avalonia rysuje zwolnioną bitmapę
     }
 

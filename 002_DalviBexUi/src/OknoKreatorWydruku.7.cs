@@ -128,7 +128,7 @@ public sealed partial class OknoKreatorWydruku : Window
             e.Handled = true;
     }
 
-    internal static MenuItem PozycjaMenu(string naglowek, Action akcja, string? podpowiedz = null)
+    internal static MenuItem Pozycja(string naglowek, Action akcja, string? podpowiedz = null)
     {
         var p = new MenuItem { Header = naglowek };
         p.Click += (_, _) => akcja();

@@ -17,7 +17,7 @@ namespace DalviBex.Ui
 {
     public sealed partial class OknoKreatorWydruku : Window
     {
-        async Task<(DalviBex.Rdzen.ObrazOsadzony, string, string)?> WybierzObraz(bool zeSchowka)
+        async Task<(DalviBex.Rdzen.ObrazOsadzony, string, string)?> PobierzObraz(bool zeSchowka)
         {
             byte[] dane;
             string nazwa;

@@ -147,8 +147,8 @@ public sealed partial class OknoKreatorWydruku : Window
     private Point _startMm;
     private const double ZasiegDociaganiaPx = 8;
     private readonly List<(bool, double)> _prowadnice;
-    private (double, double, double, double) _startProst;
-    private (double, double) _startSrodek;
+    private (double x, double y, double szer, double wys) _startProst;
+    private (double srodN, double srodE) _startSrodek;
     private readonly List<(int, TextBlock)> _podpisy;
     private Control? _nakladka;
     private Image? _nakladkaObraz;
