@@ -43,6 +43,8 @@ public partial class MainWindow : Window
         string? blad = null;
         string? poleWpisane = null;
         bool wyrownanie = false;
+        _podzial = new PrzebiegPodzialu { okno = this, kroki = kroki, w = w, celMac = celMac, pierscienPoczatkowy = pierscienPoczatkowy, granice = granice, gml = gml!, miejscaPola = miejscaPola,
+            numery = numery, macierzysta = macierzysta, obrys = obrys, kierA = kierA, kierB = kierB, numerMac = numerMac, dane = dane, par = par, wRed = wRed };
         try
         {
             while (true)
