@@ -141,6 +141,16 @@ namespace DalviBex.Ui
             else if (naWzorcu && strona.WzorzecPodSpodem && dlg.Georeferencja)
                 uwagaWydruku += " Przy wzorcu pod spodem georeferencji nie ma gdzie zapisać — PDF wyszedł bez niej.";
             var maskaWydruku = dlg.Maskuj ? ObrysMaskiWydruku() : null;
+            byte[] RenderujPdf(string nazwaPliku)
+            {
+                var k = new KontekstWydruku { margL = margL, margP = margP, margG = margG, margD = margD, naWzorcu = naWzorcu, str = strona,
+                    napisyWzorca = napisyWzorca, polaPracy = polaPracy, naglowekWzorzec = naglowekWzorzec, stopkaWzorzec = stopkaWzorzec,
+                    opisyWydruku = opisyWydruku, pieczatkaFirmy = pieczatkaFirmy, pieczatkaGeodety = pieczatkaGeodety, wykreslone = wykreslone,
+                    przekreslenia = przekreslenia, kolorPrzekreslenia = kolorPrzekreslenia, podkladyPliku = podkladyPliku, kafleWms = kafleWms,
+                    maskaWydruku = maskaWydruku, wzorzec = wzorzec, uwagaWydruku = uwagaWydruku, wskazanaDrukarka = dlg.Drukarka ?? "" };
+                var a = new fr { obiekty = obiekty, arkusze = arkusze, dlg = dlg, skala = skala, srodek = srodek, csc = this };
+                try { return k.ZlozPdf(nazwaPliku, ref a); } finally { uwagaWydruku = k.uwagaWydruku; }
+            }
             string RenderujWydruk()
             {
                 var opcje = new OpcjeWydruku
@@ -180,7 +190,7 @@ namespace DalviBex.Ui
                     // Wyłączone warstwy danych użytkownika (węzeł-wypożyczalnia)
                     // nie idą na wydruk.
                     DaneWlasne = dlg.WarstwyDoWydruku,
-                    FiguryPodmienione = wykreslone?.Zestawem,
+                    FiguryPodmienione = wykreslone?.Id,
                     Przekreslenia = przekreslenia,
                     KolorPrzekreslenia = kolorPrzekreslenia,
                     Obrazy = _obszar.Robocza.Obrazy,
