@@ -379,11 +379,19 @@ public sealed partial class MapView : Panel
         => bazy.SelectMany(OpisyBazy).Where(o => o.GmlIdObiektu is not { } id || !_ukryteEtykietyGid.Contains(id)).ToList();
 
     /// <summary>
-    /// Opisy obiektów wykreślonych (usuniętych w tej pracy) z baz <paramref name="bazy"/>, zbudowane jak opisy żywych obiektów;
-    /// warstwa <paramref name="warstwa"/> (figury wykreślonych) nie zmienia treści opisów.
+    /// Opisy obiektów wykreślonych (usuniętych w tej pracy) z baz <paramref name="bazy"/>: zbudowane jak opisy żywych obiektów,
+    /// a także opisy figur warstwy <paramref name="warstwa"/>, które przechowują gml:id wykreślonego obiektu.
     /// </summary>
-    public IEnumerable<OpisMapy> OpisyWykreslonych(Baza[] bazy, WarstwaRobocza? warstwa)
-        => BudowniczyOpisow.Zbuduj(_rysUsuniete.Where(r => bazy.Contains(r.Baza)).Select(r => r.O), _katalogMapy);
+    public IEnumerable<OpisMapy> OpisyWykreslonych(Baza[] bazy, string warstwa)
+    {
+        var wynik = BudowniczyOpisow.Zbuduj(_rysUsuniete.Where(r => bazy.Contains(r.Baza)).Select(r => r.O), _katalogMapy);
+        var p = ParametryOpisow;
+        foreach (var f in _obszar?.Robocza.Warstwy.Where(w => w.Nazwa == warstwa).SelectMany(w => w.Featury) ?? [])
+            if (f.Atrybuty?.GetValueOrDefault("gml:id") is { Length: > 0 } id && f.TekstOpisu() is { } tekst
+                && OpisFigury.PunktDomyslny(f) is { } dom)
+                wynik.Add(new OpisMapy { GmlIdObiektu = id, Tekst = tekst, Punkt = OpisFigury.PunktOpisu(f, dom), WysokoscMm = p.TekstMm });
+        return wynik;
+    }
 
     /// <summary>
     /// Rastry figur warstw roboczych (obrazy z plików) leżące w arkuszach wydruku o środkach <paramref name="srodki"/>.
