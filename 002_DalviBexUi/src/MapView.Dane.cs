@@ -18,6 +18,8 @@ public sealed partial class MapView : Panel
     /// <summary>Prezentacje graficzne obiektów (etykiety, obrót znaku) wg gml:id obiektu przedstawianego.</summary>
     readonly Dictionary<string, ObiektKartograficzny> _prezentacje = new(StringComparer.Ordinal);
     readonly Dictionary<WorkFeature, int> _kolejnoscFigur = [];
+    /// <summary>Rodzaj geometrii i stan zmiany obiektów przygotowanych do rysowania (liczone raz przy budowie).</summary>
+    readonly Dictionary<ObiektRys, (RodzajGeom Rodzaj, StanZmiany Stan)> _infoRys = [];
     bool _pierwszeDane = true;
 
     /// <summary>Obszar roboczy, którego bazy i warstwy robocze mapa rysuje.</summary>
@@ -48,6 +50,7 @@ public sealed partial class MapView : Panel
         _obiekty = [];
         _rysWiel.Clear(); _rysLin.Clear(); _rysPkt.Clear(); _rysUsuniete.Clear();
         _stanyZmian.Clear();
+        _infoRys.Clear();
         _prezentacje.Clear();
         _znakPG.Clear();
         if (_obszar is not null)
@@ -108,7 +111,7 @@ public sealed partial class MapView : Panel
         WidocznoscZmieniona?.Invoke();
     }
 
-    private List<ObiektRys> DoListy(ObiektRys r) => ParserGeometrii.Rodzaj(r.O.Element) switch
+    private List<ObiektRys> DoListy(ObiektRys r) => Info(r).Rodzaj switch
     {
         RodzajGeom.Powierzchniowy => _rysWiel,
         RodzajGeom.Liniowy => _rysLin,
@@ -260,6 +263,14 @@ public sealed partial class MapView : Panel
     /// <summary>Stan zmiany obiektu w tej pracy.</summary>
     private StanZmiany StanObiektu(ObiektGml o) => _stanyZmian.GetValueOrDefault(o.Tozsamosc);
 
+    /// <summary>Rodzaj geometrii i stan zmiany obiektu do rysowania (z pamięci).</summary>
+    private (RodzajGeom Rodzaj, StanZmiany Stan) Info(ObiektRys r)
+    {
+        if (!_infoRys.TryGetValue(r, out var i))
+            _infoRys[r] = i = (ParserGeometrii.Rodzaj(r.O.Element), StanObiektu(r.O));
+        return i;
+    }
+
     /// <summary>Czy obiekt bazy jest ukryty: wyłączona warstwa katalogu, rodzaj geometrii, filtr treści albo tryb „tylko blok”.</summary>
     private bool ObiektUkryty(ObiektRys r)
     {
@@ -268,7 +279,7 @@ public sealed partial class MapView : Panel
         if (!_rysujLinie && ReferenceEquals(DoListy(r), _rysLin)) return true;
         if (_tylkoBlok && !_blokGml.Contains(r.GmlId)) return true;
         if (_filtr == FiltrTresci.Wszystko) return false;
-        var s = StanObiektu(r.O);
+        var s = Info(r).Stan;
         return _filtr switch
         {
             FiltrTresci.Nowe => s != StanZmiany.Nowy,

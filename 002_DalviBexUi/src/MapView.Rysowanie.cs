@@ -365,7 +365,7 @@ public sealed partial class MapView : Panel
                 {
                     if (tylkoZmiany && z.Stan(r.O) == StanZmiany.Nietkniety) continue;
                     var wyr = _blokRef.Contains(r) ? PioroReferencyjne(_kolorBloku, 2.5) : pen;
-                    bool zamk = ParserGeometrii.Rodzaj(r.O.Element) == RodzajGeom.Powierzchniowy;
+                    bool zamk = Info(r).Rodzaj == RodzajGeom.Powierzchniowy;
                     foreach (var cz in r.Czesci)
                         if (cz.Count == 1) ctx.DrawEllipse(null, wyr, Ekran(cz[0]), 2.5, 2.5);
                         else ctx.DrawGeometry(null, wyr, GeoZ(cz, zamk));
@@ -521,7 +521,7 @@ public sealed partial class MapView : Panel
     {
         if (_blokGml.Contains(r.GmlId)) return _kolorBloku;
         if (!_wyroznijNowe && !_wyroznijZmienione) return null;
-        return StanObiektu(r.O) switch
+        return Info(r).Stan switch
         {
             StanZmiany.Nowy when _wyroznijNowe => _kolorNowego,
             StanZmiany.Zmieniony when _wyroznijZmienione => _kolorZmienionego,

@@ -58,6 +58,9 @@ public sealed partial class MapView : Panel
     public void UstawNarzedzie(Narzedzie n)
     {
         if (n == Narzedzie.RysujLinie) n = Narzedzie.RysujLinia;
+        bool zakres(Narzedzie x) => x is Narzedzie.ObwiedzProstakt or Narzedzie.ObwiedzOkrag or Narzedzie.ObwiedzElipsa;
+        if (zakres(_narzedzie) && n != _narzedzie && !_zakresWydany) ZakresOpracowaniaPorzucony?.Invoke();
+        if (zakres(n)) _zakresWydany = false;
         bool szkic = _tworzonyKod is not null || _rysWarstwa is not null && (NarzedzieRysujace(_narzedzie) || _rysWierz.Count > 0);
         if (NarzedzieWycieczki(n) && szkic && _wycieczka is null && !NarzedzieWycieczki(_narzedzie))
             _wycieczka = new Wycieczka(_narzedzie);
