@@ -244,6 +244,7 @@ public sealed partial class OknoAtrybutow : Avalonia.Controls.Window
             if (w != p.Oryginal) zmiany[p.Nazwa] = w;
         }
         if (_rzednaDoUsuniecia && zmiany.Count > 0) zmiany["rzedna"] = "";
+        PamiecAtrybutow.Zapamietaj(_baza, _obiekt.NazwaKlasy, zmiany);
         if (zmiany.Count > 0 || KlasouzytkiZmienione != null) ZapiszZmiany?.Invoke(_obiekt, zmiany);
         return true;
     }

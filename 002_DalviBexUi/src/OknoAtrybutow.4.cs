@@ -211,13 +211,13 @@ public sealed partial class OknoAtrybutow : Window
             return "— katalog znaków niewczytany —";
 
         var atr = o.Element.Elements().ToList();
-        var wTabeli = kat.ZnakDla(_baza, o.NazwaKlasy,
+        var wTabeli = kat.ZnakDla(o.Baza, o.NazwaKlasy,
             f => atr.FirstOrDefault(x => x.Name.LocalName == f.Atrybut)?.Value?.Trim() is { } w
                  && f.Wartosci.Contains(w));
         if (wTabeli != null) return wTabeli;
 
         var wiazania = kat.Wiazania.Where(w =>
-            w.Baza == _baza && w.Klasa == o.NazwaKlasy && w.Filtr != null).ToList();
+            w.Baza == o.Baza && w.Klasa == o.NazwaKlasy && w.Filtr != null).ToList();
         if (wiazania.Count == 0)
             return "— brak wiązania dla klasy —";
         var attr = wiazania[0].Filtr!.Atrybut;
@@ -237,7 +237,7 @@ public sealed partial class OknoAtrybutow : Window
             Foreground = NaglowekKolor, Margin = new Thickness(0, 10, 0, 3)
         });
 
-    private TextBox WierszPole(StackPanel cel, string etykieta, string wartosc, bool edytowalne)
+    private TextBox WierszPole(StackPanel cel, string etykieta, string wartosc, bool edytowalne = false)
     {
         var wiersz = new Grid { ColumnDefinitions = new ColumnDefinitions("200,*"), Margin = new Thickness(0, 2) };
         var lab = new SelectableTextBlock

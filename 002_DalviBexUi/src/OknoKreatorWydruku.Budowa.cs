@@ -33,7 +33,7 @@ public sealed partial class OknoKreatorWydruku
         Func<string, string, byte[], string> doOperatu, Func<Task<bool>> zapiszProjekt,
         Func<IReadOnlyList<string>> warstwyWycinka, Func<ElementPieczatki, IReadOnlyList<string>> pieczatka,
         Func<IReadOnlyList<string>> osoby, Func<IReadOnlyList<string>> warstwyProjektow,
-        Func<string, List<string>, DalviBex.Rdzen.WykazZmian.TabelaWykazu> tabela, Func<UkladWarstw> ukladZEkranu)
+        Func<string, List<string>, DalviBex.Rdzen.WykazZmian.TabelaWykazu> tabela, Func<Projekt.UkladWarstw> ukladZEkranu)
     {
         (_mapaDla, _opcjePol, _srodekWidoku, _skalaRedakcyjna, _zmieniono, _nazwaPracy, _doOperatu, _zapiszProjekt) =
             (mapaDla, opcjePol, srodekWidoku, skalaRedakcyjna, zmieniono, nazwaPracy, doOperatu, zapiszProjekt);
