@@ -35,7 +35,7 @@ public sealed partial class OknoKreatorWydruku : Window
     private readonly Func<IReadOnlyList<string>> _osoby;
     private readonly Func<IReadOnlyList<string>> _warstwyProjektow;
     private readonly Func<string, List<string>, DalviBex.Rdzen.WykazZmian.TabelaWykazu> _tabela;
-    private readonly Func<UkladWarstw> _ukladZEkranu;
+    private readonly Func<Projekt.UkladWarstw> _ukladZEkranu;
     private readonly ComboBox _tryb;
     private readonly ComboBox _sekcja;
     private readonly Button _wynik;
@@ -147,8 +147,8 @@ public sealed partial class OknoKreatorWydruku : Window
     private Point _startMm;
     private const double ZasiegDociaganiaPx = 8;
     private readonly List<(bool, double)> _prowadnice;
-    private (double, double, double, double) _startProst;
-    private (double, double) _startSrodek;
+    private (double x, double y, double szer, double wys) _startProst;
+    private (double srodN, double srodE) _startSrodek;
     private readonly List<(int, TextBlock)> _podpisy;
     private Control? _nakladka;
     private Image? _nakladkaObraz;
