@@ -765,23 +765,23 @@ public sealed partial class MapView : Panel
     }
 
     /// <summary>
-    /// Raster figury na nowym prostokącie wg opcji: rozpięty na pikselach obrazu w skali i rozdzielczości,
-    /// albo (bez nich) — do przeciągnięcia na mapie, na dwóch punktach albo z proporcją obrazu.
+    /// Raster figury rozpięty na obwiedni jej punktów <paramref name="punkty"/>: z zachowaniem proporcji obrazu
+    /// (od lewego górnego narożnika) albo rozciągnięty na punkty; krycie z opcji zapisane w figurze.
     /// </summary>
-    public void ZastosujRozmiarRastra(WarstwaRobocza w, WorkFeature f, List<Wspolrzedna> punkty, OpcjeRastra opis)
+    public void ZastosujRozmiarRastra(WarstwaRobocza w, WorkFeature f, List<Wspolrzedna> punkty, OpisRastra opis)
     {
-        if (f.Raster is not { Length: > 0 } plik || ObrazEkranowy(plik) is not { } obraz) return;
-        if (opis.Skala is int skala && opis.Dpi is double dpi && dpi > 0 && punkty.Count > 0)
+        if (f.Raster is not { Length: > 0 } plik || punkty.Count == 0) return;
+        double minN = punkty.Min(p => p.X), maxN = punkty.Max(p => p.X), minE = punkty.Min(p => p.Y), maxE = punkty.Max(p => p.Y);
+        double szer = maxE - minE, wys = maxN - minN;
+        if (opis.ZachowajProporcje && ObrazEkranowy(plik) is { } obraz && obraz.Size.Height > 0 && szer > 0 && wys > 0)
         {
-            double szer = obraz.PixelSize.Width / dpi * 0.0254 * skala, wys = obraz.PixelSize.Height / dpi * 0.0254 * skala;
-            double n0 = punkty.Max(p => p.X), e0 = punkty.Min(p => p.Y);
-            _obszar?.ZapamietajRobocza(false);
-            f.Punkty = [new(n0, e0), new(n0, e0 + szer), new(n0 - wys, e0 + szer), new(n0 - wys, e0)];
-            PoZmianieRysunku(string.Create(CultureInfo.InvariantCulture, $"Raster: {szer:0.00} × {wys:0.00} m."));
-            return;
+            double prop = obraz.Size.Width / obraz.Size.Height;
+            if (szer / wys > prop) szer = wys * prop; else wys = szer / prop;
         }
-        ZmienWielkoscRastraStart(w, f);
-        _rasterNaPunkty = opis.NaPunkty;
+        _obszar?.ZapamietajRobocza(false);
+        (f.Atrybuty ??= [])["krycie"] = opis.Krycie.ToString("0.##", CultureInfo.InvariantCulture);
+        f.Punkty = [Milimetr(new(maxN, minE)), Milimetr(new(maxN, minE + szer)), Milimetr(new(maxN - wys, minE + szer)), Milimetr(new(maxN - wys, minE))];
+        PoZmianieRysunku(string.Create(CultureInfo.InvariantCulture, $"Raster: {szer:0.00} × {wys:0.00} m, krycie {opis.Krycie * 100:0} %."));
     }
 
     private void ZastosujProstokatRastra(Rect r)
@@ -865,6 +865,3 @@ public sealed partial class MapView : Panel
         }
     }
 }
-
-/// <summary>Opcje rozpięcia rastra figury: na pikselach obrazu (skala i rozdzielczość) albo przeciągnięciem na mapie.</summary>
-public sealed record OpcjeRastra(bool NaPunkty, int? Skala = null, double? Dpi = null);
