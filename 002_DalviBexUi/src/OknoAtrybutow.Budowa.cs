@@ -187,6 +187,9 @@ public sealed partial class OknoAtrybutow
         Closed += NaZamkniecie;
     }
 
+    /// <summary>Zaznacza na zakładce współrzędnych wiersz punktu aktywnego na mapie (null — zdejmuje zaznaczenie).</summary>
+    public void PodswietlPunkt(Wspolrzedna? p) => OknoFigura.Zaznacz(_wspol, _wiersze, p);
+
     /// <summary>Pole wyboru „W bloku” bez wołania <see cref="PrzelaczBlok"/>.</summary>
     private void PokazStanBloku(bool wBloku)
     {

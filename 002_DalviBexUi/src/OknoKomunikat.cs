@@ -56,7 +56,7 @@ public sealed class OknoKomunikat : Window
         Content = siatka;
     }
 
-    public static void Pokaz(Window? wlasciciel, string tytul, string tresc,
+    public static OknoKomunikat Pokaz(Window? wlasciciel, string tytul, string tresc,
         IReadOnlyList<(string Napis, string Url)>? odnosniki = null)
-        { var o = new OknoKomunikat(tytul, tresc, odnosniki: odnosniki); if (wlasciciel is null) o.Show(); else o.Show(wlasciciel); }
+        { var o = new OknoKomunikat(tytul, tresc, odnosniki: odnosniki); if (wlasciciel is null) o.Show(); else o.Show(wlasciciel); return o; }
 }

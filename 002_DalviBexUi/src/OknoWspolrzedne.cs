@@ -22,7 +22,7 @@ public sealed class OknoWspolrzedne : Window
     private readonly TextBox _pole;
     private readonly bool _zH;
 
-    public OknoWspolrzedne(bool zH = false, string tytul = null, string przyciskOk = null, string podpowiedz = null)
+    public OknoWspolrzedne(bool zH = false, string? tytul = null, string? przyciskOk = null, string? podpowiedz = null)
     {
         _zH = zH;
         Title = tytul ?? (zH ? "Wprowadź współrzędne (X, Y, H)" : "Wprowadź współrzędne (X, Y)");
