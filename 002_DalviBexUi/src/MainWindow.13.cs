@@ -100,7 +100,7 @@ public partial class MainWindow : Window
             => kontekst.dfz.WykazZmianGruntowych(kontekst.w, kopiaMac);
 
         internal void WstawPolaczenieKlik(object? sender, RoutedEventArgs e)
-            => kontekst.dfz.WstawPolaczenieDoGml(kontekst.f, laczoneAkt);
+            => kontekst.dfz.WstawPolaczenieDoGml(laczoneAkt, kontekst.f);
     }
 
     private sealed class KierunekPodzialu

@@ -17,7 +17,7 @@ namespace DalviBex.Ui;
 
 public partial class MainWindow : Window
 {
-    private static readonly (string Rola, string Etykieta, bool ZWyborem)[] RodzajeMaterialow =
+    private static readonly (string Rola, string Nazwa, bool PiszSam)[] RodzajeMaterialow =
     [
         (RolaZgloszenie,     "zgłoszenie pracy geodezyjnej",    true),
         (RolaWykazMaterialow,"wykaz materiałów zasobu",         true),

@@ -22,6 +22,12 @@ public partial class MainWindow
     private const string KodGranicznika = "granicznik projektowany";
     private const string KodGranicy = "granica projektowana";
 
+    /// <summary>Menu figury: <c>dfz</c> to okno główne domknięcia (to samo co <c>glowneOkno</c>).</summary>
+    private sealed partial class kg
+    {
+        internal MainWindow dfz => glowneOkno;
+    }
+
     /// <summary>Trwający podział działki (stan pętli podziału); null — podziału nie ma.</summary>
     private PrzebiegPodzialu? _podzial;
 
@@ -42,6 +48,20 @@ public partial class MainWindow
     private static bool CzyDzialkaEwid(WorkFeature x) => x.TypPowierzchniowy
         && (x.Kod == KodDzialkiProjektowanej || x.Atrybuty?.GetValueOrDefault("klasa") == "EGB_DzialkaEwidencyjna"
             || x.Kod?.Contains("działka", StringComparison.OrdinalIgnoreCase) == true);
+
+    /// <summary>Czy figura <paramref name="x"/> leży wewnątrz działki dzielonej (wierzchołki w obrysie albo na nim).</summary>
+    private static bool CzyWnetrze(WorkFeature macierzysta, WorkFeature x)
+    {
+        if (ReferenceEquals(x, macierzysta) || ObrysDoPodzialu(macierzysta) is not { } m || ObrysDoPodzialu(x) is not { } r) return false;
+        return r.All(p => PrzyjecieDzialek.OdlegloscOdObrysu(m, p) <= PrzyjecieDzialek.Tolerancja || Wewnatrz(m, p));
+        static bool Wewnatrz(List<Wspolrzedna> o, Wspolrzedna p)
+        {
+            bool w = false;
+            for (int i = 0, j = o.Count - 1; i < o.Count; j = i++)
+                if ((o[i].Y > p.Y) != (o[j].Y > p.Y) && p.X < (o[j].X - o[i].X) * (p.Y - o[i].Y) / (o[j].Y - o[i].Y) + o[i].X) w = !w;
+            return w;
+        }
+    }
 
     /// <summary>Bieżąca działka GML, której kopią jest figura (atrybut gmlId albo gml:id figury); null — figura nie pochodzi z GML.</summary>
     private ObiektGml? MacierzystaZGml(WorkFeature f)

@@ -251,7 +251,7 @@ public static partial class RendererSvg
         double th, uint? kolor)
     {
         var pr = BudowniczyOpisow.Dopasuj(o.Katalog, ob)?.Prezentacja;
-        uint k = kolor ?? pr?.KolorArgb(Czarny) ?? Czarny;
+        uint k = kolor ?? BlokNaWydruku.KolorObiektu(ob) ?? pr?.KolorArgb(Czarny) ?? Czarny;
         double gr = pr?.GruboscMm ?? 0.18;
         switch (ParserGeometrii.Rodzaj(ob.Element))
         {
@@ -285,16 +285,17 @@ public static partial class RendererSvg
         foreach (var s in f.Skladowe ?? []) RysujFigure(el, styl, s, na);
         var czesci = f.Pierscienie.Where(r => r.Count > 0).Select(r => r.Select(na).ToList()).ToList();
         if (czesci.Count == 0) return;
+        var wymuszony = BlokNaWydruku.KolorFigury(f);
         if (f.TypPunktowy)
             foreach (var (x, y) in czesci.SelectMany(c => c))
-                el.Add(new Kolo(x, y, Math.Max(0.3, styl.Punkt.Rozmiar * 0.125), null, styl.Punkt.KolorArgb, 0.18));
+                el.Add(new Kolo(x, y, Math.Max(0.3, styl.Punkt.Rozmiar * 0.125), null, wymuszony ?? styl.Punkt.KolorArgb, 0.18));
         else if (f.TypPowierzchniowy)
         {
             var pw = styl.Powierzchnia;
             el.Add(new Sciezka(czesci, true, pw.Wypelnienie == StylWypelnienia.Brak ? null : pw.KolorWypelnienia,
-                pw.Obrys.KolorArgb, pw.Obrys.Grubosc * 0.25));
+                wymuszony ?? pw.Obrys.KolorArgb, pw.Obrys.Grubosc * 0.25));
         }
-        else el.Add(new Sciezka(czesci, false, null, styl.Linia.KolorArgb, styl.Linia.Grubosc * 0.25));
+        else el.Add(new Sciezka(czesci, false, null, wymuszony ?? styl.Linia.KolorArgb, styl.Linia.Grubosc * 0.25));
     }
 
     /// <summary>Krzyże siatki kwadratów co 10 cm kartki (co skala/10 m terenu), ramiona po 2 mm.</summary>

@@ -101,6 +101,21 @@ public class WydrukTesty
         Assert.Contains("Jan Żółtowski", t);
     }
 
+    [Fact]
+    public void BlokNaWydrukuTylkoNaCzasWydruku()
+    {
+        var obiekty = Obiekty(Gml);
+        var opcje = new RendererSvg.OpcjeWydruku { Skala = 250, Srodek = new Wspolrzedna(5600015, 7400020) };
+        string Kreska(string svg) => XDocument.Parse(svg).Descendants().First(e => e.Name.LocalName == "path" && e.Attribute("d")!.Value.StartsWith("M25 208.5")).Attribute("stroke")!.Value;
+
+        using (BlokNaWydruku.NaCzasWydruku(0xFF00C000, ["D1"], [], null, null))
+            Assert.Equal("#00c000", Kreska(RendererSvg.RenderujWydruk(obiekty, opcje)));
+        BlokNaWydruku.ResztaNaCzarno = true;
+        using (BlokNaWydruku.NaCzasWydruku(null, [], [], new Dictionary<string, uint> { ["D1"] = 0xFFD32F2F }, null)) { }
+        Assert.False(BlokNaWydruku.ResztaNaCzarno);
+        Assert.Equal("#000000", Kreska(RendererSvg.RenderujWydruk(obiekty, opcje)));
+    }
+
     /// <summary>Strony pliku PDF: rozmiar z /MediaBox, treść (rozpakowana) i napisy odczytane przez kodowanie pism pliku.</summary>
     internal sealed class Pdf
     {
