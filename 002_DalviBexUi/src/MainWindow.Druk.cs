@@ -218,6 +218,121 @@ public partial class MainWindow
         public string wskazanaDrukarka = "";
     }
 
+    // ---------- kreator wydruku ----------
+
+    /// <summary>„Kreator wydruku…”: kompozycje projektu (mapy, ramki, etykiety, pieczątki, tabelki, wykazy zmian gruntowych)
+    /// w oknie kreatora; zmiany wracają do kompozycji projektu.</summary>
+    private void OnKreatorWydruku(object? sender, RoutedEventArgs e)
+    {
+        if (_oknoKreatora is { } jest) { jest.Activate(); return; }
+        if (_obszar.LiczbaBaz == 0 && _obszar.Robocza.Puste) { _status.Text = "Kreator wydruku: nie ma danych do wydruku."; Dzwiek.Blad(); return; }
+        var lista = KompozycjeProjektu.Lista.ToList();
+        var okno = new OknoKreatorWydruku(lista, _obszar.NumerPracyLubNazwa, MapaKompozycji, OpcjeWydrukuMapy,
+            () => _mapa.WidocznyZakres() is { Pusta: false } z ? new Wspolrzedna((z.MinX + z.MaxX) / 2, (z.MinY + z.MaxY) / 2) : default,
+            () => _mapa.SkalaRedakcyjna,
+            () => { KompozycjeProjektu.Ustaw(lista); _atrybutyPracyZmienione = true; },
+            (rola, nazwa, pdf) =>
+            {
+                var sekcja = SekcjeOperatu.PoRoli(rola.Trim()) ?? SekcjeOperatu.PoRoli(SekcjeOperatu.RolaMapDoCelowPrawnych)!;
+                var plik = nazwa.Trim().Length > 0 ? nazwa.Trim() + ".pdf" : WolnaNazwaSzkicu(sekcja);
+                foreach (var c in Path.GetInvalidFileNameChars()) plik = plik.Replace(c, '_');
+                DolaczDoOperatu(sekcja.Katalog + plik, pdf, sekcja.Rola);
+                return $"Dołączono do operatu — „{sekcja.Nazwa}”: {plik}. Zapisz projekt.";
+            },
+            async () =>
+            {
+                KompozycjeProjektu.Ustaw(lista);
+                if (!_projektAktywny) return false;
+                OnZapiszProjekt(this, new RoutedEventArgs());
+                await Task.Yield();
+                return true;
+            },
+            () => _obszar.Robocza.Warstwy.Where(w => w.Featury.Any(f => f.TypPowierzchniowy)).Select(w => w.Nazwa).ToList(),
+            PieczatkaElementu,
+            () => _opcjeOperatu.Osoby.Select(o => o.ImieNazwisko.Trim()).Where(n => n.Length > 0).ToList(),
+            () => _obszar.Robocza.Warstwy.Where(w => w.Featury.Any(f => f.Kod == KodDzialkiProjektowanej)).Select(w => w.Nazwa).ToList(),
+            TabelaWykazuWarstwy,
+            () => new Projekt.UkladWarstw
+            {
+                Bazy = _obszar.WczytaneBazy.Where(_mapa.Widoczna).Select(b => b.ToString()).ToList(),
+                WarstwyRobocze = _obszar.Robocza.Warstwy.Where(w => w.Widoczna && w.Obecna).Select(w => w.Nazwa).ToList(),
+            });
+        _oknoKreatora = okno;
+        okno.Closed += (_, _) => { KompozycjeProjektu.Ustaw(lista); _oknoKreatora = null; };
+        okno.Show(this);
+    }
+
+    /// <summary>Opcje wydruku wspólne dla map kompozycji: znaki, katalog, redakcja, opisy widocznych baz, pola pracy.</summary>
+    private OpcjeWydruku OpcjeWydrukuMapy()
+    {
+        var (firma, geodeta) = Pieczatka(new Dictionary<string, string>());
+        return new OpcjeWydruku
+        {
+            Nazwa = _obszar.NazwaZestawu, NumerPracy = _obszar.NumerPracyLubNazwa, Bazy = string.Join(", ", _obszar.WczytaneBazy),
+            Uklad = OpisUkladu(), Epsg = Ustawienia.UkladEPSG, Znaki = _mapa.BibliotekaZnakow, Wiazania = _mapa.WiazaniaZnakow,
+            RozmiarZnakuMm = _mapa.RozmiarZnakuMm, Redakcja = _mapa.RedakcjaZnakow, SkalaRedakcyjna = _mapa.SkalaRedakcyjna,
+            Opisy = _mapa.OpisyWidoczne(), ParametryOpisow = _mapa.ParametryOpisow, Przewody = _mapa.Przewody,
+            Referencyjne = _mapa.ZestawyDoWydruku(), Kropkowanie = _mapa.KatalogMapy?.Kropkowanie, Katalog = _mapa.KatalogMapy,
+            PieczatkaWykonawcy = firma, PieczatkaGeodety = geodeta, PolaDodatkowe = PolaDanychPracy(),
+            Obrazy = _obszar.Robocza.Obrazy, KryciePodkladu = _mapa.KryciePodkladu,
+            DaneWlasne = _obszar.Robocza.Warstwy.Where(w => w.Widoczna && w.Obecna && !w.Uslugowa).ToList(),
+        };
+    }
+
+    /// <summary>Treść mapy kompozycji: obiekty baz z układu warstw mapy (bez układu — widoczne), jej warstwy robocze i wycinek.</summary>
+    private (IEnumerable<ObiektGml>, OpcjeWydruku) MapaKompozycji(ElementMapy m)
+    {
+        var bazy = m.Uklad is { Bazy.Count: > 0 } u
+            ? _obszar.WczytaneBazy.Where(b => u.Bazy.Contains(b.ToString())).ToList()
+            : _obszar.WczytaneBazy.Where(_mapa.Widoczna).ToList();
+        var opcje = OpcjeWydrukuMapy() with
+        {
+            Opisy = _mapa.OpisyBaz(bazy),
+            DaneWlasne = m.Uklad is { } uk
+                ? _obszar.Robocza.Warstwy.Where(w => uk.WarstwyRobocze.Contains(w.Nazwa)).ToList()
+                : _obszar.Robocza.Warstwy.Where(w => w.Widoczna && w.Obecna && !w.Uslugowa).ToList(),
+            Maska = m.Wycinek switch
+            {
+                ZrodloWycinka.MaskaWydruku => ObrysMaskiWydruku() is { Count: > 0 } mk ? mk : null,
+                ZrodloWycinka.Warstwa => _obszar.Robocza.Warstwy.FirstOrDefault(w => w.Nazwa == m.WycinekWarstwa)?.Featury
+                    .Where(f => f.TypPowierzchniowy && f.Pierscienie.Count > 0).Select(f => (IReadOnlyList<Wspolrzedna>)f.Pierscienie[0]).ToList() is { Count: > 0 } w ? w : null,
+                _ => null,
+            },
+        };
+        return (_obszar.WszystkieAktywne.Where(o => bazy.Contains(o.Baza)).ToList(), opcje);
+    }
+
+    /// <summary>Wiersze pieczątki elementu kompozycji: wykonawcy albo geodety (osoba z elementu, bez niej — kierownik prac).</summary>
+    private IReadOnlyList<string> PieczatkaElementu(ElementPieczatki p)
+    {
+        var (firma, geodeta) = Pieczatka(new Dictionary<string, string> { ["osoba"] = p.Osoba });
+        return (p.Czyja == CzyjaPieczatka.Wykonawca ? firma : geodeta) ?? [];
+    }
+
+    /// <summary>Tabela wykazu zmian gruntowych z działek projektowanych warstwy (podział albo połączenie); uwagi do <paramref name="info"/>.</summary>
+    private WykazZmian.TabelaWykazu TabelaWykazuWarstwy(string warstwa, List<string> info)
+    {
+        var w = _obszar.Robocza.Warstwy.FirstOrDefault(x => x.Nazwa == warstwa);
+        var dzialki = w?.Featury.Where(x => x.Kod == KodDzialkiProjektowanej).ToList() ?? [];
+        try
+        {
+            if (dzialki.FirstOrDefault(x => x.Atrybuty?.ContainsKey("zDzialek") == true) is { } laczna)
+            {
+                var laczone = laczna.Atrybuty!["zDzialek"].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    .Select(DzialkaGmlKopii).OfType<ObiektGml>().ToList();
+                double ha = double.TryParse(laczna.Atrybuty.GetValueOrDefault("poleEwidencyjne"), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+                return DokumentProjektuPolaczenia(laczone, laczna.TekstOpisu() ?? "", laczna.Pierscienie, ha, info).Tabela();
+            }
+            var zDzialki = dzialki.Select(x => x.Atrybuty?.GetValueOrDefault("zDzialki")).FirstOrDefault(x => x is { Length: > 0 });
+            if (zDzialki != null && DzialkaGmlKopii(zDzialki) is { } mac)
+                return DokumentProjektuPodzialu(mac, dzialki.Where(x => x.Atrybuty?.GetValueOrDefault("zDzialki") == zDzialki)
+                    .Select(x => (x.TekstOpisu() ?? "", x.Pierscienie)).ToList(), info).Tabela();
+            info.Add($"na warstwie „{warstwa}” nie ma działek projektowanych z działki z GML");
+        }
+        catch (Exception ex) { Diagnostyka.Loguj(ex, "Wykaz zmian gruntowych w kompozycji"); info.Add(ex.Message); }
+        return null!;
+    }
+
     // ---------- menu „Operat” ----------
 
     /// <summary>Menu „Operat” przy otwarciu: złożenie operatu tylko z dokumentami sekcji, podgląd tylko operatu złożonego,
