@@ -237,7 +237,7 @@ public sealed class OknoOpcje : Window
         dok.Children.Add(dol);
         dok.Children.Add(_zakladki);
         Content = dok;
-        Opened += (_, _) => _obraz.Source = ObrazProjektu?.Invoke();
+        Opened += (_, _) => { _obraz.Source = ObrazProjektu?.Invoke(); zmienObraz.IsVisible = ZmienObrazProjektu is not null; };
     }
 
     private static StackPanel Strona(params Control[] elementy)
