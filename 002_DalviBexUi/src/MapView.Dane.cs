@@ -45,6 +45,7 @@ public sealed partial class MapView : Panel
 
     private void PrzebudujObiekty(Baza? zmieniona)
     {
+        bool bylyPuste = _rysWiel.Count + _rysLin.Count + _rysPkt.Count == 0;
         var stary = new Dictionary<string, ObiektRys>(_rysCache);
         _rysCache.Clear();
         _obiekty = [];
@@ -102,7 +103,8 @@ public sealed partial class MapView : Panel
         _pokolenieOpisow++;
         if (_wybranyGmlId is not null && !_rysCache.Keys.Any(k => k.EndsWith("|" + _wybranyGmlId, StringComparison.Ordinal)))
             _wybranyGmlId = null;
-        if (_pierwszeDane && _rysWiel.Count + _rysLin.Count + _rysPkt.Count > 0 && Bounds.Width > 0)
+        // pierwsze dane na pustej mapie — cała treść w widoku
+        if ((_pierwszeDane || bylyPuste) && _rysWiel.Count + _rysLin.Count + _rysPkt.Count > 0 && Bounds.Width > 0)
         {
             _pierwszeDane = false;
             DopasujDoWidoku();
