@@ -372,6 +372,7 @@ public partial class MainWindow
         Dodaj("Mapa porównania z terenem…", MapaZeZmianamiZSekcji);
         Dodaj("Wykaz współrzędnych punktów granicznych do operatu", () => WykazPunktowGranicznychZDanych(true));
         Dodaj("Wykaz współrzędnych szczegółów do operatu", () => WykazSzczegolowZDanych(true));
+        Dodaj("Wykaz zmian danych ewidencyjnych do operatu", () => WykazZmianEwidencyjnych(true));
         Dodaj("Sprawozdanie techniczne z pliku PDF…", DodajSprawozdaniePdf);
     }
 

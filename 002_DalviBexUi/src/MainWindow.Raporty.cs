@@ -287,6 +287,77 @@ public partial class MainWindow
         return RendererPdf.ZlozPdf(strony.Select(x => x.Tresc).ToList(), tytul: tytul, logo: null);
     }
 
+    // ---------- wykaz zmian danych ewidencyjnych ----------
+
+    /// <summary>
+    /// Wykaz zmian danych ewidencyjnych: działki nowe, zmienione (z nazwami zmienionych danych) i wykreślone w tej pracy
+    /// (<see cref="WykryjZmianyDzialek"/>), do pliku PDF albo do sekcji operatu „Wykaz zmian danych ewidencyjnych”.
+    /// </summary>
+    private async Task<bool> WykazZmianEwidencyjnych(bool doOperatu)
+    {
+        const string tytul = "Wykaz zmian danych ewidencyjnych";
+        if (_obszar.Sesja(Baza.EGiB) is not { } sesja || _obszar.Wczytana(Baza.EGiB) is not { } wb)
+        { _status.Text = "Baza EGiB nie jest wczytana."; Dzwiek.Blad(); return false; }
+        if (WykryjZmianyDzialek(sesja, wb) is not { } zmiany) return false;
+        if (zmiany.Count == 0) { await PustyWykaz(tytul, "W działkach EGiB nie zaszły zmiany w tej pracy."); return false; }
+        var ic = CultureInfo.InvariantCulture;
+        var strony = new List<StronaPdf>();
+        StronaPdf s = null!;
+        double y = 0;
+        void Strona()
+        {
+            s = new StronaPdf(210, 297); strony.Add(s);
+            if (strony.Count == 1)
+            {
+                const string idP = "Identyfikator zgłoszenia pracy geodezyjnej: ";
+                var nr = _obszar.NumerPracy ?? "";
+                s.Para(idP, nr, 193 - StronaPdf.SzerokoscPary(idP, nr, 9), 14, 9);
+                s.TekstSrodek(tytul.ToUpper(CultureInfo.CurrentCulture), 17, 193, 24, 11, pogrubiony: true);
+                y = 34;
+            }
+            else y = 18;
+            s.Tekst("Lp.", 17, y, 8, true); s.Tekst("Działka", 27, y, 8, true); s.Tekst("Zmiana", 75, y, 8, true);
+            s.Tekst("Pole ewid. [ha]", 100, y, 8, true); s.Tekst("Zmienione dane", 128, y, 8, true);
+            y += 2; s.Linia(17, y, 193, y, 0.3); y += 4.5;
+        }
+        Strona();
+        int lp = 1;
+        foreach (var z in zmiany.OrderBy(z => z.Stan).ThenBy(z => z.Obiekt.Atrybut("idDzialki"), StringComparer.Ordinal))
+        {
+            var pola = WykazPunktow.Lam(string.Join(", ", z.Pola), 65, 8);
+            if (y + 4.4 * Math.Max(1, pola.Count) > 270) Strona();
+            s.Tekst(lp++ + ".", 17, y, 8.5);
+            s.Tekst(Skroc(z.Obiekt.Atrybut("idDzialki") ?? z.Obiekt.GmlId, 30), 27, y, 8.5);
+            s.Tekst(z.Stan switch { StanZmiany.Nowy => "nowa", StanZmiany.Usuniety => "wykreślona", _ => "zmieniona" }, 75, y, 8.5);
+            s.Tekst(z.Obiekt.Atrybut("poleEwidencyjne") ?? "", 100, y, 8.5);
+            foreach (var w in pola.DefaultIfEmpty("")) { s.Tekst(w, 128, y, 8); y += 4.4; }
+        }
+        if (strony.Count > 1)
+            for (int i = 0; i < strony.Count; i++) strony[i].TekstDoPrawej($"Strona {i + 1} z {strony.Count}", 193, 283, 8);
+        var bajty = RendererPdf.ZlozPdf(strony.Select(x => x.Tresc).ToList(), tytul: tytul);
+        string podsumowanie = $"nowych {zmiany.Count(z => z.Stan == StanZmiany.Nowy)}, zmienionych {zmiany.Count(z => z.Stan == StanZmiany.Zmieniony)}, " +
+                              $"wykreślonych {zmiany.Count(z => z.Stan == StanZmiany.Usuniety)}";
+        if (doOperatu)
+        {
+            DolaczWykazDoProjektu("wykaz-zmian-danych-ewidencyjnych.pdf", bajty, SekcjeOperatu.RolaWykazuZmian, tytul);
+            _status.Text = $"{tytul} dołączony do operatu — {podsumowanie}. Zapisz projekt.";
+            return true;
+        }
+        var plik = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Zapisz wykaz zmian danych ewidencyjnych", DefaultExtension = "pdf",
+            SuggestedFileName = ("wykaz-zmian-ewidencyjnych-" + _obszar.NumerPracyLubNazwa + ".pdf").Replace('/', '_'),
+            FileTypeChoices = new[] { new FilePickerFileType("Dokument PDF") { Patterns = new[] { "*.pdf" } } },
+        });
+        if (plik == null || !await ZapiszDoPliku(plik, bajty)) return false;
+        PokazWykazPoZapisie(plik);
+        _status.Text = $"{tytul} zapisany: {plik.Name} — {podsumowanie}.";
+        return true;
+    }
+
+    /// <summary>Menu „Raporty → Wykaz zmian danych ewidencyjnych…”.</summary>
+    private async void OnRaportZmianEwidencyjnych(object? sender, RoutedEventArgs e) => await WykazZmianEwidencyjnych(false);
+
     // ---------- wypis ----------
 
     /// <summary>Wypis z rejestru gruntów dla działki: jej jednostka rejestrowa z właścicielami i władającymi (PDF).</summary>

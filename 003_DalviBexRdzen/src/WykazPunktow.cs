@@ -221,7 +221,7 @@ public static class WykazPunktow
     }
 
     /// <summary>Łamanie tekstu na wiersze o szerokości <paramref name="szerMm"/> — po spacjach, kropkach i ukośnikach.</summary>
-    internal static List<string> Lam(string tekst, double szerMm, double pt)
+    public static List<string> Lam(string tekst, double szerMm, double pt)
     {
         var wynik = new List<string>();
         if (tekst.Length == 0) return wynik;
