@@ -1,4 +1,3 @@
-global using WykazZmian = DalviBex.Rdzen.WykazZmian;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

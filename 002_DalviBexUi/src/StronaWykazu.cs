@@ -1,3 +1,5 @@
+// Wykaz zmian gruntowych: przestrzeń nazw rdzenia pod krótką nazwą (WykazZmian.Dokument, WykazZmian.TabelaWykazu).
+global using WykazZmian = DalviBex.Rdzen.WykazZmian;
 using System.Collections.Generic;
 using System.IO;
 
