@@ -34,6 +34,9 @@ public sealed class WczytanaBaza
     /// <summary>Obiekty bazy i odsyłacze między nimi.</summary>
     public GrafReferencji Graf { get; }
 
+    /// <summary>Prezentacje graficzne zapisane w danych (etykiety, znaki); odczytuje je okno po wczytaniu i edycji.</summary>
+    public KartografiaBazy? Kartografia { get; set; }
+
     /// <summary>Zapisuje dokument do pliku — bez zmian dokumentu plik wychodzi taki, jak wczytany.</summary>
     public void Zapisz(string sciezka)
     {
