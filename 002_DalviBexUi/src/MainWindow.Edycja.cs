@@ -184,6 +184,7 @@ public partial class MainWindow
             UzgodnijDzialki = UzgodnijDzialkiBudynku,
             PokazWersjeZOsrodka = PokazWersjeZOsrodka,
             PrzywrocWersje = PrzywrocWersjeZOsrodka,
+            PokazWypis = PokazWypis,
         };
         OknoAtrybutow.KatalogMapyStatyczny = _katMapy;
         okno.WskazanoRelacje += gmlId =>

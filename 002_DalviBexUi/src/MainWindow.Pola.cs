@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using DalviBex.Rdzen;
+using static DalviBex.Rdzen.RendererSvg;
 
 namespace DalviBex.Ui;
 

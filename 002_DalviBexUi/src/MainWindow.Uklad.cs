@@ -88,7 +88,7 @@ public partial class MainWindow
             S(),
             Poz("_Właściwości projektu…", OnWlasciwosci, K(Key.F5, Ctrl), "MiWlasciwosci"),
             Poz("_Drukuj…", OnWydruk, K(Key.P, Ctrl), "MiWydruk"),
-            Poz("_Kreator wydruku…", nazwa: "MiKreatorWydruku"),
+            Poz("_Kreator wydruku…", OnKreatorWydruku, nazwa: "MiKreatorWydruku"),
             Poz("Pochodzenie danych…", nazwa: "MiPochodzenie"),
             S(),
             Poz("Za_kończ", (_, _) => Close()));
@@ -153,7 +153,7 @@ public partial class MainWindow
             Podmenu("Dane własne", null, Poz("Zaznacz wszystkie", nazwa: "MiZazWD"),
                 Poz("Odznacz wszystkie", nazwa: "MiOdzWD"), Poz("Odwróć zaznaczenie", nazwa: "MiOdwWD")),
             Poz("Atrybuty według…", nazwa: "MiBlokAtrWg"),
-            Poz("Połącz działki do warstwy roboczej…", nazwa: "MiBlokPolaczDzialki"));
+            Poz("Połącz działki do warstwy roboczej…", OnBlokPolaczDzialki, nazwa: "MiBlokPolaczDzialki"));
 
         var miTworz = Podmenu("_Twórz", "MiMenuTworz",
             Poz("Nowy obiekt GML…", OnNowyObiektGml, K(Key.T)),
@@ -205,7 +205,8 @@ public partial class MainWindow
             Poz("Wykaz szczegółów…", (s, e) => OnRaportSzczegoly(s!, e)),
             Poz("Wykaz właścicieli…", (s, e) => OnRaportWlasciciele(s!, e)),
             Poz("Wykaz podmiotów władających sieciami…", (s, e) => OnRaportWladajacy(s!, e)),
-            Poz("Wypis z rejestru gruntów…", nazwa: "MiWypis"));
+            Poz("Wykaz zmian danych ewidencyjnych…", OnRaportZmianEwidencyjnych),
+            Poz("Wypis z rejestru gruntów…", OnWypis, nazwa: "MiWypis"));
 
         var miKontrole = Podmenu("_Kontrole", "MiMenuKontrole",
             Poz("Kontrola EGiB", nazwa: "MiKontrolaEGiB"),
