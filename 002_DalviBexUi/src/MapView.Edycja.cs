@@ -135,6 +135,7 @@ public sealed partial class MapView : Panel
                     if (Odl(q, w) <= tol)
                     {
                         _przesuwany = r.O; _przesuwanaWsp = q; _przesuwanyStart = q;
+                        _dawnyObrys = r.Czesci;
                         return;
                     }
         }
@@ -159,6 +160,7 @@ public sealed partial class MapView : Panel
         if (_przesuwany is { } o && _przesuwanaWsp is { } stara)
         {
             _przesuwany = null; _przesuwanaWsp = null;
+            _dawnyObrys = null;
             await ZmienGeometrieGml(o, cz => cz.Select(c => c.Select(q => q.Blisko(stara, 1e-6) ? cel with { H = q.H } : q).ToList()).ToList(),
                 "Punkt przesunięty.");
         }

@@ -53,6 +53,7 @@ public sealed partial class MapView : Panel
         RysujObrysy(ctx);
         RysujSchody(ctx);
         RysujSkarpy(ctx);
+        RysujScianyOporowe(ctx);
         Faza("powierzchnie");
         RysujLinieBaz(ctx);
         RysujLiniePodwojne(ctx);
@@ -553,6 +554,30 @@ public sealed partial class MapView : Panel
         _schodyCfg = Symbolizacja.Schody;
         _schodyPen = new Pen(Brushes.Black, StandardMapy.GruboscPx(0.18, _skalaRedakcyjna), lineCap: PenLineCap.Round);
         _schodyStamp = _stylGen;
+    }
+
+    /// <summary>Znak ściany oporowej (kreski w poprzek ściany albo od strony lica) dla obiektów o kodzie OTSO.</summary>
+    private void RysujScianyOporowe(DrawingContext ctx)
+    {
+        if (_interakcja) return;
+        if (_scianaStamp != _stylGen || _scianaPen is null || _scianaCfg is null)
+        {
+            _scianaCfg = Symbolizacja.ScianaOporowa;
+            _scianaPen = new Pen(Brushes.Black, StandardMapy.GruboscPx(0.18, _skalaRedakcyjna), lineCap: PenLineCap.Round);
+            _scianaStamp = _stylGen;
+        }
+        double skala = AktualnaSkala;
+        if (_scianaCfg.WidocznyOdSkali > 0 && skala > _scianaCfg.WidocznyOdSkali) return;
+        foreach (var rys in _qWiel.Concat(_qLin))
+        {
+            if (_ukryte.Contains(rys.Baza) || ObiektUkryty(rys) || rys.Mapa(_katalogMapy)?.Kod != "OTSO") continue;
+            SymbolizatorScianyOporowej.Render? geo;
+            try { geo = SymbolizatorScianyOporowej.DlaRenderu(rys.O.Element, skala, _scianaCfg); }
+            catch { continue; }
+            if (geo is not { Widoczna: true }) continue;
+            Zlicz(rys, "ściana oporowa");
+            foreach (var (a, b) in geo.Kreski) ctx.DrawLine(_scianaPen, Ekran(a), Ekran(b));
+        }
     }
 
     // ------------------------------------------------------------------ markery figur i rastry
