@@ -1,5 +1,9 @@
 using System.Globalization;
+using Avalonia;
+using Avalonia.Media;
 
+// Przestrzeń rdzenia (MapView.4 woła DalviBex.Rdzen.WygladFigury), a plik w programie okienkowym,
+// bo pędzel systemowy jest z Avalonii.
 namespace DalviBex.Rdzen;
 
 /// <summary>
@@ -38,4 +42,9 @@ public static class WygladFigury
     public static bool Taki(StylFigury? a, StylFigury? b)
         => (a is null || !a.CosUstawione) ? b is null || !b.CosUstawione
             : b is not null && a.WysokoscOpisuMm == b.WysokoscOpisuMm && a.Ksztalt == b.Ksztalt;
+
+    /// <summary>Pędzel w systemowym kolorze tekstu bieżącego motywu (jak nalepki).</summary>
+    public static IBrush PedzelSystemowy() =>
+        Application.Current is { } app && app.TryGetResource("SystemControlForegroundBaseHighBrush", app.ActualThemeVariant, out var r) && r is IBrush b
+            ? b : Brushes.Black;
 }
