@@ -322,6 +322,8 @@ public partial class MainWindow
         catch (Exception ex) { Diagnostyka.Loguj(ex, "Warstwy"); }
         _mapa.UstawObszar(_obszar);
         _mapa.UstawKatalogGeometrii(_katGeometrii);
+        _mapa.UstawKatalogMapy(_katMapy);
+        _mapa.UstawReferencyjne(_referencyjne);
         _mapa.UstawRysujPunkty(true);
         _mapa.UstawRysujLinie(true);
         PrzeladujProfil();
