@@ -313,7 +313,6 @@ public partial class MainWindow
             FileTypeFilter = [new FilePickerFileType("GML") { Patterns = ["*.gml", "*.xml"] }],
         });
         if (pliki.Count == 0) return;
-        _mapa.UstawReferencyjne(_referencyjne);
         PostepStart();
         var bledy = new List<string>();
         int wczytane = 0;

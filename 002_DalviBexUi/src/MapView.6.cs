@@ -180,7 +180,7 @@ public sealed partial class MapView : Panel
         or Narzedzie.CentrujPunkt;
 
     private static bool TrzyPunkty(CelBazy cel) => cel is CelBazy.TyczenieZPunktu or CelBazy.TrzeciPunkt
-        or CelBazy.LukPrzezTrzyPunkty or CelBazy.LukWycinka;
+        or CelBazy.LukPrzezTrzyPunkty or CelBazy.LukWycinka or CelBazy.WciecieWstecz or CelBazy.SrodekWpisanego or CelBazy.SrodekOpisanego;
 
     public void ZacznijWskazywanieBazy(CelBazy cel)
     {
