@@ -495,19 +495,26 @@ public partial class MainWindow
         PodsumujKonstrukcje("Domiar prostokątny", k.dodane);
     }
 
-    /// <summary>Wskazana linia pomiarowa: zaznaczona figura liniowa o dwóch punktach (warstwa, figura, początek, koniec).</summary>
-    private (WarstwaRobocza warstwa, WorkFeature obiekt, Wspolrzedna p1, Wspolrzedna p2)? LiniaPomiarowa()
-    {
-        if (_mapa.WybranaFigura is not { Rodzaj: RodzajFeatury.Linia } f || _mapa.WybranaFiguraWarstwa is not { } w) return null;
-        var p = f.Punkty;
-        return p.Count == 2 && !p[0].Blisko(p[1], 0.001) ? (w, f, p[0], p[1]) : null;
-    }
+    /// <summary>Wskazana linia pomiarowa: linia bloku (Ctrl + lewy klik) o dwóch punktach — warstwa, figura, początek, koniec.</summary>
+    private (WarstwaRobocza warstwa, WorkFeature obiekt, Wspolrzedna p1, Wspolrzedna p2)? LiniaPomiarowa() =>
+        LiniaBloku(2) is ({ } w, { } f) && !f.Punkty[0].Blisko(f.Punkty[1], 0.001) ? (w, f, f.Punkty[0], f.Punkty[1]) : null;
 
-    /// <summary>Wskazana łamana pomiarowa: zaznaczona figura liniowa o więcej niż dwóch punktach.</summary>
-    private (WarstwaRobocza warstwa, WorkFeature obiekt, IReadOnlyList<Wspolrzedna> pkty)? LamanaPomiarowa()
+    /// <summary>Wskazana łamana pomiarowa: linia bloku o więcej niż dwóch punktach.</summary>
+    private (WarstwaRobocza warstwa, WorkFeature obiekt, IReadOnlyList<Wspolrzedna> pkty)? LamanaPomiarowa() =>
+        LiniaBloku(3) is ({ } w, { } f) ? (w, f, f.Punkty) : null;
+
+    /// <summary>
+    /// Linia pomiarowa z bloku o <paramref name="punktow"/> punktach (3 — co najmniej trzech): zaznaczona figura,
+    /// a bez niej linia oznaczona jako pomiarowa albo pierwsza linia bloku.
+    /// </summary>
+    private (WarstwaRobocza, WorkFeature)? LiniaBloku(int punktow)
     {
-        if (_mapa.WybranaFigura is not { Rodzaj: RodzajFeatury.Linia } f || _mapa.WybranaFiguraWarstwa is not { } w) return null;
-        return f.Punkty.Count > 2 ? (w, f, f.Punkty) : null;
+        var linie = _mapa.BlokWorkData.Where(f => f.Rodzaj == RodzajFeatury.Linia
+                                                  && (punktow >= 3 ? f.Punkty.Count >= 3 : f.Punkty.Count == punktow)).ToList();
+        var f = linie.FirstOrDefault(x => ReferenceEquals(x, _mapa.WybranaFigura)) ?? linie.FirstOrDefault(x => x.LiniaPomiarowa)
+                ?? linie.FirstOrDefault();
+        if (f is null || _obszar.Robocza.Warstwy.FirstOrDefault(w => w.Featury.Contains(f)) is not { } warstwa) return null;
+        return (warstwa, f);
     }
 
     // ------------------------------------------------------------------ konstrukcje na ostatnich odcinkach
