@@ -21,7 +21,7 @@ public partial class MainWindow
 
     // ---------- projekt i katalogi ----------
 
-    private readonly ObszarRoboczy _obszar = new();
+    private ObszarRoboczy _obszar = new();
     private ObiektGml? _aktywny;
     private bool _tylkoPodglad;
     private bool _projektAktywny;

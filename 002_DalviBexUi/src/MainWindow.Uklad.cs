@@ -56,8 +56,8 @@ public partial class MainWindow
         _status = new TextBlock { Margin = new Thickness(6, 2), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         _miDodaj = Poz("_Dodaj pliki GML do projektu…", async (_, _) => await DodajPlikiGml());
         _miZapisz = Poz("_Zapisz projekt", OnZapiszProjekt, K(Key.F2));
-        _miZapiszJako = Poz("Zapisz projekt _jako…");
-        _miExpAll = Poz("_Eksportuj wszystkie bazy do GML…");
+        _miZapiszJako = Poz("Zapisz projekt _jako…", OnZapiszProjektJako, K(Key.S, Ctrl));
+        _miExpAll = Poz("_Eksportuj wszystkie bazy do GML…", OnEksportGml);
         _miCofnij = Poz("_Cofnij", (_, _) => Cofnij(), K(Key.Z, Ctrl));
         _miPonow = Poz("_Ponów", (_, _) => Ponow(), K(Key.Y, Ctrl));
         _btnCofnij = new Button { Content = "↶" };
@@ -84,7 +84,7 @@ public partial class MainWindow
             miOstatnie,
             Poz("Podgląd dowolnego pliku _GML…", async (_, _) => await PodgladPlikuGml()),
             S(), _miDodaj, S(), _miZapisz, _miZapiszJako, _miExpAll,
-            Poz("Eksport plików GML…", nazwa: "MiEksportPlikow"),
+            Poz("Eksport plików DXF…", OnEksportDxf, nazwa: "MiEksportPlikow"), Poz("Identyfikatory zbiorów danych…", OnIdentyfikatoryZbiorow),
             S(),
             Poz("_Właściwości projektu…", OnWlasciwosci, K(Key.F5, Ctrl), "MiWlasciwosci"),
             Poz("_Drukuj…", OnWydruk, K(Key.P, Ctrl), "MiWydruk"),

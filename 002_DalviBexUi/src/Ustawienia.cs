@@ -124,6 +124,9 @@ public static class Ustawienia
     /// <summary>Ostatnio otwierane projekty, najnowszy pierwszy.</summary>
     public static IReadOnlyList<string> Recent => Daj<string?>(nameof(Recent), null) is { Length: > 0 } s
         ? s.Split('\n', StringSplitOptions.RemoveEmptyEntries) : [];
+    /// <summary>Stawia plik na czele listy ostatnich (najwyżej 12); <paramref name="usun"/> — tylko go z niej zdejmuje.</summary>
+    public static void DodajRecent(string sciezka, bool usun = false) => Ustaw((nameof(Recent), string.Join('\n',
+        (usun ? Array.Empty<string>() : new[] { sciezka }).Concat(Recent.Where(r => !string.Equals(r, sciezka, StringComparison.OrdinalIgnoreCase))).Take(12))));
     public static bool? RozliczaniePrzyGranicy => Daj<bool?>(nameof(RozliczaniePrzyGranicy), null);
     public static double SiatkaDx => Daj(nameof(SiatkaDx), 100.0);
     public static double SiatkaDy => Daj(nameof(SiatkaDy), 100.0);
@@ -210,6 +213,10 @@ public static class Ustawienia
     public static void UstawStopkeWydruku(string w) => Ustaw((nameof(StopkaWydruku), w));
     public static void UstawSzkicGranicy(bool w) => Ustaw((nameof(SzkicGranicy), w));
     public static void UstawTerytPowiatu(string w) => Ustaw((nameof(TerytPowiatu), w));
+    /// <summary>Role składników operatu ukrytych w menu „Operat” (gdy ich sekcja jest pusta).</summary>
+    public static IReadOnlyList<string> UkryteSkladnikiOperatu => Daj(nameof(UkryteSkladnikiOperatu), "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+    public static void UstawUkryteSkladnikiOperatu(IEnumerable<string> role) => Ustaw((nameof(UkryteSkladnikiOperatu), string.Join('\n', role)));
+    public static void UstawUkladEPSG(int epsg) => Ustaw((nameof(UkladEPSG), epsg));
     public static void UstawWykazDlaGranic(bool w) => Ustaw((nameof(WykazDlaGranic), w));
     public static void UstawWykazMiejscaH(int w) => Ustaw((nameof(WykazMiejscaH), w));
     public static void UstawWykazMiejscaXY(int w) => Ustaw((nameof(WykazMiejscaXY), w));
