@@ -936,7 +936,7 @@ public partial class MainWindow
                         sufiksy[b] = v.Trim();
         }
         catch (IOException ex) { Diagnostyka.Loguj(ex, "eziudp.txt"); }
-        return (new KlientEziudp(KlientEziudp.AdresDomyslny), sufiksy);
+        return (new KlientEziudp(KlientEziudp.AdresZKonfiguracji), sufiksy);
     }
 
     /// <summary>Mapa ma kadr, w którym można rysować: dane albo zakres projektu; bez nich — wskazanie zakresu.</summary>

@@ -58,6 +58,9 @@ public sealed partial class MapView : Panel
     public void UstawNarzedzie(Narzedzie n)
     {
         if (n == Narzedzie.RysujLinie) n = Narzedzie.RysujLinia;
+        bool zakres(Narzedzie x) => x is Narzedzie.ObwiedzProstakt or Narzedzie.ObwiedzOkrag or Narzedzie.ObwiedzElipsa;
+        if (zakres(_narzedzie) && n != _narzedzie && !_zakresWydany) ZakresOpracowaniaPorzucony?.Invoke();
+        if (zakres(n)) _zakresWydany = false;
         bool szkic = _tworzonyKod is not null || _rysWarstwa is not null && (NarzedzieRysujace(_narzedzie) || _rysWierz.Count > 0);
         if (NarzedzieWycieczki(n) && szkic && _wycieczka is null && !NarzedzieWycieczki(_narzedzie))
             _wycieczka = new Wycieczka(_narzedzie);
@@ -379,11 +382,19 @@ public sealed partial class MapView : Panel
         => bazy.SelectMany(OpisyBazy).Where(o => o.GmlIdObiektu is not { } id || !_ukryteEtykietyGid.Contains(id)).ToList();
 
     /// <summary>
-    /// Opisy obiektów wykreślonych (usuniętych w tej pracy) z baz <paramref name="bazy"/>, zbudowane jak opisy żywych obiektów;
-    /// warstwa <paramref name="warstwa"/> (figury wykreślonych) nie zmienia treści opisów.
+    /// Opisy obiektów wykreślonych (usuniętych w tej pracy) z baz <paramref name="bazy"/>: zbudowane jak opisy żywych obiektów,
+    /// a także opisy figur warstwy <paramref name="warstwa"/>, które przechowują gml:id wykreślonego obiektu.
     /// </summary>
-    public IEnumerable<OpisMapy> OpisyWykreslonych(Baza[] bazy, WarstwaRobocza? warstwa)
-        => BudowniczyOpisow.Zbuduj(_rysUsuniete.Where(r => bazy.Contains(r.Baza)).Select(r => r.O), _katalogMapy);
+    public IEnumerable<OpisMapy> OpisyWykreslonych(Baza[] bazy, string warstwa)
+    {
+        var wynik = BudowniczyOpisow.Zbuduj(_rysUsuniete.Where(r => bazy.Contains(r.Baza)).Select(r => r.O), _katalogMapy);
+        var p = ParametryOpisow;
+        foreach (var f in _obszar?.Robocza.Warstwy.Where(w => w.Nazwa == warstwa).SelectMany(w => w.Featury) ?? [])
+            if (f.Atrybuty?.GetValueOrDefault("gml:id") is { Length: > 0 } id && f.TekstOpisu() is { } tekst
+                && OpisFigury.PunktDomyslny(f) is { } dom)
+                wynik.Add(new OpisMapy { GmlIdObiektu = id, Tekst = tekst, Punkt = OpisFigury.PunktOpisu(f, dom), WysokoscMm = p.TekstMm });
+        return wynik;
+    }
 
     /// <summary>
     /// Rastry figur warstw roboczych (obrazy z plików) leżące w arkuszach wydruku o środkach <paramref name="srodki"/>.
