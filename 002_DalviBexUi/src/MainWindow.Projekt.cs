@@ -746,10 +746,10 @@ public partial class MainWindow
         return sb.ToString().TrimEnd();
     }
 
-    /// <summary>Układ współrzędnych (opis do wydruku i właściwości).</summary>
-    private string OpisUkladu()
+    /// <summary>Układ współrzędnych projektu (Opcje → Ogólne) — opis do wydruku i właściwości.</summary>
+    private static string OpisUkladu()
     {
-        int epsg = _obszar.UkladEPSG != 0 ? _obszar.UkladEPSG : Ustawienia.UkladEPSG;
+        int epsg = Ustawienia.UkladEPSG;
         return epsg is >= 2176 and <= 2179 ? $"PL-2000 strefa {epsg - 2171} (EPSG:{epsg})"
             : epsg == 2180 ? "PL-1992 (EPSG:2180)" : $"EPSG:{epsg}";
     }
