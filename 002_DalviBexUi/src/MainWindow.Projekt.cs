@@ -298,7 +298,12 @@ public partial class MainWindow
         }
     }
 
-    private void PilnujZmian(WczytanaBaza wb) => wb.Dokument.Changed += (_, _) => _projektZmieniony = true;
+    /// <summary>Wczytana baza w oknie: prezentacje graficzne z danych i pilnowanie zmian jej dokumentu.</summary>
+    private void PilnujZmian(WczytanaBaza wb)
+    {
+        wb.Kartografia = KatalogPrezentacji.Wczytaj(wb.Dokument, wb.Opis);
+        wb.Dokument.Changed += (_, _) => _projektZmieniony = true;
+    }
 
     /// <summary>Po otwarciu/założeniu projektu: menu, tytuł, kafelki, zegar kopii.</summary>
     private void PoZmianieProjektu()

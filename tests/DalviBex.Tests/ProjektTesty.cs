@@ -110,3 +110,34 @@ public class ProjektTesty : IDisposable
         Assert.True(File.Exists(ZnacznikOtwarcia.Sciezka(sciezka)));
     }
 }
+
+/// <summary>Paczka ZIP z ośrodka: profil z dostarczonego profiles.json rozpoznaje paczkę i nadaje role dokumentom.</summary>
+public class ProfilePaczekTesty
+{
+    [Fact]
+    public void Dostarczony_profil_rozpoznaje_paczke_i_nadaje_role()
+    {
+        ProfilePaczek.Wczytaj(Path.Combine(AppContext.BaseDirectory, "Konfiguracja", "profiles.json"));
+        var profil = ProfilePaczek.Rozpoznaj(["P.1465.2024.12/egib.gml", "P.1465.2024.12/Materiały/Zgłoszenie pracy.pdf"]);
+        Assert.NotNull(profil);
+        Assert.Equal("zgloszenie-pracy", profil.Rola("P.1465.2024.12/Materiały/Zgłoszenie pracy.pdf"));
+        Assert.Equal("wykaz-materialow", profil.Rola("Materialy/Wykaz materiałów.pdf"));
+        Assert.Equal("material-zasobu", profil.Rola("Materialy/szkic 12.tif"));
+        Assert.Null(profil.Rola("Materialy/dane.gml"));
+        Assert.Null(ProfilePaczek.Rozpoznaj(["egib.gml", "gesut.gml"]));
+    }
+}
+
+/// <summary>Zakres projektu względem granicy powiatu: przyjęty, gdy choć część leży w powiecie.</summary>
+public class ZakresWPowiecieTesty
+{
+    private static readonly IReadOnlyList<Wspolrzedna>[] Powiat = [[new(0, 0), new(100, 0), new(100, 100), new(0, 100)]];
+
+    [Theory]
+    [InlineData(10, 20, 10, 20, true)]      // w środku
+    [InlineData(-50, 150, 40, 60, true)]    // przecina granicę, żaden róg w powiecie
+    [InlineData(-50, 150, -50, 150, true)]  // obejmuje cały powiat
+    [InlineData(200, 300, 200, 300, false)] // poza
+    public void Zakres_przyjety_gdy_ma_czesc_wspolna_z_powiatem(double x0, double x1, double y0, double y1, bool wolno) =>
+        Assert.Equal(wolno, ZakresWPowiecie.WolnoPrzyjac(Powiat, x0, x1, y0, y1, 1e-6));
+}
