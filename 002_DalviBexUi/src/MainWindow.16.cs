@@ -60,7 +60,8 @@ public partial class MainWindow : Window
         if (!await okno.Pokaz(this) || okno.Wynik is not { } p) return;
         if (RysujeFigure())
         {
-            var w = p with { H = okno.WynikH };
+            var w = p;
+            w.H = okno.WynikH;
             _mapa.DodajWierzcholekRys(w);
             _status.Text = okno.WynikH is double h
                 ? $"Dodano wierzchołek X={p.X:0.##} Y={p.Y:0.##} H={h:0.##}."

@@ -292,7 +292,7 @@ public partial class MainWindow : Window
                         }
                     }
                 },
-                HorizontalContentAlignment = HorizontalAlignment.Stretch
+                HorizontalAlignment = HorizontalAlignment.Stretch
             });
         }
         dkm("Wszystkie obiekty", MapView.FiltrTresci.Wszystko, KeyModifiers.None);

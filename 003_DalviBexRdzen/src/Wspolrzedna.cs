@@ -4,7 +4,7 @@ namespace DalviBex.Rdzen;
 /// Współrzędna płaska w układzie geodezyjnym: X to północna (northing), Y to wschodnia (easting),
 /// H to opcjonalna rzędna.
 /// </summary>
-public readonly record struct Wspolrzedna(double X, double Y, double? H = null)
+public record struct Wspolrzedna(double X, double Y, double? H = null)
 {
     /// <summary>Czy punkt leży nie dalej niż <paramref name="tol"/> od innego (odległość w płaszczyźnie).</summary>
     public bool Blisko(Wspolrzedna inna, double tol)

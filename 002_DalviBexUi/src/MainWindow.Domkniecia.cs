@@ -1,0 +1,28 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using DalviBex.Rdzen;
+
+namespace DalviBex.Ui;
+
+/// <summary>Stany lokalne przekazywane przez <c>ref</c> do metod pomocniczych okna (MainWindow.8.cs).</summary>
+public partial class MainWindow : Window
+{
+    /// <summary>Punkty zebrane z figury i jej fragmentów (<see cref="azr"/>): etykieta, punkt, miejsca wysokości, rzędna dna.</summary>
+    private struct mc
+    {
+        public List<(string etykieta, Wspolrzedna punkt, int? miejscaWysokosci, double? rzednaDna)> punkty;
+    }
+
+    /// <summary>Kultura liczb w wierszach odczytanych z JSON (<see cref="baq"/>).</summary>
+    private struct of
+    {
+        public CultureInfo pl;
+    }
+
+    /// <summary>Wiersz JSON, z którego <see cref="baq"/> czyta liczby.</summary>
+    private struct og
+    {
+        public JsonObject p;
+    }
+}
