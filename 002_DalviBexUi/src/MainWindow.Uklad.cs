@@ -368,6 +368,9 @@ public partial class MainWindow
         _mapa.WybranoFigure += OnFeaturaZaznaczona;
         _mapa.ZadanoMenu += PokazMenu;
         _mapa.ZadanoMenuFigura += PokazMenuFigura;
+        _mapa.ZadanoMenuMapy += PokazMenuMapy;
+        _mapa.DomiarGotowy += OnDomiarGotowy;
+        _mapa.ProstokatBlokuGotowy += (_, _, _, _) => AktualizujMenu();
         _mapa.OdcinekDoPodzialu += PodzielOdcinek;
         _mapa.PunktyBazyWskazane += WyznaczZWskazanejBazy;
         _mapa.MiejsceNaKafelkiZmienione += PlanujKafelki;
