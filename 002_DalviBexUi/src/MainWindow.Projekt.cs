@@ -136,6 +136,7 @@ public partial class MainWindow
             }
             var sciezkaStara = _sciezkaProjektu;
             ZamknijProjekt();
+            ZnacznikOtwarcia.Zaloz(sciezkaSgp);             // gdy otwierany był już otwarty, zamknięcie zdjęło znacznik
             var zapis = Projekt.Zastosuj(opis, obszar, sciezkaSgp);
             UstawObszar(obszar);
             _sciezkaProjektu = sciezkaSgp;
@@ -263,7 +264,6 @@ public partial class MainWindow
     private void ZamknijProjekt()
     {
         if (_sciezkaProjektu is { } stara) ZnacznikOtwarcia.Zdejmij(stara);
-        UsunKopieOdzyskiwania();
         _sciezkaProjektu = null;
         _aktywny = null;
         _przejeteZalaczniki.Clear();
@@ -326,7 +326,7 @@ public partial class MainWindow
         return wybor switch
         {
             0 => await ZapiszProjekt(false),
-            1 => true,
+            1 => UsunKopieOdzyskiwania(),
             _ => false,
         };
     }
@@ -654,7 +654,8 @@ public partial class MainWindow
         { Diagnostyka.Loguj(ex, "Kopia odzyskiwania"); }
     }
 
-    private static void UsunKopieOdzyskiwania()
+    /// <summary>Usuwa kopię odzyskiwania (po zapisie albo porzuceniu zmian); zawsze true.</summary>
+    private static bool UsunKopieOdzyskiwania()
     {
         try
         {
@@ -663,6 +664,7 @@ public partial class MainWindow
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { Diagnostyka.Loguj(ex, "Kopia odzyskiwania — usunięcie"); }
+        return true;
     }
 
     /// <summary>Przy starcie: kopia odzyskiwania po przerwanej pracy — propozycja przywrócenia.</summary>
