@@ -76,3 +76,13 @@ public class NowyObiektTesty
         Assert.Equal(("101.25", new Wspolrzedna(10, 50), 0.5), (e.Tekst, e.Punkt, e.KatRad));
     }
 }
+
+public class ZakresPracyTesty
+{
+    [Theory]
+    [InlineData("P.1465.2024.123_EGiB", "P.1465.2024.123")]
+    [InlineData("zestaw P.1465.2024.7.2", "P.1465.2024.7.2")]
+    [InlineData("GP.1465.2024.123", "")]
+    [InlineData("projekt 2024", "")]
+    public void Numer_pracy_z_nazwy_pliku(string nazwa, string id) => Assert.Equal(id, ZakresPracy.IdZNazwy(nazwa));
+}
