@@ -358,8 +358,10 @@ public partial class MainWindow
         foreach (var s in menu.Items.OfType<Separator>().Where(x => x.Tag as string == "dodaj").ToList()) menu.Items.Remove(s);
         if (!_projektAktywny || _tylkoPodglad) return;
         menu.Items.Add(new Separator { Tag = "dodaj" });
-        void Dodaj(string naglowek, Func<Task<bool>> akcja)
+        var ukryte = Ustawienia.UkryteSkladnikiOperatu;   // ukryta jest tylko sekcja pusta
+        void Dodaj(string naglowek, Func<Task<bool>> akcja, string? rola = null)
         {
+            if (rola != null && ukryte.Contains(rola) && !sekcje.Any(d => d.Rola == rola)) return;
             var mi = new MenuItem { Header = naglowek, Tag = "dodaj", IsEnabled = _obszar.LiczbaBaz > 0 || naglowek.StartsWith("Sprawozdanie", StringComparison.Ordinal) };
             mi.Click += async (_, _) =>
             {
@@ -368,12 +370,12 @@ public partial class MainWindow
             menu.Items.Add(mi);
         }
         foreach (var s in SekcjeOperatu.Wszystkie.Where(s => s.Rola == SekcjeOperatu.RolaSzkicu || SekcjeOperatu.SzkicEwidencyjny(s.Rola)))
-            Dodaj($"{s.NazwaDokumentu} — wydruk do sekcji {s.Nr}…", () => SzkicZSekcji(s));
-        Dodaj("Mapa porównania z terenem…", MapaZeZmianamiZSekcji);
-        Dodaj("Wykaz współrzędnych punktów granicznych do operatu", () => WykazPunktowGranicznychZDanych(true));
-        Dodaj("Wykaz współrzędnych szczegółów do operatu", () => WykazSzczegolowZDanych(true));
-        Dodaj("Wykaz zmian danych ewidencyjnych do operatu", () => WykazZmianEwidencyjnych(true));
-        Dodaj("Sprawozdanie techniczne z pliku PDF…", DodajSprawozdaniePdf);
+            Dodaj($"{s.NazwaDokumentu} — wydruk do sekcji {s.Nr}…", () => SzkicZSekcji(s), s.Rola);
+        Dodaj("Mapa porównania z terenem…", MapaZeZmianamiZSekcji, SekcjeOperatu.RolaMapyPorownania);
+        Dodaj("Wykaz współrzędnych punktów granicznych do operatu", () => WykazPunktowGranicznychZDanych(true), SekcjeOperatu.RolaWykazuGranicznych);
+        Dodaj("Wykaz współrzędnych szczegółów do operatu", () => WykazSzczegolowZDanych(true), SekcjeOperatu.RolaWykazuWspolrzednych);
+        Dodaj("Wykaz zmian danych ewidencyjnych do operatu", () => WykazZmianEwidencyjnych(true), SekcjeOperatu.RolaWykazuZmian);
+        Dodaj("Sprawozdanie techniczne z pliku PDF…", DodajSprawozdaniePdf, SekcjeOperatu.RolaSprawozdania);
     }
 
     /// <summary>„Złóż operat…”: dokumenty sekcji operatu w kolejności sekcji w jednym PDF, dołączonym do projektu.</summary>
@@ -397,7 +399,10 @@ public partial class MainWindow
     private async void OnOperatPodglad(object? sender, RoutedEventArgs e)
     {
         if (DokumentyORolach(r => r == RolaOperatuGotowego).FirstOrDefault() is not { Bajty: { } bajty }) return;
-        await new OknoPodgladWydruku(bajty, "Operat techniczny — " + _obszar.NumerPracyLubNazwa).Pokaz(this);
+        if (!await new OknoPodgladWydruku(bajty, "Operat techniczny — " + _obszar.NumerPracyLubNazwa).Pokaz(this)) return;
+        var drukarka = Drukarki.Lista().FirstOrDefault();   // „Drukuj”: pierwsza drukarka systemu, arkusz A4
+        var wynik = drukarka is null ? new Drukarki.Wynik(false, "w systemie nie ma drukarki.") : Drukarki.Drukuj(drukarka, bajty, 1, 210, 297);
+        _status.Text = wynik.Ok ? $"Operat wysłany na drukarkę {drukarka}." : "Operat nie został wydrukowany: " + wynik.Powod;
     }
 
     // ---------- pomoc ----------
