@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static DalviBex.Ui.TekstPdfium;
 using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -17,27 +18,6 @@ public static class CzytnikGeoPdf
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
     private static extern void FPDF_InitLibrary();
-
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern nint FPDF_LoadMemDocument(nint dane, int rozmiar, string? haslo);
-
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDF_CloseDocument(nint dokument);
-
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int FPDF_GetPageCount(nint dokument);
-
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern nint FPDF_LoadPage(nint dokument, int indeks);
-
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDF_ClosePage(nint strona);
-
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern float FPDF_GetPageWidthF(nint strona);
-
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern float FPDF_GetPageHeightF(nint strona);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
     private static extern nint FPDFBitmap_Create(int szer, int wys, int alfa);

@@ -16,40 +16,40 @@ public static class TekstPdfium
     private const int ObiektSciezka = 2; // FPDF_PAGEOBJ_PATH
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern nint FPDF_LoadMemDocument(nint dane, int rozmiar, string? haslo);
+    internal static extern nint FPDF_LoadMemDocument(nint dane, int rozmiar, string? haslo);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDF_CloseDocument(nint dokument);
+    internal static extern void FPDF_CloseDocument(nint dokument);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int FPDF_GetPageCount(nint dokument);
+    internal static extern int FPDF_GetPageCount(nint dokument);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern nint FPDF_LoadPage(nint dokument, int indeks);
+    internal static extern nint FPDF_LoadPage(nint dokument, int indeks);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDF_ClosePage(nint strona);
+    internal static extern void FPDF_ClosePage(nint strona);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern float FPDF_GetPageWidthF(nint strona);
+    internal static extern float FPDF_GetPageWidthF(nint strona);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern float FPDF_GetPageHeightF(nint strona);
+    internal static extern float FPDF_GetPageHeightF(nint strona);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern nint FPDFText_LoadPage(nint strona);
+    internal static extern nint FPDFText_LoadPage(nint strona);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDFText_ClosePage(nint tekst);
+    internal static extern void FPDFText_ClosePage(nint tekst);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int FPDFText_CountChars(nint tekst);
+    internal static extern int FPDFText_CountChars(nint tekst);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern uint FPDFText_GetUnicode(nint tekst, int indeks);
+    internal static extern uint FPDFText_GetUnicode(nint tekst, int indeks);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern double FPDFText_GetFontSize(nint tekst, int indeks);
+    internal static extern double FPDFText_GetFontSize(nint tekst, int indeks);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
     private static extern int FPDFText_GetCharBox(nint tekst, int indeks,

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using static DalviBex.Ui.TekstPdfium;
 using System.Text.RegularExpressions;
 using DalviBex.Rdzen;
 
@@ -22,21 +23,9 @@ public static class WzorzecWydruku
     public sealed record Opis(List<Klamra> Klamry);
 
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern nint FPDF_LoadMemDocument(nint dane, int rozmiar, string? haslo);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
     private static extern nint FPDF_CreateNewDocument();
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDF_CloseDocument(nint dokument);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int FPDF_GetPageCount(nint dokument);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
     private static extern int FPDF_ImportPages(nint cel, nint zrodlo, string? strony, int indeks);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern nint FPDF_LoadPage(nint dokument, int indeks);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDF_ClosePage(nint strona);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern float FPDF_GetPageHeightF(nint strona);
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
     private static extern nint FPDF_NewXObjectFromPage(nint cel, nint zrodlo, int stronaZrodla);
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
@@ -49,16 +38,6 @@ public static class WzorzecWydruku
     private static extern void FPDFPage_InsertObject(nint strona, nint obiekt);
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
     private static extern int FPDFPage_GenerateContent(nint strona);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern nint FPDFText_LoadPage(nint strona);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDFText_ClosePage(nint tekst);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int FPDFText_CountChars(nint tekst);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern uint FPDFText_GetUnicode(nint tekst, int indeks);
-    [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
-    private static extern double FPDFText_GetFontSize(nint tekst, int indeks);
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
     private static extern int FPDFText_GetCharOrigin(nint tekst, int indeks, out double x, out double y);
     [DllImport(Biblioteka, CallingConvention = CallingConvention.Cdecl)]
