@@ -111,8 +111,8 @@ public class StartIPomocTesty
         okno.Klik("OnPomoc");
         var adres = okno.Stan()["Pomoc: ".Length..];   // przeglądarki tu nie ma — adres zostaje na pasku stanu
         Assert.StartsWith("http://127.0.0.1:", adres);
-        using var http = new HttpClient();
-        Assert.Contains("DalviBex — pomoc", await http.GetStringAsync(adres));
+        Assert.EndsWith("/index.html", adres);   // serwer pomocy jeden na proces — treść podawania sprawdza SerwerPomocyTesty
+        Assert.Contains("DalviBex — pomoc", await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Pomoc", "index.html")));
     }
 
     [AvaloniaFact]
