@@ -208,7 +208,7 @@ public sealed partial class MapView : Panel
     private static bool NarzedzieWycieczki(Narzedzie n) =>
         NarzedzieWidoku(n) || n is Narzedzie.PomiarWsp or Narzedzie.PomiarOdl
             or Narzedzie.PomiarPrzyrosty or Narzedzie.PomiarKat or Narzedzie.PomiarBiegunowy
-            or Narzedzie.Domiary or Narzedzie.KierunekPodzialu or Narzedzie.PodzialOdcinka;
+            or Narzedzie.Domiary or Narzedzie.KierunekPodzialu or Narzedzie.PodzialOdcinka or Narzedzie.BazaDomiaru;
 
     private static bool NarzedzieRysujace(Narzedzie n)
         => n is Narzedzie.RysujTzwPunkt or Narzedzie.RysujLinia or Narzedzie.RysujPoligon
