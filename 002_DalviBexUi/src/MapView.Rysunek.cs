@@ -223,7 +223,7 @@ public sealed partial class MapView : Panel
         return (true, string.Create(CultureInfo.InvariantCulture, $"Ostatni odcinek ma teraz {l + dlugosc:0.000} m."));
     }
 
-    /// <summary>Przesuwa ostatni odcinek szkicu równolegle o <paramref name="odsuniecie"/> (dodatnie — w prawo).</summary>
+    /// <summary>Przesuwa ostatni odcinek szkicu równolegle o <paramref name="odsuniecie"/> (dodatnie — w prawo); jego końce łączą się z nowym przebiegiem prostopadłymi wstawkami.</summary>
     public (bool ok, string msg) PrzesunOstatniOdcinek(double odsuniecie)
     {
         if (_rysWierz.Count < 2) return (false, "Przesunięcie potrzebuje ostatniego odcinka — postaw co najmniej dwa punkty.");
@@ -231,8 +231,8 @@ public sealed partial class MapView : Panel
         double l = Odl(a, b);
         if (l < 0.001) return (false, "Ostatni odcinek ma zerową długość.");
         double ox = -(b.Y - a.Y) / l * odsuniecie, oy = (b.X - a.X) / l * odsuniecie;
-        _rysWierz[^2] = Gotowy(new Wspolrzedna(a.X + ox, a.Y + oy, a.H));
-        _rysWierz[^1] = Gotowy(new Wspolrzedna(b.X + ox, b.Y + oy, b.H));
+        _rysWierz.Insert(_rysWierz.Count - 1, Gotowy(new Wspolrzedna(a.X + ox, a.Y + oy, a.H)));
+        _rysWierz.Insert(_rysWierz.Count - 1, Gotowy(new Wspolrzedna(b.X + ox, b.Y + oy, b.H)));
         PelnyOdrys();
         return (true, string.Create(CultureInfo.InvariantCulture, $"Ostatni odcinek przesunięty o {odsuniecie:0.000} m."));
     }

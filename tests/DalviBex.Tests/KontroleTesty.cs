@@ -172,6 +172,7 @@ public class KontroleTesty
         {
             var (lat, lon) = TransformacjaPL.DoWgs84Epsg(new(X0, Y0), 2180);
             var (kx, ky) = TerenNmt.KafelXY(lat, lon, TerenNmt.ZoomMax);
+            Directory.CreateDirectory(TerenNmt.KatalogPamieci);
             File.Delete(Path.Combine(TerenNmt.KatalogPamieci, $"{TerenNmt.ZoomMax}_{(int)kx}_{(int)ky}.png"));   // kafel ma przyjść z usługi
             Assert.Equal(DalviBex.Zaslepki.Nmt.Wysokosc(lon, lat), (await UslugaNmt.Wysokosc(new(X0, Y0), 2180))!.Value, 0.2);
             Assert.Null(await UslugaNmt.Wysokosc(new(100000, 300000), 2180));   // poza Polską — kafel bez danych
