@@ -217,6 +217,7 @@ public partial class MainWindow : Window
         if (e.Key == Key.P) { _mapa.OdwrocKolejnoscPunktow(); e.Handled = true; return; }
         if (e.Key == Key.G && _mapa.AktywnaJestSkarpa) { if (_aktywny is { } ska) { _mapa.UstawPunktGorySkarpy("poczatekGorySkarpy", _katGeometrii.Klasa(ska.Baza.ToString(), ska.NazwaKlasy)?.Kolejnosc); e.Handled = true; return; } }
         if (e.Key == Key.G && _aktywny is not null) { ObiektPrzesunietyZAktywnego(); e.Handled = true; return; }
+        if (e.Key == Key.H && e.KeyModifiers == KeyModifiers.None) { EdytujWysokoscPunktu(); e.Handled = true; return; }   // H = wysokość aktywnego punktu
         if (e.Key == Key.L && _mapa.AktywneSaSchody && _aktywny is { } schody)
         {
             _mapa.RozpocznijPolinilieKierunkowa(_katGeometrii.Klasa(schody.Baza.ToString(), schody.NazwaKlasy)?.Kolejnosc);

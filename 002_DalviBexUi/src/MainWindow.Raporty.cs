@@ -429,6 +429,8 @@ public partial class MainWindow
             usterki.Any(u => u.DoUzupelnienia) ? () =>
             {
                 var m = _obszar.ZacznijFragmenty(baza, false);
+                foreach (var u in usterki.Where(u => u.DoUzupelnienia))
+                    if (wb.Graf.Znajdz(u.GmlId) is { } d) m?.ZapamietajIstniejacy(d.Element);
                 int n;
                 try { n = KontrolaKompleksowa.Uzupelnij(wb); }
                 finally { _obszar.ZakonczFragmenty(m); }
@@ -442,5 +444,35 @@ public partial class MainWindow
             EdytujAtrybuty = () => { if (_aktywny != null) EdytujAtrybutyObiektu(_aktywny); },
         };
         okno.Show(this);
+    }
+
+    /// <summary>Opcje ostatniej kontroli rzędnych względem NMT (okno opcji podaje je przy następnej).</summary>
+    private OpcjeKontroliWysokosci _opcjeWysokosci = new();
+
+    /// <summary>
+    /// Kontrola rzędnych bazy względem NMT (<see cref="KontrolaWysokosci"/>): GESUT — okno opcji z progami głębokości,
+    /// BDOT500 — rzędne terenowe z tolerancją w centymetrach; uwagi w oknie usterek z wskazywaniem obiektów.
+    /// </summary>
+    private async Task KontrolaRzednych(Baza baza)
+    {
+        if (_obszar.Wczytana(baza) is not { } wb) { _status.Text = $"Baza {baza} nie jest wczytana."; Dzwiek.Blad(); return; }
+        var opcje = baza == Baza.BDOT
+            ? await new OknoRzedneTerenowe(_opcjeWysokosci.TolerancjaTerenu * 100).Pokaz(this) is { } cm ? _opcjeWysokosci with { TolerancjaTerenu = cm / 100, TylkoRzedneTerenowe = true } : null
+            : await new OknoOpcjeWysokosci(_opcjeWysokosci, baza.ToString()).Pokaz(this);
+        if (opcje is null) return;
+        _opcjeWysokosci = opcje with { TylkoRzedneTerenowe = false };
+        string tytul = (baza == Baza.BDOT ? "Kontrola rzędnych terenowych — " : "Kontrola rzędnych względem NMT — ") + baza;
+        _status.Text = tytul + ": pobieranie kafli NMT…";
+        WynikKontroliWysokosci wynik;
+        try { wynik = await KontrolaWysokosci.SprawdzAsync(wb, Ustawienia.UkladEPSG, opcje); }
+        catch (Exception ex) { Diagnostyka.Loguj(ex, tytul); _status.Text = $"{tytul}: {ex.Message}"; Dzwiek.Blad(); return; }
+        string podsumowanie = wynik.Podsumowanie() + (wynik.UwagiTerenu.Count > 0 ? "\n" + string.Join("\n", wynik.UwagiTerenu) : "");
+        _status.Text = wynik.Podsumowanie();
+        if (wynik.Usterki.Count == 0) { OknoKomunikat.Pokaz(this, tytul, podsumowanie); return; }
+        new OknoKontroli(wynik.Usterki, podsumowanie, tytul,
+            u => { if (u.GmlId.Length > 0 && wb.Graf.Znajdz(u.GmlId) is { } o && o.Aktywny) ZaznaczIAktywnyTenObiekt(o); else _status.Text = u.Komunikat; })
+        {
+            EdytujAtrybuty = () => { if (_aktywny != null) EdytujAtrybutyObiektu(_aktywny); },
+        }.Show(this);
     }
 }

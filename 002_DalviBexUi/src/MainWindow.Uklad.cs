@@ -209,9 +209,9 @@ public partial class MainWindow
             Poz("Wypis z rejestru gruntów…", OnWypis, nazwa: "MiWypis"));
 
         var miKontrole = Podmenu("_Kontrole", "MiMenuKontrole",
-            Poz("Kontrola EGiB", nazwa: "MiKontrolaEGiB"),
-            Poz("Kontrola GESUT", nazwa: "MiKontrolaGESUT"),
-            Poz("Kontrola BDOT500", nazwa: "MiKontrolaBDOT"),
+            Poz("Kontrola EGiB", (_, _) => PelnaKontrola(Baza.EGiB, false), nazwa: "MiKontrolaEGiB"),
+            Poz("Kontrola GESUT", async (_, _) => await KontrolaRzednych(Baza.GESUT), nazwa: "MiKontrolaGESUT"),
+            Poz("Kontrola BDOT500", async (_, _) => await KontrolaRzednych(Baza.BDOT), nazwa: "MiKontrolaBDOT"),
             S(),
             Podmenu("Kompleksowe sprawdzenie plików", null,
                 Poz("EGiB", (_, _) => PelnaKontrola(Baza.EGiB, true), nazwa: "MiPelnaEGiB"),
