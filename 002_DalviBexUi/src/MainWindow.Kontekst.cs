@@ -564,7 +564,7 @@ public partial class MainWindow
     /// <summary>Przycisk WMS na belce: okno usług sieciowych WMS; wybrane usługi stają się podkładem mapy.</summary>
     private async void OnWms(object? sender, RoutedEventArgs e)
     {
-        try { _katalogWms ??= WmsKatalog.WczytajKatalog(); }
+        try { _katalogWms ??= WmsKatalog.WczytajBiezacy(); }
         catch (Exception ex)
         {
             Diagnostyka.Loguj(ex, "Katalog WMS");
@@ -582,6 +582,7 @@ public partial class MainWindow
                 AktualizujMenu();
                 _status.Text = uslugi.Count > 0 ? "Podkład WMS: " + string.Join(", ", uslugi.Select(u => u.Nazwa)) + "." : "Podkład WMS wyłączony.";
             },
+            Odswiez = () => Task.FromResult(_katalogWms = WmsKatalog.WczytajBiezacy()),
             PrzywrocDostarczona = () => _katalogWms = WmsKatalog.WczytajKatalog(),
         };
         await okno.ShowDialog(this);
