@@ -118,6 +118,7 @@ public partial class MainWindow
             S(),
             Poz("Pokaż wszystkie warstwy", (_, _) => PokazWszystkieWarstwy(), K(Key.W, Ctrl)),
             Poz("Przerysuj", (_, _) => _mapa.Przerysuj(), K(Key.F6)),
+            Poz("Widok 3D…", (_, _) => PokazWidok3D()),
             Podmenu("Serwisy internetowe", null,
                 Poz("Mój Geoportal", bal), Poz("e-mapa", bam), Poz("Geoportal", ban),
                 S(), Poz("Pokaż w Geoportalu", bao)),

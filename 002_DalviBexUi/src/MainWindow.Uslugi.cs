@@ -252,6 +252,19 @@ public partial class MainWindow
             wiersze.Count == 0 ? "Serwis nie podał stanu usługi tego powiatu." : string.Join("\n", wiersze) + $"\n\nŹródło: {url}");
     }
 
+    /// <summary>Okno widoku 3D wczytanych baz (bryły budynków, warstwy płaskie, teren NMT) w zakresie widoku mapy.</summary>
+    private OknoWidok3D? PokazWidok3D()
+    {
+        var grafy = _obszar.WczytaneBazy.Select(b => _obszar.Wczytana(b)!.Graf).ToList();
+        if (grafy.Count == 0) { _status.Text = "Widok 3D — najpierw wczytaj bazę GML."; return null; }
+        var okno = new OknoWidok3D(grafy, new UstawieniaBryl
+        {
+            Zakres = _mapa.WidocznyZakres(), Katalog = _katWarstw, UkladEPSG = Ustawienia.UkladEPSG,
+        });
+        okno.Show(this);
+        return okno;
+    }
+
     // ------------------------------------------------------------------ dane referencyjne
 
     /// <summary>
@@ -285,7 +298,7 @@ public partial class MainWindow
     {
         var kontekst = new MenuReferencyjne { okno = this, zestaw = zestaw, obiekt = obiekt };
         var menu = new MenuFlyout();
-        menu.Items.Add(new MenuItem { Header = $"{obiekt.NazwaKlasy} — zestaw „{zestaw.Alias}”", IsEnabled = false });
+        menu.Items.Add(new MenuItem { Header = $"{obiekt.NazwaKlasy.Replace("_", "__")} — zestaw „{zestaw.Alias}”", IsEnabled = false });
         menu.Items.Add(new Separator());
         void Poz(string naglowek, EventHandler<RoutedEventArgs> klik, bool wolno = true)
         {
