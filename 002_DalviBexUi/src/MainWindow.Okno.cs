@@ -81,13 +81,26 @@ public partial class MainWindow
     /// <summary>Skala widoku na pasku stanu.</summary>
     private void OdswiezSkale()
     {
-        var l = EtykietaStanu(ref _lblSkala, "skala widoku — zmienia ją kółko myszy, +/−, F5");
+        var l = EtykietaStanu(ref _lblSkala, "skala widoku — zmienia ją kółko myszy, +/−, F5; klik — skala 1:N");
         if (l is null) return;
+        if (l.Tag is null)
+        {
+            l.Tag = "skala";
+            l.PointerPressed += async (_, _) => await UstawSkale(new OknoSkala(_mapa.AktualnaSkala));
+        }
         // mianownik skali z szerokości widoku w terenie i na ekranie
         var zakres = _mapa.WidocznyZakres();
         double skala = zakres.Pusta || _mapa.Bounds.Width < 1 ? 0
             : (zakres.MaxY - zakres.MinY) * 1000 * StandardMapy.PikseleNaMm / _mapa.Bounds.Width;
         l.Text = skala > 0 && double.IsFinite(skala) ? "1:" + Math.Round(skala).ToString("N0", TextUtil.PL) : "";
+    }
+
+    /// <summary>Okno skali z paska stanu: widok przybliżony wokół środka do skali 1:N.</summary>
+    private async Task UstawSkale(OknoSkala okno)
+    {
+        if (!await okno.Pokaz(this) || okno.Wynik is not > 0 || _mapa.AktualnaSkala <= 0) return;
+        _mapa.ZoomWokolSrodka(_mapa.AktualnaSkala / okno.Wynik.Value);
+        OdswiezSkale();
     }
 
     /// <summary>Układ współrzędnych na pasku stanu; ostrzeżenie, gdy dane są w innym układzie niż ustawiony.</summary>

@@ -77,6 +77,18 @@ public class WidokMapyTesty
     }
 
     [AvaloniaFact]
+    public async Task OknoSkaliUstawiaSkaleWidoku()
+    {
+        var (okno, mapa) = await Okno();
+        var skala = new OknoSkala(mapa.AktualnaSkala);
+        var zadanie = (Task)Wolaj(okno, "UstawSkale", skala)!;
+        skala.GetLogicalDescendants().OfType<TextBox>().Single().Text = "1000";
+        skala.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await zadanie;
+        Assert.Equal(1000, mapa.AktualnaSkala, 3);
+    }
+
+    [AvaloniaFact]
     public async Task PrzelacznikBazyUkrywaBazeNaMapie()
     {
         var (okno, mapa) = await Okno();
