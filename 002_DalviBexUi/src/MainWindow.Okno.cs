@@ -268,16 +268,18 @@ public partial class MainWindow
         {
             if (this.FindControl<ToggleButton>(NazwaPrzyciskuGrupy(grupa)) is not { } tg) continue;
             var wGrupie = warstwy.Where(w => WarstwaPrzycisku(w, grupa)).ToList();
-            tg.IsEnabled = wGrupie.Count > 0;
+            tg.IsVisible = tg.IsEnabled = wGrupie.Count > 0;
             tg.IsChecked = wGrupie.Count > 0 && _daneWlasneWl && wGrupie.Any(w => w.Widoczna);
         }
         _belkaZWyborem = _projektAktywny && !_tylkoPodglad;
+        KolorOsnowyGranice();
     }
 
     /// <summary>Przycisk „Osnowy i granice” podświetlony, gdy pobrane dane mapy zasadniczej są widoczne.</summary>
     private void KolorOsnowyGranice()
     {
         if (this.FindControl<Button>("BtnOsnowyGranice") is not { } b) return;
+        b.IsVisible = _projektAktywny && !_tylkoPodglad;
         var rejestry = _katMapaZas.Zrodla.Select(z => z.Rejestr ?? "").Where(r => r.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var pobrane = _obszar.Robocza.Warstwy.Where(w => w.Rejestr is { Length: > 0 } r && rejestry.Contains(r)).ToList();
         b.Background = pobrane.Any(w => w.Widoczna && !w.Pusta) ? PodswietleniePrzycisku : null;

@@ -873,7 +873,7 @@ public partial class MainWindow
             _status.Text = "Najpierw utwórz lub otwórz projekt (Plik → Nowy / Otwórz projekt).";
             return false;
         }
-        if (_mapa.AktualneNarzedzie == MapView.Narzedzie.Brak) return true;
+        if (_mapa.AktualneNarzedzie is MapView.Narzedzie.Brak or MapView.Narzedzie.Pomiar) return true;
         if (!await new OknoPotwierdzenie("Trwa inna czynność", "Przerwać bieżącą czynność na mapie?", "Przerwij", "Anuluj").Pokaz(this))
             return false;
         _mapa.UstawNarzedzie(MapView.Narzedzie.Brak);
