@@ -606,14 +606,16 @@ public sealed partial class MapView : Panel
             }
     }
 
-    /// <summary>Obraz rastra figury (plik), z pamięci; null, gdy pliku nie ma albo nie da się go odczytać.</summary>
+    /// <summary>Obraz rastra figury (dane base64 albo plik), z pamięci; null, gdy pliku nie ma albo nie da się go odczytać.</summary>
     private Bitmap? ObrazEkranowy(string raster)
     {
         if (_obrazyPamiec.TryGetValue(raster, out var b)) return b;
         try
         {
-            if (!File.Exists(raster)) return null;
-            b = new Bitmap(raster);
+            var bufor = new byte[raster.Length];
+            if (Convert.TryFromBase64String(raster, bufor, out int n)) b = new Bitmap(new MemoryStream(bufor, 0, n));
+            else if (!File.Exists(raster)) return null;
+            else b = new Bitmap(raster);
         }
         catch (Exception ex)
         {

@@ -10,6 +10,9 @@ public sealed class OknoWygladFigury : Window
     private readonly PanelWygladuFigury _panel;
     private bool _zatwierdzono;
 
+    /// <summary>Czy okno zamknięto przyciskiem OK.</summary>
+    public bool Zatwierdzono => _zatwierdzono;
+
     public OknoWygladFigury(IReadOnlyList<WorkFeature> figury, WarstwaRobocza w, Action odswiez)
     {
         Title = figury.Count > 1 ? "Wygląd graficzny — " + Polszczyzna.DoMowy(figury.Count, "obiekt", "obiekty", "obiektów", Rodzaj.Mnoczny, false) : "Wygląd graficzny obiektu";
