@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -97,6 +98,25 @@ public class WidokMapyTesty
         tg.IsChecked = false;
         tg.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.False(mapa.Widoczna(Baza.EGiB));
+    }
+
+    [AvaloniaFact]
+    public async Task FiltrTylkoNowychUkrywaObiektyWczytane()
+    {
+        var (okno, mapa) = await Okno();
+        ObiektGml? wskazany = null;
+        mapa.Wybrano += (o, _) => wskazany = o;
+        var z = mapa.WidocznyZakres();
+        var p = new Point((Y0 + 40 - z.MinY) / Szer(z) * mapa.Bounds.Width, (z.MaxX - X0 - 40) / (z.MaxX - z.MinX) * mapa.Bounds.Height)
+            + mapa.TranslatePoint(default, okno)!.Value;   // wnętrze działki poza budynkiem
+        okno.KeyPress(Key.F11, RawInputModifiers.Shift, PhysicalKey.F11, null);
+        okno.MouseDown(p, MouseButton.Left);
+        okno.MouseUp(p, MouseButton.Left);
+        Assert.Null(wskazany);
+        okno.KeyPress(Key.F11, RawInputModifiers.None, PhysicalKey.F11, null);
+        okno.MouseDown(p, MouseButton.Left);
+        okno.MouseUp(p, MouseButton.Left);
+        Assert.Equal("D1", wskazany?.GmlId);
     }
 
     [AvaloniaFact]
