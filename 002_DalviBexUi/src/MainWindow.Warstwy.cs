@@ -138,6 +138,8 @@ public partial class MainWindow
                 var tekst = await File.ReadAllTextAsync(sciezka);
                 var nazwa = Path.GetFileNameWithoutExtension(sciezka);
                 w = await Task.Run(() => ImportWfs.Parsuj(tekst, nazwa, null, null, null, null, null, null));
+                if (ImportWfs.EpsgDanych(tekst) is int epsg && TransformacjaPL.L0DlaEpsg(epsg) != 0 && TransformacjaPL.L0DlaEpsg(Ustawienia.UkladEPSG) != 0)
+                    ImportWfs.Przelicz(w, epsg, Ustawienia.UkladEPSG);   // do układu projektu, jak dane z WFS
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
