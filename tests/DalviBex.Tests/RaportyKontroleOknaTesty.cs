@@ -109,6 +109,30 @@ public class RaportyKontroleOknaTesty
     }
 
     [AvaloniaFact]
+    public void WypisDzialkiDolaczonyDoProjektu()
+    {
+        var wb = CzytnikGml.WczytajZTekstu(PlikiGml.Plik(
+            PlikiGml.Dzialka("146501_8.0001.7", "D7", X0, Y0, 20).Replace("<egb:idDzialki>", """<egb:JRG2 xlink:href="#JRG1"/><egb:idDzialki>"""), """
+            <gml:featureMember><egb:EGB_JednostkaRejestrowaGruntow gml:id="JRG1"><egb:idJednostkiRejestrowej>146501_8.0001.G1</egb:idJednostkiRejestrowej></egb:EGB_JednostkaRejestrowaGruntow></gml:featureMember>
+            <gml:featureMember><egb:EGB_Instytucja gml:id="I1"><egb:nazwaPelna>Gmina Testowo</egb:nazwaPelna></egb:EGB_Instytucja></gml:featureMember>
+            <gml:featureMember><egb:EGB_UdzialWeWlasnosci gml:id="U1"><egb:licznikUlamkaOkreslajacegoWartoscUdzialu>1</egb:licznikUlamkaOkreslajacegoWartoscUdzialu><egb:mianownikUlamkaOkreslajacegoWartoscUdzialu>1</egb:mianownikUlamkaOkreslajacegoWartoscUdzialu>
+              <egb:przedmiotUdzialuWlasnosci><egb:EGB_JednostkaRejestrowa><egb:JRG xlink:href="#JRG1"/></egb:EGB_JednostkaRejestrowa></egb:przedmiotUdzialuWlasnosci>
+              <egb:podmiotUdzialuWlasnosci><egb:EGB_Podmiot><egb:instytucja1 xlink:href="#I1"/></egb:EGB_Podmiot></egb:podmiotUdzialuWlasnosci></egb:EGB_UdzialWeWlasnosci></gml:featureMember>
+            """), null, "egib.gml", false);
+        var okno = Glowne(wb);
+        typeof(MainWindow).GetField("_projektAktywny", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(okno, true);
+        Assert.True((bool)Wolaj(okno, "MaWypis")!);
+
+        Wolaj(okno, "PokazWypis", wb.Graf.Znajdz("D7")!);
+        Kliknij(Podrzedne(okno), "Dołącz");
+        Dispatcher.UIThread.RunJobs();
+
+        var t = TekstZalacznika(okno, "wypis-7.pdf");
+        Assert.Contains("Gmina Testowo", t);
+        Assert.Contains("Pozycji: 1.   Działek: 1.   Udziałów: 1.", t);
+    }
+
+    [AvaloniaFact]
     public void KompleksoweSprawdzenieUzupelniaPunktyJednymKrokiemCofania()
     {
         var okno = Glowne(Egib(bezP6: true));
