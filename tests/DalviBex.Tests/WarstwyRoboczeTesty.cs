@@ -178,4 +178,22 @@ public sealed class WarstwyRoboczeTesty : IDisposable
         Assert.Equal(2, w.Featury.Count);                          // dwa punkty osnowy poziomej w zasięgu działki
         Assert.All(w.Featury, f => Assert.InRange(f.Punkty[0].Y, 7500250, 7500850));   // przeliczone do układu projektu
     }
+
+    [AvaloniaFact]
+    public async Task WskazanaFiguraZPunktemAktywnymUsuwanaKlawiszemDelete()
+    {
+        var (okno, obszar, mapa) = await Projekt();
+        var w = obszar.Robocza.Warstwy.Single(x => x.Nazwa == "Pomiar");
+        w.Featury.Add(new WorkFeature { Rodzaj = RodzajFeatury.Linia, Punkty = [new(5789300, 7500300), new(5789400, 7500400), new(5789300, 7500500)] });
+        mapa.OdswiezDaneWlasne();
+        var p = Ekran(okno, mapa, 5789400, 7500400);
+        okno.MouseDown(p, MouseButton.Left);
+        okno.MouseUp(p, MouseButton.Left);
+        Assert.Equal((1, new Wspolrzedna(5789400, 7500400)), (mapa.AktywnyWierzcholek, mapa.AktywnyPunkt));
+
+        okno.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        Assert.Empty(w.Featury);
+        okno.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        Assert.Equal(3, Assert.Single(obszar.Robocza.Warstwy.Single(x => x.Nazwa == "Pomiar").Featury).Punkty.Count);
+    }
 }
