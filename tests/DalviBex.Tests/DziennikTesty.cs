@@ -8,6 +8,8 @@ public class DziennikTesty
     public void Zapisuje_wiersze_a_diagnostyke_dopiero_po_wlaczeniu()
     {
         var znak = Guid.NewGuid().ToString("N");
+        // przełącznik jest na cały proces, a inny test (start z „debug”) mógł go już włączyć
+        typeof(Dziennik).GetProperty(nameof(Dziennik.Debug))!.SetValue(null, false);
         Dziennik.Zapisz("wpis " + znak);
         Dziennik.Diag("diag-przed " + znak);
         Dziennik.WlaczDebug();

@@ -9,6 +9,8 @@ using DalviBex.Rdzen;
 using DalviBex.Ui;
 
 [assembly: AvaloniaTestApplication(typeof(DalviBex.Tests.AplikacjaTestowa))]
+// Dziennik, serwer pomocy, adresy usług i konsola są statyczne: testy po kolei, nie równolegle.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DalviBex.Tests;
 
