@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     {
         CultureInfo ic = CultureInfo.InvariantCulture;
         double wRed = par.Redukcja ? MiaryGeometrii.WspolczynnikRedukcji(obrys) : 1d;
-        double poleCalkowite = PodzialDzialki.PoleGaussa(obrys) * wRed;
+        double poleCalkowite = Math.Abs(PodzialDzialki.PoleGaussa(obrys)) * wRed;
         string numerMac = macierzysta.TekstOpisu();
         bool naSzerokosc = par.Sposob == SposobPodzialu.NaSzerokoscProstopadle;
         Wspolrzedna osA = kierA;
