@@ -162,7 +162,7 @@ public partial class MainWindow
         var zajete = w.Featury.Where(x => x.Kod == KodGranicznika).Select(x => x.Numer ?? "").ToHashSet(StringComparer.Ordinal);
         foreach (var p in new[] { granica.A, granica.B })
         {
-            if (w.Featury.Any(new PunktWMiejscu { p = p }.Trafia)) continue;
+            if (w.Featury.Where(x => x.Rodzaj == RodzajFeatury.Punkt).Any(new PunktWMiejscu { p = p }.Trafia)) continue;
             string nr;
             do nr = PodzialDzialki.Litera(licznik++); while (!zajete.Add(nr));
             var pkt = WorkFeature.Punkt(p);
