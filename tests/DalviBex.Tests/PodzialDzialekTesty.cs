@@ -7,6 +7,9 @@ using Avalonia.Threading;
 using DalviBex.Rdzen;
 using DalviBex.Ui;
 
+// Testy okien dzielą ustawienia i zaślepki usług (porty) — klasy testów nie biegną równolegle.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DalviBex.Tests;
 
 /// <summary>Podział, przyjęcie i łączenie działek, wstawienie wyników do GML i zakres pracy — w oknie głównym programu.</summary>
