@@ -172,6 +172,7 @@ public class RaportyKontroleOknaTesty
         });
         var (lat, lon) = TransformacjaPL.DoWgs84Epsg(new(X0 + 300, Y0), 2178);
         var (kx, ky) = TerenNmt.KafelXY(lat, lon, TerenNmt.ZoomMax);
+        Directory.CreateDirectory(TerenNmt.KatalogPamieci);
         File.Delete(Path.Combine(TerenNmt.KatalogPamieci, $"{TerenNmt.ZoomMax}_{(int)kx}_{(int)ky}.png"));
         var teren = DalviBex.Zaslepki.Nmt.Wysokosc(lon, lat);
         string H(double dh) => (teren + dh).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
