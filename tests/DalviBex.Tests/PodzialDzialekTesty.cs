@@ -7,8 +7,6 @@ using Avalonia.Threading;
 using DalviBex.Rdzen;
 using DalviBex.Ui;
 
-// Testy okien dzielą ustawienia i zaślepki usług (porty) — klasy testów nie biegną równolegle.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DalviBex.Tests;
 
