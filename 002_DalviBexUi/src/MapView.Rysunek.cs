@@ -599,14 +599,17 @@ public sealed partial class MapView : Panel
     /// </summary>
     public void PrzeciecieWAktywny(Point? pozycja)
     {
-        if (_wybranaFig is not { } f || _obszar is null) { Status?.Invoke("Przecięcia wstawia się w figurę aktywną."); return; }
+        var f = _wybranaFig;
+        var gml = f is null ? AktywnyObiekt : null;   // obiekt GML: przecięcia z obiektami bloku (i figurami)
+        if (f is null && gml is null || _obszar is null) { Status?.Invoke("Przecięcia wstawia się w figurę aktywną."); return; }
         var inne = (Ustawienia.PrzeciecieDoWszystkich
                 ? _obszar.Robocza.Warstwy.Where(WarstwaCzynna).SelectMany(w => w.Featury)
                 : _blok.AsEnumerable())
-            .Where(x => !ReferenceEquals(x, f)).SelectMany(x => x.ListyPunktow()).ToList();
+            .Where(x => !ReferenceEquals(x, f)).SelectMany(x => x.ListyPunktow())
+            .Concat(_blokGml.Where(id => id != gml?.GmlId).Select(RysObiektu).OfType<ObiektRys>().SelectMany(r => r.Czesci)).ToList();
         var cel = pozycja is { } poz ? Swiat(poz) : (Wspolrzedna?)null;
         var wstawki = new List<(int Lista, int Za, double T, Wspolrzedna P)>();
-        var listy = f.ListyPunktow();
+        var listy = gml is null ? f!.ListyPunktow() : CzesciGml(gml);
         for (int li = 0; li < listy.Count; li++)
         {
             var l = listy[li];
@@ -618,9 +621,10 @@ public sealed partial class MapView : Panel
         }
         if (cel is { } c && wstawki.Count > 0) wstawki = [wstawki.MinBy(x => Odl2(x.P, c))];
         if (wstawki.Count == 0) { Status?.Invoke("Figura nie przecina innych linii."); return; }
-        _obszar.ZapamietajRobocza(false);
+        if (gml is null) _obszar.ZapamietajRobocza(false);
         foreach (var (li, za, _, p) in wstawki.OrderByDescending(x => x.Lista).ThenByDescending(x => x.Za).ThenByDescending(x => x.T))
             listy[li].Insert(za + 1, p);
+        if (gml is not null) { _ = ZmienGeometrieGml(gml, _ => listy, $"Wstawiono punkty przecięcia: {wstawki.Count}."); return; }
         PoZmianieRysunku($"Wstawiono punkty przecięcia: {wstawki.Count}.");
     }
 

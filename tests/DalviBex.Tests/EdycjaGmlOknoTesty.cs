@@ -1,0 +1,238 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using DalviBex.Rdzen;
+using DalviBex.Ui;
+
+namespace DalviBex.Tests;
+
+/// <summary>Blok i edycja obiektów GML z okna głównego: handlery menu i klawiszy na małej bazie EGiB.</summary>
+public class EdycjaGmlOknoTesty
+{
+    [AvaloniaFact]
+    public void E1_blok_wszystkie_przelaczenie_aktywnego_i_odznaczenie()
+    {
+        var s = Projekt(Egib);
+        s.Menu("OnBlokZaznaczWszystko");
+        Assert.Equal(4, s.Mapa.LiczbaBlokuGml);
+        s.Aktywny("b-1");
+        s.Wywolaj("PrzelaczBlokZaznaczonej");
+        Assert.False(s.Mapa.WBlokuGml("B1"));
+        s.Menu("OnBlokOdznacz");
+        Assert.Equal(0, s.Mapa.LiczbaBlokuGml);
+    }
+
+    [AvaloniaFact]
+    public void E2_blok_po_kodzie_aktywnego_i_relacjach()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("d-1");
+        s.Wywolaj("ZaznaczPoKoduAktywnego", false);
+        Assert.Equal(["D1", "D2"], s.Mapa.BlokGmlId.Order());
+        s.Wywolaj("OdznaczPoKoduAktywnego", false);
+        Assert.Equal(0, s.Mapa.LiczbaBlokuGml);
+    }
+
+    [AvaloniaFact]
+    public void E3_informacja_o_bloku_w_oknie()
+    {
+        var s = Projekt(Egib);
+        s.Menu("OnBlokZaznaczWszystko");
+        s.Menu("OnBlokInfo");
+        Assert.Equal("Informacja o bloku", Assert.IsType<OknoKomunikat>(s.Okno.OwnedWindows.Last()).Title);
+    }
+
+    [AvaloniaFact]
+    public void E4_usuniecie_bloku_zamyka_obiekty()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1");
+        s.Wywolaj("PrzelaczBlokZaznaczonej");
+        s.Menu("OnBlokUsun");
+        s.Odpowiedz("Usuń");
+        Assert.DoesNotContain(s.Obszar.WszystkieAktywne, o => o.Tozsamosc.LokalnyId == "b-1");
+        Assert.Equal(3, s.Obszar.WszystkieAktywne.Count());
+    }
+
+    [AvaloniaFact]
+    public void E5_kopia_obiektu_do_nowej_warstwy_roboczej()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1");
+        s.Wywolaj("ZrobKopieWarstwyRobocze", s.Ob("b-1"));
+        s.Odpowiedz("OK");
+        var f = Assert.Single(Assert.Single(s.Obszar.Robocza.Warstwy).Featury);
+        Assert.Equal(5, f.ListyPunktow()[0].Count);
+    }
+
+    [AvaloniaFact]
+    public void E6_schowek_wkleja_kopie_jako_nowy_obiekt()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1");
+        s.Wywolaj("KopiujObiektDoSchowka");
+        s.Wywolaj("WklejObiektZeSchowka");
+        Assert.Equal(3, s.Obszar.WszystkieAktywne.Count(o => o.NazwaKlasy == "EGB_Budynek"));
+    }
+
+    [AvaloniaFact]
+    public void F1_okno_atrybutow_wstrzymuje_blad_a_zapis_tworzy_nowa_wersje()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("d-2");
+        s.Wywolaj("EdytujAtrybutyObiektu", s.Ob("d-2"));
+        var w = Assert.IsType<OknoAtrybutow>(s.Okno.OwnedWindows.Last());
+        s.Odpowiedz("Odblokuj");
+        s.Odpowiedz("OK");
+        Assert.True(w.IsVisible);   // brak wymaganego pola ewidencyjnego — okno zostaje z błędem
+        Assert.Contains(w.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("• poleEwidencyjne") == true);
+        s.Wywolaj("ZapiszAtrybuty", s.Ob("d-2"), new Dictionary<string, string> { ["numerKW"] = "KR1P/00012345/6" });
+        Assert.Equal("KR1P/00012345/6", s.Ob("d-2").Atrybut("numerKW"));
+        Assert.NotEqual("D2", s.Ob("d-2").GmlId);
+    }
+
+    [AvaloniaFact]
+    public void F4_relacja_budynku_z_dzialka_bloku()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("d-1");
+        s.Wywolaj("PrzelaczBlokZaznaczonej");
+        s.Aktywny("b-1");
+        s.Wywolaj("UtworzRelacjeZObiektamiBloku");
+        Assert.Contains(s.Ob("b-1").Referencje, r => r.CelGmlId == "D1");
+    }
+
+    [AvaloniaFact]
+    public void F6_usuniecie_punktu_aktywnego()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1", 1);
+        s.Wywolaj("UsunAktywnyPunkt");
+        s.Odpowiedz("Zmień");
+        Assert.Equal(4, s.Punkty("b-1"));
+    }
+
+    [AvaloniaFact]
+    public void F9_punkty_przeciecia_z_obiektem_bloku()
+    {
+        var s = Projekt(Egib);
+        s.Mapa.UstawBlokGml(["B2"]);
+        s.Aktywny("d-1");
+        s.Wywolaj("WstawPunktPrzeciecia");
+        s.Odpowiedz("Zmień");
+        Assert.Equal(7, s.Punkty("d-1"));
+    }
+
+    [AvaloniaFact]
+    public void F11_obiekt_przesuniety_z_aktywnego()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1");
+        s.Wywolaj("UtworzPrzesuniety");
+        s.Odpowiedz("Utwórz");
+        Assert.Equal(3, s.Obszar.WszystkieAktywne.Count(o => o.NazwaKlasy == "EGB_Budynek"));
+    }
+
+    [AvaloniaFact]
+    public void F12_odwrocenie_kolejnosci_punktow()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1");
+        s.Wywolaj("ZmienKolejnoscPunktow");
+        s.Odpowiedz("Zmień");
+        Assert.Equal(new Wspolrzedna(40, 20), ParserGeometrii.CzesciWspolrzednych(s.Ob("b-1").Element)[0].Punkty[1].W);
+    }
+
+    [AvaloniaFact]
+    public void F13_enklawa_z_budynku_bloku()
+    {
+        var s = Projekt(Egib);
+        s.Mapa.UstawBlokGml(["B1"]);
+        s.Aktywny("d-1");
+        s.Wywolaj("WstawEnklawy");
+        s.Odpowiedz("Zmień");
+        Assert.Equal(2, ParserGeometrii.CzesciGeometrii(s.Ob("d-1").Element).Count);
+    }
+
+    [AvaloniaFact]
+    public void F18_usuniety_obiekt_w_koszu_i_przywrocony()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1");
+        s.Wywolaj("PrzelaczBlokZaznaczonej");
+        s.Menu("OnBlokUsun");
+        s.Odpowiedz("Usuń");
+        Assert.Equal(3, s.Obszar.WszystkieAktywne.Count());
+        s.Wywolaj("OdswiezKosz");
+        var kosz = Assert.Single(s.Obszar.Robocza.Warstwy);
+        var f = Assert.Single(kosz.Featury);
+        s.Wywolaj("PrzywrocObiektGml", kosz, f, f.Atrybuty!["gml:id"]);
+        Assert.Equal(4, s.Obszar.WszystkieAktywne.Count());
+        Assert.Empty(kosz.Featury);
+    }
+
+    private static string Obrys(double x0, double y0, double dx, double dy) =>
+        $"<egb:geometria><gml:Polygon gml:id=\"g{x0}_{y0}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} {y0} {x0} {y0 + dy} {x0 + dx} {y0 + dy} {x0 + dx} {y0} {x0} {y0}</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>";
+
+    /// <summary>Działki D1, D2 (wspólny bok), budynek B1 w D1, budynek B2 na granicy D1/D2.</summary>
+    private static readonly string Egib = PlikiGml.Plik(
+        PlikiGml.Obiekt("EGB_DzialkaEwidencyjna", "D1", "d-1", "<egb:idDzialki>021601_1.0001.1</egb:idDzialki><egb:poleEwidencyjne>1.0000</egb:poleEwidencyjne>" + Obrys(0, 0, 100, 100)),
+        PlikiGml.Obiekt("EGB_DzialkaEwidencyjna", "D2", "d-2", "<egb:idDzialki>021601_1.0001.2</egb:idDzialki>" + Obrys(0, 100, 100, 100)),
+        PlikiGml.Obiekt("EGB_Budynek", "B1", "b-1", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(20, 20, 20, 20)),
+        PlikiGml.Obiekt("EGB_Budynek", "B2", "b-2", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(50, 90, 10, 20)));
+
+    private sealed record Stan(MainWindow Okno, ObszarRoboczy Obszar, MapView Mapa)
+    {
+        public string Status => ((TextBlock)Pole("_status")!).Text ?? "";
+        public object? Pole(string n) => typeof(MainWindow).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Okno);
+
+        /// <summary>Wywołuje metodę okna (handler menu/klawisza) i oddaje kolejce UI czas na dokończenie.</summary>
+        public object? Wywolaj(string metoda, params object?[] a)
+        {
+            var r = typeof(MainWindow).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+                .First(m => m.Name == metoda && m.GetParameters().Length == a.Length).Invoke(Okno, a);
+            Dispatcher.UIThread.RunJobs();
+            return r;
+        }
+
+        public void Menu(string metoda) => Wywolaj(metoda, null, new RoutedEventArgs());
+
+        /// <summary>Obiekt bieżący o lokalnym id (wersje zmieniają gml:id).</summary>
+        public ObiektGml Ob(string lokalnyId) => Obszar.WszystkieAktywne.Single(o => o.Tozsamosc.LokalnyId == lokalnyId);
+
+        /// <summary>Obiekt staje się aktywny, a jego wierzchołek <paramref name="punkt"/> — punktem aktywnym (Tab).</summary>
+        public void Aktywny(string lokalnyId, int punkt = 0)
+        {
+            Wywolaj("ZaznaczIAktywnyTenObiekt", Ob(lokalnyId));
+            for (int i = 0; i <= punkt; i++) Mapa.WybierzNastepny();
+        }
+
+        /// <summary>Najnowsze okno dialogowe: klik w przycisk o tym napisie.</summary>
+        public Window Odpowiedz(string przycisk)
+        {
+            var w = Okno.OwnedWindows.Last();
+            w.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == przycisk)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            return w;
+        }
+
+        public int Punkty(string lokalnyId) => ParserGeometrii.CzesciWspolrzednych(Ob(lokalnyId).Element).Sum(c => c.Punkty.Count);
+    }
+
+    private static Stan Projekt(string gml)
+    {
+        var okno = new MainWindow();
+        okno.Show();
+        var obszar = new ObszarRoboczy();
+        obszar.Dodaj(CzytnikGml.WczytajZTekstu(gml, SchematAtrybutow.Wbudowany, "egib.gml", false));
+        var s = new Stan(okno, obszar, (MapView)typeof(MainWindow).GetField("_mapa", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(okno)!);
+        s.Wywolaj("UstawObszar", obszar);
+        typeof(MainWindow).GetField("_projektAktywny", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(okno, true);
+        s.Wywolaj("PoZmianieProjektu");
+        return s;
+    }
+}
