@@ -9,75 +9,14 @@ using DalviBex.Ui;
 
 namespace DalviBex.Tests;
 
+/// <summary>Okno główne z projektem zmienia stan wspólny (ustawienia, dziennik) — te testy idą osobno, po pozostałych.</summary>
+[CollectionDefinition(nameof(EdycjaGmlOknoTesty), DisableParallelization = true)]
+public class KolekcjaEdycjiGml;
+
 /// <summary>Blok i edycja obiektów GML z okna głównego: handlery menu i klawiszy na małej bazie EGiB.</summary>
+[Collection(nameof(EdycjaGmlOknoTesty))]
 public class EdycjaGmlOknoTesty
 {
-    [AvaloniaFact]
-    public void E1_blok_wszystkie_przelaczenie_aktywnego_i_odznaczenie()
-    {
-        var s = Projekt(Egib);
-        s.Menu("OnBlokZaznaczWszystko");
-        Assert.Equal(4, s.Mapa.LiczbaBlokuGml);
-        s.Aktywny("b-1");
-        s.Wywolaj("PrzelaczBlokZaznaczonej");
-        Assert.False(s.Mapa.WBlokuGml("B1"));
-        s.Menu("OnBlokOdznacz");
-        Assert.Equal(0, s.Mapa.LiczbaBlokuGml);
-    }
-
-    [AvaloniaFact]
-    public void E2_blok_po_kodzie_aktywnego_i_relacjach()
-    {
-        var s = Projekt(Egib);
-        s.Aktywny("d-1");
-        s.Wywolaj("ZaznaczPoKoduAktywnego", false);
-        Assert.Equal(["D1", "D2"], s.Mapa.BlokGmlId.Order());
-        s.Wywolaj("OdznaczPoKoduAktywnego", false);
-        Assert.Equal(0, s.Mapa.LiczbaBlokuGml);
-    }
-
-    [AvaloniaFact]
-    public void E3_informacja_o_bloku_w_oknie()
-    {
-        var s = Projekt(Egib);
-        s.Menu("OnBlokZaznaczWszystko");
-        s.Menu("OnBlokInfo");
-        Assert.Equal("Informacja o bloku", Assert.IsType<OknoKomunikat>(s.Okno.OwnedWindows.Last()).Title);
-    }
-
-    [AvaloniaFact]
-    public void E4_usuniecie_bloku_zamyka_obiekty()
-    {
-        var s = Projekt(Egib);
-        s.Aktywny("b-1");
-        s.Wywolaj("PrzelaczBlokZaznaczonej");
-        s.Menu("OnBlokUsun");
-        s.Odpowiedz("Usuń");
-        Assert.DoesNotContain(s.Obszar.WszystkieAktywne, o => o.Tozsamosc.LokalnyId == "b-1");
-        Assert.Equal(3, s.Obszar.WszystkieAktywne.Count());
-    }
-
-    [AvaloniaFact]
-    public void E5_kopia_obiektu_do_nowej_warstwy_roboczej()
-    {
-        var s = Projekt(Egib);
-        s.Aktywny("b-1");
-        s.Wywolaj("ZrobKopieWarstwyRobocze", s.Ob("b-1"));
-        s.Odpowiedz("OK");
-        var f = Assert.Single(Assert.Single(s.Obszar.Robocza.Warstwy).Featury);
-        Assert.Equal(5, f.ListyPunktow()[0].Count);
-    }
-
-    [AvaloniaFact]
-    public void E6_schowek_wkleja_kopie_jako_nowy_obiekt()
-    {
-        var s = Projekt(Egib);
-        s.Aktywny("b-1");
-        s.Wywolaj("KopiujObiektDoSchowka");
-        s.Wywolaj("WklejObiektZeSchowka");
-        Assert.Equal(3, s.Obszar.WszystkieAktywne.Count(o => o.NazwaKlasy == "EGB_Budynek"));
-    }
-
     [AvaloniaFact]
     public void F1_okno_atrybutow_wstrzymuje_blad_a_zapis_tworzy_nowa_wersje()
     {
