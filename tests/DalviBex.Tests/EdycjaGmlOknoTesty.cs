@@ -113,17 +113,17 @@ public class EdycjaGmlOknoTesty
         Assert.Empty(kosz.Featury);
     }
 
-    private static string Obrys(double x0, double y0, double dx, double dy) =>
+    internal static string Obrys(double x0, double y0, double dx, double dy) =>
         $"<egb:geometria><gml:Polygon gml:id=\"g{x0}_{y0}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} {y0} {x0} {y0 + dy} {x0 + dx} {y0 + dy} {x0 + dx} {y0} {x0} {y0}</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>";
 
     /// <summary>Działki D1, D2 (wspólny bok), budynek B1 w D1, budynek B2 na granicy D1/D2.</summary>
-    private static readonly string Egib = PlikiGml.Plik(
+    internal static readonly string Egib = PlikiGml.Plik(
         PlikiGml.Obiekt("EGB_DzialkaEwidencyjna", "D1", "d-1", "<egb:idDzialki>021601_1.0001.1</egb:idDzialki><egb:poleEwidencyjne>1.0000</egb:poleEwidencyjne>" + Obrys(0, 0, 100, 100)),
         PlikiGml.Obiekt("EGB_DzialkaEwidencyjna", "D2", "d-2", "<egb:idDzialki>021601_1.0001.2</egb:idDzialki>" + Obrys(0, 100, 100, 100)),
         PlikiGml.Obiekt("EGB_Budynek", "B1", "b-1", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(20, 20, 20, 20)),
         PlikiGml.Obiekt("EGB_Budynek", "B2", "b-2", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(50, 90, 10, 20)));
 
-    private sealed record Stan(MainWindow Okno, ObszarRoboczy Obszar, MapView Mapa)
+    internal sealed record Stan(MainWindow Okno, ObszarRoboczy Obszar, MapView Mapa)
     {
         public string Status => ((TextBlock)Pole("_status")!).Text ?? "";
         public object? Pole(string n) => typeof(MainWindow).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Okno);
@@ -162,7 +162,7 @@ public class EdycjaGmlOknoTesty
         public int Punkty(string lokalnyId) => ParserGeometrii.CzesciWspolrzednych(Ob(lokalnyId).Element).Sum(c => c.Punkty.Count);
     }
 
-    private static Stan Projekt(string gml)
+    internal static Stan Projekt(string gml)
     {
         var okno = new MainWindow();
         okno.Show();
