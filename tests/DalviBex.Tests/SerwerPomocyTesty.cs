@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using DalviBex.Rdzen;
 
@@ -7,6 +8,14 @@ namespace DalviBex.Tests;
 
 public class SerwerPomocyTesty
 {
+    /// <summary>Serwer pomocy dla tego katalogu: serwer jest jeden na proces i podaje katalog, dla którego wstał,
+    /// więc poprzedni (może z wątku UI innego testu) zamykamy, a nowy podnosimy na puli wątków.</summary>
+    internal static string Adres(string katalog, string plik)
+    {
+        (typeof(SerwerPomocy).GetField("_biezacy", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null) as IDisposable)?.Dispose();
+        return Task.Run(() => SerwerPomocy.Adres(katalog, plik)!).Result;
+    }
+
     [Fact]
     public async Task Podaje_plik_z_katalogu_i_nic_poza_nim()
     {
@@ -16,7 +25,7 @@ public class SerwerPomocyTesty
         File.WriteAllText(Path.Combine(pomoc, "notatki.txt"), "nie");
         File.WriteAllText(Path.Combine(kat.FullName, "sekret.html"), "sekret");
 
-        var adres = SerwerPomocy.Adres(pomoc, "pomoc.html")!;
+        var adres = Adres(pomoc, "pomoc.html");
         var baza = adres[..^"pomoc.html".Length];
         using var http = new HttpClient();
 

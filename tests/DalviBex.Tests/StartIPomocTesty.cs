@@ -17,16 +17,17 @@ public class StartIPomocTesty
 
     private static void Uruchom(params string[] args) => Program.Wywolaj("Main", (object)args);
 
-    /// <summary>Zaślepka usług w tym procesie; uwagi.txt i wydania.txt programu wskazują na nią. Zwraca folder odebranych uwag.</summary>
+    /// <summary>Zaślepka usług w tym procesie z danymi repozytorium (stubs/dane — jej folder danych jest jeden na proces,
+    /// czytają go też testy WFS); uwagi.txt i wydania.txt programu wskazują na nią. Zwraca folder odebranych uwag.</summary>
     private static readonly Lazy<string> Zaslepka = new(() =>
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        var dane = Directory.CreateTempSubdirectory("zaslepka").FullName;
-        File.WriteAllText(Path.Combine(dane, "wersja.txt"), "wersja=1.2.0\nwersja-dev=1.3.0.4\n");
-        _ = Task.Run(() => DalviBex.Zaslepki.Program.Main(["--port", port.ToString(), "--dane", dane, "--odebrane", Path.Combine(dane, "odebrane")]));
+        var dane = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "dane");
+        var odebrane = Directory.CreateTempSubdirectory("zaslepka").FullName;
+        _ = Task.Run(() => DalviBex.Zaslepki.Program.Main(["--port", port.ToString(), "--dane", dane, "--odebrane", odebrane]));
         var uslugi = Path.Combine(AppContext.BaseDirectory, "Konfiguracja", "Uslugi");
         Directory.CreateDirectory(uslugi);
         File.WriteAllText(Path.Combine(uslugi, "uwagi.txt"), $"http://127.0.0.1:{port}/uwagi\n");
@@ -35,7 +36,7 @@ public class StartIPomocTesty
         for (int i = 0; i < 100; i++)
             try { http.GetStringAsync($"http://127.0.0.1:{port}/wydania/pobierz.php?p=wersja").Wait(); break; }
             catch { Thread.Sleep(100); }
-        return Path.Combine(dane, "odebrane");
+        return odebrane;
     });
 
     private static IEnumerable<string> Napisy(Control c) => c.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "");
@@ -106,13 +107,13 @@ public class StartIPomocTesty
     [AvaloniaFact]
     public async Task PomocF1PodajeStronyZKataloguProgramu()
     {
+        var serwer = SerwerPomocyTesty.Adres(Path.Combine(AppContext.BaseDirectory, "Pomoc"), "index.html");   // nie na wątku UI testu
         var okno = new MainWindow();
         okno.Show();
         okno.Klik("OnPomoc");
         var adres = okno.Stan()["Pomoc: ".Length..];   // przeglądarki tu nie ma — adres zostaje na pasku stanu
-        Assert.StartsWith("http://127.0.0.1:", adres);
-        Assert.EndsWith("/index.html", adres);   // serwer pomocy jeden na proces — treść podawania sprawdza SerwerPomocyTesty
-        Assert.Contains("DalviBex — pomoc", await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Pomoc", "index.html")));
+        Assert.Equal(serwer, adres);
+        Assert.Contains("DalviBex — pomoc", await new HttpClient().GetStringAsync(adres));
     }
 
     [AvaloniaFact]
