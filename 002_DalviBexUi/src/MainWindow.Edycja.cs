@@ -463,6 +463,46 @@ public partial class MainWindow
         _status.Text = "Blok odznaczony.";
     }
 
+    /// <summary>Blok → baza → zaznacz (true) / odznacz (false) / odwróć (null) wszystkie obiekty tej bazy.</summary>
+    private void ZmienBlokBazy(Baza baza, bool? dodaj)
+    {
+        var ids = _obszar.WszystkieAktywne.Where(o => o.Baza == baza).Select(o => o.GmlId).ToList();
+        var blok = _mapa.BlokGmlId.ToHashSet(StringComparer.Ordinal);
+        if (dodaj is null) blok.SymmetricExceptWith(ids);
+        else if (dodaj.Value) blok.UnionWith(ids);
+        else blok.ExceptWith(ids);
+        _mapa.UstawBlokGml(blok);
+        AktualizujMenu();
+        _status.Text = $"Blok {baza}: w bloku {Polszczyzna.DoMowy(blok.Count, "obiekt", "obiekty", "obiektów")}.";
+    }
+
+    /// <summary>Blok → Dane własne → zaznacz (true) / odznacz (false) / odwróć (null) figury widocznych warstw roboczych.</summary>
+    private void ZmienBlokFigur(bool? dodaj)
+    {
+        foreach (var w in _obszar.Robocza.Warstwy.Where(w => w.Widoczna))
+            foreach (var f in w.Featury)
+                if (dodaj ?? !_mapa.WBloku(f)) _mapa.DolaczDoGrupy(w, f);
+                else _mapa.WyjmijDolaczGrupa(w, f);
+        AktualizujMenu();
+        _status.Text = $"Figur w bloku: {_mapa.LiczbaBlokuWorkData}.";
+    }
+
+    /// <summary>Blok → „Zaznacz według atrybutu…” (baza) / „Atrybuty według…” (wszystkie bazy) — do bloku obiekty o atrybucie pasującym do maski.</summary>
+    private async void ZaznaczWgAtrybutu(Baza? baza)
+    {
+        if (_obszar.Pusty) return;
+        var okno = new OknoNazwa("Zaznacz według atrybutu" + (baza is null ? "" : " — " + baza),
+            "Atrybut i maska wartości: nazwa=wartość — * zastępuje dowolny ciąg, ? jeden znak (np. rodzajWgKST=110, idDzialki=*.12). Sama nazwa — obiekty, które mają ten atrybut.", "");
+        if (!await okno.Pokaz(this) || okno.Nazwa.Length == 0) return;
+        var czesci = okno.Nazwa.Split('=', 2);
+        string nazwa = czesci[0].Trim(), maska = czesci.Length > 1 ? czesci[1].Trim() : "*";
+        var wzorzec = new Regex("^" + Regex.Escape(maska).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        var trafione = _obszar.WszystkieAktywne.Where(o => (baza is null || o.Baza == baza) && o.Atrybut(nazwa) is { Length: > 0 } w && wzorzec.IsMatch(w))
+            .Select(o => o.GmlId).ToList();
+        int n = ZmienBlok(trafione, true);
+        _status.Text = $"Atrybut „{okno.Nazwa}”: zaznaczono {Polszczyzna.DoMowy(trafione.Count, "obiekt", "obiekty", "obiektów")} — w bloku {n}.";
+    }
+
     /// <summary>Ctrl+O — co jest w bloku: obiekty wg baz i klas, figury robocze.</summary>
     private void OnBlokInfo(object? sender, RoutedEventArgs e)
     {

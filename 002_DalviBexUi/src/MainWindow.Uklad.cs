@@ -42,10 +42,10 @@ public partial class MainWindow
             foreach (var p in pozycje) m.Items.Add(p);
             return m;
         }
-        Control[] PozycjeBloku(string suf) =>
+        Control[] PozycjeBloku(string suf, Baza b) =>
         [
-            Poz("Zaznacz wszystkie", nazwa: "MiZaz" + suf), Poz("Odznacz wszystkie", nazwa: "MiOdz" + suf),
-            Poz("Zaznacz według atrybutu…", nazwa: "MiAtr" + suf), Poz("Odwróć zaznaczenie", nazwa: "MiOdw" + suf),
+            Poz("Zaznacz wszystkie", (_, _) => ZmienBlokBazy(b, true), nazwa: "MiZaz" + suf), Poz("Odznacz wszystkie", (_, _) => ZmienBlokBazy(b, false), nazwa: "MiOdz" + suf),
+            Poz("Zaznacz według atrybutu…", (_, _) => ZaznaczWgAtrybutu(b), nazwa: "MiAtr" + suf), Poz("Odwróć zaznaczenie", (_, _) => ZmienBlokBazy(b, null), nazwa: "MiOdw" + suf),
         ];
         static KeyGesture K(Key k, KeyModifiers m = KeyModifiers.None) => new(k, m);
         static Separator S() => new();
@@ -148,12 +148,12 @@ public partial class MainWindow
             Poz("Usuń obiekty bloku", OnBlokUsun, K(Key.Delete, Ctrl)),
             Poz("Tylko blok", OnTylkoBlok, K(Key.F12)),
             S(),
-            Podmenu("EGiB", null, PozycjeBloku("EGiB")),
-            Podmenu("GESUT", null, PozycjeBloku("GESUT")),
-            Podmenu("BDOT500", null, PozycjeBloku("BDOT")),
-            Podmenu("Dane własne", null, Poz("Zaznacz wszystkie", nazwa: "MiZazWD"),
-                Poz("Odznacz wszystkie", nazwa: "MiOdzWD"), Poz("Odwróć zaznaczenie", nazwa: "MiOdwWD")),
-            Poz("Atrybuty według…", nazwa: "MiBlokAtrWg"),
+            Podmenu("EGiB", null, PozycjeBloku("EGiB", Baza.EGiB)),
+            Podmenu("GESUT", null, PozycjeBloku("GESUT", Baza.GESUT)),
+            Podmenu("BDOT500", null, PozycjeBloku("BDOT", Baza.BDOT)),
+            Podmenu("Dane własne", null, Poz("Zaznacz wszystkie", (_, _) => ZmienBlokFigur(true), nazwa: "MiZazWD"),
+                Poz("Odznacz wszystkie", (_, _) => ZmienBlokFigur(false), nazwa: "MiOdzWD"), Poz("Odwróć zaznaczenie", (_, _) => ZmienBlokFigur(null), nazwa: "MiOdwWD")),
+            Poz("Atrybuty według…", (_, _) => ZaznaczWgAtrybutu(null), nazwa: "MiBlokAtrWg"),
             Poz("Połącz działki do warstwy roboczej…", OnBlokPolaczDzialki, nazwa: "MiBlokPolaczDzialki"));
 
         var miTworz = Podmenu("_Twórz", "MiMenuTworz",
