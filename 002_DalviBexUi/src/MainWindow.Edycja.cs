@@ -184,6 +184,7 @@ public partial class MainWindow
             UzgodnijDzialki = UzgodnijDzialkiBudynku,
             PokazWersjeZOsrodka = PokazWersjeZOsrodka,
             PrzywrocWersje = PrzywrocWersjeZOsrodka,
+            DawnyObrysNaMapie = DawnyObrysNaMapie,
             PokazWypis = PokazWypis,
         };
         OknoAtrybutow.KatalogMapyStatyczny = _katMapy;
@@ -289,6 +290,16 @@ public partial class MainWindow
         okno.Buduj(poprzednia, sesja);
         okno.Title = "Wersja z ośrodka — " + OpisObiektu(poprzednia);
         okno.Show(this);
+    }
+
+    /// <summary>Obrys wersji z ośrodka obiektu aktywnego na mapie (<paramref name="pokaz"/>) albo schowany; oddaje, czy go widać.</summary>
+    private bool DawnyObrysNaMapie(bool pokaz)
+    {
+        var poprzednia = pokaz && _aktywny is { } o && _obszar.SesjaObiektu(o) is { } sesja
+            ? ZmianaRzeczywista.Poprzednia(sesja.Graf, sesja.Aktywna(o.Tozsamosc) ?? o) : null;
+        _mapa.UstawDawnyObrys(poprzednia is null ? null
+            : ParserGeometrii.CzesciGeometrii(poprzednia.Element).Select(c => c.Punkty.Select(p => p.Wsp).ToList()).ToList());
+        return poprzednia is not null;
     }
 
     /// <summary>Obiekt aktywny wraca do treści wersji z ośrodka (atrybuty, geometria, wskazania) — nowa wersja bez zmian rzeczywistych.</summary>

@@ -341,6 +341,9 @@ public sealed partial class MapView : Panel
 
     public void UstawKolorDucha(uint argb) { _kolorDucha = argb; PrzemalujNakladke(); }
 
+    /// <summary>Dawny obrys obiektu (wersja z ośrodka) pokazany duchem na mapie; null chowa go.</summary>
+    public void UstawDawnyObrys(List<List<Wspolrzedna>>? czesci) { _dawnyObrys = czesci; PrzemalujNakladke(); }
+
     public void UstawKolorAktywnego(uint argb) { _kolorAktywnego = argb; PelnyOdrys(); }
 
     public void UstawKolorAktywnejFigury(uint argb) { _kolorAktywnejFigury = argb; PelnyOdrys(); }

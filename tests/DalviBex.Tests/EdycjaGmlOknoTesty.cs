@@ -113,6 +113,19 @@ public class EdycjaGmlOknoTesty
         Assert.Empty(kosz.Featury);
     }
 
+    [AvaloniaFact]
+    public void F3_dawny_obrys_wersji_z_osrodka_na_mapie()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1", 1);
+        s.Wywolaj("UsunAktywnyPunkt");
+        s.Odpowiedz("Zmień");
+        s.Wywolaj("EdytujAtrybutyObiektu", s.Ob("b-1"));
+        Assert.True(s.Odpowiedz("Pokaż dawny obrys na mapie").GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Ukryj dawny obrys").IsVisible);
+        var duch = (List<List<Wspolrzedna>>?)typeof(MapView).GetField("_dawnyObrys", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(s.Mapa);
+        Assert.Equal(5, Assert.Single(duch!).Count);
+    }
+
     internal static string Obrys(double x0, double y0, double dx, double dy) =>
         $"<egb:geometria><gml:Polygon gml:id=\"g{x0}_{y0}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} {y0} {x0} {y0 + dy} {x0 + dx} {y0 + dy} {x0 + dx} {y0} {x0} {y0}</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>";
 
