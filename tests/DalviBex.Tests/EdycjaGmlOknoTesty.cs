@@ -126,6 +126,15 @@ public class EdycjaGmlOknoTesty
         Assert.Equal(5, Assert.Single(duch!).Count);
     }
 
+    [AvaloniaFact]
+    public void F5_shift_t_z_budynku_przenosi_rodzaj_wg_kst()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1");
+        s.Wywolaj("PowtorzKodAktywnego");
+        Assert.Equal("110", s.Mapa.SzkicTworzonego()!.Elements().Single(e => e.Name.LocalName == "rodzajWgKST").Value);
+    }
+
     internal static string Obrys(double x0, double y0, double dx, double dy) =>
         $"<egb:geometria><gml:Polygon gml:id=\"g{x0}_{y0}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} {y0} {x0} {y0 + dy} {x0 + dx} {y0 + dy} {x0 + dx} {y0} {x0} {y0}</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>";
 
