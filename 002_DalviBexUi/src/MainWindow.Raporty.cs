@@ -212,7 +212,8 @@ public partial class MainWindow
         {
             if (_obszar.Sesja(b) is not { } sesja) continue;
             foreach (var o in sesja.Aktywne.Where(o => MennicaWersji.Wlasny(o.Id.LokalnyId) || sesja.Graf.MaZamknietegoPoprzednika(o))
-                         .OrderBy(o => o.NazwaKlasy, StringComparer.Ordinal))
+                         .OrderBy(o => o.Atrybut("idPunktu") == null && o.Atrybut("numer") == null)   // punkty z numerem przed wierzchołkami
+                         .ThenBy(o => o.NazwaKlasy, StringComparer.Ordinal))
             {
                 string nr = o.Atrybut("idPunktu") ?? o.Atrybut("numer") ?? "";
                 foreach (var w in ParserGeometrii.WspolrzedneZ(o.Element))

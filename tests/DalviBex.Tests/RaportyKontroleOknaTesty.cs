@@ -101,8 +101,8 @@ public class RaportyKontroleOknaTesty
         Assert.True(await (Task<bool>)Wolaj(okno, "WykazZmianEwidencyjnych", true)!);
 
         var szczegoly = TekstZalacznika(okno, "wykaz-wspolrzednych-szczegolow.pdf");
-        Assert.Contains("7500100.00", szczegoly);   // wierzchołek nowej działki 2
-        Assert.Equal(6, szczegoly.Count(x => x == "działka ewidencyjna"));
+        Assert.Equal(["146501_8.0001.P5", "5790000.00", "7500100.00"], szczegoly.SkipWhile(x => x != "146501_8.0001.P5").Take(3));   // nowy punkt z numerem
+        Assert.Equal(4, szczegoly.Count(x => x == "działka ewidencyjna"));
         var zmiany = TekstZalacznika(okno, "wykaz-zmian-danych-ewidencyjnych.pdf");
         Assert.Equal(["146501_8.0001.2", "nowa"], zmiany.SkipWhile(x => x != "1.").Skip(1).Take(2));
         Assert.Equal(["146501_8.0001.1", "zmieniona", "0.2500", "poleEwidencyjne"], zmiany.SkipWhile(x => x != "2.").Skip(1).Take(4));
