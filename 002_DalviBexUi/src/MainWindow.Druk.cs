@@ -102,6 +102,7 @@ public partial class MainWindow
             _mapa.UstawNarzedzie(MapView.Narzedzie.Brak);
             PokazPasekRysowania();
             var obiekty = _obszar.WszystkieAktywne.Where(o => _mapa.Widoczna(o.Baza)).ToList();
+            dlg.ObrotStopni = obrot;   // obrót arkusza z mapy (Tab)
             await WydrukujAsync(obiekty, [srodek], dlg, skala, srodek);
         };
         _mapa.ArkuszWydrukuGotowy += _handlerArkusza;

@@ -128,7 +128,7 @@ public sealed class OknoWydruku : Window
     public DefinicjaStrony Strona => _strony[Math.Max(0, _strona.SelectedIndex)];
     public double SzerokoscMm => (double)(_szer.Value ?? 210);
     public double WysokoscMm => (double)(_wys.Value ?? 297);
-    public double ObrotStopni => (double)(_obrot.Value ?? 0);
+    public double ObrotStopni { get => (double)(_obrot.Value ?? 0); set => _obrot.Value = (decimal)value; }
     public int Skala => (int)(_skala.Value ?? 1000);
     public bool Georeferencja => _georef.IsChecked == true;
     public bool Podzialka => _podzialka.IsChecked == true;

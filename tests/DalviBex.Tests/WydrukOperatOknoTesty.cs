@@ -1,0 +1,41 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using DalviBex.Rdzen;
+using DalviBex.Ui;
+
+namespace DalviBex.Tests;
+
+/// <summary>Wydruk, kreator wydruku i dokumenty operatu z okna głównego (zadania L, M) — usterki ze zgłoszenia 30.</summary>
+public class WydrukOperatOknoTesty
+{
+    private static readonly Wspolrzedna Srodek = new(5600015, 7400020);
+
+    private static void Kliknij(Window w, string napis) =>
+        w.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == napis).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static IEnumerable<string> Napisy(Control c) =>
+        c.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").Concat(c.GetLogicalDescendants().OfType<MenuItem>().Select(m => m.Header as string ?? ""));
+
+    /// <summary>Okno wydruku z okna głównego, „Dalej — wskaż arkusz” i kliknięcie arkusza obróconego o <paramref name="obrot"/>.</summary>
+    private static OknoWydruku Wydruk(MainWindow okno, double obrot, Action<OknoWydruku>? ustaw = null)
+    {
+        okno.Wywolaj("Wydruk");
+        var dlg = okno.OwnedWindows.OfType<OknoWydruku>().Single();
+        ustaw?.Invoke(dlg);
+        Kliknij(dlg, "Dalej — wskaż arkusz");
+        okno.Pole<Action<Wspolrzedna, double>>("_handlerArkusza")(Srodek, obrot);
+        return dlg;
+    }
+
+    [AvaloniaFact]
+    public async Task ObrotArkuszaZMapyIdzieNaWydruk()
+    {
+        var okno = await Okna.ZProjektem();
+        okno.Ustaw("_wydrukDoSekcji", SekcjeOperatu.PoRoli(SekcjeOperatu.RolaSzkicu));
+        var dlg = Wydruk(okno, 90);
+        await Okna.Az(() => okno.Dokumenty(SekcjeOperatu.RolaSzkicu).Count == 1);
+        Assert.Equal(90, dlg.ObrotStopni);   // renderer PDF/SVG bierze obrót z okna wydruku
+    }
+}
