@@ -10,5 +10,5 @@ public static class KatalogiAplikacji
     /// <summary>Katalog ustawień użytkownika (<c>…/DalviBex</c> w danych aplikacji): dziennik,
     /// pamięć podręczna kafli NMT i pliki ustawień.</summary>
     public static string Ustawienia =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalviBex");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "DalviBex");
 }

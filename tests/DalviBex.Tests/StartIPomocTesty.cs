@@ -54,6 +54,16 @@ public class StartIPomocTesty
     }
 
     [Fact]
+    public void PierwszyStartBezKataloguConfigZakladaKatalogUstawien()
+    {
+        var config = Path.Combine(Directory.CreateTempSubdirectory("dom").FullName, ".config");
+        var byl = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try { Assert.Equal(Path.Combine(config, "DalviBex"), Ustawienia.Folder); }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", byl); }
+    }
+
+    [Fact]
     public void PrzelacznikDebugWlaczaDziennikDiagnostyczny()
     {
         Uruchom("debug", "wystaw");
