@@ -143,14 +143,14 @@ public partial class MainWindow
             DockPanel.SetDock(_postep, Dock.Right);
             stan.Children.Insert(0, _postep);
         }
-        if (_postep is not null) _postep.IsVisible = true;
+        if (_postep is not null) _postep.IsVisible = _postep.IsIndeterminate = true;
         Cursor = new Cursor(StandardCursorType.Wait);
     }
 
     private void PostepStop()
     {
         if (_postepLicznik == 0 || --_postepLicznik > 0) return;
-        if (_postep is not null) _postep.IsVisible = false;
+        if (_postep is not null) _postep.IsVisible = _postep.IsIndeterminate = false;
         Cursor = Cursor.Default;
     }
 

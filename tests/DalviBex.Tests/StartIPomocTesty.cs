@@ -50,6 +50,7 @@ public class StartIPomocTesty
         await Okna.Az(() => okno.Pole<ObszarRoboczy>("_obszar").LiczbaBaz == 1);
         Assert.True(okno.Pole<bool>("_tylkoPodglad"));
         Assert.Equal("Podgląd (tylko odczyt): egib.gml", okno.Stan());
+        Assert.False(okno.Pole<ProgressBar>("_postep").IsIndeterminate);   // po wczytaniu pasek nie kręci pętli odrysu
         Assert.NotNull(okno.FindControl<Menu>("MenuGlowne"));
     }
 
