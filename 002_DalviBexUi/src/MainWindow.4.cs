@@ -247,6 +247,10 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>Znaki umowne (tryb diagnostyczny): wczytana biblioteka znaków, przy każdym znaku jego błąd.</summary>
+    private void OnZnakiUmowne(object? s, RoutedEventArgs e) =>
+        OknoKomunikat.Pokaz(this, "Znaki umowne", string.Join("\n", _mapa.BibliotekaZnakow.Znaki.Values.Select(z => $"{z.Kod}: {z.Blad ?? "OK"}")));
+
     public void OnWlasciwosci(object? s, RoutedEventArgs e)
     {
         if (!_projektAktywny || _tylkoPodglad)

@@ -89,7 +89,7 @@ public partial class MainWindow
             Poz("_Właściwości projektu…", OnWlasciwosci, K(Key.F5, Ctrl), "MiWlasciwosci"),
             Poz("_Drukuj…", OnWydruk, K(Key.P, Ctrl), "MiWydruk"),
             Poz("_Kreator wydruku…", OnKreatorWydruku, nazwa: "MiKreatorWydruku"),
-            Poz("Pochodzenie danych…", nazwa: "MiPochodzenie"),
+            Poz("Pochodzenie danych…", OnPochodzenie, nazwa: "MiPochodzenie"),
             S(),
             Poz("Za_kończ", (_, _) => Close()));
         miPlik.SubmenuOpened += (_, e) => { if (ReferenceEquals(e.Source, miPlik)) bak(miOstatnie, Ustawienia.Recent); };
@@ -122,7 +122,7 @@ public partial class MainWindow
             Podmenu("Serwisy internetowe", null,
                 Poz("Mój Geoportal", bal), Poz("e-mapa", bam), Poz("Geoportal", ban),
                 S(), Poz("Pokaż w Geoportalu", bao)),
-            Poz("Znaki umowne…", nazwa: "MiZnakiUmowne"));
+            Poz("Znaki umowne…", OnZnakiUmowne, nazwa: "MiZnakiUmowne"));
         miWidok.SubmenuOpened += new KontekstMenuWidok { miWidok = miWidok, glowneOkno = this }.OdswiezMenuWidoku;
 
         var miZoom = Podmenu("_Zoom", "MiMenuZoom",

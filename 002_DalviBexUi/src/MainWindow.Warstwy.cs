@@ -1,4 +1,5 @@
 using System.Globalization;
+using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using DalviBex.Rdzen;
 
@@ -118,6 +119,12 @@ public partial class MainWindow
         }
         _mapa.OdswiezDaneWlasne();
     }
+
+    /// <summary>Pochodzenie danych (tryb „dev”): plik każdej wczytanej bazy i źródło każdej warstwy roboczej.</summary>
+    private void OnPochodzenie(object? s, RoutedEventArgs e) =>
+        OknoKomunikat.Pokaz(this, "Pochodzenie danych", string.Join("\n",
+            _obszar.WczytaneBazy.Select(b => $"{b}: {_obszar.Wczytana(b)!.Nazwa}").Concat(_obszar.Robocza.Warstwy.Select(w =>
+                $"{w.Nazwa}: " + (w.Zrodlo is { } z ? $"{z.Rodzaj} — {z.Opis} ({z.Data})" : "—") + (w.Rejestr is { } r ? $", rejestr {r}" : "")))));
 
     /// <summary>Warstwa z pliku GML (obiekty <c>featureMember</c>/<c>member</c> z geometrią) — każdy plik jako nowa warstwa.</summary>
     private async Task WczytajWarstweZPliku()

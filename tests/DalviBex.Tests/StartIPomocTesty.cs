@@ -64,6 +64,18 @@ public class StartIPomocTesty
         finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", byl); }
     }
 
+    [AvaloniaFact]
+    public void ZnakiUmowneIPochodzenieDanychWOknieKomunikatu()
+    {
+        var s = EdycjaGmlOknoTesty.Projekt(EdycjaGmlOknoTesty.Egib);
+        s.Obszar.Robocza.Warstwy.Add(new WarstwaRobocza { Nazwa = "Osnowa", Rejestr = "BDSOG", Zrodlo = new ZrodloDanych { Opis = "WFS: Osnowa", Data = "2026-01-02" } });
+        string Okno() => s.Okno.OwnedWindows.Last().GetLogicalDescendants().OfType<TextBox>().Single().Text ?? "";
+        s.Menu("OnPochodzenie");
+        Assert.Equal("EGiB: egib.gml\nOsnowa: Wlasne — WFS: Osnowa (2026-01-02), rejestr BDSOG", Okno());
+        s.Menu("OnZnakiUmowne");
+        Assert.Contains("Drzewo: OK", Okno());
+    }
+
     [Fact]
     public void PrzelacznikDebugWlaczaDziennikDiagnostyczny()
     {
