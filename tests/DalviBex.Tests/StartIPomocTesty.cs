@@ -50,7 +50,30 @@ public class StartIPomocTesty
         await Okna.Az(() => okno.Pole<ObszarRoboczy>("_obszar").LiczbaBaz == 1);
         Assert.True(okno.Pole<bool>("_tylkoPodglad"));
         Assert.Equal("Podgląd (tylko odczyt): egib.gml", okno.Stan());
+        Assert.False(okno.Pole<ProgressBar>("_postep").IsIndeterminate);   // po wczytaniu pasek nie kręci pętli odrysu
         Assert.NotNull(okno.FindControl<Menu>("MenuGlowne"));
+    }
+
+    [Fact]
+    public void PierwszyStartBezKataloguConfigZakladaKatalogUstawien()
+    {
+        var config = Path.Combine(Directory.CreateTempSubdirectory("dom").FullName, ".config");
+        var byl = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try { Assert.Equal(Path.Combine(config, "DalviBex"), Ustawienia.Folder); }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", byl); }
+    }
+
+    [AvaloniaFact]
+    public void ZnakiUmowneIPochodzenieDanychWOknieKomunikatu()
+    {
+        var s = EdycjaGmlOknoTesty.Projekt(EdycjaGmlOknoTesty.Egib);
+        s.Obszar.Robocza.Warstwy.Add(new WarstwaRobocza { Nazwa = "Osnowa", Rejestr = "BDSOG", Zrodlo = new ZrodloDanych { Opis = "WFS: Osnowa", Data = "2026-01-02" } });
+        string Okno() => s.Okno.OwnedWindows.Last().GetLogicalDescendants().OfType<TextBox>().Single().Text ?? "";
+        s.Menu("OnPochodzenie");
+        Assert.Equal("EGiB: egib.gml\nOsnowa: Wlasne — WFS: Osnowa (2026-01-02), rejestr BDSOG", Okno());
+        s.Menu("OnZnakiUmowne");
+        Assert.Contains("Drzewo: OK", Okno());
     }
 
     [Fact]
