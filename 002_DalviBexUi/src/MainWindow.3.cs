@@ -232,7 +232,7 @@ public partial class MainWindow : Window
         {
             var miNowy = new MenuItem { Header = "Twórz nowy obiekt na warstwie „" + Skroc(w.Nazwa, 40) + "”" };
             ToolTip.SetTip(miNowy, "Włącza tworzenie obiektów na warstwie, do której należy ten obiekt.");
-            miNowy.Click += (_, _) => _mapa.WybierzWarstweDoTworzenia(w);
+            miNowy.Click += async (_, _) => await WybierzWarstweDoTworzenia(w);
             menu.Items.Add(miNowy);
         }
 
