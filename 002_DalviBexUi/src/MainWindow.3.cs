@@ -15,8 +15,8 @@ public partial class MainWindow : Window
 {
     private void PokazMenuFigura(WarstwaRobocza w, WorkFeature f, Avalonia.Point poz)
     {
-        // Zaznacz figurę niezależnie od wyniku menu (Escape, zamknięcie)
-        _mapa.ZaznaczFigureZewn(w, f, poz);
+        // Zaznacz figurę niezależnie od wyniku menu (Escape, zamknięcie); figura już wskazana zachowuje punkt aktywny
+        if (!ReferenceEquals(_mapa.WybranaFigura, f)) _mapa.ZaznaczFigureZewn(w, f, poz);
 
         var menu = new MenuFlyout();
 

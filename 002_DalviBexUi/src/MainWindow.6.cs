@@ -218,6 +218,12 @@ public partial class MainWindow : Window
         if (e.Key == Key.G && _mapa.AktywnaJestSkarpa) { if (_aktywny is { } ska) { _mapa.UstawPunktGorySkarpy("poczatekGorySkarpy", _katGeometrii.Klasa(ska.Baza.ToString(), ska.NazwaKlasy)?.Kolejnosc); e.Handled = true; return; } }
         if (e.Key == Key.G && _aktywny is not null) { ObiektPrzesunietyZAktywnego(); e.Handled = true; return; }
         if (e.Key == Key.H && e.KeyModifiers == KeyModifiers.None) { EdytujWysokoscPunktu(); e.Handled = true; return; }   // H = wysokość aktywnego punktu
+        if (e.KeyModifiers == KeyModifiers.None && _mapa.MaAktywnyPunkt && _mapa.AktualneNarzedzie is MapView.Narzedzie.Brak or MapView.Narzedzie.Pomiar)
+        {   // Backspace usuwa aktywny punkt, M go przesuwa, I wstawia punkt za nim
+            if (e.Key == Key.Back) { UsunAktywnyPunkt(); e.Handled = true; return; }
+            if (e.Key == Key.M) { RozpocznijPrzesuwaniePunktu(); e.Handled = true; return; }
+            if (e.Key == Key.I) { RozpocznijDodawaniePunktu(); e.Handled = true; return; }
+        }
         if (e.Key == Key.L && _mapa.AktywneSaSchody && _aktywny is { } schody)
         {
             _mapa.RozpocznijPolinilieKierunkowa(_katGeometrii.Klasa(schody.Baza.ToString(), schody.NazwaKlasy)?.Kolejnosc);

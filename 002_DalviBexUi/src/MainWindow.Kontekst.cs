@@ -36,19 +36,19 @@ public partial class MainWindow
 
     // ---------------- punkty obiektu (narzędzia mapy) ----------------
 
-    /// <summary>Backspace / menu — usuwa aktywny punkt obiektu.</summary>
+    /// <summary>Backspace / menu — usuwa aktywny punkt obiektu albo figury.</summary>
     private void UsunAktywnyPunkt()
     {
-        if (AktywnyDoZmiany() is null) return;
+        if (_mapa.WybranaFigura is null && AktywnyDoZmiany() is null) return;
         if (!_mapa.MaAktywnyPunkt) { _status.Text = "Najpierw wskaż punkt obiektu (Tab)."; return; }
         _mapa.UsunAktywnyPunkt();
         _mapa.Focus();
     }
 
-    /// <summary>M — przesunięcie aktywnego punktu: następny klik wskazuje nowe położenie.</summary>
+    /// <summary>M — przesunięcie aktywnego punktu (obiektu albo figury): następny klik wskazuje nowe położenie.</summary>
     private void RozpocznijPrzesuwaniePunktu()
     {
-        if (AktywnyDoZmiany() is null) return;
+        if (_mapa.WybranaFigura is null && AktywnyDoZmiany() is null) return;
         if (!_mapa.MaAktywnyPunkt) { _status.Text = "Najpierw wskaż punkt obiektu (Tab)."; return; }
         _mapa.RozpocznijPrzesuniecieAktywnegoPunktu();
         PokazPasekRysowania();
@@ -56,10 +56,10 @@ public partial class MainWindow
         _status.Text = "Przesuwanie punktu: kliknij nowe położenie (lewy — przyciąganie, prawy — kursor), Esc anuluje.";
     }
 
-    /// <summary>I — wstawienie punktu w obrys obiektu za aktywnym punktem.</summary>
+    /// <summary>I — wstawienie punktu w obrys obiektu (albo figury) za aktywnym punktem.</summary>
     private void RozpocznijDodawaniePunktu()
     {
-        if (AktywnyDoZmiany() is null) return;
+        if (_mapa.WybranaFigura is null && AktywnyDoZmiany() is null) return;
         _mapa.RozpocznijWstawieniePunktu();
         PokazPasekRysowania();
         _mapa.Focus();

@@ -46,7 +46,8 @@ public sealed partial class MapView : Panel
         }
         if (wl.IsRightButtonPressed)
         {
-            PrawyKlik(p);
+            if (_narzedzie == Narzedzie.PrzesunAktywnyPunkt) PrzesunAktywnyPunktDo(Swiat(p));   // prawy — kursor (bez przyciągania)
+            else PrawyKlik(p);
             e.Handled = true;
             return;
         }

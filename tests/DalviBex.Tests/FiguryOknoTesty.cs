@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Reactive;
@@ -19,9 +21,34 @@ public class FiguryOknoTesty
     public void G3_tworz_nowy_obiekt_na_warstwie_figury_zaczyna_rysowanie()
     {
         var (s, w, f) = Figura();
-        MenuFigury(s, w, f, "Twórz nowy obiekt na warstwie");
+        Klik(MenuFigury(s, w, f, "Twórz nowy obiekt na warstwie"));
         Assert.Same(w, s.Mapa.AktywnaRysunkowa);
         Assert.Equal(MapView.Narzedzie.RysujLinia, s.Mapa.AktualneNarzedzie);
+    }
+
+    [AvaloniaFact]
+    public void G13_punkt_aktywny_figury_klawiszem_Backspace_i_w_menu_figury()
+    {
+        var (s, w, f) = Figura();
+        s.Mapa.ZaznaczPunktZewn(w, f, 1);
+        s.Okno.KeyPress(Key.Back, RawInputModifiers.None, PhysicalKey.Backspace, null);
+        Assert.Equal([new(0, 0), new(10, 10)], f.Punkty);
+        Assert.True(MenuFigury(s, w, f, "Operacje na aktywnym punkcie").IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public void F6_punkt_aktywny_klawiszem_M_i_prawym_kliku_w_miejscu_kursora()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1", 1);
+        s.Okno.KeyPress(Key.M, RawInputModifiers.None, PhysicalKey.M, "m");
+        var z = s.Mapa.WidocznyZakres();
+        var p = s.Mapa.TranslatePoint(new Point((70 - z.MinY) / (z.MaxY - z.MinY) * s.Mapa.Bounds.Width, (z.MaxX - 30) / (z.MaxX - z.MinX) * s.Mapa.Bounds.Height), s.Okno)!.Value;
+        s.Okno.MouseDown(p, MouseButton.Right);
+        s.Okno.MouseUp(p, MouseButton.Right);
+        s.Odpowiedz("Zmień");
+        var w = ParserGeometrii.CzesciWspolrzednych(s.Ob("b-1").Element)[0].Punkty[1].W;
+        Assert.True(w.Blisko(new Wspolrzedna(30, 70), 0.01), w.ToString());
     }
 
     /// <summary>Projekt z warstwą „Szkic” i linią 0,0–10,0–10,10 na niej.</summary>
@@ -36,10 +63,10 @@ public class FiguryOknoTesty
     }
 
     /// <summary>
-    /// Menu figury (jak po prawym kliku) i klik w jego pozycję o napisie zaczynającym się tak. Okno testów nie ma motywu,
+    /// Menu figury (jak po prawym kliku) i jego pozycja o napisie zaczynającym się tak. Okno testów nie ma motywu,
     /// więc menu dostaje warstwę nakładek, a jego pozycje zbiera się przy tworzeniu.
     /// </summary>
-    static void MenuFigury(Stan s, WarstwaRobocza w, WorkFeature f, string napis)
+    static MenuItem MenuFigury(Stan s, WarstwaRobocza w, WorkFeature f, string napis)
     {
         var pozycje = new List<MenuItem>();
         using (MenuItem.HeaderProperty.Changed.Subscribe(new AnonymousObserver<AvaloniaPropertyChangedEventArgs<object?>>(e => pozycje.Add((MenuItem)e.Sender))))
@@ -49,8 +76,12 @@ public class FiguryOknoTesty
             s.Okno.Content = new VisualLayerManager { Child = tresc };
             s.Wywolaj("PokazMenuFigura", w, f, new Point(0, 0));
         }
-        pozycje.Last(m => (m.Header as string)?.StartsWith(napis) == true)
-            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        return pozycje.Last(m => (m.Header as string)?.StartsWith(napis) == true);
+    }
+
+    static void Klik(MenuItem m)
+    {
+        m.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }
 }
