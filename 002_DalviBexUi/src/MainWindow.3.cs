@@ -15,8 +15,8 @@ public partial class MainWindow : Window
 {
     private void PokazMenuFigura(WarstwaRobocza w, WorkFeature f, Avalonia.Point poz)
     {
-        // Zaznacz figurę niezależnie od wyniku menu (Escape, zamknięcie)
-        _mapa.ZaznaczFigureZewn(w, f, poz);
+        // Zaznacz figurę niezależnie od wyniku menu (Escape, zamknięcie); figura już wskazana zachowuje punkt aktywny
+        if (!ReferenceEquals(_mapa.WybranaFigura, f)) _mapa.ZaznaczFigureZewn(w, f, poz);
 
         var menu = new MenuFlyout();
 
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
         {
             var miNowy = new MenuItem { Header = "Twórz nowy obiekt na warstwie „" + Skroc(w.Nazwa, 40) + "”" };
             ToolTip.SetTip(miNowy, "Włącza tworzenie obiektów na warstwie, do której należy ten obiekt.");
-            miNowy.Click += (_, _) => _mapa.WybierzWarstweDoTworzenia(w);
+            miNowy.Click += async (_, _) => await WybierzWarstweDoTworzenia(w);
             menu.Items.Add(miNowy);
         }
 
