@@ -180,7 +180,7 @@ public sealed partial class MapView : Panel
 
     bool _daneWlasneWidoczne = true, _danePomiaroweWidoczne = true, _projektyWidoczne = true,
          _koszWidoczny = true, _osnowyIGraniceWidoczne;
-    static readonly IPen PioroMaski = new Pen(Brushes.Black, 10_000_001.0);
+    static readonly IPen PioroMaski = new Pen(Brushes.MediumVioletRed, 1.5, new DashStyle([6, 4], 0));
     static readonly IPen PioroSprawozdania = new Pen(new SolidColorBrush(Colors.Gold), 10);
     static readonly IBrush PedzelSprawozdania = new SolidColorBrush(Colors.Gold, 0.30);
 

@@ -1,0 +1,54 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DalviBex.Rdzen;
+using DalviBex.Ui;
+using static DalviBex.Tests.EdycjaGmlOknoTesty;
+
+namespace DalviBex.Tests;
+
+/// <summary>Mapa w oknie: wskazywanie obiektu pod kursorem, podkład, menu belki, maska wydruku, całość w widoku.</summary>
+public class MapaOknoTesty
+{
+    /// <summary>Mapa z bazą EGiB i figurą (maską wydruku) na działce D1 — N 10–60, E 10–60, wokół budynku B1.</summary>
+    private static (Window Okno, MapView Mapa, WorkFeature Maska) Mapa()
+    {
+        var obszar = new ObszarRoboczy();
+        obszar.Dodaj(CzytnikGml.WczytajZTekstu(Egib, null, "egib.gml", false));
+        var maska = new WorkFeature { Rodzaj = RodzajFeatury.Wielokat, MaskaWydruku = true, Pierscienie = [[new(10, 10), new(10, 60), new(60, 60), new(60, 10)]] };
+        obszar.Robocza.Warstwy.Add(new WarstwaRobocza { Nazwa = "Robocza", Featury = [maska] });
+        var mapa = new MapView();
+        var okno = new Window { Width = 400, Height = 300, Content = mapa };
+        okno.Show();
+        mapa.UstawObszar(obszar);
+        mapa.DopasujDoWidoku();
+        Dispatcher.UIThread.RunJobs();
+        return (okno, mapa, maska);
+    }
+
+    private static Point Ekran(MapView m, double n, double e)
+    {
+        var z = m.WidocznyZakres();
+        return new Point((e - z.MinY) / (z.MaxY - z.MinY) * m.Bounds.Width, (z.MaxX - n) / (z.MaxX - z.MinX) * m.Bounds.Height);
+    }
+
+    private static void Klik(Window o, Point p, MouseButton b = MouseButton.Left) { o.MouseDown(p, b); o.MouseUp(p, b); }
+
+    [AvaloniaFact]
+    public void Maska_wydruku_to_ciemnorozowa_ramka()
+    {
+        var (okno, mapa, _) = Mapa();
+        var bok = Ekran(mapa, 50, 10);
+        var wnetrze = Ekran(mapa, 50, 50);
+        using var klatka = okno.CaptureRenderedFrame()!.Lock();
+        uint Piksel(double x, double y) => (uint)Marshal.ReadInt32(klatka.Address, (int)y * klatka.RowBytes + (int)x * 4) | 0xFF000000;
+        Assert.Equal(0xFFFFFFFFu, Piksel(wnetrze.X, wnetrze.Y));
+        Assert.Contains(Enumerable.Range(-12, 25), dy => Piksel(bok.X, bok.Y + dy) is var k && (k >> 16 & 0xFF) - (k >> 8 & 0xFF) > 40);
+    }
+}
