@@ -51,4 +51,20 @@ public class MapaOknoTesty
         Assert.Equal(0xFFFFFFFFu, Piksel(wnetrze.X, wnetrze.Y));
         Assert.Contains(Enumerable.Range(-12, 25), dy => Piksel(bok.X, bok.Y + dy) is var k && (k >> 16 & 0xFF) - (k >> 8 & 0xFF) > 40);
     }
+
+    [AvaloniaFact]
+    public async Task Pierwszy_widok_pliku_obejmuje_cale_dane()
+    {
+        var plik = Path.Combine(Path.GetTempPath(), "dalvibex-wysoki-" + Guid.NewGuid().ToString("N") + ".gml");
+        File.WriteAllText(plik, PlikiGml.Plik(PlikiGml.Dzialka("021601_1.0001.1", "D1", 0, 0, 100), PlikiGml.Dzialka("021601_1.0001.2", "D2", 100, 0, 100),
+            PlikiGml.Dzialka("021601_1.0001.3", "D3", 200, 0, 100)));
+        var okno = new MainWindow { Width = 1000, Height = 700 };
+        okno.Show();
+        await (Task)typeof(MainWindow).GetMethod("OtworzPodglad", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(string)])!.Invoke(okno, [plik])!;
+        Dispatcher.UIThread.RunJobs();
+        var mapa = (MapView)typeof(MainWindow).GetField("_mapa", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(okno)!;
+        var z = mapa.WidocznyZakres();
+        mapa.DopasujDoWidoku();   // F5 przy ułożonym oknie
+        Assert.Equal(mapa.WidocznyZakres().MaxX - mapa.WidocznyZakres().MinX, z.MaxX - z.MinX, 6);
+    }
 }
