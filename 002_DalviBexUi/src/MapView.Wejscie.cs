@@ -312,7 +312,7 @@ public sealed partial class MapView : Panel
                 wynik.Add((new Trafienie(d, Rys: r, Zestaw: rz.Zestaw), 4, (r.MaxN - r.MinN) * (r.MaxE - r.MinE)));
             }
         }
-        return wynik.OrderBy(x => x.Priorytet).ThenBy(x => x.T.OdlegloscPx > 0 ? x.T.OdlegloscPx : 0).ThenBy(x => x.Rozmiar)
+        return wynik.OrderBy(x => x.Priorytet).ThenBy(x => x.T.OdlegloscPx > 1 ? x.T.OdlegloscPx : 0).ThenBy(x => x.Rozmiar)
             .Select(x => x.T).ToList();
 
         static double Rozmiar(List<List<Wspolrzedna>> l)
@@ -431,7 +431,10 @@ public sealed partial class MapView : Panel
     {
         _pozaOstatnia = p;
         if (_etykObiekt is not null && ZadanoMenuEtykiety is { } menuEtykiety) { menuEtykiety(Swiat(p)); return; }
-        var t = Trafienia(p).FirstOrDefault();
+        var kand = Trafienia(p);
+        // obiekt wybrany kliknięciami (także kolejnym kandydatem), jeśli leży pod kursorem — inaczej pierwszy kandydat
+        var t = kand.FirstOrDefault(k => k.Figura is not null ? ReferenceEquals(k.Figura, _wybranaFig) : k is { Zestaw: null, Rys: { } kr } && kr.GmlId == _wybranyGmlId)
+            ?? kand.FirstOrDefault();
         if (t?.Figura is { } f && t.Warstwa is { } w)
         {
             if (!ReferenceEquals(_wybranaFig, f)) Wskaz(t, p);

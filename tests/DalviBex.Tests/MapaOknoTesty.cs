@@ -41,6 +41,29 @@ public class MapaOknoTesty
     private static void Klik(Window o, Point p, MouseButton b = MouseButton.Left) { o.MouseDown(p, b); o.MouseUp(p, b); }
 
     [AvaloniaFact]
+    public void Prawy_klik_daje_menu_obiektu_wybranego_kolejnym_kliknieciem()
+    {
+        var (okno, mapa, maska) = Mapa();
+        WorkFeature? menu = null;
+        mapa.ZadanoMenuFigura += (_, f, _) => menu = f;
+        var p = Ekran(mapa, 50, 50);   // działka D1 i maska nad nią
+        Klik(okno, p);
+        Klik(okno, p);                 // drugie kliknięcie — następny kandydat: maska
+        Klik(okno, p, MouseButton.Right);
+        Assert.Same(maska, menu);
+    }
+
+    [AvaloniaFact]
+    public void Klik_na_krawedzi_budynku_wskazuje_budynek()
+    {
+        var (okno, mapa, _) = Mapa();
+        ObiektGml? wskazany = null;
+        mapa.Wybrano += (o, _) => wskazany = o;
+        Klik(okno, Ekran(mapa, 30, 20) - new Point(0.5, 0));   // na kresce zachodniego boku B1, tuż poza budynkiem
+        Assert.Equal("B1", wskazany?.GmlId);
+    }
+
+    [AvaloniaFact]
     public void Maska_wydruku_to_ciemnorozowa_ramka()
     {
         var (okno, mapa, _) = Mapa();
