@@ -363,7 +363,7 @@ public partial class MainWindow
         bool jest = rastry.Count > 0 || _wmsWlaczone;
         cb.IsEnabled = jest;
         _odswiezamPodklad = true;
-        cb.IsChecked = jest && (rastry.Any(w => w.Widoczna) || _wmsWlaczone);
+        cb.IsChecked = jest && (rastry.Any(w => w.Widoczna) || _mapa.WmsCzynny);
         _odswiezamPodklad = false;
         if (cb.Tag is null)
         {
@@ -374,6 +374,7 @@ public partial class MainWindow
                 bool wl = cb.IsChecked == true;
                 foreach (var w in _obszar.Robocza.Warstwy.Where(w => w.Featury.Any(f => f.Raster is { Length: > 0 })))
                     w.Widoczna = wl;
+                _mapa.UstawWms(wl ? _uslugiWms : []);
                 _mapa.OdswiezDaneWlasne();
             };
         }

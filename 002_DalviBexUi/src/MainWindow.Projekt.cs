@@ -144,7 +144,7 @@ public partial class MainWindow
             _tylkoPodglad = false;
             _zakresUzgodniony = zapis.ZakresUzgodniony;
             _mapa.ZakresOpracowania = zapis.Zakres is { } z ? (z.MinE, z.MaxE, z.MinN, z.MaxN) : null;
-            if (zapis.Wms is { Count: > 0 } wms) _mapa.UstawWms(wms.Select(UslugaZZapisu));
+            if (zapis.Wms is { Count: > 0 } wms) _mapa.UstawWms(_uslugiWms = wms.Select(UslugaZZapisu).ToList());
             _wmsWlaczone = _mapa.WmsCzynny;
             if (zapis.Uklad is { } uklad && Ustawienia.ZapamietujUkladWarstw) ZastosujUkladWarstw(uklad);
             var profil = UstawProfilZProjektu(sciezkaSgp);
@@ -432,7 +432,7 @@ public partial class MainWindow
     }
 
     /// <summary>Stan WMS zapisywany w projekcie: włączone usługi z wybranymi warstwami.</summary>
-    private List<WmsZamrozony> StanWms() => _mapa.UslugiWms.Select(u => new WmsZamrozony
+    private List<WmsZamrozony> StanWms() => _uslugiWms.Select(u => new WmsZamrozony
     {
         Nazwa = u.Nazwa, Url = u.Url, Wersja = u.Wersja, Format = u.Format,
         Formaty = [.. u.Formaty], Crs = [.. u.CRS],

@@ -76,6 +76,23 @@ public class MapaOknoTesty
     }
 
     [AvaloniaFact]
+    public void Odznaczenie_podkladu_chowa_wms()
+    {
+        var s = Projekt(Egib);
+        var wms = new List<WmsUsluga> { new() { Nazwa = "z", CRS = { "EPSG:0" } } };
+        typeof(MainWindow).GetField("_uslugiWms", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Okno, wms);
+        typeof(MainWindow).GetField("_wmsWlaczone", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Okno, true);
+        s.Mapa.UstawWms(wms);
+        s.Wywolaj("AktualizujMenu");
+        var cb = s.Okno.FindControl<CheckBox>("CbPodklad")!;
+        cb.IsChecked = false;
+        s.Wywolaj("AktualizujMenu");
+        Assert.False(s.Mapa.WmsCzynny || cb.IsChecked == true);
+        cb.IsChecked = true;
+        Assert.True(s.Mapa.WmsCzynny);
+    }
+
+    [AvaloniaFact]
     public async Task Pierwszy_widok_pliku_obejmuje_cale_dane()
     {
         var plik = Path.Combine(Path.GetTempPath(), "dalvibex-wysoki-" + Guid.NewGuid().ToString("N") + ".gml");
