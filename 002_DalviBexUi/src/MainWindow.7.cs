@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 
     private void OnBelkaPrawyPrzycisk(object? a, Avalonia.Input.PointerPressedEventArgs e)
     {
-        if (!_belkaZWyborem) return;
+        if (!_belkaZWyborem || !e.GetCurrentPoint(null).Properties.IsRightButtonPressed) return;
         e.Handled = true;
         WykazWarstwNaBelce();
     }

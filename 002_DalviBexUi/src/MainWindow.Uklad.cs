@@ -283,7 +283,7 @@ public partial class MainWindow
             k.Margin = new Thickness(2, 1);
             belka.Children.Add(k);
         }
-        var pasek = N("PasekNarzedzi", new Border { Child = belka, Padding = new Thickness(4, 2), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = Brushes.Gray });
+        var pasek = N("PasekNarzedzi", new Border { Child = belka, Background = Brushes.Transparent, Padding = new Thickness(4, 2), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = Brushes.Gray });
         pasek.AddHandler(PointerPressedEvent, OnBelkaPrawyPrzycisk);
 
         // ---------- mapa z przyciskami zatwierdzania i pasek stanu ----------

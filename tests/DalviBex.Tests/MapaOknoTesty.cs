@@ -93,6 +93,21 @@ public class MapaOknoTesty
     }
 
     [AvaloniaFact]
+    public void Prawy_przycisk_na_belce_otwiera_wykaz_warstw_a_lewy_nie()
+    {
+        var s = Projekt(Egib);
+        new Avalonia.Themes.Fluent.FluentTheme().TryGetResource(typeof(Window), null, out var motyw);
+        s.Okno.Theme = (Avalonia.Styling.ControlTheme)motyw!;   // szablon okna z warstwą nakładki — menu ma gdzie się otworzyć
+        Dispatcher.UIThread.RunJobs();
+        var pasek = s.Okno.FindControl<Border>("PasekNarzedzi")!;
+        bool Otwarte() => s.Okno.GetVisualDescendants().OfType<MenuFlyoutPresenter>().Any();
+        Klik(s.Okno, s.Okno.FindControl<Control>("LblWidocznosc")!.TranslatePoint(new Point(3, 3), s.Okno)!.Value);
+        Assert.False(Otwarte());
+        Klik(s.Okno, pasek.TranslatePoint(new Point(pasek.Bounds.Width - 5, 5), s.Okno)!.Value, MouseButton.Right);
+        Assert.True(Otwarte());
+    }
+
+    [AvaloniaFact]
     public async Task Pierwszy_widok_pliku_obejmuje_cale_dane()
     {
         var plik = Path.Combine(Path.GetTempPath(), "dalvibex-wysoki-" + Guid.NewGuid().ToString("N") + ".gml");
