@@ -105,7 +105,11 @@ public partial class MainWindow
         try
         {
             nowy = sesja.Modyfikuj(sesja.Aktywna(a.Tozsamosc) ?? a, DateTime.Now, el =>
-                BudowniczyGeometrii.Wstaw(el, nowe, rodzaj, _katGeometrii.Klasa(a.Baza.ToString(), a.NazwaKlasy), StylZapisu(wczytana)));
+            {
+                BudowniczyGeometrii.Wstaw(el, nowe, rodzaj, _katGeometrii.Klasa(a.Baza.ToString(), a.NazwaKlasy), StylZapisu(wczytana));
+                if (punktowy && okno.Wysokosc is double hw && el.Elements().FirstOrDefault(e => e.Name.LocalName == "rzedna") is { } rzedna)
+                    rzedna.Value = hw.ToString("F2", CultureInfo.InvariantCulture);   // atrybut rzędnej zgodny z geometrią
+            });
         }
         catch (Exception ex) { Diagnostyka.Loguj(ex, "EdytujWysokoscPunktu"); Dzwiek.Blad(); _status.Text = "Nie zapisano wysokości: " + ex.Message; return; }
         finally { _obszar.ZakonczFragmenty(migawka); }

@@ -64,7 +64,7 @@ public sealed partial class MapView : Panel
         return w[_aktywnyPkt + 1].Czesc == w[_aktywnyPkt].Czesc ? w[_aktywnyPkt + 1].Punkt : null;
     }
 
-    /// <summary>Wysokość zapisana w obiekcie albo figurze stojącej w punkcie (rzędna, punkt z H).</summary>
+    /// <summary>Wysokość zapisana w obiekcie aktywnym (jego wierzchołek) albo w obiekcie lub figurze stojącej w punkcie (rzędna, punkt z H).</summary>
     private double? WysokoscW(Wspolrzedna p)
     {
         const double tol = 0.005;
@@ -73,6 +73,7 @@ public sealed partial class MapView : Panel
                 foreach (var q in f.ListyPunktow().SelectMany(l => l))
                     if (q.Blisko(p, tol) && (q.H ?? (f.TypPunktowy ? f.H : null)) is double h) return h;
         var lista = new List<ObiektRys>();
+        if (_wybranyGmlId is { } id && RysObiektu(id) is { } akt) lista.Add(akt);   // najpierw własny GML obiektu aktywnego
         _drzewoPkt.Szukaj(p.X - tol, p.X + tol, p.Y - tol, p.Y + tol, lista);
         foreach (var r in lista)
             foreach (var (wsp, z) in ParserGeometrii.CzesciWspolrzednych(r.O.Element).SelectMany(c => c.Punkty))

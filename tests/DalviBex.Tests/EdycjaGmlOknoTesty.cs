@@ -135,6 +135,27 @@ public class EdycjaGmlOknoTesty
         Assert.Equal("110", s.Mapa.SzkicTworzonego()!.Elements().Single(e => e.Name.LocalName == "rodzajWgKST").Value);
     }
 
+    [AvaloniaFact]
+    public void F7_wysokosc_wierzcholka_linii_z_jej_gml()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1", 2);
+        Assert.Equal(100, s.Mapa.AktywnyPunktH);
+    }
+
+    [AvaloniaFact]
+    public void F7_wysokosc_rzednej_w_pozycji_3d_i_atrybucie()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("r-1");
+        s.Wywolaj("EdytujWysokoscPunktu");
+        s.Okno.OwnedWindows.Last().GetLogicalDescendants().OfType<NumericUpDown>().Single().Value = 102.5m;
+        s.Odpowiedz("Zapisz");
+        s.Odpowiedz("Zmień");
+        Assert.Equal("102.50", s.Ob("r-1").Atrybut("rzedna"));
+        Assert.Equal("3", (string?)s.Ob("r-1").Element.Descendants(Ns.Gml + "Point").Single().Attribute("srsDimension"));
+    }
+
     internal static string Obrys(double x0, double y0, double dx, double dy) =>
         $"<egb:geometria><gml:Polygon gml:id=\"g{x0}_{y0}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} {y0} {x0} {y0 + dy} {x0 + dx} {y0 + dy} {x0 + dx} {y0} {x0} {y0}</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>";
 
@@ -144,6 +165,12 @@ public class EdycjaGmlOknoTesty
         PlikiGml.Obiekt("EGB_DzialkaEwidencyjna", "D2", "d-2", "<egb:idDzialki>021601_1.0001.2</egb:idDzialki>" + Obrys(0, 100, 100, 100)),
         PlikiGml.Obiekt("EGB_Budynek", "B1", "b-1", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(20, 20, 20, 20)),
         PlikiGml.Obiekt("EGB_Budynek", "B2", "b-2", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(50, 90, 10, 20)));
+
+    /// <summary>Przewód 3D W1 (101.50, 101.25, 100.00) z rzędną R1 w drugim punkcie, płaski W2 przecinający jego pierwszy odcinek.</summary>
+    internal static readonly string Gesut = PlikiGml.Plik(
+        PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W1", "w-1", "<ges:geometria><gml:LineString gml:id=\"g1\" srsDimension=\"3\"><gml:posList>10 10 101.5 10 50 101.25 30 50 100</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg><ges:rzednaObiektu xlink:href=\"#R1\" />"),
+        PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W2", "w-2", "<ges:geometria><gml:LineString gml:id=\"g2\"><gml:posList>0 20 20 20</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg>"),
+        PlikiGml.Obiekt("GES_Rzedna", "R1", "r-1", "<ges:geometria><gml:Point gml:id=\"g3\"><gml:pos>10 50</gml:pos></gml:Point></ges:geometria><ges:rzedna>101.25</ges:rzedna>"));
 
     internal sealed record Stan(MainWindow Okno, ObszarRoboczy Obszar, MapView Mapa)
     {
