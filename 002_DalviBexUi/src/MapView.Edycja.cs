@@ -41,6 +41,8 @@ public sealed partial class MapView : Panel
                 if (_obszar.SesjaObiektu(o) is not { } sesja || _obszar.Wczytana(o.Baza) is not { } wczytana) continue;
                 var rodzaj = ParserGeometrii.Rodzaj(o.Element);
                 var czesci = zmiana(o, CzesciGml(o)).Where(c => c.Count > 0).ToList();
+                if (czesci.Any(c => c.Any(q => q.H is null)) && CzesciGml(o) is { Count: > 0 } stare && stare.All(c => c.All(q => q.H is not null)))
+                { Status?.Invoke("W geometrii trójwymiarowej każdy punkt musi mieć wysokość."); return null; }
                 if (rodzaj == RodzajGeom.Powierzchniowy)
                     czesci = czesci.Select(c => c.Count > 1 && !c[0].Blisko(c[^1], 1e-9) ? [.. c, c[0]] : c).ToList();
                 if (czesci.Count == 0) continue;

@@ -643,7 +643,7 @@ public sealed partial class MapView : Panel
         double t = ((c.X - a.X) * d2y - (c.Y - a.Y) * d2x) / w;
         double u = ((c.X - a.X) * d1y - (c.Y - a.Y) * d1x) / w;
         if (t < 0 || t > 1 || u < 0 || u > 1) return null;
-        return (new Wspolrzedna(a.X + t * d1x, a.Y + t * d1y), t);
+        return (new Wspolrzedna(a.X + t * d1x, a.Y + t * d1y, a.H + t * (b.H - a.H)), t);   // punkt na odcinku: wysokość między końcami
     }
 
     // ------------------------------------------------------------------ przesuwanie figur

@@ -594,7 +594,7 @@ public sealed partial class MapView : Panel
                 PodzielObszarDo(w);
                 return;
             case Narzedzie.KontynuacjaGml:
-                _kontNowe.Add(w);
+                _kontNowe.Add(h is double hk && w.H is null ? w with { H = hk } : w);
                 PrzemalujNakladke();
                 return;
             case Narzedzie.EdycjaGranicy or Narzedzie.GranicaWstaw:

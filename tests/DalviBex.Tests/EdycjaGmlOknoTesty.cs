@@ -156,6 +156,30 @@ public class EdycjaGmlOknoTesty
         Assert.Equal("3", (string?)s.Ob("r-1").Element.Descendants(Ns.Gml + "Point").Single().Attribute("srsDimension"));
     }
 
+    [AvaloniaFact]
+    public void F9_punkt_przeciecia_w_linii_3d_z_wysokoscia_miedzy_sasiadami()
+    {
+        var s = Projekt(Gesut);
+        s.Mapa.UstawBlokGml(["W2"]);
+        s.Aktywny("w-1");
+        s.Wywolaj("WstawPunktPrzeciecia");
+        s.Odpowiedz("Zmień");
+        Assert.Equal(101.44, ParserGeometrii.CzesciGeometrii(s.Ob("w-1").Element)[0].Punkty[1].Z);
+    }
+
+    [AvaloniaFact]
+    public void F10_kontynuacja_linii_3d_bez_wysokosci_nie_wpisuje_zera()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1");
+        s.Wywolaj("KontynuujGml");
+        ((List<Wspolrzedna>)typeof(MapView).GetField("_kontNowe", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(s.Mapa)!).Add(new(60, 50));
+        s.Mapa.ZakonczKontynuacje(true);
+        s.Odpowiedz("Zmień");
+        Assert.Equal(3, s.Punkty("w-1"));
+        Assert.Contains("musi mieć wysokość", s.Status);
+    }
+
     internal static string Obrys(double x0, double y0, double dx, double dy) =>
         $"<egb:geometria><gml:Polygon gml:id=\"g{x0}_{y0}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} {y0} {x0} {y0 + dy} {x0 + dx} {y0 + dy} {x0 + dx} {y0} {x0} {y0}</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>";
 
