@@ -404,6 +404,60 @@ public partial class MainWindow
         _status.Text = "Obrót znaku: obracaj kursorem, klik zatwierdza, Esc anuluje.";
     }
 
+    /// <summary>
+    /// Etykieta obiektu bez prezentacji graficznej: prezentacja powstaje w dokumencie bazy tak jak przy rzędnej
+    /// (<see cref="BudowniczyPrezentacji.Utworz"/>), z opisem obiektu w jego położeniu domyślnym; bez opisu — sam znak.
+    /// </summary>
+    private EtykietaKartograficzna ZapewnijEtykiete(ObiektGml o)
+    {
+        if (_obszar.Wczytana(o.Baza) is not { Dokument.Root: { } root } wczytana) return new EtykietaKartograficzna();
+        var (punkt, kat, tekst) = BudowniczyOpisow.PolozenieDomyslne(o, BudowniczyOpisow.Dopasuj(_katMapy, o), _katMapy?.Opisy ?? new ParametryOpisow());
+        var srsName = ParserGeometrii.WykryjSrsName(wczytana.Dokument) ?? $"urn:ogc:def:crs:EPSG::{Ustawienia.UkladEPSG}";
+        if (BudowniczyPrezentacji.Utworz(root, wczytana.Opis, o, punkt ?? default, kat, 5, srsName, RejestrSchematow.Miejsca(o.NazwaKlasy),
+                tekst ?? "") is not { } el)
+            return new EtykietaKartograficzna();
+        _migEtyk?.ZapamietajDodany(el);
+        _obszar.SesjaObiektu(o)?.Graf.Dodaj(new ObiektGml(el, o.Baza));
+        wczytana.Kartografia = KatalogPrezentacji.Wczytaj(wczytana.Dokument, wczytana.Opis);
+        return ObiektKartograficzny.Z(el).Etykiety.FirstOrDefault() ?? new EtykietaKartograficzna { Element = el };
+    }
+
+    /// <summary>Kopia etykiety (kolejna <c>etykieta</c> tej samej prezentacji) w punkcie <paramref name="w"/>.</summary>
+    private EtykietaKartograficzna KlonujEtykiete(ObiektGml o, EtykietaKartograficzna e, Wspolrzedna w)
+    {
+        if (e.Element is not { Name.LocalName: "Etykieta", Parent: { } wlasciwosc }) return new EtykietaKartograficzna();
+        var kopia = new XElement(e.Element);
+        foreach (var g in kopia.DescendantsAndSelf().Where(g => g.Attribute(Ns.Gml + "id") != null))
+            g.SetAttributeValue(Ns.Gml + "id", "geom." + Guid.NewGuid().ToString("D"));
+        var nowa = new XElement(wlasciwosc.Name, kopia);
+        wlasciwosc.AddAfterSelf(nowa);
+        _migEtyk?.ZapamietajDodany(nowa);
+        return new EtykietaKartograficzna { Element = kopia, Tekst = e.Tekst, Punkt = w, KatRad = e.KatRad };
+    }
+
+    /// <summary>Usuwa etykietę z jej prezentacji graficznej; false, gdy etykieta nie pochodzi z danych.</summary>
+    private bool UsunEtykiete(ObiektGml o, EtykietaKartograficzna e)
+    {
+        if (e.Element is not { Name.LocalName: "Etykieta", Parent: { Parent: { } prezentacja } wlasciwosc }) return false;
+        _migEtyk?.ZapamietajIstniejacy(prezentacja);
+        wlasciwosc.Remove();
+        if (_obszar.Wczytana(o.Baza) is { } wczytana) wczytana.Kartografia = KatalogPrezentacji.Wczytaj(wczytana.Dokument, wczytana.Opis);
+        return true;
+    }
+
+    /// <summary>Prawy klik w trybie przesuwania etykiety: kopia etykiety w tym miejscu albo jej usunięcie.</summary>
+    private void MenuEtykiety(Wspolrzedna w)
+    {
+        var menu = new MenuFlyout();
+        var kopia = new MenuItem { Header = "Kopia etykiety w tym miejscu" };
+        kopia.Click += (_, _) => _mapa.KlonujBiezacaEtykiete(w);
+        var usun = new MenuItem { Header = "Usuń etykietę z danych" };
+        usun.Click += (_, _) => _mapa.UsunBiezacaEtykiete();
+        menu.Items.Add(kopia);
+        menu.Items.Add(usun);
+        menu.ShowAt(_mapa, true);
+    }
+
     // ---------------- skarpy i schody ----------------
 
     /// <summary>Ctrl+1 / Ctrl+2 — aktywny punkt jako początek / koniec góry skarpy.</summary>

@@ -378,6 +378,10 @@ public partial class MainWindow
         _mapa.MiejsceNaPrzyciskZmienione += PlanujPrzyciskStartowy;
         _mapa.PrzedZmianaEtykiety = ZapamietajEtykiete;
         _mapa.PrzedZmianaObrotu = ZapamietajEtykiete;
+        _mapa.ZapewnijEtykiete = ZapewnijEtykiete;
+        _mapa.KlonujEtykiete = KlonujEtykiete;
+        _mapa.UsunEtykiete = UsunEtykiete;
+        _mapa.ZadanoMenuEtykiety = MenuEtykiety;
         _mapa.PunktZmieniony += OnAktywnyPunktZmieniony;
         _mapa.RysunekZmieniony += OnDaneWlasneZmienione;
         _mapa.WidocznoscZmieniona += AktualizujMenu;

@@ -390,6 +390,37 @@ public sealed partial class MapView : Panel
         EtykietaPrzesunieta?.Invoke(o);
     }
 
+    /// <summary>Kopia bieżącej etykiety w punkcie <paramref name="w"/> (kolejna etykieta obiektu); staje się bieżącą.</summary>
+    public void KlonujBiezacaEtykiete(Wspolrzedna w)
+    {
+        if (_etykObiekt is not { } o || (_etykieta ??= ZapewnijEtykiete?.Invoke(o)) is not { Element: not null } e
+            || KlonujEtykiete?.Invoke(o, e, w) is not { Element: { } el } kopia)
+        {
+            Status?.Invoke("Tej etykiety nie da się skopiować.");
+            return;
+        }
+        UstawPolozenieElementu(el, o.Baza, w, kopia.KatRad);
+        _etykLista.Insert(_etykIdx + 1, _etykLista[_etykIdx] with { Etykieta = kopia, Punkt = w, KatRad = kopia.KatRad });
+        WybierzEtykiete(_etykIdx + 1);
+        Odswiez(o.Baza);
+        EtykietaPrzesunieta?.Invoke(o);
+    }
+
+    /// <summary>Usuwa z danych bieżącą etykietę (obiekt wraca do opisu domyślnego); tryb trwa dla pozostałych.</summary>
+    public void UsunBiezacaEtykiete()
+    {
+        if (_etykObiekt is not { } o || _etykieta is not { } e || UsunEtykiete?.Invoke(o, e) != true)
+        {
+            Status?.Invoke("Ta etykieta nie jest zapisana w danych.");
+            return;
+        }
+        _etykLista.RemoveAt(_etykIdx);
+        Odswiez(o.Baza);
+        if (_etykLista.Count == 0) { ZakonczPrzesuwanieEtykiety(true); return; }
+        WybierzEtykiete(Math.Min(_etykIdx, _etykLista.Count - 1));
+        PrzemalujNakladke();
+    }
+
     /// <summary>Kończy przesuwanie etykiet (zmiany już zapisane zostają).</summary>
     public void ZakonczPrzesuwanieEtykiety(bool zatwierdz)
     {
@@ -448,6 +479,9 @@ public sealed partial class MapView : Panel
         if (zatwierdz)
         {
             _znakPG[o.GmlId] = (_obrKat, 1);
+            if (_obrPrez is null && ZapewnijEtykiete?.Invoke(o).Element?.AncestorsAndSelf()
+                    .FirstOrDefault(x => x.Name.LocalName == "PrezentacjaGraficzna") is { } nowa)
+                _obrPrez = ObiektKartograficzny.Z(nowa);   // znak bez prezentacji: najpierw powstaje w danych
             if (_obrPrez is { } pk)
             {
                 PrzedZmianaObrotu?.Invoke(pk.Element);

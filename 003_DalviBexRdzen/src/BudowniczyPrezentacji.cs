@@ -11,13 +11,14 @@ public static class BudowniczyPrezentacji
     /// etykietę z jego rzędną w punkcie <paramref name="punkt"/>, obróconą o <paramref name="katRad"/> (radiany od osi E
     /// ku N), z justyfikacją <paramref name="justyfikacja"/> (1–9, jak klawiatura numeryczna od lewego górnego rogu) i
     /// współrzędnymi z <paramref name="miejsca"/> miejscami. Identyfikator — w zbiorze i wersji obiektu.
-    /// Zwraca dodany element albo null, gdy obiekt nie ma czego opisać.
+    /// Zwraca dodany element albo null, gdy obiekt nie ma czego opisać. Podany <paramref name="napis"/> zastępuje rzędną;
+    /// pusty daje prezentację bez etykiety (sam znak z obrotem).
     /// </summary>
     public static XElement? Utworz(XElement root, OpisSchematu opis, ObiektGml obiekt, Wspolrzedna punkt, double katRad,
-        int justyfikacja, string srsName, int miejsca)
+        int justyfikacja, string srsName, int miejsca, string? napis = null)
     {
-        var tekst = string.Join("/", OpisyMapy.WierszeRzednej(obiekt.Element, 2).Wiersze);
-        if (tekst.Length == 0) return null;
+        var tekst = napis ?? string.Join("/", OpisyMapy.WierszeRzednej(obiekt.Element, 2).Wiersze);
+        if (tekst.Length == 0 && napis is null) return null;
         var ns = opis.PrzestrzenNazw;
         var ci = CultureInfo.InvariantCulture;
         var lokalnyId = MennicaWersji.NowyLokalnyId();
@@ -33,7 +34,7 @@ public static class BudowniczyPrezentacji
         foreach (var nazwa in new[] { "startObiekt", "startWersjaObiekt" })
             if (obiekt.Element.Element(ns + nazwa) is { } e) el.Add(new XElement(e));
         el.Add(new XElement(ns + "obiektPrzedstawiany", new XAttribute(Ns.Href, "#" + obiekt.GmlId)),
-            new XElement(ns + "etykieta", new XElement(ns + "Etykieta",
+            tekst.Length == 0 ? null : new XElement(ns + "etykieta", new XElement(ns + "Etykieta",
                 new XElement(ns + "tekst", tekst),
                 new XElement(ns + "geometria", new XElement(Ns.Gml + "Point", new XAttribute(Ns.Gml + "id", gmlId + "_p"),
                     new XAttribute("srsName", srsName),

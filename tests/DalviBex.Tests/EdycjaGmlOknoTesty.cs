@@ -180,6 +180,30 @@ public class EdycjaGmlOknoTesty
         Assert.Contains("musi mieć wysokość", s.Status);
     }
 
+    [AvaloniaFact]
+    public void F16_etykieta_obiektu_bez_prezentacji_zapisana_w_gml()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("r-1");
+        s.Wywolaj("PrzesunEtykiete");
+        typeof(MapView).GetField("_etykPunkt", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Mapa, new Wspolrzedna(12, 52));
+        typeof(MapView).GetMethod("ZapiszEtykiete", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(s.Mapa, null);
+        var pg = s.Obszar.Wczytana(Baza.GESUT)!.Dokument.Descendants().Single(e => e.Name.LocalName == "PrezentacjaGraficzna");
+        Assert.Equal("12.000 52.000", pg.Descendants(Ns.Gml + "pos").Single().Value);
+    }
+
+    [AvaloniaFact]
+    public void F16_obrot_znaku_bez_prezentacji_zapisany_w_gml()
+    {
+        var s = Projekt(PlikiGml.Egib);
+        s.Aktywny("p-1");
+        s.Wywolaj("ObrocZnak");
+        typeof(MapView).GetField("_obrKat", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Mapa, 0.5);
+        s.Mapa.ZakonczObrotZnaku(true);
+        var pg = s.Obszar.Wczytana(Baza.EGiB)!.Dokument.Descendants().Single(e => e.Name.LocalName == "PrezentacjaGraficzna");
+        Assert.Equal("0.5", pg.Elements().Single(e => e.Name.LocalName == "katObrotu").Value);
+    }
+
     internal static string Obrys(double x0, double y0, double dx, double dy) =>
         $"<egb:geometria><gml:Polygon gml:id=\"g{x0}_{y0}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} {y0} {x0} {y0 + dy} {x0 + dx} {y0 + dy} {x0 + dx} {y0} {x0} {y0}</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>";
 
