@@ -135,6 +135,75 @@ public class EdycjaGmlOknoTesty
         Assert.Equal("110", s.Mapa.SzkicTworzonego()!.Elements().Single(e => e.Name.LocalName == "rodzajWgKST").Value);
     }
 
+    [AvaloniaFact]
+    public void F7_wysokosc_wierzcholka_linii_z_jej_gml()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1", 2);
+        Assert.Equal(100, s.Mapa.AktywnyPunktH);
+    }
+
+    [AvaloniaFact]
+    public void F7_wysokosc_rzednej_w_pozycji_3d_i_atrybucie()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("r-1");
+        s.Wywolaj("EdytujWysokoscPunktu");
+        s.Okno.OwnedWindows.Last().GetLogicalDescendants().OfType<NumericUpDown>().Single().Value = 102.5m;
+        s.Odpowiedz("Zapisz");
+        s.Odpowiedz("Zmień");
+        Assert.Equal("102.50", s.Ob("r-1").Atrybut("rzedna"));
+        Assert.Equal("3", (string?)s.Ob("r-1").Element.Descendants(Ns.Gml + "Point").Single().Attribute("srsDimension"));
+    }
+
+    [AvaloniaFact]
+    public void F9_punkt_przeciecia_w_linii_3d_z_wysokoscia_miedzy_sasiadami()
+    {
+        var s = Projekt(Gesut);
+        s.Mapa.UstawBlokGml(["W2"]);
+        s.Aktywny("w-1");
+        s.Wywolaj("WstawPunktPrzeciecia");
+        s.Odpowiedz("Zmień");
+        Assert.Equal(101.44, ParserGeometrii.CzesciGeometrii(s.Ob("w-1").Element)[0].Punkty[1].Z);
+    }
+
+    [AvaloniaFact]
+    public void F10_kontynuacja_linii_3d_bez_wysokosci_nie_wpisuje_zera()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1");
+        s.Wywolaj("KontynuujGml");
+        ((List<Wspolrzedna>)typeof(MapView).GetField("_kontNowe", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(s.Mapa)!).Add(new(60, 50));
+        s.Mapa.ZakonczKontynuacje(true);
+        s.Odpowiedz("Zmień");
+        Assert.Equal(3, s.Punkty("w-1"));
+        Assert.Contains("musi mieć wysokość", s.Status);
+    }
+
+    [AvaloniaFact]
+    public void F16_etykieta_obiektu_bez_prezentacji_zapisana_w_gml()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("r-1");
+        s.Wywolaj("PrzesunEtykiete");
+        typeof(MapView).GetField("_etykPunkt", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Mapa, new Wspolrzedna(12, 52));
+        typeof(MapView).GetMethod("ZapiszEtykiete", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(s.Mapa, null);
+        var pg = s.Obszar.Wczytana(Baza.GESUT)!.Dokument.Descendants().Single(e => e.Name.LocalName == "PrezentacjaGraficzna");
+        Assert.Equal("12.000 52.000", pg.Descendants(Ns.Gml + "pos").Single().Value);
+    }
+
+    [AvaloniaFact]
+    public void F16_obrot_znaku_bez_prezentacji_zapisany_w_gml()
+    {
+        var s = Projekt(PlikiGml.Egib);
+        s.Aktywny("p-1");
+        s.Wywolaj("ObrocZnak");
+        typeof(MapView).GetField("_obrKat", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Mapa, 0.5);
+        s.Mapa.ZakonczObrotZnaku(true);
+        var pg = s.Obszar.Wczytana(Baza.EGiB)!.Dokument.Descendants().Single(e => e.Name.LocalName == "PrezentacjaGraficzna");
+        Assert.Equal("0.5", pg.Elements().Single(e => e.Name.LocalName == "katObrotu").Value);
+    }
+
     internal static string Obrys(double x0, double y0, double dx, double dy) =>
         $"<egb:geometria><gml:Polygon gml:id=\"g{x0}_{y0}\"><gml:exterior><gml:LinearRing><gml:posList>{x0} {y0} {x0} {y0 + dy} {x0 + dx} {y0 + dy} {x0 + dx} {y0} {x0} {y0}</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></egb:geometria>";
 
@@ -144,6 +213,12 @@ public class EdycjaGmlOknoTesty
         PlikiGml.Obiekt("EGB_DzialkaEwidencyjna", "D2", "d-2", "<egb:idDzialki>021601_1.0001.2</egb:idDzialki>" + Obrys(0, 100, 100, 100)),
         PlikiGml.Obiekt("EGB_Budynek", "B1", "b-1", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(20, 20, 20, 20)),
         PlikiGml.Obiekt("EGB_Budynek", "B2", "b-2", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(50, 90, 10, 20)));
+
+    /// <summary>Przewód 3D W1 (101.50, 101.25, 100.00) z rzędną R1 w drugim punkcie, płaski W2 przecinający jego pierwszy odcinek.</summary>
+    internal static readonly string Gesut = PlikiGml.Plik(
+        PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W1", "w-1", "<ges:geometria><gml:LineString gml:id=\"g1\" srsDimension=\"3\"><gml:posList>10 10 101.5 10 50 101.25 30 50 100</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg><ges:rzednaObiektu xlink:href=\"#R1\" />"),
+        PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W2", "w-2", "<ges:geometria><gml:LineString gml:id=\"g2\"><gml:posList>0 20 20 20</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg>"),
+        PlikiGml.Obiekt("GES_Rzedna", "R1", "r-1", "<ges:geometria><gml:Point gml:id=\"g3\"><gml:pos>10 50</gml:pos></gml:Point></ges:geometria><ges:rzedna>101.25</ges:rzedna>"));
 
     internal sealed record Stan(MainWindow Okno, ObszarRoboczy Obszar, MapView Mapa)
     {
