@@ -38,4 +38,28 @@ public class WydrukOperatOknoTesty
         await Okna.Az(() => okno.Dokumenty(SekcjeOperatu.RolaSzkicu).Count == 1);
         Assert.Equal(90, dlg.ObrotStopni);   // renderer PDF/SVG bierze obrót z okna wydruku
     }
+
+    [AvaloniaFact]
+    public async Task WydrukNaDrukarkeZaslepki()
+    {
+        var sciezka = Environment.GetEnvironmentVariable("PATH");
+        var zaslepka = Path.Combine(Enumerable.Range(0, 8).Select(i => string.Concat(Enumerable.Repeat("../", i)))
+            .Select(w => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, w, "stubs/drukarka"))).First(Directory.Exists));
+        var zadania = Directory.CreateTempSubdirectory("zadania").FullName;
+        Environment.SetEnvironmentVariable("PATH", zaslepka + Path.PathSeparator + sciezka);
+        Environment.SetEnvironmentVariable("DRUKARKA_ZADANIA", zadania);
+        try
+        {
+            var okno = await Okna.ZProjektem();
+            Wydruk(okno, 0, d => { d.Pole<RadioButton>("_naDrukarke").IsChecked = true; d.Pole<CheckBox>("_podglad").IsChecked = false; });
+            await Okna.Az(() => okno.Stan().Contains("wysłany na drukarkę „Zaslepka-drukarki”"));
+            Assert.Contains("media=Custom.210x297mm", File.ReadAllText(Path.Combine(zadania, "zadanie-1.txt")));
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(zadania, "zadanie-1.pdf")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", sciezka);
+            Environment.SetEnvironmentVariable("DRUKARKA_ZADANIA", null);
+        }
+    }
 }
