@@ -57,6 +57,7 @@ public sealed partial class OknoKreatorWydruku : Window
         if (_wStronie || _kompozycje.SelectedIndex < 0 || _kompozycje.SelectedIndex >= _lista.Count)
             return;
         _k = _lista[_kompozycje.SelectedIndex];
+        _nazwaKompozycji.Text = _k.Nazwa;
         _wybrany = -1;
         OdswiezWszystko();
     }

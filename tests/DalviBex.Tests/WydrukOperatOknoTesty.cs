@@ -62,4 +62,17 @@ public class WydrukOperatOknoTesty
             Environment.SetEnvironmentVariable("DRUKARKA_ZADANIA", null);
         }
     }
+
+    [AvaloniaFact]
+    public async Task WyborKompozycjiPokazujeJejNazwe()
+    {
+        var okno = await Okna.ZProjektem();
+        okno.Klik("OnKreatorWydruku");
+        var kreator = okno.Pole<OknoKreatorWydruku>("_oknoKreatora");
+        kreator.Wywolaj("NowaKompozycja");
+        var lista = kreator.Pole<List<KompozycjaWydruku>>("_lista");
+        kreator.Pole<ComboBox>("_kompozycje").SelectedIndex = 0;
+        Assert.Equal(lista[0].Nazwa, kreator.Pole<TextBox>("_nazwaKompozycji").Text);
+        kreator.Close();
+    }
 }
