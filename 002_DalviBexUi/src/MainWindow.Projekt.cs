@@ -1064,13 +1064,14 @@ public partial class MainWindow
         _poZamknieciuDokumentow = null;
         IReadOnlyList<OknoDokumentyProjektu.Sekcja> Sekcje()
         {
-            var grupy = DokumentyProjektu().GroupBy(d => GrupaRoli(d.Rola, d.Nazwa)).ToDictionary(g => g.Key, g => g.ToList());
-            grupy.TryAdd((GrupaMaterialy, 1), []);
-            return grupy.OrderBy(g => g.Key.Numer).Select(g => new OknoDokumentyProjektu.Sekcja(g.Key.Grupa,
+            var grupy = DokumentyProjektu().GroupBy(d => GrupaRoli(d.Rola, d.Nazwa).Grupa).ToDictionary(g => g.Key, g => g.ToList());
+            grupy.TryAdd(GrupaMaterialy, []);
+            return grupy.OrderBy(g => g.Value.Select(d => GrupaRoli(d.Rola, d.Nazwa).Numer).DefaultIfEmpty(1).Min())
+                .Select(g => new OknoDokumentyProjektu.Sekcja(g.Key,
                 g.Value.Select(d => new OknoDokumentyProjektu.Dokument(Path.GetFileName(d.Nazwa),
                     $"{OpisRoli(d.Rola, d.Nazwa)}, {d.Bajty.Length / 1024.0:0.#} kB",
                     () => OtworzDokument(d.Nazwa, d.Bajty), () => Task.FromResult(UsunDokument(d.Nazwa)))).ToList(),
-                g.Key.Grupa == GrupaMaterialy
+                g.Key == GrupaMaterialy
                     ? [PrzyciskDodania("Dodaj materiał…", DodajMaterial), PrzyciskDodania("Oznacz materiał…", OznaczMaterial)]
                     : Array.Empty<OknoDokumentyProjektu.PrzyciskDodania>())).ToList();
         }

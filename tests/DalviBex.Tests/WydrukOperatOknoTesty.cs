@@ -75,4 +75,16 @@ public class WydrukOperatOknoTesty
         Assert.Equal(lista[0].Nazwa, kreator.Pole<TextBox>("_nazwaKompozycji").Text);
         kreator.Close();
     }
+
+    [AvaloniaFact]
+    public async Task MaterialyZasobuWJednejGrupie()
+    {
+        var okno = await Okna.ZProjektem();
+        okno.Wywolaj("DolaczDoOperatu", "zgloszenie.pdf", "%PDF-1.4"u8.ToArray(), "zgloszenie-pracy");
+        okno.Wywolaj("DolaczDoOperatu", "wykaz.pdf", "%PDF-1.4"u8.ToArray(), "wykaz-materialow");
+        okno.Klik("OnDokumentyProjektu");
+        var dokumenty = Assert.Single(okno.OwnedWindows.OfType<OknoDokumentyProjektu>());
+        Assert.Single(Napisy(dokumenty), t => t == "Materiały zasobu");
+        dokumenty.Close();
+    }
 }
