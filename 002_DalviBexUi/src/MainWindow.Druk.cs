@@ -377,6 +377,9 @@ public partial class MainWindow
         Dodaj("Wykaz współrzędnych szczegółów do operatu", () => WykazSzczegolowZDanych(true), SekcjeOperatu.RolaWykazuWspolrzednych);
         Dodaj("Wykaz zmian danych ewidencyjnych do operatu", () => WykazZmianEwidencyjnych(true), SekcjeOperatu.RolaWykazuZmian);
         Dodaj("Sprawozdanie techniczne z pliku PDF…", DodajSprawozdaniePdf, SekcjeOperatu.RolaSprawozdania);
+        foreach (var s in SekcjeOperatu.Wszystkie.Where(s => s.Rola is SekcjeOperatu.RolaOsnowy or SekcjeOperatu.RolaAnalizyMaterialow
+                     or SekcjeOperatu.RolaProtokolow or SekcjeOperatu.RolaKlasyfikacji or SekcjeOperatu.RolaUpowaznieniaKlasyfikacji or SekcjeOperatu.RolaInnychDokumentow))
+            Dodaj($"{s.Nazwa} — pliki PDF do sekcji {s.Nr}…", () => DodajWiele($"{s.Nazwa} (PDF)", s.Katalog, s.Rola), s.Rola);
     }
 
     /// <summary>„Złóż operat…”: dokumenty sekcji operatu w kolejności sekcji w jednym PDF, dołączonym do projektu.</summary>

@@ -87,4 +87,14 @@ public class WydrukOperatOknoTesty
         Assert.Single(Napisy(dokumenty), t => t == "Materiały zasobu");
         dokumenty.Close();
     }
+
+    [AvaloniaFact]
+    public async Task SekcjeDokumentowMajaDodawaniePlikowPdf()
+    {
+        var okno = await Okna.ZProjektem();
+        okno.Wywolaj("ZbudujMenuOperatu");
+        var pozycje = Napisy(okno.FindControl<MenuItem>("MiMenuOperat")!).ToList();
+        foreach (var nr in new[] { 2, 3, 7, 8, 14, 15 })
+            Assert.Contains(pozycje, p => p.EndsWith($"pliki PDF do sekcji {nr}…"));
+    }
 }
