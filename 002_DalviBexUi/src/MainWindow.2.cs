@@ -149,14 +149,12 @@ namespace DalviBex.Ui
             var doBloku = new HashSet<string>(dowMerytEwidTestPrz, StringComparer.Ordinal);
             doBloku.UnionWith(dowiazaneZam);
             var usuniete = ObiektyWykreslone(_obszar.WczytaneBazy.ToArray());
-            if (doBloku.Count == 0 && usuniete.Count == 0)
-            {
-                await new OknoPotwierdzenie(FormatkaPorownania,
+            if (doBloku.Count == 0 && usuniete.Count == 0
+                && !await new OknoPotwierdzenie(FormatkaPorownania,
                     "W danych nie ma ani obiektów nowych lub zmienionych, ani usuniętych — nie ma czego pokazać jako zmianę." +
                     "\n\nJeżeli porównanie wypadło bez zmian, użyj przycisku „Generuj mapę bez zmian”.",
-                    "OK", "", false).Pokaz(this);
+                    "Generuj mapę bez zmian", "Anuluj").Pokaz(this))
                 return false;
-            }
             var okno = new OknoMapaZeZmianami(
                 _obszar.DataPorownania.Length > 0 ? _obszar.DataPorownania : DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture),
                 dowMerytEwidTestPrz.Count, dowiazaneZam.Count, usuniete.Count);
@@ -180,7 +178,7 @@ namespace DalviBex.Ui
                 SkladDefinicjiStron.OstatnioWybrana = FormatkaPorownania;
             _wyjatkiKoloruBloku = null;
             _wydrukNaCzarno = okno.NaCzarno;
-            UstawWynikPorownania("zmiany", okno.Data);
+            UstawWynikPorownania(doBloku.Count + usuniete.Count > 0 ? "zmiany" : "bez zmian", okno.Data);
             var sekcja = SekcjeOperatu.PoRoli(RolaMapyPorownaniaOperat);
             if (sekcja != null) _wydrukDoSekcji = sekcja;
             // Gotowy wydruk — od razu okno Drukuj: wybór skali i arkusza daje gotowy PDF sekcji.

@@ -97,4 +97,17 @@ public class WydrukOperatOknoTesty
         foreach (var nr in new[] { 2, 3, 7, 8, 14, 15 })
             Assert.Contains(pozycje, p => p.EndsWith($"pliki PDF do sekcji {nr}…"));
     }
+
+    [AvaloniaFact]
+    public async Task MapaPorownaniaBezZmian()
+    {
+        var okno = await Okna.ZProjektem();
+        var zadanie = (Task<bool>)okno.Wywolaj("MapaZeZmianamiZSekcji")!;
+        Kliknij(okno.OwnedWindows[^1], "Generuj mapę bez zmian");
+        await Okna.Az(() => okno.OwnedWindows.LastOrDefault() is OknoMapaZeZmianami);
+        Kliknij(okno.OwnedWindows[^1], "Dalej — wydruk");
+        Assert.True(await zadanie);
+        Assert.Equal("bez zmian", okno.Pole<string>("_wynikPorownania"));
+        Assert.Equal(SekcjeOperatu.RolaMapyPorownania, okno.Pole<SekcjaOperatu>("_wydrukDoSekcji").Rola);
+    }
 }
