@@ -379,7 +379,7 @@ public partial class MainWindow
         Dodaj("Sprawozdanie techniczne z pliku PDF…", DodajSprawozdaniePdf, SekcjeOperatu.RolaSprawozdania);
         foreach (var s in SekcjeOperatu.Wszystkie.Where(s => s.Rola is SekcjeOperatu.RolaOsnowy or SekcjeOperatu.RolaAnalizyMaterialow
                      or SekcjeOperatu.RolaProtokolow or SekcjeOperatu.RolaKlasyfikacji or SekcjeOperatu.RolaUpowaznieniaKlasyfikacji or SekcjeOperatu.RolaInnychDokumentow))
-            Dodaj($"{s.Nazwa} — pliki PDF do sekcji {s.Nr}…", () => DodajWiele($"{s.Nazwa} (PDF)", s.Katalog, s.Rola), s.Rola);
+            Dodaj($"Pliki PDF do sekcji {s.Nr}: {s.Nazwa}…", () => DodajWiele($"{s.Nazwa} (PDF)", s.Katalog, s.Rola), s.Rola);
     }
 
     /// <summary>„Złóż operat…”: dokumenty sekcji operatu w kolejności sekcji w jednym PDF, dołączonym do projektu.</summary>

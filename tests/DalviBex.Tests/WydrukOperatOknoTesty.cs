@@ -95,7 +95,7 @@ public class WydrukOperatOknoTesty
         okno.Wywolaj("ZbudujMenuOperatu");
         var pozycje = Napisy(okno.FindControl<MenuItem>("MiMenuOperat")!).ToList();
         foreach (var nr in new[] { 2, 3, 7, 8, 14, 15 })
-            Assert.Contains(pozycje, p => p.EndsWith($"pliki PDF do sekcji {nr}…"));
+            Assert.Contains(pozycje, p => p.StartsWith($"Pliki PDF do sekcji {nr}: "));
     }
 
     [AvaloniaFact]
