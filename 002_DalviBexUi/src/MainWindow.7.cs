@@ -92,7 +92,7 @@ public partial class MainWindow : Window
 
     private void OnTrybMapyZmieniony()
     {
-        ZamknijMigawkeEtykiet();
+        if (_mapa.EtykietaObiekt is null && _mapa.ObracanyObiekt is null) ZamknijMigawkeEtykiet();   // tryb etykiet i obrotu trwa — migawka też
         PokazPasekRysowania();
     }
 

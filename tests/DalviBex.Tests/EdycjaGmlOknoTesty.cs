@@ -190,6 +190,8 @@ public class EdycjaGmlOknoTesty
         typeof(MapView).GetMethod("ZapiszEtykiete", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(s.Mapa, null);
         var pg = s.Obszar.Wczytana(Baza.GESUT)!.Dokument.Descendants().Single(e => e.Name.LocalName == "PrezentacjaGraficzna");
         Assert.Equal("12.000 52.000", pg.Descendants(Ns.Gml + "pos").Single().Value);
+        s.Mapa.ZakonczPrzesuwanieEtykiety(true);
+        Assert.Equal(new Wspolrzedna(12, 52), s.Obszar.Wczytana(Baza.GESUT)!.Kartografia!.Etykiety("R1").Single().Punkt);
     }
 
     [AvaloniaFact]
