@@ -412,8 +412,7 @@ public partial class MainWindow
     {
         if (_obszar.Wczytana(o.Baza) is not { Dokument.Root: { } root } wczytana) return new EtykietaKartograficzna();
         var (punkt, kat, tekst) = BudowniczyOpisow.PolozenieDomyslne(o, BudowniczyOpisow.Dopasuj(_katMapy, o), _katMapy?.Opisy ?? new ParametryOpisow());
-        var srsName = ParserGeometrii.WykryjSrsName(wczytana.Dokument) ?? $"urn:ogc:def:crs:EPSG::{Ustawienia.UkladEPSG}";
-        if (BudowniczyPrezentacji.Utworz(root, wczytana.Opis, o, punkt ?? default, kat, 5, srsName, RejestrSchematow.Miejsca(o.NazwaKlasy),
+        if (BudowniczyPrezentacji.Utworz(root, wczytana.Opis, o, punkt ?? default, kat, 5, StylZapisu(wczytana).SrsName, RejestrSchematow.Miejsca(o.NazwaKlasy),
                 tekst ?? "") is not { } el)
             return new EtykietaKartograficzna();
         _migEtyk?.ZapamietajDodany(el);

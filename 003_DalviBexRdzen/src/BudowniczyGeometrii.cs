@@ -6,7 +6,9 @@ namespace DalviBex.Rdzen;
 /// <summary>Sposób zapisu nowej geometrii: układ płaski (<c>srsName</c>) i układ wysokości dla punktów z rzędną.</summary>
 public sealed class StylGeometrii(string srsName, string srsWysokosci)
 {
-    public string SrsName { get; } = srsName;
+    /// <summary>Układ płaski; z układu złożonego (<c>urn:ogc:def:crs,crs:…,crs:…</c>) — jego pierwsza, płaska część.</summary>
+    public string SrsName { get; } = srsName.StartsWith("urn:ogc:def:crs,crs:", StringComparison.Ordinal)
+        ? "urn:ogc:def:crs:" + srsName.Split(',')[1]["crs:".Length..] : srsName;
     public string SrsWysokosci { get; } = srsWysokosci;
 
     /// <summary>srsName geometrii z wysokością: układ złożony <c>urn:ogc:def:crs,crs:…,crs:…</c>.</summary>

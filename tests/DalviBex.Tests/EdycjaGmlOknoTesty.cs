@@ -153,7 +153,8 @@ public class EdycjaGmlOknoTesty
         s.Odpowiedz("Zapisz");
         s.Odpowiedz("Zmień");
         Assert.Equal("102.50", s.Ob("r-1").Atrybut("rzedna"));
-        Assert.Equal("3", (string?)s.Ob("r-1").Element.Descendants(Ns.Gml + "Point").Single().Attribute("srsDimension"));
+        var punkt = s.Ob("r-1").Element.Descendants(Ns.Gml + "Point").Single();
+        Assert.Equal(("3", "urn:ogc:def:crs,crs:EPSG::2178,crs:EPSG::9651"), ((string?)punkt.Attribute("srsDimension"), (string?)punkt.Attribute("srsName")));
     }
 
     [AvaloniaFact]
@@ -218,7 +219,7 @@ public class EdycjaGmlOknoTesty
 
     /// <summary>Przewód 3D W1 (101.50, 101.25, 100.00) z rzędną R1 w drugim punkcie, płaski W2 przecinający jego pierwszy odcinek.</summary>
     internal static readonly string Gesut = PlikiGml.Plik(
-        PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W1", "w-1", "<ges:geometria><gml:LineString gml:id=\"g1\" srsDimension=\"3\"><gml:posList>10 10 101.5 10 50 101.25 30 50 100</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg><ges:rzednaObiektu xlink:href=\"#R1\" />"),
+        PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W1", "w-1", "<ges:geometria><gml:LineString gml:id=\"g1\" srsName=\"urn:ogc:def:crs,crs:EPSG::2178,crs:EPSG::9651\" srsDimension=\"3\"><gml:posList>10 10 101.5 10 50 101.25 30 50 100</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg><ges:rzednaObiektu xlink:href=\"#R1\" />"),
         PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W2", "w-2", "<ges:geometria><gml:LineString gml:id=\"g2\"><gml:posList>0 20 20 20</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg>"),
         PlikiGml.Obiekt("GES_Rzedna", "R1", "r-1", "<ges:geometria><gml:Point gml:id=\"g3\"><gml:pos>10 50</gml:pos></gml:Point></ges:geometria><ges:rzedna>101.25</ges:rzedna>"));
 
