@@ -417,7 +417,6 @@ public partial class MainWindow
             return new EtykietaKartograficzna();
         _migEtyk?.ZapamietajDodany(el);
         _obszar.SesjaObiektu(o)?.Graf.Dodaj(new ObiektGml(el, o.Baza));
-        wczytana.Kartografia = KatalogPrezentacji.Wczytaj(wczytana.Dokument, wczytana.Opis);
         return ObiektKartograficzny.Z(el).Etykiety.FirstOrDefault() ?? new EtykietaKartograficzna { Element = el };
     }
 
@@ -440,7 +439,6 @@ public partial class MainWindow
         if (e.Element is not { Name.LocalName: "Etykieta", Parent: { Parent: { } prezentacja } wlasciwosc }) return false;
         _migEtyk?.ZapamietajIstniejacy(prezentacja);
         wlasciwosc.Remove();
-        if (_obszar.Wczytana(o.Baza) is { } wczytana) wczytana.Kartografia = KatalogPrezentacji.Wczytaj(wczytana.Dokument, wczytana.Opis);
         return true;
     }
 
