@@ -16,8 +16,8 @@ public partial class MainWindow
     private readonly Button _btnCofnij, _btnPonow, _btnWms, _btnDaneWlasne;
     private readonly Control _sepCofnij;
     private readonly Button? _btnGml;
-    /// <summary>„Zrób z tego projekt” — w układzie go nie ma, dopóki nie ma jego obsługi.</summary>
-    private readonly Button? _btnZrobProjekt = null;
+    /// <summary>„Zrób z tego projekt” — widoczny tylko przy podglądzie.</summary>
+    private readonly Button? _btnZrobProjekt;
     private readonly ToggleButton _tgEGiB, _tgGESUT, _tgBDOT;
 
     // ---------- projekt i katalogi ----------

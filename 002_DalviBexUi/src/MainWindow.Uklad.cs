@@ -75,6 +75,8 @@ public partial class MainWindow
         _btnDaneWlasne = N("BtnDaneWlasne", new Button { Content = "Dane własne" });
         _btnDaneWlasne.Click += (_, _) => PrzelaczDaneWlasne();
         _btnWms = N("BtnWms", new Button { Content = "WMS" });
+        _btnZrobProjekt = N("BtnZrobProjekt", new Button { Content = "Zrób z tego projekt", IsVisible = false });
+        _btnZrobProjekt.Click += (_, _) => ZrobProjektZPodgladu();
 
         // ---------- menu główne ----------
         var miOstatnie = Poz("_Ostatnie projekty");
@@ -271,7 +273,7 @@ public partial class MainWindow
         var belka = new WrapPanel { Orientation = Orientation.Horizontal };
         foreach (var k in new Control[]
                  {
-                     otworz, _sepCofnij, _btnCofnij, _btnPonow, powieksz, pomniejsz,
+                     otworz, _btnZrobProjekt, _sepCofnij, _btnCofnij, _btnPonow, powieksz, pomniejsz,
                      N("SepWidocznosc", Pion()), N("LblWidocznosc", new TextBlock { Text = "Bazy:", VerticalAlignment = VerticalAlignment.Center }),
                      _tgEGiB, _tgGESUT, _tgBDOT, _btnGml,
                      N("SepOsnowy", Pion()), osnowy, N("SepWms", Pion()), _btnWms,

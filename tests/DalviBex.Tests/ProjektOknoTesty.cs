@@ -1,0 +1,49 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using DalviBex.Rdzen;
+using DalviBex.Ui;
+using static DalviBex.Tests.EdycjaGmlOknoTesty;
+
+namespace DalviBex.Tests;
+
+/// <summary>Projekt i pliki z okna głównego (B1–B13, G2): podgląd, cofanie usunięć, zakres, zapis, DXF, opcje.</summary>
+[Collection(nameof(EdycjaGmlOknoTesty))]
+public class ProjektOknoTesty
+{
+    /// <summary>Czeka na zadanie okna (odczyt w tle), oddając kolejce UI czas; pytanie bez odpowiedzi — błąd, nie zawieszenie.</summary>
+    private static void Czekaj(Stan s, object? zadanie)
+    {
+        var t = (Task)zadanie!;
+        for (var sw = System.Diagnostics.Stopwatch.StartNew(); !t.IsCompleted; Thread.Sleep(5))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (sw.Elapsed.TotalSeconds > 10) throw new TimeoutException(string.Join(", ", s.Okno.OwnedWindows.Select(o => o.Title)));
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Ścieżka w nowym katalogu tymczasowym; z treścią — plik zapisany.</summary>
+    private static string Plik(string nazwa, string? tresc = null)
+    {
+        var p = Path.Combine(Directory.CreateTempSubdirectory("dalvibex-projekt").FullName, nazwa);
+        if (tresc is not null) File.WriteAllText(p, tresc);
+        return p;
+    }
+
+    [AvaloniaFact]
+    public void B4_przycisk_zrob_z_tego_projekt()
+    {
+        var s = Projekt(Egib);
+        Czekaj(s, s.Wywolaj("OtworzPodglad", Plik("egib.gml", Egib)));
+        var przycisk = s.Okno.FindControl<Button>("BtnZrobProjekt")!;
+        Assert.True(przycisk.IsVisible);
+        przycisk.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.False((bool)s.Pole("_tylkoPodglad")!);
+        Assert.False(przycisk.IsVisible);
+    }
+}
