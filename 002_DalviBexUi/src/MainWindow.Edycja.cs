@@ -684,8 +684,12 @@ public partial class MainWindow
                 "Usuń", "Anuluj").Pokaz(this))
             return;
         if (!await _mapa.PotwierdzPierwszaZmiane(o)) { _status.Text = "Operacja anulowana."; return; }
-        var migawka = _obszar.ZacznijFragmenty(o.Baza, false);
-        try { sesja.Usun(sesja.Aktywna(o.Tozsamosc) ?? o, DateTime.Now); }
+        var migawka = _obszar.ZacznijFragmenty(o.Baza, true);
+        try
+        {
+            sesja.Usun(sesja.Aktywna(o.Tozsamosc) ?? o, DateTime.Now);
+            if (_mapa.KoszWidoczny) OdswiezKosz();   // kosz w tym samym kroku cofania
+        }
         catch (Exception ex)
         {
             Diagnostyka.Loguj(ex, "UsunWybrane");
@@ -702,7 +706,6 @@ public partial class MainWindow
         _mapa.UniewaznijOpisy(o.Baza);
         _mapa.Odswiez(o.Baza);
         _okno?.Close();
-        if (_mapa.KoszWidoczny) OdswiezKosz();
         AktualizujMenu();
         AktualizujTytul();
         _status.Text = $"Usunięto {OpisObiektu(o)} (Ctrl+Z cofa).";

@@ -46,4 +46,17 @@ public class ProjektOknoTesty
         Assert.False((bool)s.Pole("_tylkoPodglad")!);
         Assert.False(przycisk.IsVisible);
     }
+
+    [AvaloniaFact]
+    public void B7_usuniecie_cofa_jedno_Ctrl_Z()
+    {
+        var s = Projekt(Egib);
+        s.Aktywny("b-1");
+        s.Wywolaj("UsunWybrane");
+        s.Odpowiedz("Usuń");
+        s.Odpowiedz("Zmień");
+        Assert.Equal(3, s.Obszar.WszystkieAktywne.Count());
+        s.Wywolaj("Cofnij");
+        Assert.Equal(4, s.Obszar.WszystkieAktywne.Count());
+    }
 }
