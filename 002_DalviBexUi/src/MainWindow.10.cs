@@ -38,6 +38,7 @@ public partial class MainWindow : Window
             _mapa.UstawAktywnaRysunkowa(null);
             PokazPasekRysowania();
         }
+        _obszar.ZapamietajRobocza(false);
         foreach (var w in warstwy)
             _obszar.Robocza.Warstwy.Remove(w);
         _mapa.OdswiezDaneWlasne();
@@ -105,6 +106,7 @@ public partial class MainWindow : Window
             _mapa.UstawAktywnaRysunkowa(null);
             PokazPasekRysowania();
         }
+        _obszar.ZapamietajRobocza(false);
         _obszar.Robocza.Usun(w);
         _mapa.OdswiezDaneWlasne();
         KolorDaneWlasne();

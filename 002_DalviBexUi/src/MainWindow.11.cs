@@ -27,6 +27,7 @@ public partial class MainWindow : Window
             return;
 
         var ile = w.Featury.Count;
+        _obszar.ZapamietajRobocza(false);
         w.Featury.Clear();
         _mapa.OdswiezDaneWlasne();
         KolorDaneWlasne();

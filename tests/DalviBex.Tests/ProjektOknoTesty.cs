@@ -59,4 +59,16 @@ public class ProjektOknoTesty
         s.Wywolaj("Cofnij");
         Assert.Equal(4, s.Obszar.WszystkieAktywne.Count());
     }
+
+    [AvaloniaFact]
+    public void G2_usuniecie_warstwy_jest_osobnym_krokiem_cofania()
+    {
+        var s = Projekt(Egib);
+        var w = new WarstwaRobocza { Nazwa = "XYH" };
+        s.Obszar.ZapamietajRobocza(false);
+        s.Obszar.Robocza.Warstwy.Add(w);              // jak import: punkt cofania przed zmianą
+        s.Wywolaj("UsunWarstwe", w);
+        s.Wywolaj("Cofnij");
+        Assert.Contains(s.Obszar.Robocza.Warstwy, x => x.Nazwa == "XYH");
+    }
 }
