@@ -314,16 +314,16 @@ public partial class MainWindow : Window
     private string UstawZakres(Obwiednia ob)
     {
         string Powiedz(string tekst) { _status.Text = "Zakres projektu: " + tekst; return tekst; }
-        double minE = ob.MinX, maxE = ob.MaxX, minN = ob.MinY, maxN = ob.MaxY;
+        double minN = ob.MinX, maxN = ob.MaxX, minE = ob.MinY, maxE = ob.MaxY;
         if (ob.Pusta || Math.Abs(maxE - minE) < 1.0 || Math.Abs(maxN - minN) < 1.0)
             return Powiedz("Obszar za mały — nie zmieniono.");
         var gp = _granicaPowiatu;
-        if (gp is not null && !ZakresWPowiecie.WolnoPrzyjac(gp, minE, maxE, minN, maxN, 1e-06))
+        if (gp is not null && !ZakresWPowiecie.WolnoPrzyjac(gp, minN, maxN, minE, maxE, 1e-06))
         {
             Dzwiek.Blad();
             return Powiedz($"Zakres leży poza powiatem {_obszar.TerytPowiatu} — nie zmieniono.");
         }
-        _mapa.ZakresOpracowania = (minE, maxE, minN, maxN);
+        _mapa.ZakresOpracowania = (minN, maxN, minE, maxE);
         _zakresUzgodniony = true;
         UzgodnijUkladZeWskazanegoZakresu();
         _mapa.Przerysuj();

@@ -143,7 +143,7 @@ public partial class MainWindow
             _projektAktywny = true;
             _tylkoPodglad = false;
             _zakresUzgodniony = zapis.ZakresUzgodniony;
-            _mapa.ZakresOpracowania = zapis.Zakres is { } z ? (z.MinE, z.MaxE, z.MinN, z.MaxN) : null;
+            _mapa.ZakresOpracowania = zapis.Zakres is { } z ? (z.MinN, z.MaxN, z.MinE, z.MaxE) : null;
             if (zapis.Wms is { Count: > 0 } wms) _mapa.UstawWms(wms.Select(UslugaZZapisu));
             _wmsWlaczone = _mapa.WmsCzynny;
             if (zapis.Uklad is { } uklad && Ustawienia.ZapamietujUkladWarstw) ZastosujUkladWarstw(uklad);
@@ -389,7 +389,7 @@ public partial class MainWindow
         var zapis = new ZapisProjektu
         {
             okno = this, sciezka = sciezka, zrodlo = _sciezkaProjektu ?? "",
-            zakres = _mapa.ZakresOpracowania is { } z ? new Projekt.Zakres(z.MinX, z.MaxX, z.MinY, z.MaxY) : null,
+            zakres = _mapa.ZakresOpracowania is { } z ? new Projekt.Zakres(z.MinY, z.MaxY, z.MinX, z.MaxX) : null,
             uklad = UkladWarstwProjektu(),
         };
         try
@@ -644,7 +644,7 @@ public partial class MainWindow
             new ZapisProjektu
             {
                 okno = this, sciezka = PlikKopii, zrodlo = _sciezkaProjektu ?? "",
-                zakres = _mapa.ZakresOpracowania is { } z ? new Projekt.Zakres(z.MinX, z.MaxX, z.MinY, z.MaxY) : null,
+                zakres = _mapa.ZakresOpracowania is { } z ? new Projekt.Zakres(z.MinY, z.MaxY, z.MinX, z.MaxX) : null,
                 uklad = UkladWarstwProjektu(),
             }.Zapisz();
             File.WriteAllText(OpisKopii, (_sciezkaProjektu ?? "") + "\n" + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));

@@ -34,7 +34,7 @@ public sealed class OknoWlasciwosci : Window
     /// <param name="parametry">Parametry projektu (nazwa, wartość).</param>
     /// <param name="sekcje">Zestawienie sekcji projektu (nazwa, opis).</param>
     /// <param name="uwagi">Dodatkowy tekst pod parametrami (może być null).</param>
-    /// <param name="inicjalny">Zakres obecny (X — wschodnia, Y — północna).</param>
+    /// <param name="inicjalny">Zakres obecny (X — północna, Y — wschodnia).</param>
     /// <param name="ustawZakres">Przyjmuje zakres, zwraca komunikat wyniku.</param>
     public OknoWlasciwosci(IReadOnlyList<(string Nazwa, string Wartosc)> parametry,
         IReadOnlyList<(string Nazwa, string Wartosc)> sekcje, string? uwagi, Obwiednia? inicjalny,
@@ -56,8 +56,8 @@ public sealed class OknoWlasciwosci : Window
         void Wpisz(Obwiednia? o)
         {
             if (o is not { Pusta: false } z) { stan.Text = "Brak zakresu do przepisania."; return; }
-            minE.Text = z.MinX.ToString("0.00", Ci); maxE.Text = z.MaxX.ToString("0.00", Ci);
-            minN.Text = z.MinY.ToString("0.00", Ci); maxN.Text = z.MaxY.ToString("0.00", Ci);
+            minE.Text = z.MinY.ToString("0.00", Ci); maxE.Text = z.MaxY.ToString("0.00", Ci);
+            minN.Text = z.MinX.ToString("0.00", Ci); maxN.Text = z.MaxX.ToString("0.00", Ci);
         }
         if (inicjalny is { } poczatek) Wpisz(poczatek); else stan.Text = "Projekt nie ma jeszcze zakresu opracowania.";
         var zWidoku = new Button { Content = "Z widoku mapy" };
@@ -75,7 +75,7 @@ public sealed class OknoWlasciwosci : Window
         ustaw.Click += (_, _) =>
         {
             if (Liczba(minE.Text) is { } a && Liczba(maxE.Text) is { } b && Liczba(minN.Text) is { } c && Liczba(maxN.Text) is { } d)
-                stan.Text = ustawZakres(new Obwiednia(Math.Min(a, b), Math.Max(a, b), Math.Min(c, d), Math.Max(c, d)));
+                stan.Text = ustawZakres(new Obwiednia(Math.Min(c, d), Math.Max(c, d), Math.Min(a, b), Math.Max(a, b)));
             else
                 stan.Text = "Wpisz cztery liczby.";
         };

@@ -71,4 +71,26 @@ public class ProjektOknoTesty
         s.Wywolaj("Cofnij");
         Assert.Contains(s.Obszar.Robocza.Warstwy, x => x.Nazwa == "XYH");
     }
+
+    [AvaloniaFact]
+    public void B10_zakres_wpisany_w_oknie_E_wschodnia_N_polnocna_w_mapie_i_w_sgp()
+    {
+        var s = Projekt(Egib);
+        var epsg = Ustawienia.UkladEPSG;
+        s.Okno.OnWlasciwosci(null, new RoutedEventArgs());
+        var okno = s.Okno.OwnedWindows.Last();
+        var pola = okno.GetLogicalDescendants().OfType<TextBox>().ToList();
+        (pola[0].Text, pola[1].Text, pola[2].Text, pola[3].Text) = ("5500100", "5500200", "5789900", "5790000");
+        s.Odpowiedz("Ustaw zakres");
+        Assert.Equal((5789900, 5790000, 5500100, 5500200), s.Mapa.ZakresOpracowania);
+        Assert.Equal(2176, Ustawienia.UkladEPSG);     // strefa 5 ze wschodniej
+        Ustawienia.UstawUkladEPSG(epsg);
+        var sgp = Plik("zakres.sgp");
+        typeof(MainWindow).GetField("_sciezkaProjektu", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Okno, sgp);
+        Czekaj(s, s.Wywolaj("ZapiszProjekt", false));
+        Assert.Contains("\"minE\":5500100", DalviBex.Rdzen.Projekt.Odczytaj(sgp).Item1);
+        okno.Close();
+        Czekaj(s, s.Wywolaj("WczytajProjekt", sgp));
+        Assert.Equal((5789900, 5790000, 5500100, 5500200), s.Mapa.ZakresOpracowania);
+    }
 }
