@@ -49,11 +49,15 @@ public partial class MainWindow : Window
     private void PlanujOtwarcieZListy(string sciezka) =>
         Dispatcher.UIThread.Post(async () => await OtworzZListy(sciezka));
 
-    private void OnUkryteEtykietyZmienione() => Dispatcher.UIThread.Post(() =>
+    private void OnUkryteEtykietyZmienione()
     {
-        try { _mapa.OdswiezUkryteEtykiety(); } catch { }
-        if (!_wczytywanieProjektu) _atrybutyPracyZmienione = true;
-    });
+        bool zmiana = !_wczytywanieProjektu;   // wczytywanie mogło się skończyć, zanim kolejka dojdzie do zadania
+        Dispatcher.UIThread.Post(() =>
+        {
+            try { _mapa.OdswiezUkryteEtykiety(); } catch { }
+            if (zmiana) _atrybutyPracyZmienione = true;
+        });
+    }
 
     private void PlanujKafelki() => Dispatcher.UIThread.Post(UstawKafelki);
 

@@ -93,4 +93,16 @@ public class ProjektOknoTesty
         Czekaj(s, s.Wywolaj("WczytajProjekt", sgp));
         Assert.Equal((5789900, 5790000, 5500100, 5500200), s.Mapa.ZakresOpracowania);
     }
+
+    [AvaloniaFact]
+    public void B2_po_otwarciu_projektu_nie_ma_czego_zapisac()
+    {
+        var s = Projekt(Egib);
+        var sgp = Plik("otwarty.sgp");
+        typeof(MainWindow).GetField("_sciezkaProjektu", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Okno, sgp);
+        Czekaj(s, s.Wywolaj("ZapiszProjekt", false));
+        
+        Czekaj(s, s.Wywolaj("WczytajProjekt", sgp));
+        Assert.False((bool)s.Wywolaj("JestCoZapisac")!);
+    }
 }
