@@ -152,6 +152,7 @@ public partial class MainWindow : Window
         if (e.Key == Key.F11 && e.KeyModifiers == (KeyModifiers.Shift | KeyModifiers.Alt))    { UstawFiltr(MapView.FiltrTresci.NoweIZmienione); e.Handled = true; return; }
         if (e.Key == Key.F1) { OnPomoc(sender, new RoutedEventArgs()); e.Handled = true; return; }
         if (e.Key == Key.F2) { OnZapiszProjekt(sender, new RoutedEventArgs()); e.Handled = true; return; }
+        if (e.KeyModifiers == KeyModifiers.Control && e.Key == Key.S) { OnZapiszProjektJako(sender, new RoutedEventArgs()); e.Handled = true; return; }
         if (e.Key == Key.F5 && e.KeyModifiers == KeyModifiers.Control) { OnWlasciwosci(sender, new RoutedEventArgs()); e.Handled = true; return; }   // Ctrl+F5 — właściwości
         if (e.Key == Key.F5) { _mapa.DopasujDoWidoku(); OdswiezSkale(); e.Handled = true; return; }   // całość w widoku
         if (e.Key == Key.F6)    { _mapa.Przerysuj(); e.Handled = true; return; }       // przerysuj, gdy coś poszło nie tak

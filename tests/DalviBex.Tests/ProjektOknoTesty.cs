@@ -105,4 +105,13 @@ public class ProjektOknoTesty
         Czekaj(s, s.Wywolaj("WczytajProjekt", sgp));
         Assert.False((bool)s.Wywolaj("JestCoZapisac")!);
     }
+
+    [AvaloniaFact]
+    public void B3_Ctrl_S_zapisuje_jako()
+    {
+        var okno = new MainWindow();
+        okno.Show();
+        okno.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.S, KeyModifiers = KeyModifiers.Control });
+        Assert.Equal("Nie ma otwartego projektu.", ((TextBlock)typeof(MainWindow).GetField("_status", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(okno)!).Text);
+    }
 }
