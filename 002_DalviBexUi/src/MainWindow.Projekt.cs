@@ -728,9 +728,9 @@ public partial class MainWindow
 
     /// <summary>Zestawienie dokumentów projektu według sekcji (grupa — liczba dokumentów).</summary>
     private IReadOnlyList<(string Nazwa, string Wartosc)> ZestawienieSekcje() =>
-        DokumentyProjektu().GroupBy(d => GrupaRoli(d.Rola, d.Nazwa))
-            .OrderBy(g => g.Key.Numer)
-            .Select(g => (g.Key.Grupa, string.Join(", ", g.Select(d => Path.GetFileName(d.Nazwa)))))
+        DokumentyProjektu().GroupBy(d => GrupaRoli(d.Rola, d.Nazwa).Grupa)
+            .OrderBy(g => g.Min(d => GrupaRoli(d.Rola, d.Nazwa).Numer))
+            .Select(g => (g.Key, string.Join(", ", g.Select(d => Path.GetFileName(d.Nazwa)))))
             .ToList();
 
     /// <summary>Statystyka podglądu: pliki, obiekty według klas, warstwy.</summary>

@@ -85,6 +85,7 @@ public class WydrukOperatOknoTesty
         okno.Klik("OnDokumentyProjektu");
         var dokumenty = Assert.Single(okno.OwnedWindows.OfType<OknoDokumentyProjektu>());
         Assert.Single(Napisy(dokumenty), t => t == "Materiały zasobu");
+        Assert.Single((IReadOnlyList<(string Nazwa, string Wartosc)>)okno.Wywolaj("ZestawienieSekcje")!, s => s.Nazwa == "Materiały zasobu");   // i we właściwościach projektu
         dokumenty.Close();
     }
 
