@@ -92,11 +92,13 @@ public partial class MainWindow
         bool WObszarze(Obwiednia o) => obszar is not { } z || !o.Pusta && o.MinX <= z.MaxX && o.MaxX >= z.MinX && o.MinY <= z.MaxY && o.MaxY >= z.MinY;
         var elementy = new List<ZapisDxf.Element>();
         var kolory = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var warstwyObiektow = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var b in _obszar.WczytaneBazy.Where(_mapa.Widoczna))
             foreach (var o in _obszar.Sesja(b)!.Aktywne.Where(o => WObszarze(o.Obwiednia)))
             {
                 var warstwa = wariant == WariantDxf.Geometria ? o.NazwaKlasy
                     : _katMapy?.Dopasuj(o.NazwaKlasy, a => o.Atrybut(a))?.Kod ?? o.NazwaKlasy;
+                warstwyObiektow[o.GmlId] = warstwa;
                 var czesci = ParserGeometrii.CzesciWspolrzednych(o.Element);
                 if (czesci.Count == 0 && ParserGeometrii.PunktWspolrzedna(o.Element) is { } p)
                     elementy.Add(new ZapisDxf.Element(warstwa, [p]));
@@ -107,6 +109,13 @@ public partial class MainWindow
                     elementy.Add(new ZapisDxf.Element(warstwa, zamkniety ? w.GetRange(0, w.Count - 1) : w, zamkniety));
                 }
             }
+        if (wariant == WariantDxf.Wierny)   // opisy baz, jak na mapie: wysokość pisma w skali redakcyjnej
+        {
+            int skala = _mapa.SkalaRedakcyjna;
+            foreach (var op in _mapa.OpisyWidoczne().Where(op => WObszarze(new Obwiednia(op.Punkt.X, op.Punkt.X, op.Punkt.Y, op.Punkt.Y))))
+                elementy.Add(new ZapisDxf.Element(warstwyObiektow.GetValueOrDefault(op.GmlIdObiektu ?? "") ?? op.Klasa, [op.Punkt], Tekst: op.Tekst,
+                    WysokoscTekstu: StandardMapy.WymiarMm(op.WysokoscMm, skala) * StandardMapy.MmNaMetry(skala), KatStopni: op.KatRad * 180 / Math.PI));
+        }
         if (robocze)
             foreach (var w in _obszar.Robocza.Warstwy.Where(w => w.Widoczna))
             {

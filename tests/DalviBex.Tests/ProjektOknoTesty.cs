@@ -114,4 +114,12 @@ public class ProjektOknoTesty
         okno.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.S, KeyModifiers = KeyModifiers.Control });
         Assert.Equal("Nie ma otwartego projektu.", ((TextBlock)typeof(MainWindow).GetField("_status", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(okno)!).Text);
     }
+
+    [AvaloniaFact]
+    public void B12_DXF_wierny_z_opisami_mapy()
+    {
+        var s = Projekt(Egib);
+        var (elementy, _) = ((List<ZapisDxf.Element>, Dictionary<string, int>))s.Wywolaj("RysunekDxf", WariantDxf.Wierny, null, false)!;
+        Assert.Contains(elementy, e => e.Tekst == "1");
+    }
 }
