@@ -78,6 +78,7 @@ public partial class MainWindow : Window
         _mapa.KolorUsunietych = Ustawienia.KolorUsunietych;
         _mapa.UstawWyroznianieZmian(Ustawienia.PokazNowe, Ustawienia.PokazZmienione);
         _mapa.JednostkaKata = okno.WybranaJednostka;
+        Ustawienia.UstawJednostkeKata(okno.WybranaJednostka);
         Ustawienia.UstawOstrzeganie(okno.WybraneOstrzeganie);
         Ustawienia.UstawMarkeryPunktow(okno.WybraneMarkeryPunktow);
         _mapa.UstawMarkeryPunktow(okno.WybraneMarkeryPunktow);
@@ -180,19 +181,20 @@ public partial class MainWindow : Window
         Symbolizacja.WypelnieniaNaEkranie = okno.WybraneWypelnienia;
         Symbolizacja.UstawKatalog(_katMapy);
         UstawSkaleRedakcyjna(okno.WybranaSkalaRedakcyjna);
+        Ustawienia.UstawSkaleRedakcyjna(_mapa.SkalaRedakcyjna);
         _mapa.Odswiez();
         // Symbolizacja — wybrana w oknie ustawień.
         string? wybranySym = okno.WybranaSymbolizacja;
         if (wybranySym is not null && !string.Equals(wybranySym, _plikSymbologii, StringComparison.OrdinalIgnoreCase))
         {
-            try { _plikSymbologii = wybranySym; Symbolizacja.Wczytaj(wybranySym); _status.Text = "Symbolizacja: " + Path.GetFileName(wybranySym); }
+            try { _plikSymbologii = wybranySym; Symbolizacja.Wczytaj(wybranySym); Ustawienia.UstawPlikSymbologii(wybranySym); _status.Text = "Symbolizacja: " + Path.GetFileName(wybranySym); }
             catch (System.Exception ex) { Diagnostyka.Loguj(ex, "Symbole"); _status.Text = $"Błąd symbolizacji: {ex.Message}"; }
         }
         // Plik warstw (.lay) — wybrany w tym samym oknie.
         string? wybranyLay = okno.WybranyLay;
         if (wybranyLay is not null && !string.Equals(wybranyLay, _plikWarstw, StringComparison.OrdinalIgnoreCase))
         {
-            try { _plikWarstw = wybranyLay; _katWarstw = KatalogWarstw.WczytajZPliku(wybranyLay); ZastosujKatalogWarstw(); _status.Text = "Warstwy: " + Path.GetFileName(wybranyLay); }
+            try { _plikWarstw = wybranyLay; _katWarstw = KatalogWarstw.WczytajZPliku(wybranyLay); ZastosujKatalogWarstw(); Ustawienia.UstawPlikWarstw(wybranyLay); _status.Text = "Warstwy: " + Path.GetFileName(wybranyLay); }
             catch (System.Exception ex) { Diagnostyka.Loguj(ex, "Warstwy"); _status.Text = $"Błąd pliku warstw: {ex.Message}"; }
         }
         _mapa.Przerysuj();

@@ -321,7 +321,7 @@ public partial class MainWindow
         // ---------- katalogi, profil i ustawienia mapy ----------
         try { _katMapy = KatalogMapy.Wbudowany(); }
         catch (Exception ex) { Diagnostyka.Loguj(ex, "Katalog mapy"); }
-        try { _plikWarstw = SciezkaLay(); var warstwy = KatalogWarstw.WczytajZPliku(_plikWarstw); _katWarstw = warstwy; _mapa.UstawKatalogWarstw(warstwy); }
+        try { _plikWarstw = Ustawienia.PlikWarstw is { } lay && File.Exists(lay) ? lay : SciezkaLay(); var warstwy = KatalogWarstw.WczytajZPliku(_plikWarstw); _katWarstw = warstwy; _mapa.UstawKatalogWarstw(warstwy); }
         catch (Exception ex) { Diagnostyka.Loguj(ex, "Warstwy"); }
         _mapa.UstawObszar(_obszar);
         _mapa.UstawKatalogGeometrii(_katGeometrii);
@@ -347,6 +347,9 @@ public partial class MainWindow
         _mapa.UstawKolorAktywnejFigury(Ustawienia.KolorAktywnejFigury);
         _mapa.UstawKolorAktywnegoPunktu(Ustawienia.KolorAktywnegoPunktu);
         _mapa.UstawKolorTla(Ustawienia.KolorTlaMapy);
+        _mapa.JednostkaKata = Ustawienia.JednostkaKata;
+        _mapa.SkalaRedakcyjna = Ustawienia.SkalaRedakcyjna;
+        _plikSymbologii = Ustawienia.PlikSymbologii;
         WczytajSymbole();
 
         // ---------- zdarzenia okna ----------

@@ -98,6 +98,7 @@ public static class Ustawienia
     public static int KopiaCoMinut => Daj(nameof(KopiaCoMinut), 10);
     public static double KryciePodkladu => Daj(nameof(KryciePodkladu), 1.0);
     public static int KursorEdycji => Daj(nameof(KursorEdycji), 0);
+    public static JednostkaKata JednostkaKata => (JednostkaKata)Daj(nameof(JednostkaKata), 0);
     public static bool KursorPelnyKrzyz => Daj(nameof(KursorPelnyKrzyz), false);
     public static bool KursorPelnyKrzyzEdycji => Daj(nameof(KursorPelnyKrzyzEdycji), false);
     public static bool KursorPelnyKrzyzPomiaru => Daj(nameof(KursorPelnyKrzyzPomiaru), false);
@@ -112,6 +113,10 @@ public static class Ustawienia
     public static string OpisGranicznikow2 => Daj(nameof(OpisGranicznikow2), "");
     public static bool OstrzegajPorzucenie => Daj(nameof(OstrzegajPorzucenie), true);
     public static bool OstrzegajUsuwanieGml => Daj(nameof(OstrzegajUsuwanieGml), true);
+    /// <summary>Wybrany plik symbolizacji (.sym); null — domyślny.</summary>
+    public static string? PlikSymbologii => Daj<string?>(nameof(PlikSymbologii), null);
+    /// <summary>Wybrany plik katalogu warstw (.lay); null — domyślny.</summary>
+    public static string? PlikWarstw => Daj<string?>(nameof(PlikWarstw), null);
     public static bool PokazCofnijPonow => Daj(nameof(PokazCofnijPonow), true);
     public static bool PokazNowe => Daj(nameof(PokazNowe), true);
     public static bool PokazOtworzNaBelce => Daj(nameof(PokazOtworzNaBelce), true);
@@ -133,6 +138,7 @@ public static class Ustawienia
     public static uint SiatkaKolor => Daj(nameof(SiatkaKolor), 0xFF808080u);
     public static bool SiatkaPelna => Daj(nameof(SiatkaPelna), false);
     public static bool SiatkaWidoczna => Daj(nameof(SiatkaWidoczna), false);
+    public static int SkalaRedakcyjna => Daj(nameof(SkalaRedakcyjna), 500);
     public static bool SprawdzajWydania => Daj(nameof(SprawdzajWydania), true);
     public static string StopkaWydruku => Daj(nameof(StopkaWydruku), "");
     public static bool SzkicGranicy => Daj(nameof(SzkicGranicy), false);
@@ -172,6 +178,7 @@ public static class Ustawienia
     public static void UstawGranicaBezOgraniczen(bool? w) => Ustaw((nameof(GranicaBezOgraniczen), w));
     public static void UstawGruboscLinii(double cienkie, double grube) =>
         Ustaw((nameof(GruboscLiniiCienkie), cienkie), (nameof(GruboscLiniiGrube), grube));
+    public static void UstawJednostkeKata(JednostkaKata j) => Ustaw((nameof(JednostkaKata), (int)j));
     public static void UstawKolorAktywnego(uint k) => Ustaw((nameof(KolorAktywnego), k));
     public static void UstawKolorAktywnegoPunktu(uint k) => Ustaw((nameof(KolorAktywnegoPunktu), k));
     public static void UstawKolorAktywnejFigury(uint k) => Ustaw((nameof(KolorAktywnejFigury), k));
@@ -195,6 +202,8 @@ public static class Ustawienia
     public static void UstawPodgladZmian(uint kolorNowego, uint kolorZmienionego, bool pokazNowe, bool pokazZmienione) =>
         Ustaw((nameof(KolorNowego), kolorNowego), (nameof(KolorZmienionego), kolorZmienionego),
               (nameof(PokazNowe), pokazNowe), (nameof(PokazZmienione), pokazZmienione));
+    public static void UstawPlikSymbologii(string? w) => Ustaw((nameof(PlikSymbologii), w));
+    public static void UstawPlikWarstw(string? w) => Ustaw((nameof(PlikWarstw), w));
     public static void UstawPokazCofnijPonow(bool w) => Ustaw((nameof(PokazCofnijPonow), w));
     public static void UstawPokazOtworzNaBelce(bool w) => Ustaw((nameof(PokazOtworzNaBelce), w));
     public static void UstawPokazPowiekszPomniejsz(bool w) => Ustaw((nameof(PokazPowiekszPomniejsz), w));
@@ -209,6 +218,7 @@ public static class Ustawienia
     public static void UstawSiatkaKrok(double dx, double dy) => Ustaw((nameof(SiatkaDx), dx), (nameof(SiatkaDy), dy));
     public static void UstawSiatkaPelna(bool w) => Ustaw((nameof(SiatkaPelna), w));
     public static void UstawSiatkaWidoczna(bool w) => Ustaw((nameof(SiatkaWidoczna), w));
+    public static void UstawSkaleRedakcyjna(int w) => Ustaw((nameof(SkalaRedakcyjna), w));
     public static void UstawSprawdzajWydania(bool w) => Ustaw((nameof(SprawdzajWydania), w));
     public static void UstawStopkeWydruku(string w) => Ustaw((nameof(StopkaWydruku), w));
     public static void UstawSzkicGranicy(bool w) => Ustaw((nameof(SzkicGranicy), w));

@@ -122,4 +122,21 @@ public class ProjektOknoTesty
         var (elementy, _) = ((List<ZapisDxf.Element>, Dictionary<string, int>))s.Wywolaj("RysunekDxf", WariantDxf.Wierny, null, false)!;
         Assert.Contains(elementy, e => e.Tekst == "1");
     }
+
+    [AvaloniaFact]
+    public void B13_jednostka_kata_i_skala_redakcyjna_zostaja_po_ponownym_uruchomieniu()
+    {
+        var s = Projekt(Egib);
+        s.Wywolaj("PokazUstawienia", null, false);
+        var opcje = (OknoOpcje)s.Okno.OwnedWindows.Last();
+        ((ComboBox)typeof(OknoOpcje).GetField("_jednostka", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(opcje)!).SelectedIndex = 1;
+        ((NumericUpDown)typeof(OknoOpcje).GetField("_skala", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(opcje)!).Value = 1000;
+        s.Odpowiedz("OK");
+        try
+        {
+            var nowe = Projekt(Egib).Mapa;
+            Assert.Equal((JednostkaKata.Grady, 1000), (nowe.JednostkaKata, nowe.SkalaRedakcyjna));
+        }
+        finally { Ustawienia.UstawJednostkeKata(JednostkaKata.Stopnie); Ustawienia.UstawSkaleRedakcyjna(500); }
+    }
 }
