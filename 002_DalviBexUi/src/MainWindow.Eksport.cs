@@ -114,7 +114,7 @@ public partial class MainWindow
             int skala = _mapa.SkalaRedakcyjna;
             foreach (var op in _mapa.OpisyWidoczne().Where(op => WObszarze(new Obwiednia(op.Punkt.X, op.Punkt.X, op.Punkt.Y, op.Punkt.Y))))
                 elementy.Add(new ZapisDxf.Element(warstwyObiektow.GetValueOrDefault(op.GmlIdObiektu ?? "") ?? op.Klasa, [op.Punkt], Tekst: op.Tekst,
-                    WysokoscTekstu: StandardMapy.WymiarMm(op.WysokoscMm, skala) * StandardMapy.MmNaMetry(skala), KatStopni: op.KatRad * 180 / Math.PI));
+                    WysokoscTekstu: StandardMapy.WymiarMm(op.WysokoscMm, skala) * StandardMapy.MmNaMetry(skala), KatStopni: op.KatRad * 180 / Math.PI, Wysrodkowany: true));
         }
         if (robocze)
             foreach (var w in _obszar.Robocza.Warstwy.Where(w => w.Widoczna))

@@ -15,8 +15,9 @@ public static class ZapisDxf
 
     /// <summary>Element rysunku: punkt (jeden wierzchołek), polilinia albo tekst (<paramref name="Tekst"/> w pierwszym punkcie).</summary>
     /// <param name="Kolor">Kolor ACI (1–255); 256 — kolor warstwy.</param>
+    /// <param name="Wysrodkowany">Tekst środkiem w punkcie (jak opisy na mapie), inaczej lewym dolnym rogiem.</param>
     public sealed record Element(string Warstwa, IReadOnlyList<Wspolrzedna> Punkty, bool Zamkniety = false,
-        string? Tekst = null, double WysokoscTekstu = 1.0, double KatStopni = 0, int Kolor = 256);
+        string? Tekst = null, double WysokoscTekstu = 1.0, double KatStopni = 0, int Kolor = 256, bool Wysrodkowany = false);
 
     /// <summary>Zapisuje rysunek do pliku (kodowanie Windows-1250, jak deklaruje nagłówek).</summary>
     public static void Zapisz(string sciezka, IEnumerable<Element> elementy, IReadOnlyDictionary<string, int>? koloryWarstw = null)
@@ -63,6 +64,7 @@ public static class ZapisDxf
             {
                 K(0, "TEXT"); K(8, e.Warstwa); K(62, kolor); Xy(e.Punkty[0]);
                 L(40, e.WysokoscTekstu); K(1, t.Replace('\n', ' ').Replace('\r', ' ')); L(50, e.KatStopni);
+                if (e.Wysrodkowany) { K(72, "1"); Xy(e.Punkty[0], 11); K(73, "2"); }   // środek poziomo i pionowo w punkcie wyrównania
             }
             else if (e.Punkty.Count == 1)
             {

@@ -120,7 +120,7 @@ public class ProjektOknoTesty
     {
         var s = Projekt(Egib);
         var (elementy, _) = ((List<ZapisDxf.Element>, Dictionary<string, int>))s.Wywolaj("RysunekDxf", WariantDxf.Wierny, null, false)!;
-        Assert.Contains(elementy, e => e.Tekst == "1");
+        Assert.Contains(elementy, e => e.Tekst == "1" && e.Wysrodkowany);   // środkiem w punkcie, jak na mapie
     }
 
     [AvaloniaFact]
