@@ -74,7 +74,7 @@ public partial class MainWindow : Window
 
             if (_mapa.KatWAktywnymPunkcie() is double kat)
             {
-                XElement? prezentacja = BudowniczyPrezentacji.Utworz(root, opis, rzedna, punkt, kat, 4, srsName,
+                XElement? prezentacja = BudowniczyPrezentacji.Utworz(root, opis, rzedna, punkt, kat, 4, styl.SrsName,
                     RejestrSchematow.Miejsca(rzedna.NazwaKlasy));
                 if (prezentacja != null)
                     migawka?.ZapamietajDodany(prezentacja);

@@ -169,6 +169,17 @@ public class EdycjaGmlOknoTesty
     }
 
     [AvaloniaFact]
+    public void F14_rzedna_w_punkcie_linii_3d_z_etykieta_w_ukladzie_plaskim()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1", 2);
+        s.Wywolaj("DodajRzedna");
+        s.Odpowiedz("Zmień");
+        var etykieta = s.Obszar.Wczytana(Baza.GESUT)!.Dokument.Descendants().Single(e => e.Name.LocalName == "Etykieta");
+        Assert.Equal("urn:ogc:def:crs:EPSG::2178", (string?)etykieta.Descendants(Ns.Gml + "Point").Single().Attribute("srsName"));
+    }
+
+    [AvaloniaFact]
     public void F10_kontynuacja_linii_3d_bez_wysokosci_nie_wpisuje_zera()
     {
         var s = Projekt(Gesut);
