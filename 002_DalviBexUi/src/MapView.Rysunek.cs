@@ -537,7 +537,7 @@ public sealed partial class MapView : Panel
         {
             _narzedzie = Narzedzie.Brak;
             UstawKursorTrybu();
-            ZmienGeometrieGml(o, czesci => czesci.Select(cz => cz.Select(q => q.Blisko(p, 1e-6) ? cel : q).ToList()).ToList(), "Punkt przesunięty.");
+            ZmienGeometrieGml(o, czesci => czesci.Select(cz => cz.Select(q => q.Blisko(p, 1e-6) ? cel with { H = cel.H ?? q.H } : q).ToList()).ToList(), "Punkt przesunięty.");
             NarzedzieZmienione?.Invoke();
         }
     }

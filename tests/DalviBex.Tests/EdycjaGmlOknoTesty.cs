@@ -180,6 +180,17 @@ public class EdycjaGmlOknoTesty
     }
 
     [AvaloniaFact]
+    public void F6_przesuniecie_punktu_linii_3d_zachowuje_jego_wysokosc()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1", 2);
+        s.Wywolaj("RozpocznijPrzesuwaniePunktu");
+        typeof(MapView).GetMethod("PrzesunAktywnyPunktDo", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(s.Mapa, [new Wspolrzedna(35, 55)]);
+        s.Odpowiedz("Zmień");
+        Assert.Equal((new Wspolrzedna(35, 55), 100.0), ParserGeometrii.CzesciWspolrzednych(s.Ob("w-1").Element)[0].Punkty[2]);
+    }
+
+    [AvaloniaFact]
     public void F10_kontynuacja_linii_3d_bez_wysokosci_nie_wpisuje_zera()
     {
         var s = Projekt(Gesut);
