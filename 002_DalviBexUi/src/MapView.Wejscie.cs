@@ -598,7 +598,7 @@ public sealed partial class MapView : Panel
                 PodzielObszarDo(w);
                 return;
             case Narzedzie.KontynuacjaGml:
-                _kontNowe.Add(h is double hk && w.H is null ? w with { H = hk } : w);
+                _kontNowe.Add((h ?? WysokoscW(w)) is double hk && w.H is null ? w with { H = hk } : w);   // rysunek nie ma wysokości: ta z GML wskazanego punktu
                 PrzemalujNakladke();
                 return;
             case Narzedzie.EdycjaGranicy or Narzedzie.GranicaWstaw:

@@ -84,4 +84,19 @@ public class FiguryOknoTesty
         m.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }
+
+    [AvaloniaFact]
+    public void F10_kontynuacja_linii_3d_do_wierzcholka_z_wysokoscia_bierze_jego_wysokosc()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1");
+        s.Wywolaj("KontynuujGml");
+        var z = s.Mapa.WidocznyZakres();
+        var p = s.Mapa.TranslatePoint(new Point((10 - z.MinY) / (z.MaxY - z.MinY) * s.Mapa.Bounds.Width + 2, (z.MaxX - 10) / (z.MaxX - z.MinX) * s.Mapa.Bounds.Height), s.Okno)!.Value;
+        s.Okno.MouseDown(p, MouseButton.Left);
+        s.Okno.MouseUp(p, MouseButton.Left);
+        s.Mapa.ZakonczKontynuacje(true);
+        s.Odpowiedz("Zmień");
+        Assert.Equal(101.5, ParserGeometrii.CzesciGeometrii(s.Ob("w-1").Element)[0].Punkty[^1].Z);
+    }
 }
