@@ -143,6 +143,7 @@ public partial class MainWindow : Window
                 return;
             }
             okno._wznowPodzial = null;
+            okno._mapa.UstawNarzedzie(MapView.Narzedzie.Brak);   // kierunek przyjęty — kliknięcia mapy znów wskazują obiekty
             await okno.PetlaPodzialu(w, f, obrys, a, b, par, dane);
         }
 

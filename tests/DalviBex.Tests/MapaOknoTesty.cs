@@ -122,4 +122,18 @@ public class MapaOknoTesty
         mapa.DopasujDoWidoku();   // F5 przy ułożonym oknie
         Assert.Equal(mapa.WidocznyZakres().MaxX - mapa.WidocznyZakres().MinX, z.MaxX - z.MinX, 6);
     }
+
+    [AvaloniaFact]
+    public void Po_wskazaniu_kierunku_podzialu_klik_znow_wskazuje_obiekty()
+    {
+        var s = Projekt(Egib);
+        var f = WorkFeature.Poligon([[new(0, 0), new(0, 100), new(100, 100), new(100, 0), new(0, 0)]]);
+        var w = new WarstwaRobocza { Nazwa = "Podział", Featury = [f] };
+        s.Obszar.Robocza.Warstwy.Add(w);
+        s.Wywolaj("PokazKreatorPodzialu", w, f);
+        s.Odpowiedz("Dalej — wskaż kierunek projektowania");
+        foreach (var e in new[] { 0.0, 100.0 }) Klik(s.Okno, s.Mapa.TranslatePoint(Ekran(s.Mapa, 0, e), s.Okno)!.Value);
+        Assert.Equal(MapView.Narzedzie.Brak, s.Mapa.AktualneNarzedzie);
+        s.Okno.OwnedWindows.Last().Close();   // okno kroku podziału — przerwanie podziału
+    }
 }
