@@ -340,21 +340,16 @@ public sealed partial class MapView : Panel
     {
         bool toSamoMiejsce = _cyklKandydaci is not null && Math.Abs(p.X - _ostatniKlik.X) <= 3 && Math.Abs(p.Y - _ostatniKlik.Y) <= 3;
         _ostatniKlik = p;
-        List<Trafienie> kand;
+        var kand = Trafienia(p);   // kandydaci z bieżących danych (po zmianie danych bez usuniętych i zamkniętych)
         Trafienie? t;
-        if (toSamoMiejsce && _cyklKandydaci!.Count > 1)
+        if (toSamoMiejsce && kand.Count > 1)
         {
-            kand = _cyklKandydaci;
             int i = kand.FindIndex(k => k.Figura is not null && ReferenceEquals(k.Figura, _cyklFigura)
                 || k.Rys is not null && k.Zestaw is null && k.Rys.GmlId == _cyklGmlId
                 || k.Zestaw is not null && ReferenceEquals(k.Rys, _cyklRef));
             t = kand[(i + 1) % kand.Count];
         }
-        else
-        {
-            kand = Trafienia(p);
-            t = kand.FirstOrDefault();
-        }
+        else t = kand.FirstOrDefault();
         _cyklKandydaci = kand;
         _cyklFigura = t?.Figura;
         _cyklGmlId = t?.Zestaw is null ? t?.Rys?.GmlId : null;

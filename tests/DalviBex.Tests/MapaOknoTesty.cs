@@ -136,4 +136,18 @@ public class MapaOknoTesty
         Assert.Equal(MapView.Narzedzie.Brak, s.Mapa.AktualneNarzedzie);
         s.Okno.OwnedWindows.Last().Close();   // okno kroku podziału — przerwanie podziału
     }
+
+    [AvaloniaFact]
+    public void Kolejny_klik_w_tym_samym_miejscu_po_zmianie_danych_nie_wskazuje_usunietego()
+    {
+        var (okno, mapa, maska) = Mapa();
+        WorkFeature? wskazana = null;
+        mapa.WybranoFigure += (_, f) => wskazana = f;
+        var p = Ekran(mapa, 50, 50);
+        Klik(okno, p);                                   // działka D1
+        ((ObszarRoboczy)typeof(MapView).GetField("_obszar", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(mapa)!).Robocza.Warstwy[0].Featury.Remove(maska);
+        mapa.OdswiezDaneWlasne();
+        Klik(okno, p);
+        Assert.Null(wskazana);
+    }
 }
