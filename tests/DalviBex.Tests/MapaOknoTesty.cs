@@ -122,4 +122,32 @@ public class MapaOknoTesty
         mapa.DopasujDoWidoku();   // F5 przy ułożonym oknie
         Assert.Equal(mapa.WidocznyZakres().MaxX - mapa.WidocznyZakres().MinX, z.MaxX - z.MinX, 6);
     }
+
+    [AvaloniaFact]
+    public void Po_wskazaniu_kierunku_podzialu_klik_znow_wskazuje_obiekty()
+    {
+        var s = Projekt(Egib);
+        var f = WorkFeature.Poligon([[new(0, 0), new(0, 100), new(100, 100), new(100, 0), new(0, 0)]]);
+        var w = new WarstwaRobocza { Nazwa = "Podział", Featury = [f] };
+        s.Obszar.Robocza.Warstwy.Add(w);
+        s.Wywolaj("PokazKreatorPodzialu", w, f);
+        s.Odpowiedz("Dalej — wskaż kierunek projektowania");
+        foreach (var e in new[] { 0.0, 100.0 }) Klik(s.Okno, s.Mapa.TranslatePoint(Ekran(s.Mapa, 0, e), s.Okno)!.Value);
+        Assert.Equal(MapView.Narzedzie.Brak, s.Mapa.AktualneNarzedzie);
+        s.Okno.OwnedWindows.Last().Close();   // okno kroku podziału — przerwanie podziału
+    }
+
+    [AvaloniaFact]
+    public void Kolejny_klik_w_tym_samym_miejscu_po_zmianie_danych_nie_wskazuje_usunietego()
+    {
+        var (okno, mapa, maska) = Mapa();
+        WorkFeature? wskazana = null;
+        mapa.WybranoFigure += (_, f) => wskazana = f;
+        var p = Ekran(mapa, 50, 50);
+        Klik(okno, p);                                   // działka D1
+        ((ObszarRoboczy)typeof(MapView).GetField("_obszar", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(mapa)!).Robocza.Warstwy[0].Featury.Remove(maska);
+        mapa.OdswiezDaneWlasne();
+        Klik(okno, p);
+        Assert.Null(wskazana);
+    }
 }
