@@ -44,6 +44,7 @@ public partial class MainWindow : Window
         _mapa.OdswiezDaneWlasne();
         KolorDaneWlasne();
         AktualizujMenu();
+        AktualizujTytul();
         _status.Text = $"Usunięto {NaglowekGrupy(grupa).ToLowerInvariant()}: {warstwy.Count}.";
     }
 
@@ -111,6 +112,7 @@ public partial class MainWindow : Window
         _mapa.OdswiezDaneWlasne();
         KolorDaneWlasne();
         AktualizujMenu();
+        AktualizujTytul();
         _status.Text = "Usunięto warstwę „" + w.Nazwa + "”.";
     }
 

@@ -32,6 +32,7 @@ public partial class MainWindow : Window
         _mapa.OdswiezDaneWlasne();
         KolorDaneWlasne();
         AktualizujMenu();
+        AktualizujTytul();
         _status.Text = $"Wyczyszczono warstwę „{w.Nazwa}” — usunięto obiektów: {ile}.";
     }
 

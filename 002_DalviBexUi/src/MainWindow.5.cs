@@ -199,7 +199,13 @@ public partial class MainWindow
         if (e.Key != Key.Tab) return;
         if (e.KeyModifiers != KeyModifiers.None && e.KeyModifiers != KeyModifiers.Shift) return;
         if (_mapa.TrybArkuszaWydruku) return;                                // tam Tab = obrót arkusza
-        if (_mapa.EtykietaObiekt != null) return;
+        if (_mapa.EtykietaObiekt != null)
+        {
+            if (FocusManager?.GetFocusedElement() is TextBox or AutoCompleteBox or ComboBox) return;
+            _mapa.NastepnaEtykieta(e.KeyModifiers.HasFlag(KeyModifiers.Shift) ? -1 : +1);   // Shift+Tab = poprzednia etykieta
+            e.Handled = true;
+            return;
+        }
         if (_mapa.TrybOpisuFigury)
         {
             if (FocusManager?.GetFocusedElement() is TextBox or AutoCompleteBox or ComboBox) return;

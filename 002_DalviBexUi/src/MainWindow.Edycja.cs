@@ -477,7 +477,7 @@ public partial class MainWindow
     /// <summary>Blok → baza → zaznacz (true) / odznacz (false) / odwróć (null) wszystkie obiekty tej bazy.</summary>
     private void ZmienBlokBazy(Baza baza, bool? dodaj)
     {
-        var ids = _obszar.WszystkieAktywne.Where(o => o.Baza == baza).Select(o => o.GmlId).ToList();
+        var ids = _obszar.WszystkieAktywne.Where(o => o.Baza == baza && (dodaj == false || _mapa.Widoczna(o.Baza))).Select(o => o.GmlId).ToList();   // jak Ctrl+G: tylko widoczne
         var blok = _mapa.BlokGmlId.ToHashSet(StringComparer.Ordinal);
         if (dodaj is null) blok.SymmetricExceptWith(ids);
         else if (dodaj.Value) blok.UnionWith(ids);
@@ -508,7 +508,7 @@ public partial class MainWindow
         var czesci = okno.Nazwa.Split('=', 2);
         string nazwa = czesci[0].Trim(), maska = czesci.Length > 1 ? czesci[1].Trim() : "*";
         var wzorzec = new Regex("^" + Regex.Escape(maska).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-        var trafione = _obszar.WszystkieAktywne.Where(o => (baza is null || o.Baza == baza) && o.Atrybut(nazwa) is { Length: > 0 } w && wzorzec.IsMatch(w))
+        var trafione = _obszar.WszystkieAktywne.Where(o => (baza is null || o.Baza == baza) && _mapa.Widoczna(o.Baza) && o.Atrybut(nazwa) is { Length: > 0 } w && wzorzec.IsMatch(w))
             .Select(o => o.GmlId).ToList();
         int n = ZmienBlok(trafione, true);
         _status.Text = $"Atrybut „{okno.Nazwa}”: zaznaczono {Polszczyzna.DoMowy(trafione.Count, "obiekt", "obiekty", "obiektów")} — w bloku {n}.";

@@ -64,6 +64,7 @@ public partial class MainWindow
         _mapa.OdswiezDaneWlasne();
         KolorDaneWlasne();
         AktualizujMenu();
+        AktualizujTytul();
     }
 
     /// <summary>

@@ -84,6 +84,12 @@ public sealed partial class MapView : Panel
                         if (double.TryParse(r.O.Atrybut(nazwa)?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
                             return v;
                 }
+        var linie = new List<ObiektRys>();        // wierzchołek innej linii albo obszaru: tylko jego własna wysokość
+        _drzewoLin.Szukaj(p.X - tol, p.X + tol, p.Y - tol, p.Y + tol, linie);
+        _drzewoWiel.Szukaj(p.X - tol, p.X + tol, p.Y - tol, p.Y + tol, linie);
+        foreach (var r in linie)
+            foreach (var (wsp, z) in ParserGeometrii.CzesciWspolrzednych(r.O.Element).SelectMany(c => c.Punkty))
+                if (z is double hz && wsp.Blisko(p, tol)) return hz;
         return null;
     }
 

@@ -45,6 +45,8 @@ public sealed partial class MapView : Panel
                 { Status?.Invoke("W geometrii trójwymiarowej każdy punkt musi mieć wysokość."); return null; }
                 if (rodzaj == RodzajGeom.Powierzchniowy)
                     czesci = czesci.Select(c => c.Count > 1 && !c[0].Blisko(c[^1], 1e-9) ? [.. c, c[0]] : c).ToList();
+                if (rodzaj != RodzajGeom.Punktowy && czesci.Any(c => c.Count < (rodzaj == RodzajGeom.Powierzchniowy ? 4 : 2)))
+                { Status?.Invoke("Za mało punktów: linia musi mieć co najmniej 2 punkty, obszar 3."); return null; }
                 if (czesci.Count == 0) continue;
                 var klasa = _katGeometrii.Klasa(o.Baza.ToString(), o.NazwaKlasy);
                 var styl = StylZapisu(wczytana);

@@ -542,7 +542,7 @@ public sealed partial class MapView : Panel
         }
     }
 
-    private void WstawPunktZaAktywnym(Wspolrzedna nowy)
+    private async void WstawPunktZaAktywnym(Wspolrzedna nowy)
     {
         if (AktywnyPunkt is not { } p) { UstawNarzedzie(Narzedzie.Brak); return; }
         var (_, c, i) = WierzcholkiAktywnego()[_aktywnyPkt];
@@ -557,13 +557,13 @@ public sealed partial class MapView : Panel
         }
         if (AktywnyObiekt is { } o)
         {
-            ZmienGeometrieGml(o, czesci =>
+            if (await ZmienGeometrieGml(o, czesci =>
             {
                 var wynik = czesci.Select(cz => new List<Wspolrzedna>(cz)).ToList();
                 wynik[c].Insert(i + 1, nowy);
                 return wynik;
-            }, "Punkt wstawiony.");
-            _aktywnyPkt++;
+            }, "Punkt wstawiony.") is not null)
+                _aktywnyPkt++;
         }
     }
 

@@ -161,7 +161,7 @@ public sealed partial class MapView : Panel
     {
         if (_etykObiekt is not null) ZakonczPrzesuwanieEtykiety(false);
         if (_obrObiekt is not null) ZakonczObrotZnaku(false);
-        if (_opisFig is not null) ZakonczOpisFigury(false);
+        if (_opisFig is not null) ZakonczOpisFigury(true);     // przesunięty opis zostaje (Ctrl+Z cofa)
         if (_kontGml is not null) ZakonczKontynuacje(false);
         if (_granica is not null) ZakonczEdycjeGranicy(false);
         _przesuwaneFig.Clear();

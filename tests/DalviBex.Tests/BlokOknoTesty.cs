@@ -45,6 +45,18 @@ public class BlokOknoTesty
     }
 
     [AvaloniaFact]
+    public void E2_blok_z_menu_bazy_i_wedlug_atrybutu_pomija_ukryta_baze()
+    {
+        var s = Projekt(Gesut);
+        s.Mapa.UstawWidocznosc(Baza.GESUT, false);
+        Klik(s, "MiZazGESUT");
+        Klik(s, "MiBlokAtrWg");
+        Okno(s).GetLogicalDescendants().OfType<TextBox>().First().Text = "przebieg=p";
+        s.Odpowiedz("OK");
+        Assert.Equal(0, s.Mapa.LiczbaBlokuGml);
+    }
+
+    [AvaloniaFact]
     public void E3_informacja_o_bloku_w_oknie()
     {
         var s = Projekt(Egib);

@@ -1,5 +1,6 @@
 using System.Reflection;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -52,6 +53,28 @@ public class EdycjaGmlOknoTesty
         s.Wywolaj("UsunAktywnyPunkt");
         s.Odpowiedz("Zmień");
         Assert.Equal(4, s.Punkty("b-1"));
+    }
+
+    [AvaloniaFact]
+    public void F6_odrzucone_wstawienie_punktu_zostawia_punkt_aktywny()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1");
+        typeof(MapView).GetMethod("WstawPunktZaAktywnym", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(s.Mapa, [new Wspolrzedna(10, 30)]);
+        s.Odpowiedz("Zmień");
+        Assert.Contains("musi mieć wysokość", s.Status);
+        Assert.Equal(0, s.Mapa.AktywnyPunktNr);
+    }
+
+    [AvaloniaFact]
+    public void F6_usuniecie_punktu_linii_dwupunktowej_odrzucone()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-2");
+        s.Wywolaj("UsunAktywnyPunkt");
+        s.Odpowiedz("Zmień");
+        Assert.Equal(2, s.Punkty("w-2"));
+        Assert.Contains("Za mało punktów", s.Status);
     }
 
     [AvaloniaFact]
@@ -218,6 +241,16 @@ public class EdycjaGmlOknoTesty
     }
 
     [AvaloniaFact]
+    public void F16_tab_w_trybie_etykiet_przechodzi_do_nastepnej()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("r-1");
+        s.Wywolaj("PrzesunEtykiete");
+        s.Okno.KeyPress(Avalonia.Input.Key.Tab, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Tab, "\t");
+        Assert.StartsWith("Etykieta:", s.Status);
+    }
+
+    [AvaloniaFact]
     public void F16_obrot_znaku_bez_prezentacji_zapisany_w_gml()
     {
         var s = Projekt(PlikiGml.Egib);
@@ -239,10 +272,11 @@ public class EdycjaGmlOknoTesty
         PlikiGml.Obiekt("EGB_Budynek", "B1", "b-1", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(20, 20, 20, 20)),
         PlikiGml.Obiekt("EGB_Budynek", "B2", "b-2", "<egb:rodzajWgKST>110</egb:rodzajWgKST>" + Obrys(50, 90, 10, 20)));
 
-    /// <summary>Przewód 3D W1 (101.50, 101.25, 100.00) z rzędną R1 w drugim punkcie, płaski W2 przecinający jego pierwszy odcinek.</summary>
+    /// <summary>Przewód 3D W1 (101.50, 101.25, 100.00) z rzędną R1 w drugim punkcie, płaski W2 przecinający jego pierwszy odcinek, 3D W3 (98.00) obok.</summary>
     internal static readonly string Gesut = PlikiGml.Plik(
         PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W1", "w-1", "<ges:geometria><gml:LineString gml:id=\"g1\" srsName=\"urn:ogc:def:crs,crs:EPSG::2178,crs:EPSG::9651\" srsDimension=\"3\"><gml:posList>10 10 101.5 10 50 101.25 30 50 100</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg><ges:rzednaObiektu xlink:href=\"#R1\" />"),
         PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W2", "w-2", "<ges:geometria><gml:LineString gml:id=\"g2\"><gml:posList>0 20 20 20</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg>"),
+        PlikiGml.Obiekt("GES_PrzewodWodociagowy", "W3", "w-3", "<ges:geometria><gml:LineString gml:id=\"g4\" srsName=\"urn:ogc:def:crs,crs:EPSG::2178,crs:EPSG::9651\" srsDimension=\"3\"><gml:posList>70 50 98 70 80 98</gml:posList></gml:LineString></ges:geometria><ges:przebieg>p</ges:przebieg>"),
         PlikiGml.Obiekt("GES_Rzedna", "R1", "r-1", "<ges:geometria><gml:Point gml:id=\"g3\"><gml:pos>10 50</gml:pos></gml:Point></ges:geometria><ges:rzedna>101.25</ges:rzedna>"));
 
     internal sealed record Stan(MainWindow Okno, ObszarRoboczy Obszar, MapView Mapa)

@@ -51,6 +51,18 @@ public class FiguryOknoTesty
         Assert.True(w.Blisko(new Wspolrzedna(30, 70), 0.01), w.ToString());
     }
 
+    [AvaloniaFact]
+    public void G11_opis_przesuniety_zostaje_po_Esc()
+    {
+        var (s, w, f) = Figura();
+        f.Atrybuty = new() { ["etykieta"] = "ogrodzenie" };
+        s.Mapa.PrzesunOpisFiguryStart(f, w);
+        typeof(MapView).GetMethod("UstawOpisFiguryW", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(s.Mapa, [new Wspolrzedna(20, 20)]);
+        s.Okno.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.Equal(MapView.Narzedzie.Brak, s.Mapa.AktualneNarzedzie);
+        Assert.NotNull(f.PrzesuniecieOpisu);
+    }
+
     /// <summary>Projekt z warstwą „Szkic” i linią 0,0–10,0–10,10 na niej.</summary>
     static (Stan, WarstwaRobocza, WorkFeature) Figura()
     {
@@ -86,17 +98,17 @@ public class FiguryOknoTesty
     }
 
     [AvaloniaFact]
-    public void F10_kontynuacja_linii_3d_do_wierzcholka_z_wysokoscia_bierze_jego_wysokosc()
+    public void F10_kontynuacja_linii_3d_do_wierzcholka_innej_linii_bierze_jego_wysokosc()
     {
         var s = Projekt(Gesut);
         s.Aktywny("w-1");
         s.Wywolaj("KontynuujGml");
         var z = s.Mapa.WidocznyZakres();
-        var p = s.Mapa.TranslatePoint(new Point((10 - z.MinY) / (z.MaxY - z.MinY) * s.Mapa.Bounds.Width + 2, (z.MaxX - 10) / (z.MaxX - z.MinX) * s.Mapa.Bounds.Height), s.Okno)!.Value;
+        var p = s.Mapa.TranslatePoint(new Point((50 - z.MinY) / (z.MaxY - z.MinY) * s.Mapa.Bounds.Width + 2, (z.MaxX - 70) / (z.MaxX - z.MinX) * s.Mapa.Bounds.Height), s.Okno)!.Value;
         s.Okno.MouseDown(p, MouseButton.Left);
         s.Okno.MouseUp(p, MouseButton.Left);
         s.Mapa.ZakonczKontynuacje(true);
         s.Odpowiedz("Zmień");
-        Assert.Equal(101.5, ParserGeometrii.CzesciGeometrii(s.Ob("w-1").Element)[0].Punkty[^1].Z);
+        Assert.Equal(98, ParserGeometrii.CzesciGeometrii(s.Ob("w-1").Element)[0].Punkty[^1].Z);   // wierzchołek W3
     }
 }

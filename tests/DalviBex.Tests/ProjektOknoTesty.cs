@@ -61,13 +61,16 @@ public class ProjektOknoTesty
     }
 
     [AvaloniaFact]
-    public void G2_usuniecie_warstwy_jest_osobnym_krokiem_cofania()
+    public void G2_usuniecie_warstwy_jest_osobnym_krokiem_cofania_i_gwiazdka_w_tytule()
     {
         var s = Projekt(Egib);
         var w = new WarstwaRobocza { Nazwa = "XYH" };
         s.Obszar.ZapamietajRobocza(false);
         s.Obszar.Robocza.Warstwy.Add(w);              // jak import: punkt cofania przed zmianą
+        typeof(MainWindow).GetField("_sciezkaProjektu", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Okno, Plik("warstwa.sgp"));
+        Czekaj(s, s.Wywolaj("ZapiszProjekt", false));
         s.Wywolaj("UsunWarstwe", w);
+        Assert.EndsWith(" *", s.Okno.Title);            // tytuł znaczy zmianę
         s.Wywolaj("Cofnij");
         Assert.Contains(s.Obszar.Robocza.Warstwy, x => x.Nazwa == "XYH");
     }
