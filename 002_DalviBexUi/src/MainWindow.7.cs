@@ -83,8 +83,11 @@ public partial class MainWindow : Window
                        "Danych referencyjnych nie można zmieniać.";
     }
 
-    private void OnEtykietaPrzesunieta(ObiektGml a) =>
+    private void OnEtykietaPrzesunieta(ObiektGml a)
+    {
         _status.Text = "Etykieta przesunięta (prezentacja graficzna). Enter albo Esc kończy tryb.";
+        AktualizujTytul();
+    }
 
     private void OnAktywnyPunktZmieniony()
     {

@@ -55,6 +55,7 @@ public partial class MainWindow
             _mapa.Odswiez(b);
         }
         _mapa.OdswiezDaneWlasne();
+        _projektZmieniony = true;   // także zmiana warstw roboczych, której podpis nie widzi
         // obiekt aktywny: wersja bieżąca po cofnięciu (albo żadna, gdy obiekt zniknął)
         if (_aktywny is { } a)
         {

@@ -289,7 +289,7 @@ public partial class MainWindow
         if (!_projektPodpiety)
         {
             _projektPodpiety = true;
-            _mapa.RysunekZmieniony += () => _projektZmieniony = true;
+            _mapa.RysunekZmieniony += () => { _projektZmieniony = true; AktualizujTytul(); };
             Closed += (_, _) =>
             {
                 if (_sciezkaProjektu is { } s) ZnacznikOtwarcia.Zdejmij(s);

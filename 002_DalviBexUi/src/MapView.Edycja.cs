@@ -402,6 +402,7 @@ public sealed partial class MapView : Panel
             return;
         }
         UstawPolozenieElementu(el, o.Baza, w, kopia.KatRad);
+        _etykLista[_etykIdx] = _etykLista[_etykIdx] with { Etykieta = e };   // oryginał zapisany — po Tab nie powstaje drugi raz
         _etykLista.Insert(_etykIdx + 1, _etykLista[_etykIdx] with { Etykieta = kopia, Punkt = w, KatRad = kopia.KatRad });
         WybierzEtykiete(_etykIdx + 1);
         Odswiez(o.Baza);

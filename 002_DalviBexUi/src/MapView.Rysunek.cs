@@ -563,7 +563,7 @@ public sealed partial class MapView : Panel
                 wynik[c].Insert(i + 1, nowy);
                 return wynik;
             }, "Punkt wstawiony.") is not null)
-                _aktywnyPkt++;
+            { _aktywnyPkt++; PoZmianiePunktu(); }
         }
     }
 

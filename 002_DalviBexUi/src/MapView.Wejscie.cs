@@ -571,7 +571,7 @@ public sealed partial class MapView : Panel
                 PrzesunAktywnyPunktDo(w);
                 return;
             case Narzedzie.WstawPunktWObiekt:
-                WstawPunktZaAktywnym(w);
+                WstawPunktZaAktywnym((h ?? WysokoscW(w)) is double hw && w.H is null ? w with { H = hw } : w);   // jak przy K
                 return;
             case Narzedzie.PrzesunEtykiete:
                 _etykPunkt = Swiat(p);

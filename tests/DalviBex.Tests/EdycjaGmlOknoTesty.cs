@@ -241,6 +241,20 @@ public class EdycjaGmlOknoTesty
     }
 
     [AvaloniaFact]
+    public void F16_kopie_etykiety_po_powrocie_do_oryginalu_w_jednej_prezentacji()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("r-1");
+        s.Wywolaj("PrzesunEtykiete");
+        s.Mapa.KlonujBiezacaEtykiete(new Wspolrzedna(12, 52));
+        s.Mapa.NastepnaEtykieta(-1);                     // Tab wstecz — oryginał
+        s.Mapa.KlonujBiezacaEtykiete(new Wspolrzedna(14, 54));
+        s.Mapa.ZakonczPrzesuwanieEtykiety(true);
+        Assert.Single(s.Obszar.Wczytana(Baza.GESUT)!.Dokument.Descendants(), e => e.Name.LocalName == "PrezentacjaGraficzna");
+        Assert.Equal(3, s.Obszar.Wczytana(Baza.GESUT)!.Kartografia!.Etykiety("R1").Count());
+    }
+
+    [AvaloniaFact]
     public void F16_tab_w_trybie_etykiet_przechodzi_do_nastepnej()
     {
         var s = Projekt(Gesut);

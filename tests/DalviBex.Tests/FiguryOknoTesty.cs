@@ -111,4 +111,19 @@ public class FiguryOknoTesty
         s.Odpowiedz("Zmień");
         Assert.Equal(98, ParserGeometrii.CzesciGeometrii(s.Ob("w-1").Element)[0].Punkty[^1].Z);   // wierzchołek W3
     }
+
+    [AvaloniaFact]
+    public void F6_wstawienie_punktu_w_linii_3d_na_wierzcholku_innej_linii_bierze_jego_wysokosc_i_opis_nowego_punktu()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-1");
+        s.Okno.KeyPress(Key.I, RawInputModifiers.None, PhysicalKey.I, "i");
+        var z = s.Mapa.WidocznyZakres();
+        var p = s.Mapa.TranslatePoint(new Point((50 - z.MinY) / (z.MaxY - z.MinY) * s.Mapa.Bounds.Width + 2, (z.MaxX - 70) / (z.MaxX - z.MinX) * s.Mapa.Bounds.Height), s.Okno)!.Value;
+        s.Okno.MouseDown(p, MouseButton.Left);
+        s.Okno.MouseUp(p, MouseButton.Left);
+        s.Odpowiedz("Zmień");
+        Assert.Equal(98, ParserGeometrii.CzesciGeometrii(s.Ob("w-1").Element)[0].Punkty[1].Z);   // wierzchołek W3
+        Assert.StartsWith("Punkt 2/4", s.Status);
+    }
 }

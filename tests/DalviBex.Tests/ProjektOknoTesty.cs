@@ -76,6 +76,24 @@ public class ProjektOknoTesty
     }
 
     [AvaloniaFact]
+    public void G11_przesuniecie_opisu_figury_i_jego_cofniecie_po_zapisie_daja_gwiazdke_w_tytule()
+    {
+        var s = Projekt(Egib);
+        var f = new WorkFeature { Rodzaj = RodzajFeatury.Linia, Punkty = [new(0, 0), new(10, 0)], Atrybuty = new() { ["etykieta"] = "ogrodzenie" } };
+        var w = new WarstwaRobocza { Nazwa = "Szkic", Featury = { f } };
+        s.Obszar.Robocza.Warstwy.Add(w);
+        typeof(MainWindow).GetField("_sciezkaProjektu", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Okno, Plik("opis.sgp"));
+        Czekaj(s, s.Wywolaj("ZapiszProjekt", false));
+        s.Mapa.PrzesunOpisFiguryStart(f, w);
+        typeof(MapView).GetMethod("UstawOpisFiguryW", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(s.Mapa, [new Wspolrzedna(20, 20)]);
+        Assert.EndsWith(" *", s.Okno.Title);            // zaraz po przesunięciu
+        Czekaj(s, s.Wywolaj("ZapiszProjekt", false));
+        Assert.DoesNotContain("*", s.Okno.Title);
+        s.Wywolaj("Cofnij");
+        Assert.EndsWith(" *", s.Okno.Title);            // cofnięcie po zapisie — znów do zapisania
+    }
+
+    [AvaloniaFact]
     public void B10_zakres_wpisany_w_oknie_E_wschodnia_N_polnocna_w_mapie_i_w_sgp()
     {
         var s = Projekt(Egib);
