@@ -535,7 +535,7 @@ public partial class MainWindow
             wczytana.Kartografia = KatalogPrezentacji.Wczytaj(wczytana.Dokument, wczytana.Opis);
         _mapa.UniewaznijOpisy(m.Baza);
         _mapa.Odswiez(m.Baza);
-        if (!_wczytywanieProjektu) _atrybutyPracyZmienione = true;
+        if (!_wczytywanieProjektu && !m.Pusta) _atrybutyPracyZmienione = true;
         AktualizujMenu();
     }
 

@@ -22,6 +22,9 @@ public sealed partial class MapView : Panel
     private static List<List<Wspolrzedna>> CzesciGml(ObiektGml o)
         => ParserGeometrii.CzesciGeometrii(o.Element).Select(c => c.Punkty.Select(p => p.Wsp with { H = p.Z }).ToList()).ToList();
 
+    /// <summary>Czy obiekt GML jest trójwymiarowy: każdy jego punkt ma wysokość.</summary>
+    private static bool Trojwymiarowy(ObiektGml o) => CzesciGml(o) is { Count: > 0 } c && c.All(x => x.All(q => q.H is not null));
+
     /// <summary>
     /// Zmienia geometrię obiektów GML (każdy dostaje nowe części wg <paramref name="zmiana"/>) jednym krokiem cofania;
     /// obiekt z pliku zmienia się po zgodzie użytkownika. Oddaje wersje po zmianie; null — nic nie zmieniono.
@@ -41,7 +44,7 @@ public sealed partial class MapView : Panel
                 if (_obszar.SesjaObiektu(o) is not { } sesja || _obszar.Wczytana(o.Baza) is not { } wczytana) continue;
                 var rodzaj = ParserGeometrii.Rodzaj(o.Element);
                 var czesci = zmiana(o, CzesciGml(o)).Where(c => c.Count > 0).ToList();
-                if (czesci.Any(c => c.Any(q => q.H is null)) && CzesciGml(o) is { Count: > 0 } stare && stare.All(c => c.All(q => q.H is not null)))
+                if (czesci.Any(c => c.Any(q => q.H is null)) && Trojwymiarowy(o))
                 { Status?.Invoke("W geometrii trójwymiarowej każdy punkt musi mieć wysokość."); return null; }
                 if (rodzaj == RodzajGeom.Powierzchniowy)
                     czesci = czesci.Select(c => c.Count > 1 && !c[0].Blisko(c[^1], 1e-9) ? [.. c, c[0]] : c).ToList();

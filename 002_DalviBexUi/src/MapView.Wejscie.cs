@@ -571,7 +571,8 @@ public sealed partial class MapView : Panel
                 PrzesunAktywnyPunktDo(w);
                 return;
             case Narzedzie.WstawPunktWObiekt:
-                WstawPunktZaAktywnym((h ?? WysokoscW(w)) is double hw && w.H is null ? w with { H = hw } : w);   // jak przy K
+                WstawPunktZaAktywnym(_wybranaFig is null && AktywnyObiekt is { } oi && !Trojwymiarowy(oi) ? w with { H = null }   // obiekt 2D zostaje 2D
+                    : (h ?? WysokoscW(w)) is double hw && w.H is null ? w with { H = hw } : w);   // jak przy K
                 return;
             case Narzedzie.PrzesunEtykiete:
                 _etykPunkt = Swiat(p);
@@ -593,7 +594,8 @@ public sealed partial class MapView : Panel
                 PodzielObszarDo(w);
                 return;
             case Narzedzie.KontynuacjaGml:
-                _kontNowe.Add((h ?? WysokoscW(w)) is double hk && w.H is null ? w with { H = hk } : w);   // rysunek nie ma wysokości: ta z GML wskazanego punktu
+                _kontNowe.Add(_kontGml is { } ok && !Trojwymiarowy(ok) ? w with { H = null }
+                    : (h ?? WysokoscW(w)) is double hk && w.H is null ? w with { H = hk } : w);   // rysunek nie ma wysokości: ta z GML wskazanego punktu
                 PrzemalujNakladke();
                 return;
             case Narzedzie.EdycjaGranicy or Narzedzie.GranicaWstaw:

@@ -126,4 +126,25 @@ public class FiguryOknoTesty
         Assert.Equal(98, ParserGeometrii.CzesciGeometrii(s.Ob("w-1").Element)[0].Punkty[1].Z);   // wierzchołek W3
         Assert.StartsWith("Punkt 2/4", s.Status);
     }
+
+    [AvaloniaFact]
+    public void F6_wstawienie_i_kontynuacja_linii_2d_na_wierzcholku_linii_3d_zostawiaja_ja_plaska()
+    {
+        var s = Projekt(Gesut);
+        s.Aktywny("w-2");
+        var z = s.Mapa.WidocznyZakres();
+        var p = s.Mapa.TranslatePoint(new Point((50 - z.MinY) / (z.MaxY - z.MinY) * s.Mapa.Bounds.Width + 2, (z.MaxX - 70) / (z.MaxX - z.MinX) * s.Mapa.Bounds.Height), s.Okno)!.Value;
+        s.Okno.KeyPress(Key.I, RawInputModifiers.None, PhysicalKey.I, "i");
+        s.Okno.MouseDown(p, MouseButton.Left);
+        s.Okno.MouseUp(p, MouseButton.Left);
+        s.Odpowiedz("Zmień");
+        Assert.Equal(3, s.Punkty("w-2"));
+        s.Mapa.UstawNarzedzie(MapView.Narzedzie.KontynuacjaGml);
+        s.Okno.MouseDown(p, MouseButton.Left);
+        s.Okno.MouseUp(p, MouseButton.Left);
+        s.Mapa.ZakonczKontynuacje(true);
+        var punkty = ParserGeometrii.CzesciGeometrii(s.Ob("w-2").Element)[0].Punkty;
+        Assert.Equal(4, punkty.Count);
+        Assert.All(punkty, q => Assert.Null(q.Z));   // wierzchołek W3 ma 98, a W2 zostaje 2D
+    }
 }

@@ -1,5 +1,6 @@
 using System.Reflection;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -91,6 +92,19 @@ public class ProjektOknoTesty
         Assert.DoesNotContain("*", s.Okno.Title);
         s.Wywolaj("Cofnij");
         Assert.EndsWith(" *", s.Okno.Title);            // cofnięcie po zapisie — znów do zapisania
+    }
+
+    [AvaloniaFact]
+    public void G11_tryb_etykiet_zakonczony_bez_zmiany_nie_daje_niczego_do_zapisania()
+    {
+        var s = Projekt(Gesut);
+        typeof(MainWindow).GetField("_sciezkaProjektu", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(s.Okno, Plik("etykiety.sgp"));
+        Czekaj(s, s.Wywolaj("ZapiszProjekt", false));
+        s.Aktywny("r-1");
+        s.Wywolaj("PrzesunEtykiete");
+        s.Okno.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.Null(s.Mapa.EtykietaObiekt);
+        Assert.False((bool)s.Wywolaj("JestCoZapisac")!);   // Zakończ nie pyta o zapis
     }
 
     [AvaloniaFact]
