@@ -681,18 +681,26 @@ public partial class MainWindow
         if (wychodzace.Count == 0 && przychodzace.Count == 0) { _status.Text = "Wszystkie dozwolone relacje z obiektami bloku już są."; return; }
         var migawka = _obszar.ZacznijFragmenty(a.Baza, false);
         var czas = DateTime.Now;
+        int utworzone = 0;
+        bool blad = false;
         try
         {
             if (wychodzace.Count > 0 && _katRelacji.Klasa(baza, a.NazwaKlasy) is { } klasaA)
+            {
                 _aktywny = sesja.Modyfikuj(sesja.Aktywna(a.Tozsamosc) ?? a, czas, el =>
                 {
                     foreach (var (rola, cel) in wychodzace) KatalogRelacji.Wstaw(el, klasaA, rola, cel);
                 });
+                utworzone += wychodzace.Count;
+            }
             foreach (var (zrodlo, rola) in przychodzace)
                 if (_katRelacji.Klasa(baza, zrodlo.NazwaKlasy) is { } klasaS)
+                {
                     sesja.Modyfikuj(sesja.Aktywna(zrodlo.Tozsamosc) ?? zrodlo, czas, el => KatalogRelacji.Wstaw(el, klasaS, rola, a.GmlId));
+                    utworzone++;
+                }
         }
-        catch (Exception ex) { Diagnostyka.Loguj(ex, "UtworzRelacjeZObiektamiBloku"); Dzwiek.Blad(); _status.Text = "Nie utworzono relacji: " + ex.Message; }
+        catch (Exception ex) { Diagnostyka.Loguj(ex, "UtworzRelacjeZObiektamiBloku"); Dzwiek.Blad(); _status.Text = "Nie utworzono relacji: " + ex.Message; blad = true; }
         finally { _obszar.ZakonczFragmenty(migawka); }
         _mapa.Odswiez(a.Baza);
         if (_aktywny is { } nowy)
@@ -702,7 +710,7 @@ public partial class MainWindow
         }
         AktualizujMenu();
         AktualizujTytul();
-        _status.Text = $"Utworzono relacje: {wychodzace.Count + przychodzace.Count} (Ctrl+Z cofa).";
+        if (!blad) _status.Text = $"Utworzono relacje: {utworzone} (Ctrl+Z cofa).";
     }
 
     // ---------------- usuwanie ----------------
