@@ -27,7 +27,7 @@ public partial class MainWindow
             Directory.CreateDirectory(okno.Katalog);
             if (okno.DoZip)
             {
-                using var zip = ZipFile.Open(okno.SciezkaZip, ZipArchiveMode.Create);
+                using var zip = new ZipArchive(File.Create(okno.SciezkaZip), ZipArchiveMode.Create);
                 foreach (var p in doZapisu)
                 {
                     using var s2 = zip.CreateEntry(p.NazwaPliku, CompressionLevel.Optimal).Open();
