@@ -321,7 +321,7 @@ public partial class MainWindow
             {
                 var laczone = laczna.Atrybuty!["zDzialek"].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     .Select(DzialkaGmlKopii).OfType<ObiektGml>().ToList();
-                double ha = double.TryParse(laczna.Atrybuty.GetValueOrDefault("poleEwidencyjne"), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+                double ha = double.TryParse((laczna.Atrybuty.GetValueOrDefault("poleEwidencyjne") ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
                 return DokumentProjektuPolaczenia(laczone, laczna.TekstOpisu() ?? "", laczna.Pierscienie, ha, info).Tabela();
             }
             var zDzialki = dzialki.Select(x => x.Atrybuty?.GetValueOrDefault("zDzialki")).FirstOrDefault(x => x is { Length: > 0 });

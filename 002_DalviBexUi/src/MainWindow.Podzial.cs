@@ -436,7 +436,7 @@ public partial class MainWindow
             {
                 var laczone = laczna.Atrybuty!["zDzialek"].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     .Select(DzialkaGmlKopii).OfType<ObiektGml>().ToList();
-                double ha = double.TryParse(laczna.Atrybuty.GetValueOrDefault("poleEwidencyjne"), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+                double ha = double.TryParse((laczna.Atrybuty.GetValueOrDefault("poleEwidencyjne") ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
                 dok = DokumentProjektuPolaczenia(laczone, laczna.TekstOpisu() ?? "", laczna.Pierscienie, ha, uwagi);
             }
             else
