@@ -408,7 +408,7 @@ public partial class MainWindow : Window
         };
         menu.Items.Add(miUsun);
 
-        Dispatcher.UIThread.Post(() => menu.ShowAt(_mapa));
+        Dispatcher.UIThread.Post(() => menu.ShowAt(_mapa, true));
     }
 
     /// <summary>Włącza/wyłącza punkt osnowy w sprawozdaniu technicznym (menu obiektu).</summary>

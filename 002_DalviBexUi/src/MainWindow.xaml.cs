@@ -256,6 +256,6 @@ public partial class MainWindow : Window
         menu.Items.Add(usun);
 
         // Menu pokazywane dopiero po obsłużeniu bieżącego zdarzenia.
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => menu.ShowAt(_mapa, false));
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => menu.ShowAt(_mapa, true));
     }
 }
