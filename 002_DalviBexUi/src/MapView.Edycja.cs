@@ -524,6 +524,12 @@ public sealed partial class MapView : Panel
                 BudowniczyGeometrii.Wstaw(new XElement(el.Name.Namespace + "tmp"), [new BudowniczyGeometrii.Czesc([p])], RodzajGeom.Punktowy, null, styl),
                 kolejnosc));
         }
+        catch (Exception ex)
+        {
+            Diagnostyka.Loguj(ex, "MapView.UstawPunktGorySkarpy");
+            Status?.Invoke("Nie udało się zmienić obiektu: " + ex.Message);
+            return;
+        }
         finally { _obszar.ZakonczFragmenty(migawka); }
         PoZmianieGml([o], [nowy], atrybut == "poczatekGorySkarpy" ? "Ustawiono początek góry skarpy." : "Ustawiono koniec góry skarpy.");
     }
@@ -563,6 +569,13 @@ public sealed partial class MapView : Panel
             nowy = sesja.Modyfikuj(o, DateTime.Now, el => UstawWlasciwoscGeometryczna(el, "poliliniaKierunkowa",
                 BudowniczyGeometrii.Wstaw(new XElement(el.Name.Namespace + "tmp"), [new BudowniczyGeometrii.Czesc(pkt)], RodzajGeom.Liniowy, null, styl),
                 _kierKolejnosc));
+        }
+        catch (Exception ex)
+        {
+            Diagnostyka.Loguj(ex, "MapView.ZapiszPolilinieKierunkowa");
+            Status?.Invoke("Nie udało się zmienić obiektu: " + ex.Message);
+            PrzemalujNakladke();
+            return;
         }
         finally { _obszar.ZakonczFragmenty(migawka); }
         _kierObiekt = null;
