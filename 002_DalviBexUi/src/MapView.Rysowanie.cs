@@ -350,6 +350,7 @@ public sealed partial class MapView : Panel
     private void RysujReferencyjne(DrawingContext ctx, double minN, double maxN, double minE, double maxE)
     {
         _ukladyRef.Clear();
+        _siatkaOpisow.Clear();
         var q = new List<ObiektRys>();
         foreach (var rz in _rysRef.Values)
         {
