@@ -154,6 +154,7 @@ public sealed partial class MapView : Panel
             var r = new Rect(_prostStart, p).Normalize();
             if (r.Width > ProgPrzeciagnieciaPx || r.Height > ProgPrzeciagnieciaPx) ProstokatGotowy(r, e.KeyModifiers);
             else if (_narzedzie is Narzedzie.Brak or Narzedzie.Pomiar) KlikWskazania(p, e.KeyModifiers);
+            else if (_narzedzie == Narzedzie.ZoomProstokat) KlikNarzedzia(p, e.KeyModifiers);
             PrzemalujNakladke();
             return;
         }

@@ -75,6 +75,11 @@ public class WidokMapyTesty
         Assert.Equal(Szer(blizej), Szer(mapa.WidocznyZakres()), 6);
         okno.KeyPress(Key.D0, RawInputModifiers.Alt, PhysicalKey.Digit0, "0");   // poprzedni widok — całość
         Assert.Equal(Szer(calosc), Szer(mapa.WidocznyZakres()), 6);
+        Wolaj(okno, "NarzedzieMapy", MapView.Narzedzie.ZoomProstokat);   // klik bez przeciągania przybliża dwukrotnie
+        var srodek = mapa.TranslatePoint(new Point(mapa.Bounds.Width / 2, mapa.Bounds.Height / 2), okno)!.Value;
+        okno.MouseDown(srodek, MouseButton.Left);
+        okno.MouseUp(srodek, MouseButton.Left);
+        Assert.Equal(Szer(calosc) / 2, Szer(mapa.WidocznyZakres()), 6);
     }
 
     [AvaloniaFact]
