@@ -60,7 +60,7 @@ public sealed partial class OknoAtrybutow : Window
         var dodatkowe = o.Element.Elements()
                           .Where(e => !pomijaj.Contains(e.Name.LocalName) && !e.HasElements
                                       && e.Attribute(Ns.Href) == null)
-                          .Select(e => e.Name.LocalName).ToList();
+                          .Select(e => e.Name.LocalName).Distinct().ToList();
         // Kolejność bez renumeracji: kolejność schematu, na końcu pozycje spoza schematu.
         var nazwy = wSchemacie.Concat(dodatkowe.Where(n => !wSchemacie.Contains(n))).ToList();
         // Rzędna (EGZIB, §EGZIB-AE.3.3) — widok zależy od tego, do czego należy:
