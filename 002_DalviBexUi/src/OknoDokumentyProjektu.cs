@@ -73,7 +73,7 @@ public sealed class OknoDokumentyProjektu : Window
                 if (d.Otworz is { } otworz)
                 {
                     var b = new Button { Content = "Otwórz" };
-                    b.Click += async (_, _) => await otworz();
+                    b.Click += async (_, _) => await Wykonaj(async () => { await otworz(); return false; });
                     przyciski.Children.Add(b);
                 }
                 if (d.Usun is { } usun)
