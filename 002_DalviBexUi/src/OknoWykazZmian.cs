@@ -84,7 +84,12 @@ public sealed class OknoWykazZmian : Window
             catch (Exception ex) { Diagnostyka.Loguj(ex, "Wykaz zmian gruntowych — zapis"); stan.Text = "Nie udało się zapisać: " + ex.Message; }
         };
         _dolacz = new Button { Content = "Dołącz do projektu", IsVisible = doProjektu is not null };
-        _dolacz.Click += async (_, _) => { if (doProjektu is not null) stan.Text = await doProjektu(_pdf()); };
+        _dolacz.Click += async (_, _) =>
+        {
+            if (doProjektu is null) return;
+            try { stan.Text = await doProjektu(_pdf()); }
+            catch (Exception ex) { Diagnostyka.Loguj(ex, "Wykaz zmian gruntowych — dołączenie"); stan.Text = "Nie udało się dołączyć: " + ex.Message; }
+        };
         var zamknij = new Button { Content = "Zamknij", IsCancel = true, MinWidth = 90 };
         zamknij.Click += (_, _) => Close();
 
