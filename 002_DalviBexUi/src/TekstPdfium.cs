@@ -124,6 +124,7 @@ public static class TekstPdfium
             if (FPDFText_GetCharBox(tekst, i, out double l, out double p, out double dol, out double gora) == 0) { Zamknij(); continue; }
             double pis = FPDFText_GetFontSize(tekst, i);
             double gy = wys - gora, dy = wys - dol;
+            if (code > 0x10FFFF || (code >= 0xD800 && code <= 0xDFFF)) continue;
             string znak = char.ConvertFromUtf32((int)code);
             if (code == ' ' && p - l < 0.01) { if (jest) sb.Append(' '); continue; }
             if (jest)

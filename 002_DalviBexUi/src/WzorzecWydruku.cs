@@ -70,7 +70,7 @@ public static class WzorzecWydruku
                     double wys = FPDF_GetPageHeightF(s);
                     int n = FPDFText_CountChars(t);
                     var znaki = new System.Text.StringBuilder();
-                    for (int i = 0; i < n; i++) znaki.Append(char.ConvertFromUtf32((int)Math.Min(FPDFText_GetUnicode(t, i), 0x10FFFF)) is { Length: 1 } z ? z[0] : '?');
+                    for (int i = 0; i < n; i++) znaki.Append(FPDFText_GetUnicode(t, i) is var k and (< 0xD800 or (> 0xDFFF and <= 0x10FFFF)) && char.ConvertFromUtf32((int)k) is { Length: 1 } z ? z[0] : '?');
                     foreach (Match m in Regex.Matches(znaki.ToString(), @"\{[^{}\r\n]+\}"))
                     {
                         FPDFText_GetCharOrigin(t, m.Index, out var x, out var y);
