@@ -60,7 +60,7 @@ public sealed class ElementTabelki : ElementKompozycji
     private static void UstawPas(List<double> wagi, int i, double mm, double calosc)
     {
         if (i < 0 || i >= wagi.Count || wagi.Count < 2) return;
-        mm = Math.Clamp(mm, 1, calosc - (wagi.Count - 1));
+        mm = Math.Clamp(mm, 1, Math.Max(1, calosc - (wagi.Count - 1)));
         double reszta = wagi.Sum(w => Math.Max(w, 0.01)) - Math.Max(wagi[i], 0.01);
         for (int j = 0; j < wagi.Count; j++)
             if (j != i) wagi[j] = Math.Max(wagi[j], 0.01) / reszta * (calosc - mm);
