@@ -142,7 +142,7 @@ public static class ImportPunktow
     }
 
     private static IEnumerable<string> Wiersze(string tekst)
-        => tekst.Split('\n').Select(w => w.Trim()).Where(w => w.Length > 0);
+        => tekst.Split('\n').Select(w => w.Trim(' ', '\r')).Where(w => w.Trim().Length > 0);
 
     private static string[] Pola(string wiersz, char sep)
         => sep == ' '

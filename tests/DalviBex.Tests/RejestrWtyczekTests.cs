@@ -35,6 +35,15 @@ public sealed class RejestrWtyczekTests : IDisposable
     }
 
     [Fact]
+    public void WierszBezNumeruWPlikuZTabulatoramiNiePrzesuwaKolumn()
+    {
+        const string tekst = "1\t5712345.10\t6543210.20\n\t5712350.00\t6543215.00\n";
+        var w = ImportPunktow.Wczytaj(tekst, ImportPunktow.Wykryj(tekst));
+        Assert.Equal(["1", null], w.Featury.Select(f => f.Numer));
+        Assert.Equal(new Wspolrzedna(5712350.00, 6543215.00), w.Featury[1].Punkty[0]);
+    }
+
+    [Fact]
     public void ProgramWtyczekWczytujeShapefileNaWarstwyRobocze()
     {
         var plik = Shapefile();
