@@ -268,18 +268,21 @@ namespace DalviBex.Rdzen
         };
 
         static List<KompozycjaWydruku> _lista = new();
+        // Zapis z projektu, którego nie udało się odczytać — oddawany bez zmian przy zapisie.
+        static JsonElement? _nieodczytane;
         public static IReadOnlyList<KompozycjaWydruku> Lista => _lista;
         public static bool Puste => _lista.Count == 0;
 
         public static void Ustaw(IEnumerable<KompozycjaWydruku> kompozycje) =>
             _lista = kompozycje.ToList();
 
-        public static JsonElement? DoZapisu() => _lista.Count == 0 ? null
+        public static JsonElement? DoZapisu() => _lista.Count == 0 ? _nieodczytane
             : JsonSerializer.SerializeToElement(_lista, Json);
 
         public static void Wczytaj(JsonElement? zapis)
         {
             _lista = new List<KompozycjaWydruku>();
+            _nieodczytane = null;
             if (zapis is not { ValueKind: JsonValueKind.Array } e) return;
             try
             {
@@ -288,10 +291,14 @@ namespace DalviBex.Rdzen
                 foreach (var k in _lista) k.PrzeniesDawne();
             }
             catch (Exception ex)
-            { Dziennik.Zapisz("Kompozycje wydruku z projektu: " + ex.Message); }
+            {
+                Dziennik.Zapisz("Kompozycje wydruku z projektu: " + ex.Message);
+                _lista = new List<KompozycjaWydruku>();
+                _nieodczytane = e.Clone();
+            }
         }
 
         public static void Wyczysc()
-        { _lista = new List<KompozycjaWydruku>(); }
+        { _lista = new List<KompozycjaWydruku>(); _nieodczytane = null; }
     }
 }

@@ -58,6 +58,16 @@ public class ProjektTesty : IDisposable
     }
 
     [Fact]
+    public void Nieczytelne_kompozycje_z_projektu_wracaja_przy_zapisie()
+    {
+        var zapis = System.Text.Json.JsonDocument.Parse("""[{"nazwa":"A","elementy":[{"rodzaj":"nieznany"}]}]""").RootElement;
+        KompozycjeProjektu.Wczytaj(zapis);
+        Assert.Empty(KompozycjeProjektu.Lista);
+        Assert.Equal(zapis.GetRawText(), KompozycjeProjektu.DoZapisu()?.GetRawText());
+        KompozycjeProjektu.Wyczysc();
+    }
+
+    [Fact]
     public void Zapis_jako_przenosi_zalaczniki_ze_zrodla_poza_usunietymi()
     {
         var pierwszy = Zapisany("a.sgp");
