@@ -378,7 +378,8 @@ public static partial class RendererSvg
 
     private static string Styl(uint? wyp, uint? obrys, double gr) =>
         $" fill=\"{(wyp is { } w ? Kolor(w) : "none")}\"" + (wyp is { } w2 && (w2 >> 24) < 255 ? $" fill-opacity=\"{L((w2 >> 24) / 255.0)}\"" : "") +
-        (obrys is { } o ? $" stroke=\"{Kolor(o)}\" stroke-width=\"{L(gr)}\" stroke-linejoin=\"round\" stroke-linecap=\"round\"" : "");
+        (obrys is { } o ? $" stroke=\"{Kolor(o)}\"" + ((o >> 24) < 255 ? $" stroke-opacity=\"{L((o >> 24) / 255.0)}\"" : "") +
+            $" stroke-width=\"{L(gr)}\" stroke-linejoin=\"round\" stroke-linecap=\"round\"" : "");
 
     private static void DoSvg(StringBuilder sb, Strona s, int nr)
     {
