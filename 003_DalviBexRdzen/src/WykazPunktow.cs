@@ -172,7 +172,7 @@ public static class WykazPunktow
         {
             var cz = czesci[c];
             var tytul = cz.Tytul.Length > 0 ? cz.Tytul : czesci.Count > 1 && c < TytulyDomyslne.Length ? TytulyDomyslne[c] : "";
-            Miejsce(22);
+            if (y + 22 > 262) NowaStrona(false);
             if (tytul.Length > 0) { s.Tekst(czesci.Count > 1 ? $"{c + 1}. {tytul}" : tytul, 17, y, 9.5, pogrubiony: true); y += 6; }
             if (cz.Pozycje.Count == 0) { s.Tekst("Nie występują.", 22, y, 9); y += 8; continue; }
             NaglowekTabeli();
@@ -207,7 +207,7 @@ public static class WykazPunktow
             y += 4;
         }
 
-        Miejsce(40);
+        if (y + 40 > 262) NowaStrona(false);
         if (czerwone) { s.TekstRgb("Kolorem czerwonym oznaczono dane nowe lub zmienione.", 17, y, 8, false, Czerwony); y += 4.5; }
         s.Tekst("SPD — sposób pozyskania, ISD — spełnienie warunków dokładności, STB — rodzaj stabilizacji.", 17, y, 8, druk: false);
         y += 4.5;
