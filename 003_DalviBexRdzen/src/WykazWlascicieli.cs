@@ -66,7 +66,7 @@ public static class WykazWlascicieli
         foreach (var u in lista)
         {
             bool wlasnosc = u.NazwaKlasy == "EGB_UdzialWeWlasnosci";
-            if (!wlasnosc && !(opcje.ZeWladaniem && u.NazwaKlasy == "EGB_UdzialWeWladaniu")) continue;
+            if (!u.Aktywny || (!wlasnosc && !(opcje.ZeWladaniem && u.NazwaKlasy == "EGB_UdzialWeWladaniu"))) continue;
             var cele = Odnosniki(u.Element, poId).ToList();
             var jrg = cele.FirstOrDefault(c => c.NazwaKlasy == "EGB_JednostkaRejestrowaGruntow");
             if (jrg == null) continue;

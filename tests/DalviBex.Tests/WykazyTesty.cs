@@ -59,7 +59,11 @@ public class WykazyTesty
               <egb:podmiotUdzialuWlasnosci><egb:EGB_Podmiot><egb:osobaFizyczna xlink:href="#OS1"/></egb:EGB_Podmiot></egb:podmiotUdzialuWlasnosci></egb:EGB_UdzialWeWlasnosci></gml:featureMember>
             <gml:featureMember><egb:EGB_UdzialWeWladaniu gml:id="U2"><egb:licznikUlamkaOkreslajacegoWartoscUdzialu>1</egb:licznikUlamkaOkreslajacegoWartoscUdzialu><egb:mianownikUlamkaOkreslajacegoWartoscUdzialu>1</egb:mianownikUlamkaOkreslajacegoWartoscUdzialu>
               <egb:przedmiotUdzialuWladania xlink:href="#JRG1"/><egb:podmiotUdzialuWeWladaniu xlink:href="#I1"/></egb:EGB_UdzialWeWladaniu></gml:featureMember>
-            """);
+            <gml:featureMember><egb:EGB_UdzialWeWlasnosci gml:id="U3"><egb:koniecWersjaObiekt>2020-01-01T00:00:00</egb:koniecWersjaObiekt>
+              <egb:przedmiotUdzialuWlasnosci><egb:EGB_JednostkaRejestrowa><egb:JRG xlink:href="#JRG1"/></egb:EGB_JednostkaRejestrowa></egb:przedmiotUdzialuWlasnosci>
+              <egb:podmiotUdzialuWlasnosci><egb:EGB_Podmiot><egb:instytucja1 xlink:href="#I1"/></egb:EGB_Podmiot></egb:podmiotUdzialuWlasnosci></egb:EGB_UdzialWeWlasnosci></gml:featureMember>
+            """);   // U3 — udział archiwalny, poza wykazem
+
 
         var d = WykazWlascicieli.Zbuduj(o, null, "GKN.1", SchematAtrybutow.Wbudowany, new WykazWlascicieli.Opcje());
         var bezWladania = WykazWlascicieli.Zbuduj(o, new HashSet<string> { "D2" }, "GKN.1", SchematAtrybutow.Wbudowany,
