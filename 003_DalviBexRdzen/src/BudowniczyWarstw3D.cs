@@ -349,17 +349,16 @@ public static class BudowniczyWarstw3D
 
     private static string OpisPrzewodu(ObiektGml o)
     {
-        if (OpisyMapy.OpisSieci(o.Element, null) is { Length: > 0 } sx) return sx;
-        var rodzaj = o.NazwaKlasy is "GES_PrzewodTelekomunikacyjny" or "GES_PrzewodElektroenergetyczny";
+        if (OpisyMapy.OpisSieci(o.Element, null) is { Length: > 0 } opisSieci) return opisSieci;
+        var kablowy = o.NazwaKlasy is "GES_PrzewodTelekomunikacyjny" or "GES_PrzewodElektroenergetyczny";
         var przebieg = o.Element.Elements().FirstOrDefault(e => e.Name.LocalName == "przebieg")?.Value.Trim();
-        if (rodzaj && przebieg == "n") return "";
-        var rod = o.NazwaKlasy switch
+        if (kablowy && przebieg == "n") return "";
+        return o.NazwaKlasy switch
         {
             "GES_PrzewodWodociagowy" => "w", "GES_PrzewodKanalizacyjny" => "k", "GES_PrzewodCieplowniczy" => "c",
             "GES_PrzewodGazowy" => "g", "GES_PrzewodTelekomunikacyjny" => "t", "GES_PrzewodElektroenergetyczny" => "e",
             "GES_PrzewodSpecjalny" => "s", _ => ""
         };
-        return rod;
     }
 
     private static string Tekst(XElement e, string nazwa) =>

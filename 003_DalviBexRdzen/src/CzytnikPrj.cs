@@ -44,12 +44,12 @@ public static class CzytnikPrj
             return znaleziony;
 
         // Brak autorytetu — próbujemy rozpoznać układ po nazwie.
-        var n2 = tekst.ToUpperInvariant().Replace(" ", "");
-        if (n2.Contains("CS2000ZONE5") || n2.Contains("2000ZONE5")) return 2176;
-        if (n2.Contains("CS2000ZONE6") || n2.Contains("2000ZONE6")) return 2177;
-        if (n2.Contains("CS2000ZONE7") || n2.Contains("2000ZONE7")) return 2178;
-        if (n2.Contains("CS2000ZONE8") || n2.Contains("2000ZONE8")) return 2179;
-        if (n2.Contains("CS92") || n2.Contains("1992")) return 2180;
+        var bezSpacji = tekst.ToUpperInvariant().Replace(" ", "");
+        if (bezSpacji.Contains("CS2000ZONE5") || bezSpacji.Contains("2000ZONE5")) return 2176;
+        if (bezSpacji.Contains("CS2000ZONE6") || bezSpacji.Contains("2000ZONE6")) return 2177;
+        if (bezSpacji.Contains("CS2000ZONE7") || bezSpacji.Contains("2000ZONE7")) return 2178;
+        if (bezSpacji.Contains("CS2000ZONE8") || bezSpacji.Contains("2000ZONE8")) return 2179;
+        if (bezSpacji.Contains("CS92") || bezSpacji.Contains("1992")) return 2180;
         return 0;
     }
 }

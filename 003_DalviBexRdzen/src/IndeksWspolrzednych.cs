@@ -37,8 +37,8 @@ public sealed class IndeksWspolrzednych
 
     public void Usun(ObiektGml o)
     {
-        if (!_kubelki.Remove(o, out var kubla)) return;
-        foreach (var kub in kubla)
+        if (!_kubelki.Remove(o, out var kubelkiObiektu)) return;
+        foreach (var kub in kubelkiObiektu)
             if (_mapa.TryGetValue(kub, out var lista))
             {
                 lista.Remove(o);

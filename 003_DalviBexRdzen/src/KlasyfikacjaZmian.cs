@@ -1,6 +1,6 @@
 namespace DalviBex.Rdzen;
 
-/// <summary>Klasyfikuje każdą tożsamość wg <see cref="StanZmiany"/> — czysta logika nad Modelem PRG (CQ-001a).</summary>
+/// <summary>Klasyfikuje każdą tożsamość wg <see cref="StanZmiany"/> — czysta logika nad Modelem PRG.</summary>
 public static class KlasyfikacjaZmian
 {
     /// <summary>Klasyfikuje wszystkie przekazane wersje; wynik indeksowany po <see cref="Tozsamosc"/>.</summary>

@@ -150,8 +150,8 @@ public static class KontrolaWysokosci
 
             case Rodzaj.PrzewodNaziemny:
                 if (roznica < -tol) return $"{p.Co} {Liczba(p.H)} m leży {Liczba(-roznica)} m pod terenem z NMT ({Liczba(teren)} m), a przewód jest naziemny";
-                if (roznica > 3.0) return $"{p.Co} {Liczba(p.H)} m leży {Liczba(roznica)} m nad terenem z NMT ({Liczba(teren)} m); " +
-                                          $"naziemny przewód nie powinien wisieć wyżej niż {Liczba(3.0)} m";
+                if (roznica > OpcjeKontroliWysokosci.MaxNadTerenemPrzewodNaziemny) return $"{p.Co} {Liczba(p.H)} m leży {Liczba(roznica)} m nad terenem z NMT ({Liczba(teren)} m); " +
+                                          $"naziemny przewód nie powinien wisieć wyżej niż {Liczba(OpcjeKontroliWysokosci.MaxNadTerenemPrzewodNaziemny)} m";
                 return null;
 
             case Rodzaj.PrzewodNadziemny:

@@ -31,7 +31,7 @@ public static class LaczenieDzialek
         IReadOnlyList<IReadOnlyList<IReadOnlyList<Wspolrzedna>>> wielokaty,
         IReadOnlyList<string>? nazwy = null)
     {
-        Wynik Blad(string mm) => new([], 0, 0, mm);
+        Wynik Blad(string komunikat) => new([], 0, 0, komunikat);
 
         string Nazwa(int i) =>
             nazwy != null && i < nazwy.Count && nazwy[i].Length > 0 ? nazwy[i] : $"nr {i + 1}";
@@ -71,10 +71,10 @@ public static class LaczenieDzialek
             {
                 if (weB.Contains(p))
                     continue;
-                var niczasem = weB.Where(q => Odl(p, q) < ProgRoznegoZapisu).ToList();
-                if (niczasem.Count > 0)
+                var prawieRowne = weB.Where(q => Odl(p, q) < ProgRoznegoZapisu).ToList();
+                if (prawieRowne.Count > 0)
                 {
-                    var q = niczasem[0];
+                    var q = prawieRowne[0];
                     if (a < b)
                         uwagi.Add($"punkt wspólnej granicy działek {Nazwa(a)} i {Nazwa(b)} jest zapisany "
                             + $"różnie: {Wsp(p)} w działce {Nazwa(a)} i {Wsp(q)} w działce {Nazwa(b)} "
@@ -85,16 +85,16 @@ public static class LaczenieDzialek
                     // punkt leżący na boku cudzej działki, ale nie w jej wierzchołku
                     foreach (var r in pier[b])
                     {
-                        var nn = false;
-                        for (var i = 0; i < r.Count && !nn; i++)
+                        var naBoku = false;
+                        for (var i = 0; i < r.Count && !naBoku; i++)
                         {
                             var z = r[i];
                             var k = r[(i + 1) % r.Count];
-                            var (teraz, odleglosc) = Rzut(z, k, p);
-                            nn = teraz > 0 && teraz < 1 && odleglosc < ProgNaBoku;
+                            var (polozenie, odleglosc) = Rzut(z, k, p);
+                            naBoku = polozenie > 0 && polozenie < 1 && odleglosc < ProgNaBoku;
                         }
 
-                        if (nn)
+                        if (naBoku)
                         {
                             uwagi.Add($"punkt {Wsp(p)} działki {Nazwa(a)} leży na granicy działki {Nazwa(b)}, "
                                 + $"ale nie jest jej wierzchołkiem");
@@ -126,7 +126,7 @@ public static class LaczenieDzialek
             return punkty.Count - 1;
         }
 
-        var pary = new List<(int OdO, int Do)>();
+        var pary = new List<(int Od, int Do)>();
         var sumaPol = 0.0;
         foreach (var w in pier)
         for (var r = 0; r < w.Count; r++)
@@ -261,7 +261,7 @@ public static class LaczenieDzialek
         Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
 
     /// <summary>(położenie rzutu wzdłuż AB, 0–1 między końcami; odległość od prostej AB)</summary>
-    private static (double Teraz, double Odleglosc) Rzut(Wspolrzedna a, Wspolrzedna b, Wspolrzedna v)
+    private static (double Polozenie, double Odleglosc) Rzut(Wspolrzedna a, Wspolrzedna b, Wspolrzedna v)
     {
         var wx = b.X - a.X;
         var wy = b.Y - a.Y;

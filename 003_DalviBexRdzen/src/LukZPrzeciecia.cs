@@ -30,7 +30,7 @@ public static class LukZPrzeciecia
         if (t1 <= 1.0) return Zly("Narożnik nie wypada na przedłużeniu pierwszego z trzech odcinków.");
         if (t2 >= 0.0) return Zly("Narożnik wypada po stronie ostatniego odcinka, a nie przed nim.");
 
-        var pus = new Wspolrzedna(p1.X + t1 * dx1, p1.Y + t1 * dy1);
+        var naroznik = new Wspolrzedna(p1.X + t1 * dx1, p1.Y + t1 * dy1);
         double ux1 = dx1 / l1, uy1 = dy1 / l1;
         double ux2 = dx2 / l2, uy2 = dy2 / l2;
 
@@ -39,13 +39,13 @@ public static class LukZPrzeciecia
         if (przeciecie < 1e-6) return Zly("Kierunki obu odcinków są zbyt bliskie — łuku nie ma czego wpisywać.");
 
         // Oba styczne odcinki mają tę samą długość — bierzemy krótszą z odległości narożnika od P2 i od P3.
-        double odlZPoczatku = Odleglosc(pus, p2), odlZKonca = Odleglosc(pus, p3);
+        double odlZPoczatku = Odleglosc(naroznik, p2), odlZKonca = Odleglosc(naroznik, p3);
         double odlegloscOdPunktu = Math.Min(odlZPoczatku, odlZKonca);
         if (odlegloscOdPunktu < 1e-3) return Zly("Pomierzony koniec łuku leży w samym narożniku.");
         double promien = odlegloscOdPunktu / przeciecie;
 
-        var poczatek = new Wspolrzedna(pus.X - odlegloscOdPunktu * ux1, pus.Y - odlegloscOdPunktu * uy1);
-        var koniec = new Wspolrzedna(pus.X + odlegloscOdPunktu * ux2, pus.Y + odlegloscOdPunktu * uy2);
+        var poczatek = new Wspolrzedna(naroznik.X - odlegloscOdPunktu * ux1, naroznik.Y - odlegloscOdPunktu * uy1);
+        var koniec = new Wspolrzedna(naroznik.X + odlegloscOdPunktu * ux2, naroznik.Y + odlegloscOdPunktu * uy2);
         // Środek leży na prostopadłej do pierwszego odcinka w początku łuku, po jednej z jej dwóch stron;
         // bierzemy ten punkt, którego odległość od końca łuku najlepiej zgadza się z promieniem.
         var srodekLewy = new Wspolrzedna(poczatek.X - promien * uy1, poczatek.Y + promien * ux1);

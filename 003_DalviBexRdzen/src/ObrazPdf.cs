@@ -88,7 +88,7 @@ namespace DalviBex.Rdzen
                 return null;
             int szerokosc = 0, wysokosc = 0, bitDepth = 0, barwa = -1, interlace = 0;
             var idat = new MemoryStream();
-            byte[]? palettej = null, trns = null;
+            byte[]? paleta = null, trns = null;
             int i = 8;
             while (i + 8 <= png.Length)
             {
@@ -105,7 +105,7 @@ namespace DalviBex.Rdzen
                         barwa = png[daneOff + 9];
                         interlace = png[daneOff + 12];
                         break;
-                    case "PLTE": palettej = png[daneOff..(daneOff + dlugosc)]; break;
+                    case "PLTE": paleta = png[daneOff..(daneOff + dlugosc)]; break;
                     case "tRNS": trns = png[daneOff..(daneOff + dlugosc)]; break;
                     case "IDAT": idat.Write(png, daneOff, dlugosc); break;
                 }
@@ -124,7 +124,7 @@ namespace DalviBex.Rdzen
                 _ => 0
             };
             if (bpp == 0) return null;
-            if (barwa == 3 && palettej == null) return null;
+            if (barwa == 3 && paleta == null) return null;
 
             byte[] surowe;
             try
@@ -154,21 +154,21 @@ namespace DalviBex.Rdzen
                     int p = x * bpp;
                     int o = (y * szerokosc + x) * 3;
                     // Wprost do wartości pojedynczej składowej RGB.
-                    byte w, z, v;
+                    byte r, g, b;
                     int alfa = 255;
                     switch (barwa)
                     {
-                        case 0: { byte gray = biezaca[p]; v = gray; z = gray; w = gray; break; }
-                        case 4: { byte gray = biezaca[p]; v = gray; z = gray; w = gray; alfa = biezaca[p + 1]; break; }
-                        case 2: { w = biezaca[p]; z = biezaca[p + 1]; v = biezaca[p + 2]; break; }
-                        case 6: { w = biezaca[p]; z = biezaca[p + 1]; v = biezaca[p + 2]; alfa = biezaca[p + 3]; break; }
+                        case 0: { byte gray = biezaca[p]; b = gray; g = gray; r = gray; break; }
+                        case 4: { byte gray = biezaca[p]; b = gray; g = gray; r = gray; alfa = biezaca[p + 1]; break; }
+                        case 2: { r = biezaca[p]; g = biezaca[p + 1]; b = biezaca[p + 2]; break; }
+                        case 6: { r = biezaca[p]; g = biezaca[p + 1]; b = biezaca[p + 2]; alfa = biezaca[p + 3]; break; }
                         default: // indexed
                         {
                             int idx = biezaca[p];
-                            if (palettej == null || idx * 3 + 2 >= palettej.Length)
-                            { w = v = z = 255; }
+                            if (paleta == null || idx * 3 + 2 >= paleta.Length)
+                            { r = b = g = 255; }
                             else
-                            { w = palettej[idx * 3]; z = palettej[idx * 3 + 1]; v = palettej[idx * 3 + 2]; }
+                            { r = paleta[idx * 3]; g = paleta[idx * 3 + 1]; b = paleta[idx * 3 + 2]; }
                             if (trns != null && idx < trns.Length) alfa = trns[idx];
                             break;
                         }
@@ -176,11 +176,11 @@ namespace DalviBex.Rdzen
                     // PDF DeviceRGB nie ma kanału alfa — składam nieprzezroczyście z białym tłem.
                     if (alfa < 255)
                     {
-                        w = (byte)((w * alfa + 255 * (255 - alfa)) / 255);
-                        z = (byte)((z * alfa + 255 * (255 - alfa)) / 255);
-                        v = (byte)((v * alfa + 255 * (255 - alfa)) / 255);
+                        r = (byte)((r * alfa + 255 * (255 - alfa)) / 255);
+                        g = (byte)((g * alfa + 255 * (255 - alfa)) / 255);
+                        b = (byte)((b * alfa + 255 * (255 - alfa)) / 255);
                     }
-                    rgb[o] = w; rgb[o + 1] = z; rgb[o + 2] = v;
+                    rgb[o] = r; rgb[o + 1] = g; rgb[o + 2] = b;
                 }
                 // przełącz wiersze (poprzedni ← biezaca, biezaca ← poprzedni)
                 (poprzedni, biezaca) = (biezaca, poprzedni);

@@ -18,13 +18,13 @@ public static class OkregTrojkata
     public static Wspolrzedna? Wpisany(Wspolrzedna a, Wspolrzedna b, Wspolrzedna c)
     {
         if (Math.Abs(PodwojonePole(a, b, c)) <= Zero) return null;
-        var ab = Odleglosc(b, c);
-        var ac = Odleglosc(c, a);
-        var bc = Odleglosc(a, b);
-        var suma = ab + ac + bc;
+        var bokA = Odleglosc(b, c);
+        var bokB = Odleglosc(c, a);
+        var bokC = Odleglosc(a, b);
+        var suma = bokA + bokB + bokC;
         if (suma <= Zero) return null;
-        return new Wspolrzedna((ab * a.X + ac * b.X + bc * c.X) / suma,
-            (ab * a.Y + ac * b.Y + bc * c.Y) / suma);
+        return new Wspolrzedna((bokA * a.X + bokB * b.X + bokC * c.X) / suma,
+            (bokA * a.Y + bokB * b.Y + bokC * c.Y) / suma);
     }
 
     public static Wspolrzedna? Opisany(Wspolrzedna a, Wspolrzedna b, Wspolrzedna c)
@@ -35,9 +35,9 @@ public static class OkregTrojkata
         var aby = b.Y - a.Y;
         var acx = c.X - a.X;
         var acy = c.Y - a.Y;
-        var cross = abx * abx + aby * aby;
-        var dot = acx * acx + acy * acy;
-        return new Wspolrzedna(a.X + (acy * cross - aby * dot) / m,
-            a.Y + (abx * dot - acx * cross) / m);
+        var dAb2 = abx * abx + aby * aby;
+        var dAc2 = acx * acx + acy * acy;
+        return new Wspolrzedna(a.X + (acy * dAb2 - aby * dAc2) / m,
+            a.Y + (abx * dAc2 - acx * dAb2) / m);
     }
 }

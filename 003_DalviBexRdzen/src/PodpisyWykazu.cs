@@ -39,15 +39,15 @@ public static class PodpisyWykazu
                 ? PieczatkaPdf.Szerokosc(pieczatkaGeodety, 9)
                 : 0,
             StronaPdf.Szerokosc(NapisKierownika, 9, druk: false) / PunktyNaMm);
-        double srodColKomentarz = prawyKraniec - szerokosc / 2;
+        double srodekKierownika = prawyKraniec - szerokosc / 2;
         s.TekstSrodek(NapisKierownika,
-            srodColKomentarz - 40, srodColKomentarz + 40, gornyY + 5.5,
+            srodekKierownika - 40, srodekKierownika + 40, gornyY + 5.5,
             rozmiar: 9, kursywa: false, druk: false);
         if (pieczatkaFirmy != null && pieczatkaFirmy.Count > 0)
         {
             double szerokoscPieczatki = PieczatkaPdf.Szerokosc(pieczatkaFirmy, 9);
             double xFirma = Math.Min(srodekFirmyPreferowany + szerokoscPieczatki / 2,
-                                     srodColKomentarz - szerokosc / 2 - 8) - szerokoscPieczatki;
+                                     srodekKierownika - szerokosc / 2 - 8) - szerokoscPieczatki;
             if (xFirma >= minXFirmy)
                 PieczatkaPdf.Rysuj(s, pieczatkaFirmy, xFirma, gornyY + 6, 9);
             else
@@ -59,11 +59,11 @@ public static class PodpisyWykazu
         if (pieczatkaGeodety != null && pieczatkaGeodety.Count > 0)
         {
             PieczatkaPdf.Rysuj(s, pieczatkaGeodety,
-                srodColKomentarz - szerokosc / 2, gornyY + 6, 9);
+                srodekKierownika - szerokosc / 2, gornyY + 6, 9);
             return;
         }
         Kropki(s, "(podpis i pieczęć kierownika prac geodezyjnych)",
-            srodColKomentarz, yKropek ?? gornyY + 16);
+            srodekKierownika, yKropek ?? gornyY + 16);
     }
 
     /// <summary>Wiersz „.... (opis)" o szerokości opisu powiększonej

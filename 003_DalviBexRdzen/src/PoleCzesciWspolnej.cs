@@ -16,7 +16,7 @@ public static class PoleCzesciWspolnej
     public sealed class Figura
     {
         internal readonly List<(double X1, double Y1, double X2, double Y2)> Boki = new();
-        internal readonly List<double> Xy = new();
+        internal readonly List<double> WierzcholkiX = new();
         internal double MinX = double.MaxValue, MaxX = double.MinValue, MinY = double.MaxValue, MaxY = double.MinValue;
     }
 
@@ -38,7 +38,7 @@ public static class PoleCzesciWspolnej
                 var a = r[i];
                 var b = r[(i + 1) % n];
                 double ax = a.X - x0, ay = a.Y - y0, bx = b.X - x0, by = b.Y - y0;
-                f.Xy.Add(ax);
+                f.WierzcholkiX.Add(ax);
                 f.MinX = Math.Min(f.MinX, ax); f.MaxX = Math.Max(f.MaxX, ax);
                 f.MinY = Math.Min(f.MinY, ay); f.MaxY = Math.Max(f.MaxY, ay);
                 if (ax != bx) f.Boki.Add((ax, ay, bx, by));
@@ -58,7 +58,7 @@ public static class PoleCzesciWspolnej
         // Granice pasów: wierzchołki oraz przecięcia boków różnych figur.
         var xs = new List<double> { lewa, prawa };
         foreach (var f in figury)
-            xs.AddRange(f.Xy.Where(x => x > lewa && x < prawa));
+            xs.AddRange(f.WierzcholkiX.Where(x => x > lewa && x < prawa));
         for (var i = 0; i < figury.Length; i++)
             for (var j = i + 1; j < figury.Length; j++)
                 foreach (var p in figury[i].Boki)

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 
 namespace DalviBex.Rdzen;
 
-/// <summary>Jeden profil paczki (C03): po czym paczkę się rozpoznaje i za co wszystko odpowiada.</summary>
+/// <summary>Jeden profil paczki: po czym paczkę się rozpoznaje i za co wszystko odpowiada.</summary>
 public sealed class ProfilPaczki
 {
     public string Nazwa { get; init; } = "";
@@ -19,14 +19,14 @@ public sealed class ProfilPaczki
     public IReadOnlyList<RegulaNazwy> Dokumenty { get; init; } = Array.Empty<RegulaNazwy>();
     public string DomyslnaRola { get; init; } = "materialZasobu";
 
-    /// <summary>C09/C10: kod zakresu K C D które import pokrywa. Puste = nie pokrywa niczego.</summary>
+    /// <summary>Kod zakresu KCD które import pokrywa. Puste = nie pokrywa niczego.</summary>
     public string KodZakresuKcd { get; init; } = "";
 
     /// <summary>Rozpoznanie: po czym rozpoznać paczkę (z profiles.json).</summary>
     public IReadOnlyList<string> RozpoznaniePliki { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> RozpoznanieKatalogi { get; init; } = Array.Empty<string>();
 
-    /// <summary>C08: ile trafień sygnału żeby uznać paczkę za rozpoznaną.</summary>
+    /// <summary>Ile trafień sygnału żeby uznać paczkę za rozpoznaną.</summary>
     public int Trzeba { get; init; } = 1;
 
     /// <summary>Ile ciągów sygnału występuje jako pełna nazwa pliku albo katalog.</summary>
@@ -57,14 +57,14 @@ public sealed class ProfilPaczki
 }
 
 /// <summary>
-/// C03: profile paczek wczytane z priv/profiles.json (jedno źródło prawdy, tak samo dla JS).
+/// Profile paczek wczytane z priv/profiles.json (jedno źródło prawdy, tak samo dla JS).
 /// Dopóki plik nie zostanie wczytany, lista profili jest pusta.
 /// </summary>
 public static class ProfilePaczek
 {
     public static IReadOnlyList<ProfilPaczki> Wszystkie => _profile;
 
-    /// <summary>Normalizacja porównań: małe litery + znaki PL (C03: nie zaszyte w każdym profilu, tylko raz).</summary>
+    /// <summary>Normalizacja porównań: małe litery + znaki PL (nie zaszyte w każdym profilu, tylko raz).</summary>
     public static string Normalizuj(string s)
     {
         var sb = new StringBuilder(s.Length);
@@ -107,7 +107,7 @@ public static class ProfilePaczek
         }
         catch
         {
-            // uszkodzony plik = zostają dotychczasowe profile (C01)
+            // uszkodzony plik = zostają dotychczasowe profile
         }
     }
 
@@ -131,9 +131,9 @@ public static class ProfilePaczek
     }
 
     /// <summary>
-    /// C08: miękkie rozpoznanie. Z zawartości paczki wyłuskuje ciągi sygnału i dopasowuje je do
+    /// Miękkie rozpoznanie. Z zawartości paczki wyłuskuje ciągi sygnału i dopasowuje je do
     /// rozpoznania każdego profilu; bierze profil z najwyższym wynikiem, który sięgnął progu (<c>trzeba</c>).
-    /// null = nie rozpoznano (C01: nic nie zgadujemy).
+    /// null = nie rozpoznano (nic nie zgadujemy).
     /// </summary>
     public static ProfilPaczki? Rozpoznaj(IEnumerable<string> nazwyWpisow)
     {

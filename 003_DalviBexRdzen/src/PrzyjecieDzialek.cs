@@ -64,15 +64,15 @@ public static class PrzyjecieDzialek
         }
 
         // Początek układu lokalnego w pierwszym wierzchołku obrysu.
-        var lat0 = obrys[0].Y; var lon0 = obrys[0].X;
-        var a = PoleCzesciWspolnej.Zbuduj(new[] { obrys }, lat0, lon0)!;
+        var y0 = obrys[0].Y; var x0 = obrys[0].X;
+        var a = PoleCzesciWspolnej.Zbuduj(new[] { obrys }, y0, x0)!;
         var poleDzielonej = Math.Abs(PodzialDzialki.PoleGaussa(obrys));
 
         var figura = new Dictionary<int, PoleCzesciWspolnej.Figura>();
         for (var i = 0; i < kandydaci.Count; i++)
         {
             if (kandydaci[i].Count < 3) continue;
-            var b = PoleCzesciWspolnej.Zbuduj(new[] { kandydaci[i] }, lat0, lon0);
+            var b = PoleCzesciWspolnej.Zbuduj(new[] { kandydaci[i] }, y0, x0);
             if (b is null) continue;
             if (PoleCzesciWspolnej.Policz(a, b) <= PoleZnikome) continue;
             wybrane.Add(i);
@@ -117,22 +117,22 @@ public static class PrzyjecieDzialek
 
         // Wierzchołki działek spoza obrysu wyjściowego oraz wierzchołki leżące na boku
         // obrysu, które trzeba na nim dostawić.
-        var punktyDzialek = new List<Wspolrzedna>();
-        var punktyObrebow = new List<Wspolrzedna>();
+        var naObwod = new List<Wspolrzedna>();
+        var nowePunkty = new List<Wspolrzedna>();
         foreach (var i in wybrane)
         {
             foreach (var w in kandydaci[i])
             {
-                if (!pierwotne.Any(p => Blisko(p, w)) && !punktyObrebow.Any(p => Blisko(p, w)))
-                    punktyObrebow.Add(w);
+                if (!pierwotne.Any(p => Blisko(p, w)) && !nowePunkty.Any(p => Blisko(p, w)))
+                    nowePunkty.Add(w);
 
                 if (!obrys.Any(p => Blisko(p, w)) && OdlegloscOdObrysu(obrys, w) <= Tolerancja
-                    && !punktyDzialek.Any(p => Blisko(p, w)))
-                    punktyDzialek.Add(w);
+                    && !naObwod.Any(p => Blisko(p, w)))
+                    naObwod.Add(w);
             }
         }
 
-        return new Wynik(wybrane, bledy, punktyDzialek, punktyObrebow, suma, poleDzielonej);
+        return new Wynik(wybrane, bledy, naObwod, nowePunkty, suma, poleDzielonej);
     }
 
     /// <summary>Wstawia punkt na najbliższy bok obrysu. False, gdy za daleko od niego albo już tam jest.</summary>

@@ -31,11 +31,11 @@ public static class PunktyStycznosci
         var delta = r1 - r2;
 
         // Kąt między linią środków a promieniem do punktu styczności: cos λ = (r1 − r2) / D.
-        double lamWsteczt, lamWprzod;
+        double lamWstecz, lamWprzod;
         if (Math.Abs(delta) < Zero)
         {
             // Równe promienie: promienie prostopadłe do linii środków.
-            lamWsteczt = Math.PI / 2;
+            lamWstecz = Math.PI / 2;
             lamWprzod = Math.PI / 2;
         }
         else
@@ -45,16 +45,16 @@ public static class PunktyStycznosci
             if (pod <= Zero) return null;
 
             var kat = Math.Atan(Math.Sqrt(pod) / Math.Abs(delta));
-            if (delta > 0) { lamWsteczt = kat; lamWprzod = Math.PI - kat; }
-            else { lamWsteczt = Math.PI - kat; lamWprzod = kat; }
+            if (delta > 0) { lamWstecz = kat; lamWprzod = Math.PI - kat; }
+            else { lamWstecz = Math.PI - kat; lamWprzod = kat; }
         }
 
-        var katWsteczt = omega - lamWsteczt;
+        var katWstecz = omega - lamWstecz;
         var katWprzod = omega + Math.PI + lamWprzod;
 
         return (
             new Wspolrzedna(
-                s1.X + r1 * Math.Cos(katWsteczt), s1.Y + r1 * Math.Sin(katWsteczt)),
+                s1.X + r1 * Math.Cos(katWstecz), s1.Y + r1 * Math.Sin(katWstecz)),
             new Wspolrzedna(
                 s2.X + r2 * Math.Cos(katWprzod), s2.Y + r2 * Math.Sin(katWprzod)));
     }

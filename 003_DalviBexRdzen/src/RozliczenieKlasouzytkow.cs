@@ -39,8 +39,8 @@ public static class RozliczenieKlasouzytkow
         // a w ostateczności pole geometryczne działki.
         odniesienieM2 = double.TryParse((poleEwidencyjne ?? "").Trim().Replace(',', '.'),
             System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture,
-            out double hy) && hy > 0
-            ? hy * 10000.0
+            out double poleHa) && poleHa > 0
+            ? poleHa * 10000.0
             : MiaryGeometrii.PoleZredukowane(dzialka.Element) ?? poleGeometriiM2;
         return Policz(ParserGeometrii.Piercienie(dzialka.Element), klasyfikacyjne, uzytki, miejsca,
                       poleGeometriiM2, odniesienieM2);
@@ -55,14 +55,14 @@ public static class RozliczenieKlasouzytkow
         double roznicaM2 = 0.0;
         double odchylkaM2 = 0.0;
         bool dopuszczalna = true;
-        double rox = 0, roy = 0;
+        double y0 = 0, x0 = 0;
         var wsp1 = dzialka.SelectMany(r => r).ToList();
         if (wsp1.Count > 0)
         {
-            rox = (wsp1.Min(w => w.Y) + wsp1.Max(w => w.Y)) / 2.0;
-            roy = (wsp1.Min(w => w.X) + wsp1.Max(w => w.X)) / 2.0;
+            y0 = (wsp1.Min(w => w.Y) + wsp1.Max(w => w.Y)) / 2.0;
+            x0 = (wsp1.Min(w => w.X) + wsp1.Max(w => w.X)) / 2.0;
         }
-        var figura = PoleCzesciWspolnej.Zbuduj(dzialka, rox, roy);
+        var figura = PoleCzesciWspolnej.Zbuduj(dzialka, y0, x0);
 
         // Suma oznaczeń
         var wg = new Dictionary<string, double>(StringComparer.Ordinal);
@@ -79,8 +79,8 @@ public static class RozliczenieKlasouzytkow
 
         if (figura != null)
         {
-            var kl = Przygotuj(klasyfikacyjne, figura, rox, roy);
-            var uz = Przygotuj(uzytki, figura, rox, roy);
+            var kl = Przygotuj(klasyfikacyjne, figura, y0, x0);
+            var uz = Przygotuj(uzytki, figura, y0, x0);
             double[,] m = new double[kl.Count, uz.Count];
             for (int i = 0; i < kl.Count; i++)
             for (int j = 0; j < uz.Count; j++)
@@ -188,12 +188,12 @@ public static class RozliczenieKlasouzytkow
     private sealed record Ciety(WarstwaTnaca Dane, PoleCzesciWspolnej.Figura Figura, double PoleWDzialce);
 
     private static List<Ciety> Przygotuj(IReadOnlyList<WarstwaTnaca> warstwy,
-        PoleCzesciWspolnej.Figura fd, double ox, double oy)
+        PoleCzesciWspolnej.Figura fd, double y0, double x0)
     {
         var wyjscie = new List<Ciety>();
         foreach (var w in warstwy)
         {
-            var f = PoleCzesciWspolnej.Zbuduj(ParserGeometrii.Piercienie(w.Element), ox, oy);
+            var f = PoleCzesciWspolnej.Zbuduj(ParserGeometrii.Piercienie(w.Element), y0, x0);
             if (f == null) continue;
             double pole = PoleCzesciWspolnej.Policz(fd, f);
             if (pole > Szum) wyjscie.Add(new Ciety(w, f, pole));

@@ -25,7 +25,7 @@ sealed public class RzedneWPunktach
             // rzędna siedzi w punkcie albo na obiekcie lub w
             // wierzchołku jego linii — bierzemy pierwszy wierzchołek geometrii
             Wspolrzedna? punkt = null;
-            foreach (var (puste, wierzcholki) in ParserGeometrii.CzesciGeometrii(obiekt.Element))
+            foreach (var (_, wierzcholki) in ParserGeometrii.CzesciGeometrii(obiekt.Element))
             {
                 if (wierzcholki.Count > 0)
                 {

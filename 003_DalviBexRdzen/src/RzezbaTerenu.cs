@@ -108,9 +108,9 @@ public static class Teren3D
         }
         double srednia = suma / wczytane;
         for (int i = 0; i < surowe.Length; i++) if (double.IsNaN(surowe[i])) surowe[i] = srednia;
-        double srodekE = (zasiegSceny.MinX + zasiegSceny.MaxX) / 2.0;
-        double srodekN = (zasiegSceny.MinY + zasiegSceny.MaxY) / 2.0;
-        double z0 = nmt.Wysokosc(srodekE, srodekN) ?? srednia;
+        double srodekN = (zasiegSceny.MinX + zasiegSceny.MaxX) / 2.0;
+        double srodekE = (zasiegSceny.MinY + zasiegSceny.MaxY) / 2.0;
+        double z0 = nmt.Wysokosc(srodekN, srodekE) ?? srednia;
         double a = Math.Clamp(przewyzszenie, 0.1, 50.0);
         var z = new double[surowe.Length];
         for (int i = 0; i < surowe.Length; i++)

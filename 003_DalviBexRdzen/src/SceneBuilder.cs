@@ -223,10 +223,10 @@ public static class BudowniczyBryl
                 Obwiednia ob = b.Obwiednia;
                 if (ob.Pusta && blokiDoBudynku.Count > 0)
                     ob = blokiDoBudynku[0].Obwiednia;
-                double st = ob.Pusta ? 0 :
+                double dystans = ob.Pusta ? 0 :
                     Math.Pow((ob.MinX + ob.MaxX) / 2.0 - cx, 2)
                   + Math.Pow((ob.MinY + ob.MaxY) / 2.0 - cy, 2);
-                kandydaci.Add((b, blokiDoBudynku, st));
+                kandydaci.Add((b, blokiDoBudynku, dystans));
             }
         }
 
@@ -339,7 +339,7 @@ public static class BudowniczyBryl
             int doln = niski ?? 1;
             if (doln < 1) doln = 1;
             if (doln > wys) doln = wys;
-            List<(bool Wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Promien)> Punkty)> czesci
+            List<(bool Wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Z)> Punkty)> czesci
                 = ParserGeometrii.CzesciGeometrii(blok.Element);
             double zDol = (doln - 1) * wysokoscKondygnacji;
             double zGora = wys * wysokoscKondygnacji;
@@ -359,7 +359,7 @@ public static class BudowniczyBryl
         {
             bool brakLiczby = nadz is null or <= 0;
             int wysZ = brakLiczby ? 1 : nadz!.Value;
-            List<(bool Wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Promien)> Punkty)> czesci
+            List<(bool Wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Z)> Punkty)> czesci
                 = ParserGeometrii.CzesciGeometrii(budynek.Element);
             if (!Wyciagnij(bryla, czesci, 0, wysZ * wysokoscKondygnacji))
             {
@@ -385,7 +385,7 @@ public static class BudowniczyBryl
     /// ziemi — spód. Zwraca false, gdy nie ma żadnego wielokąta.
     /// </summary>
     private static bool Wyciagnij(BrylaBudynku bryla,
-        List<(bool Wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Promien)> Punkty)> czesci,
+        List<(bool Wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Z)> Punkty)> czesci,
         double zDol, double zGora)
     {
         List<(List<Punkt2> Obrys, List<List<Punkt2>> Wyspy)> wielokaty = Wielokaty(czesci);
@@ -420,10 +420,10 @@ public static class BudowniczyBryl
     /// Części zdegenerowane są pomijane.
     /// </summary>
     internal static List<(List<Punkt2> Obrys, List<List<Punkt2>> Wyspy)> Wielokaty(
-        List<(bool Wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Promien)> Punkty)> czesci)
+        List<(bool Wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Z)> Punkty)> czesci)
     {
         List<(List<Punkt2> Obrys, List<List<Punkt2>> Wyspy)> wynik = [];
-        foreach ((bool wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Promien)> pct) in czesci)
+        foreach ((bool wewnetrzny, List<(Wspolrzedna Wspolrzedna, double? Z)> pct) in czesci)
         {
             List<Punkt2>? p = Oczysc(pct);
             if (p is null) continue;
@@ -476,7 +476,7 @@ public static class BudowniczyBryl
     /// Punkty pierścienia jako <see cref="Punkt2"/> (E, N), bez powtórzonych kolejnych
     /// punktów i bez domknięcia; null, gdy pierścień ma mniej niż trzy punkty lub zerowe pole.
     /// </summary>
-    internal static List<Punkt2>? Oczysc(IReadOnlyList<(Wspolrzedna Wspolrzedna, double? Promien)> punkty)
+    internal static List<Punkt2>? Oczysc(IReadOnlyList<(Wspolrzedna Wspolrzedna, double? Z)> punkty)
     {
         List<Punkt2> p = [];
         foreach ((Wspolrzedna wspolrzedna, _) in punkty)

@@ -201,8 +201,8 @@ public static class SkladKompozycji
     /// <summary>Punkt (m) → kartka w punktach PDF (oś y w górę).</summary>
     public static (double X, double Y) NaKartke(ElementMapy m, Wspolrzedna p, double H)
     {
-        double skalaMpTr = Math.Max(1, m.Skala) / 1000.0;
-        double dx = (p.Y - m.SrodekE) / skalaMpTr, dy = -(p.X - m.SrodekN) / skalaMpTr;   // wschód w prawo, północ w górę
+        double metrowNaMm = Math.Max(1, m.Skala) / 1000.0;
+        double dx = (p.Y - m.SrodekE) / metrowNaMm, dy = -(p.X - m.SrodekN) / metrowNaMm;   // wschód w prawo, północ w górę
         double th = m.ObrotStopni * Math.PI / 180, c = Math.Cos(th), s = Math.Sin(th);
         double ex = c * dx + s * dy, ey = -s * dx + c * dy;
         double xM = m.XMm + m.SzerMm / 2 + ex;                        // obrót o obrót mapy wokół środka kadru
@@ -376,12 +376,12 @@ public static class SkladKompozycji
             {
                 if (ws[i].Length == 0) continue;                                   // pusty wiersz — tylko odstęp
                 double tx = (x0 + marg) * MmNaPt, szerPt = szer * MmNaPt;
-                double base_ = ty - i * lin - (lin - pt) / 2 - pt * 0.78;          // linia bazowa wiersza
+                double liniaBazowa = ty - i * lin - (lin - pt) / 2 - pt * 0.78;          // linia bazowa wiersza
                 int tab = ws[i].IndexOf('\t');
                 if (tab >= 0)
                 {
-                    StronaPdf.Kawalkami(t, ws[i][..tab], tx, base_, pt, pismo, kolor);
-                    StronaPdf.Kawalkami(t, ws[i][(tab + 1)..].Replace('\t', ' ').TrimStart(), tx + lewaKol, base_, pt, pismo, kolor);
+                    StronaPdf.Kawalkami(t, ws[i][..tab], tx, liniaBazowa, pt, pismo, kolor);
+                    StronaPdf.Kawalkami(t, ws[i][(tab + 1)..].Replace('\t', ' ').TrimStart(), tx + lewaKol, liniaBazowa, pt, pismo, kolor);
                 }
                 else
                 {
@@ -392,7 +392,7 @@ public static class SkladKompozycji
                         WyrownanieTekstu.Prawo => tx + szerPt - sz,
                         _ => tx
                     };
-                    StronaPdf.Kawalkami(t, ws[i], x, base_, pt, pismo, kolor);
+                    StronaPdf.Kawalkami(t, ws[i], x, liniaBazowa, pt, pismo, kolor);
                 }
             }
             t.Append("Q\n");

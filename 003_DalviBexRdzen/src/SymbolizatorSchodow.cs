@@ -40,11 +40,11 @@ public static class SymbolizatorSchodow
         if (kier.Count >= 2)
         {
             for (int i = 1; i < kier.Count; i++) r.Kreski.Add((kier[i - 1], kier[i]));
-            var kk = Kierunek(kier[^2], kier[^1]);
+            var kierGrotu = Kierunek(kier[^2], kier[^1]);
             double grot = 1.5 * m;
-            var nasada = new Wspolrzedna(b.X - kk.N * grot, b.Y - kk.E * grot);
-            r.Kreski.Add((b, WLewo(nasada, kk, grot / 2)));
-            r.Kreski.Add((b, WLewo(nasada, kk, -grot / 2)));
+            var nasada = new Wspolrzedna(b.X - kierGrotu.N * grot, b.Y - kierGrotu.E * grot);
+            r.Kreski.Add((b, WLewo(nasada, kierGrotu, grot / 2)));
+            r.Kreski.Add((b, WLewo(nasada, kierGrotu, -grot / 2)));
         }
         return r;
     }

@@ -48,9 +48,9 @@ public static class SzablonyKompozycji
         if (sciezka.EndsWith(".sgp", StringComparison.OrdinalIgnoreCase))
         {
             using var arch = ZipFile.OpenRead(sciezka);
-            var te = Projekt.Metadane(arch)
+            var wpis = Projekt.Metadane(arch)
                 ?? throw new InvalidDataException("To nie jest projekt DalviBex — brak opisu projektu.");
-            using var czyt = new StreamReader(te.Open());
+            using var czyt = new StreamReader(wpis.Open());
             using var doc = JsonDocument.Parse(czyt.ReadToEnd());
             kompozycje = doc.RootElement.TryGetProperty("kompozycje", out var tab) &&
                    tab.ValueKind == JsonValueKind.Array
@@ -78,10 +78,10 @@ public static class SzablonyKompozycji
         var k = szablon.Kopia();
         foreach (var m in k.Mapy)
             m.KopiaWycinka = null; // wycinek nie pasuje do nowego miejsca
-        if (srodek is { } s && k.Mapy.FirstOrDefault() is { } em)
+        if (srodek is { } s && k.Mapy.FirstOrDefault() is { } pierwsza)
         {
-            var dn = s.X - em.SrodekN;
-            var de = s.Y - em.SrodekE;
+            var dn = s.X - pierwsza.SrodekN;
+            var de = s.Y - pierwsza.SrodekE;
             foreach (var m in k.Mapy)
             {
                 m.SrodekN += dn;

@@ -17,7 +17,7 @@ public sealed class TerenNmt
             .FirstOrDefault(l => l.StartsWith("http", StringComparison.OrdinalIgnoreCase)) ?? SzablonAdresu
         : SzablonAdresu;
 
-    static HttpClient CzyscKlienta()
+    static HttpClient UtworzKlienta()
     {
         var klient = new HttpClient(new HttpClientHandler
         {
@@ -30,7 +30,7 @@ public sealed class TerenNmt
         klient.DefaultRequestHeaders.Accept.ParseAdd("image/png,image/*;q=0.8");
         return klient;
     }
-    static readonly HttpClient Klient = CzyscKlienta();
+    static readonly HttpClient Klient = UtworzKlienta();
     public const int ZoomMin = 4, ZoomMax = 14;
 
     const int MaxKafli = 9;
@@ -72,7 +72,7 @@ public sealed class TerenNmt
         return (lat, lon);
     }
 
-    public (double x, double y) DoWgs84(double n, double e) =>
+    public (double lat, double lon) DoWgs84(double n, double e) =>
         TransformacjaPL.DoWgs84Epsg(new(n, e), _epsg);
 
     /// <summary>Odkodowuje kafel PNG/WebP do siatki metrów; <c>NaN</c> = brak wysokości.</summary>
@@ -243,19 +243,19 @@ public sealed class TerenNmt
             {
                 xy.x,
                 xy.y,
-                z = Task.Run(async () =>
+                pobranie = Task.Run(async () =>
                 {
                     await bramka.WaitAsync(ct);
                     try { return await ZBledem(pobieracz, szablon, zoom, xy.x, xy.y, this); } finally { bramka.Release(); }
                 }, ct)
             }).ToList();
 
-        await Task.WhenAll(zadania.Select(z => z.z));
+        await Task.WhenAll(zadania.Select(z => z.pobranie));
 
         foreach (var z in zadania)
         {
             KafelNmt? kafel = null;
-            var png = z.z.Result;
+            var png = z.pobranie.Result;
             if (png != null)
             {
                 try

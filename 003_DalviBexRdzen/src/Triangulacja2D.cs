@@ -41,10 +41,10 @@ public static class Triangulacja2D
 
         // Scal dziury w zewnętrzny pierścień przez mostek do najbliższego
         // widocznego wierzchołka.
-        var miejsce = ZlaczOtwory(zewn, otws);
+        var scalony = ZlaczOtwory(zewn, otws);
 
         var trojkaty = new List<(Punkt2, Punkt2, Punkt2)>();
-        TnijUszy(miejsce, trojkaty);
+        TnijUszy(scalony, trojkaty);
 
         // Cofnij translację.
         foreach (var (a, b, c) in trojkaty)

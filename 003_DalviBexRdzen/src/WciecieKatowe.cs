@@ -38,14 +38,14 @@ public static class WciecieKatowe
 
         var cotA = Math.Cos(ra) / Math.Sin(ra);
         var cotB = Math.Cos(rb) / Math.Sin(rb);
-        var raty = cotB + cotA;
-        if (Math.Abs(raty) <= Zero)
+        var mianownik = cotB + cotA;
+        if (Math.Abs(mianownik) <= Zero)
         {
             return null;
         }
 
-        var wLewe = (a.X * cotB + a.Y + b.X * cotA - b.Y) / raty;
-        var wPrawe = (-a.X + a.Y * cotB + b.X + b.Y * cotA) / raty;
-        return new Wspolrzedna(wLewe, wPrawe);
+        var x = (a.X * cotB + a.Y + b.X * cotA - b.Y) / mianownik;
+        var y = (-a.X + a.Y * cotB + b.X + b.Y * cotA) / mianownik;
+        return new Wspolrzedna(x, y);
     }
 }

@@ -50,14 +50,14 @@ public static class WciecieLiniowe
         }
 
         rho = Math.Sqrt(rho);
-        var raty = sr1 + sr2;
-        if (Math.Abs(raty) <= Zero)
+        var mianownik = sr1 + sr2;
+        if (Math.Abs(mianownik) <= Zero)
         {
             return null;
         }
 
-        var wLewe = (a.X * sr2 + a.Y * rho + b.X * sr1 - b.Y * rho) / raty;
-        var wPrawe = (-a.X * rho + a.Y * sr2 + b.X * rho + b.Y * sr1) / raty;
-        return new Wspolrzedna(wLewe, wPrawe);
+        var x = (a.X * sr2 + a.Y * rho + b.X * sr1 - b.Y * rho) / mianownik;
+        var y = (-a.X * rho + a.Y * sr2 + b.X * rho + b.Y * sr1) / mianownik;
+        return new Wspolrzedna(x, y);
     }
 }

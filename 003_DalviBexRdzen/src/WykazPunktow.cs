@@ -184,10 +184,10 @@ public static class WykazPunktow
                 s.Tekst(lp++ + ".", kol[0], y, 8.5);
                 void Pole(string pole, string t, double x, bool doPrawej = false)
                 {
-                    bool rd = p.Czerwone.Contains(pole);
-                    czerwone |= rd && t.Length > 0;
+                    bool naCzerwono = p.Czerwone.Contains(pole);
+                    czerwone |= naCzerwono && t.Length > 0;
                     if (doPrawej) x -= StronaPdf.Szerokosc(t, 8.5) / StronaPdf.PunktyNaMm;
-                    if (rd) s.TekstRgb(t, x, y, 8.5, false, Czerwony); else s.Tekst(t, x, y, 8.5);
+                    if (naCzerwono) s.TekstRgb(t, x, y, 8.5, false, Czerwony); else s.Tekst(t, x, y, 8.5);
                 }
                 Pole(nameof(Pozycja.IdPunktu), p.IdPunktu, kol[1]);
                 Pole(nameof(Pozycja.NumerRoboczy), p.NumerRoboczy, kol[2]);

@@ -60,8 +60,8 @@ public static class WykazWladajacych
         }
         d.Pozycje.Sort((a, b) =>
         {
-            var siro = a.Wladajacy == BrakDanych; var siob = b.Wladajacy == BrakDanych;
-            if (siro != siob) return siro ? 1 : -1;
+            var aBrak = a.Wladajacy == BrakDanych; var bBrak = b.Wladajacy == BrakDanych;
+            if (aBrak != bBrak) return aBrak ? 1 : -1;
             var c = b.Obiektow.CompareTo(a.Obiektow);
             return c != 0 ? c : string.Compare(a.Wladajacy, b.Wladajacy, StringComparison.CurrentCulture);
         });
@@ -200,7 +200,7 @@ public static class WykazWladajacych
     // i szerDalszychMm (kolejne) — bez ucinania, bez elipsy
     private static List<string> Lam(string tekst, double szerPierwszegoMm, double szerDalszychMm, double pt)
     {
-        double Szer(string t) => StronaPdf.Szerokosc(t, pt, false) / (72.0 / 25.4);
+        double Szer(string t) => StronaPdf.Szerokosc(t, pt, false) / StronaPdf.PunktyNaMm;
         var wynik = new List<string>();
         if (tekst.Length == 0) return wynik;
         if (Szer(tekst) <= szerPierwszegoMm) { wynik.Add(tekst); return wynik; }

@@ -74,9 +74,9 @@ public static class ZakresKcd
         {
             using var ms = new MemoryStream(dane, start, dane.Length - start);
             using var zl = new ZLibStream(ms, CompressionMode.Decompress);
-            using var internalOut = new MemoryStream();
-            zl.CopyTo(internalOut);
-            return System.Text.Encoding.Latin1.GetString(internalOut.ToArray());
+            using var rozpakowane = new MemoryStream();
+            zl.CopyTo(rozpakowane);
+            return System.Text.Encoding.Latin1.GetString(rozpakowane.ToArray());
         }
         catch { return null; }
     }

@@ -136,14 +136,14 @@ public static class ZakresZDzialek
         for (int i = 0; i < sciany.Count; i++)
         {
             var (a, b) = sciany[i];
-            var czu = przeciecia[i].Where(t => t > 1e-9 && t < 1.0 - 1e-9).Append(0.0).Append(1.0)
+            var podzialy = przeciecia[i].Where(t => t > 1e-9 && t < 1.0 - 1e-9).Append(0.0).Append(1.0)
                 .Distinct().OrderBy(t => t).ToList();
-            for (int k = 0; k + 1 < czu.Count; k++)
+            for (int k = 0; k + 1 < podzialy.Count; k++)
             {
-                var p1 = Punkt(a, b, czu[k]);
-                var p2 = Punkt(a, b, czu[k + 1]);
+                var p1 = Punkt(a, b, podzialy[k]);
+                var p2 = Punkt(a, b, podzialy[k + 1]);
                 if (Math.Abs(p1.X - p2.X) + Math.Abs(p1.Y - p2.Y) < 1e-9) continue;
-                var s = Punkt(a, b, (czu[k] + czu[k + 1]) / 2);
+                var s = Punkt(a, b, (podzialy[k] + podzialy[k + 1]) / 2);
                 bool wsrodek = pierscienieSzkic.Any(w => Wewnatrz(s, w));
                 if (!wsrodek && pierscienieSzkic.Min(w => OdlegloscOdBrzegu(s, w)) >= tol)
                     segmenty.Add((p1, p2));
@@ -287,12 +287,12 @@ public static class ZakresZDzialek
             for (int i = 0; i < p.Count; i++)
             {
                 var a = p[i]; var b = p[(i + 1) % p.Count];
-                var czu = wierzcholki
+                var podzialy = wierzcholki
                     .Where(w => !w.Blisko(a, Tol) && !w.Blisko(b, Tol)
                              && NaOdcinku(w, a, b))
                     .Distinct().OrderBy(w => Odl(a, w)).ToList();
                 var kon = a;
-                foreach (var w in czu) { segmenty.Add((kon, w)); kon = w; }
+                foreach (var w in podzialy) { segmenty.Add((kon, w)); kon = w; }
                 segmenty.Add((kon, b));
             }
         }
@@ -305,42 +305,42 @@ public static class ZakresZDzialek
             kraw[k3] = kraw.GetValueOrDefault(k3) + 1;
         }
 
-        var rzutowce = new List<(Wspolrzedna a, Wspolrzedna b)>();
-        var stosownika = new Dictionary<(string, string), int>();
+        var brzegowe = new List<(Wspolrzedna a, Wspolrzedna b)>();
+        var zniesione = new Dictionary<(string, string), int>();
         foreach (var (a, b) in segmenty)
         {
             var ka = K(a); var kb = K(b);
             var para = (kb, ka);
             int n = kraw.GetValueOrDefault(para);
-            int r = stosownika.GetValueOrDefault(para);
-            if (r < n) stosownika[para] = r + 1;
-            else rzutowce.Add((a, b));
+            int r = zniesione.GetValueOrDefault(para);
+            if (r < n) zniesione[para] = r + 1;
+            else brzegowe.Add((a, b));
         }
 
         var kraw2 = new Dictionary<string, List<int>>();
-        for (int i = 0; i < rzutowce.Count; i++)
+        for (int i = 0; i < brzegowe.Count; i++)
         {
-            var k = K(rzutowce[i].a);
+            var k = K(brzegowe[i].a);
             if (!kraw2.TryGetValue(k, out var lista))
                 kraw2[k] = lista = new List<int>();
             lista.Add(i);
         }
 
-        var uzyty = new bool[rzutowce.Count];
+        var uzyty = new bool[brzegowe.Count];
         var wynik = new List<List<Wspolrzedna>>();
-        for (int start = 0; start < rzutowce.Count; start++)
+        for (int start = 0; start < brzegowe.Count; start++)
         {
             if (uzyty[start]) continue;
 
-            var sciezka = new List<Wspolrzedna> { rzutowce[start].a };
+            var sciezka = new List<Wspolrzedna> { brzegowe[start].a };
             int cur = start;
             bool domknieto = false;
-            for (int guard = 0; guard <= rzutowce.Count; guard++)
+            for (int guard = 0; guard <= brzegowe.Count; guard++)
             {
                 uzyty[cur] = true;
-                var b = rzutowce[cur].b;
+                var b = brzegowe[cur].b;
                 sciezka.Add(b);
-                if (b.Blisko(rzutowce[start].a, Tol)) { domknieto = true; break; }
+                if (b.Blisko(brzegowe[start].a, Tol)) { domknieto = true; break; }
                 int nast = kraw2.TryGetValue(K(b), out var l)
                     ? l.FirstOrDefault(x => !uzyty[x], -1)
                     : -1;
@@ -404,13 +404,13 @@ public static class ZakresZDzialek
     {
         int n = p.Count;
         if (n > 1 && p[0].Blisko(p[^1], Tol)) n--;
-        double znak = 0;
+        double suma = 0;
         for (int i = 0; i < n; i++)
         {
             var a = p[i]; var b = p[(i + 1) % n];
-            znak += a.Y * b.X - b.Y * a.X;
+            suma += a.Y * b.X - b.Y * a.X;
         }
-        return znak;
+        return suma;
     }
 
     /// <summary>Wynik budowy zakresu roboczego.</summary>

@@ -31,9 +31,8 @@ public static class ZnakiProceduralne
         double w = StandardMapy.WymiarMm(pr.RozmiarMm ?? 1.0, skala) * StandardMapy.MmNaMetry(skala);
         double g = pr.GruboscMm ?? 0.18;
         if (w <= 0) yield break;
-        foreach (var (wewn, p0) in Czesci(el))
+        foreach (var (wewn, p) in Czesci(el))
         {
-            var p = p0;
             if (p.Count < 2) continue;
             switch (sposob)
             {
