@@ -36,7 +36,7 @@ public sealed partial class MapView : Panel
             var pedzelPunktu = Pedzel(styl.Punkt.KolorArgb);
             var kolorOpisu = warstwa.OpisKolorArgb.HasValue ? Pedzel(warstwa.OpisKolorArgb.Value) : pedzelPunktu;
             // Wysokość opisu w pikselach ekranu; bez ustawienia warstwy — 11 px.
-            var wysWysylki = warstwa.OpisEkranPx > 0 ? warstwa.OpisEkranPx : 11d;
+            var wysOpisuWarstwyPx = warstwa.OpisEkranPx > 0 ? warstwa.OpisEkranPx : 11d;
             var pioroLinii = PioroLinii(styl.Linia);
             var pioroLiniiPom = PioroLinii(styl.LiniaPomocnicza);
             var pioroObrysu = PioroLinii(styl.Powierzchnia.Obrys);
@@ -62,9 +62,9 @@ public sealed partial class MapView : Panel
                 var wlasne = f.Styl?.CosUstawione == true;
                 // Wygląd punktu/powierzchni/opisu: własny z obiektu (osobny kolor i symbol), inaczej warstwa.
                 var stylP = wlasne ? WygladFigury.Punkt(f, warstwa) : styl.Punkt;
-                var stylP2 = wlasne ? WygladFigury.Powierzchnia(f, warstwa) : styl.Powierzchnia;
+                var stylPow = wlasne ? WygladFigury.Powierzchnia(f, warstwa) : styl.Powierzchnia;
                 rozmiarPunktu = stylP.Rozmiar;
-                var wysOpisuPx = f.Styl?.WysokoscOpisuMm is double woo && warstwa.OpisWysokoscMm > 0 ? wysWysylki * woo / warstwa.OpisWysokoscMm : wysWysylki;
+                var wysOpisuPx = f.Styl?.WysokoscOpisuMm is double woo && warstwa.OpisWysokoscMm > 0 ? wysOpisuWarstwyPx * woo / warstwa.OpisWysokoscMm : wysOpisuWarstwyPx;
                 var pedzelOpisu = blok ? pedzelPunktuF : wlasne ? Pedzel(WygladFigury.KolorOpisu(f, warstwa)) : kolorOpisu;
                 var stylLinii = WygladFigury.Linia(f, warstwa);
                 var pioroLiniiF = blok
@@ -74,7 +74,7 @@ public sealed partial class MapView : Panel
                         : (f.Pomocnicza ? pioroLiniiPom : pioroLinii);
                 var pioroObrysuF = blok
                     ? PioroLinii(styl.Powierzchnia.Obrys, _kolorBloku, Math.Max(1.6, styl.Powierzchnia.Obrys.Grubosc))
-                    : PioroPrezentacji(f, warstwa) ?? (wlasne ? PioroLinii(stylP2.Obrys) : pioroObrysu);
+                    : PioroPrezentacji(f, warstwa) ?? (wlasne ? PioroLinii(stylPow.Obrys) : pioroObrysu);
                 // Figura samej jednostki opisowej (bez geometrii): etykieta na domyślnym węźle opisu
                 // wg aktualnej opcji opisów; punkt/linia/powierzchnia dalej rysują swoją geometrię.
                 if (WygladFigury.TylkoOpis(f))
@@ -96,8 +96,8 @@ public sealed partial class MapView : Panel
                             else if (OpisEkran(f) is Avalonia.Point pu)
                             {
                                 // Opis obrócony o kąt, jeśli go ustawiono; bez obrotu — zwykły.
-                                if (f.KatOpisu is double kod)
-                                    RysujEtykieteObroconą(ctx, et, pu, kod, pedzelOpisu, wysOpisuPx);
+                                if (f.KatOpisu is double katOpisu)
+                                    RysujEtykieteObroconą(ctx, et, pu, katOpisu, pedzelOpisu, wysOpisuPx);
                                 else
                                     RysujEtykiete(ctx, et, pu, pedzelOpisu, true, wysOpisuPx);
                             }
@@ -124,15 +124,15 @@ public sealed partial class MapView : Panel
                         // Rozmiar znaku w milimetrach papieru, przeliczony przez skalę redakcyjną na metry terenu.
                         var lpKat = _katalogMapy?.Obiekty.FirstOrDefault(obiekt2 => obiekt2.Klasa == kodF)?.Dla(true);
                         var rozNat = lpKat?.RozmiarMm ?? _rozmiarZnakuMm;
-                        var wymStopr = StandardMapy.WymiarMm(rozNat, _skalaRedakcyjna) * StandardMapy.MmNaMetry(_skalaRedakcyjna);
-                        var mmPx = wymStopr * _scale / znak.CellW;
+                        var wymTerenuM = StandardMapy.WymiarMm(rozNat, _skalaRedakcyjna) * StandardMapy.MmNaMetry(_skalaRedakcyjna);
+                        var mmPx = wymTerenuM * _scale / znak.CellW;
                         var aktywna = ReferenceEquals(f, _wybranaFig);
                         var mmNaKomorke = rozNat / Math.Max(1d, znak.CellW);
                         foreach (var w in f.Punkty)
                             RysujZnak(ctx, znak, Ekran(w), mmPx, 0d, mmNaKomorke);
                         if (aktywna)
                             foreach (var w in f.Punkty)
-                                ctx.DrawEllipse(null, AktywnePioro(), Ekran(w), wymStopr * _scale * 0.7d, wymStopr * _scale * 0.7d);
+                                ctx.DrawEllipse(null, AktywnePioro(), Ekran(w), wymTerenuM * _scale * 0.7d, wymTerenuM * _scale * 0.7d);
                         // Numer obiektu przy znaku; rysowany, gdy tekst ma na ekranie co najmniej 4,5 px.
                         if (nieInter && !string.IsNullOrEmpty(f.Numer) && f.Punkty.Count > 0)
                         {
@@ -141,9 +141,9 @@ public sealed partial class MapView : Panel
                             if (wysTekstuPx >= 4.5)
                             {
                                 var n = Ekran(f.Punkty[0]);
-                                var ron = new FormattedText(f.Numer, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                                var tekstNumeru = new FormattedText(f.Numer, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                                     new Typeface("Arial"), StandardMapy.StopienPisma(wysTekstuPx), Pedzel((lpKat ?? new PrezentacjaMapy()).KolorArgb(0xFF000000)));
-                                ctx.DrawText(ron, new Point(n.X + wymStopr * _scale * 0.8d, n.Y - ron.Baseline / 2));
+                                ctx.DrawText(tekstNumeru, new Point(n.X + wymTerenuM * _scale * 0.8d, n.Y - tekstNumeru.Baseline / 2));
                             }
                         }
                         if (warstwa.MarkerMimoZnaku)
@@ -251,9 +251,9 @@ public sealed partial class MapView : Panel
                             {
                                 var geo = GeometriaEvenOdd(pierLinii);
                                 using (ctx.PushGeometryClip(geo))
-                                    RysujWypelnienie(ctx, pierLinii[0], stylP2);
+                                    RysujWypelnienie(ctx, pierLinii[0], stylPow);
                             }
-                            else { RysujWypelnienie(ctx, pierLinii[0], stylP2); }
+                            else { RysujWypelnienie(ctx, pierLinii[0], stylPow); }
                         }
                         // Obrys każdego pierścienia.
                         foreach (var l in pierLinii)
@@ -294,9 +294,9 @@ public sealed partial class MapView : Panel
                     if (f.TypPunktowy)
                         foreach (var w in f.Punkty)
                         {
-                            var env = Ekran(w);
-                            ctx.DrawEllipse(null, pioroAkt, env, rozmiarPunktu + 3, rozmiarPunktu + 3);
-                            ctx.DrawEllipse(AktywnaFiguraPedzel(), null, env, 2.2, 2.2);
+                            var punktEkr = Ekran(w);
+                            ctx.DrawEllipse(null, pioroAkt, punktEkr, rozmiarPunktu + 3, rozmiarPunktu + 3);
+                            ctx.DrawEllipse(AktywnaFiguraPedzel(), null, punktEkr, 2.2, 2.2);
                         }
                     else foreach (var piersSel in f.Czlony())
                         {
@@ -325,8 +325,8 @@ public sealed partial class MapView : Panel
         foreach (var piers in f.ListyPunktow())
             foreach (var w in piers)
             {
-                var evp = Ekran(w);
-                sx += evp.X; sy += evp.Y; n++;
+                var punktEkr = Ekran(w);
+                sx += punktEkr.X; sy += punktEkr.Y; n++;
             }
         return n == 0 ? new Point() : new Point(sx / n, sy / n);
     }

@@ -30,7 +30,7 @@ namespace DalviBex.Ui
             { foreach (var o in OpisyPunktu.Dla(f)) { var (_, rys) = UlozOpisPunktu(f, o, px, rP); rys(ctx, brush); } }
 
         /// <summary>Odwzorowuje opis figury punktowej na ekran: 4 ekranowe narożniki obrysu opisu i funkcja rysująca go zadanym pędzlem.</summary>
-        private (Point[] okap, Action<DrawingContext, IBrush> rysuj) UlozOpisPunktu(WorkFeature f, OpisPunktu o, double px, double rP)
+        private (Point[] narozniki, Action<DrawingContext, IBrush> rysuj) UlozOpisPunktu(WorkFeature f, OpisPunktu o, double px, double rP)
         {
             var c = Ekran(OpisyPunktu.Punkt(f, o));
             double dol = OpisyPunktu.Dol(o) * px;
@@ -46,9 +46,9 @@ namespace DalviBex.Ui
                 double poziom = OpisFigury.KierunekOpisu(kat0).stopnie;
                 var obr = Matrix.CreateRotation(poziom * Math.PI / 180) * Matrix.CreateTranslation(sr.X, sr.Y);
                 // licznik nad kreską, mianownik pod nią — w obróconym układzie
-                var okap = new Point[] { new(-pol, -lic.Height - odd), new(pol, -lic.Height - odd), new(pol, mia.Height + odd), new(-pol, mia.Height + odd) }
+                var narozniki = new Point[] { new(-pol, -lic.Height - odd), new(pol, -lic.Height - odd), new(pol, mia.Height + odd), new(-pol, mia.Height + odd) }
                     .Select(r => r.Transform(obr)).ToArray();
-                return (okap, (ctx, b) => RysujUlamek(ctx, o.Tekst, o.Mianownik, sr, kat0, b, px));
+                return (narozniki, (ctx, b) => RysujUlamek(ctx, o.Tekst, o.Mianownik, sr, kat0, b, px));
             }
             var lab = new FormattedText(o.Tekst, kult, FlowDirection.LeftToRight, Typeface.Default, px, Brushes.Black);
             Matrix mt;
@@ -69,9 +69,9 @@ namespace DalviBex.Ui
                 mt = Matrix.CreateTranslation(lg.X, lg.Y);
                 rys = (ctx, b) => RysujEtykiete(ctx, o.Tekst, lg, b, false, px);
             }
-            var okapZwykly = new Point[] { new(-1, -1), new(lab.Width + 1, -1), new(lab.Width + 1, lab.Height + 1), new(-1, lab.Height + 1) }
+            var naroznikiZwykle = new Point[] { new(-1, -1), new(lab.Width + 1, -1), new(lab.Width + 1, lab.Height + 1), new(-1, lab.Height + 1) }
                 .Select(r => r.Transform(mt)).ToArray();
-            return (okapZwykly, rys);
+            return (naroznikiZwykle, rys);
         }
 
         /// <summary>Opis w postaci ułamka: licznik nad kreską, mianownik pod nią, całość obrócona wg kierunku opisu.</summary>
@@ -272,8 +272,8 @@ namespace DalviBex.Ui
             // kafle po co najwyżej 1024 px; liczba kafli na oś wynika z rozmiaru widoku
             int kol = Math.Max(1, (int)Math.Ceiling(szer / 1024.0)), wier = Math.Max(1, (int)Math.Ceiling(wys / 1024.0));
             int krok = (int)Math.Ceiling((double)szer / kol), wysok = (int)Math.Ceiling((double)wys / wier);
-            var prawyDol = Swiat(new Point(0, 0));
-            double skala = Math.Abs(Swiat(new Point(1, 0)).Y - prawyDol.Y);   // jednostka świata na piksel ekranu
+            var lewyGorny = Swiat(new Point(0, 0));
+            double skala = Math.Abs(Swiat(new Point(1, 0)).Y - lewyGorny.Y);   // jednostka świata na piksel ekranu
             if (skala <= 0) return;
             // każdy kafel odpytuje każdą usługę obsługującą układ
             var zadania = new List<(string url, double minN, double maxN, double minE, double maxE)>();
@@ -281,8 +281,8 @@ namespace DalviBex.Ui
                 for (int kl = 0; kl < kol; kl++)
                 {
                     int x0 = kl * krok, y0 = rz * wysok, w = krok, h = wysok;
-                    double minE = prawyDol.Y + x0 * skala, maxE = minE + w * skala;   // oś E rośnie w prawo ekranu
-                    double maxN = prawyDol.X - y0 * skala, minN = maxN - h * skala;   // oś N maleje w dół ekranu
+                    double minE = lewyGorny.Y + x0 * skala, maxE = minE + w * skala;   // oś E rośnie w prawo ekranu
+                    double maxN = lewyGorny.X - y0 * skala, minN = maxN - h * skala;   // oś N maleje w dół ekranu
                     foreach (var u in _wmsUslugi)
                         if (u.WspieraCRS(k))
                         {

@@ -30,7 +30,7 @@ public sealed partial class MapView : Panel
             string Atr(string p) => rys.O.Element.Elements()
                 .FirstOrDefault(x => x.Name.LocalName == p)?.Value ?? "-";
             if (_ukryte.Contains(rys.Baza) || ObiektUkryty(rys)
-                || (rys.MaxE - rys.MinE) * _scale < 20 && (rys.MaxN - rys.MinN) * _scale < 20) continue;
+                || (rys.MaxE - rys.MinE) * _scale < ProgZnakuPx && (rys.MaxN - rys.MinN) * _scale < ProgZnakuPx) continue;
             var om = rys.Mapa(sl);
             if (om == null) continue;
             var znak = cfg.Znak(om.Kod);
@@ -108,7 +108,7 @@ public sealed partial class MapView : Panel
         foreach (var rys in _qWiel)
         {
             if (_ukryte.Contains(rys.Baza) || ObiektUkryty(rys)
-                || (rys.MaxE - rys.MinE) * _scale < 20 && (rys.MaxN - rys.MinN) * _scale < 20) continue;
+                || (rys.MaxE - rys.MinE) * _scale < ProgZnakuPx && (rys.MaxN - rys.MinN) * _scale < ProgZnakuPx) continue;
             var om = rys.Mapa(sl);
             if (om == null || sl.Wypelnienia.Wzor(om.Kod) is null) continue;
             var pr = om.Dla(true);
@@ -142,7 +142,7 @@ public sealed partial class MapView : Panel
         foreach (var rys in _qWiel)
         {
             if (_ukryte.Contains(rys.Baza) || ObiektUkryty(rys)
-                || (rys.MaxE - rys.MinE) * _scale < 20 && (rys.MaxN - rys.MinN) * _scale < 20) continue;
+                || (rys.MaxE - rys.MinE) * _scale < ProgZnakuPx && (rys.MaxN - rys.MinN) * _scale < ProgZnakuPx) continue;
             var om = rys.Mapa(sl);
             if (om == null) continue;
             var znak = cfg.Znak(om.Kod);
@@ -170,7 +170,7 @@ public sealed partial class MapView : Panel
             if (_ukryte.Contains(rys.Baza) || ObiektUkryty(rys)) continue;
             string? kod = rys.Mapa(_katalogMapy)?.Kod;
             if (kod is not ("EGBS" or "OTBS" or "OTKS")) continue;
-            if ((rys.MaxE - rys.MinE) * _scale < 20 && (rys.MaxN - rys.MinN) * _scale < 20) continue;
+            if ((rys.MaxE - rys.MinE) * _scale < ProgZnakuPx && (rys.MaxN - rys.MinN) * _scale < ProgZnakuPx) continue;
             SymbolizatorSchodow.Render? geo;
             try { geo = SymbolizatorSchodow.DlaRenderu(rys.O.Element, skala, _schodyCfg); }
             catch { continue; }
@@ -219,9 +219,9 @@ public sealed partial class MapView : Panel
         foreach (var rys in _qWiel)
         {
             if (_ukryte.Contains(rys.Baza) || ObiektUkryty(rys)) continue;
-            string? klasaName = rys.Mapa(_katalogMapy)?.Kod;
-            if (!GoraSkarpy.MaZnakSkarpy(klasaName, rys.O.NazwaKlasy)) continue;
-            if ((rys.MaxE - rys.MinE) * _scale < 20 && (rys.MaxN - rys.MinN) * _scale < 20) continue;
+            string? kod = rys.Mapa(_katalogMapy)?.Kod;
+            if (!GoraSkarpy.MaZnakSkarpy(kod, rys.O.NazwaKlasy)) continue;
+            if ((rys.MaxE - rys.MinE) * _scale < ProgZnakuPx && (rys.MaxN - rys.MinN) * _scale < ProgZnakuPx) continue;
             SymbolizatorSkarpy.Render? geo;
             try
             {
@@ -246,9 +246,9 @@ public sealed partial class MapView : Panel
                 ctx.DrawLine(_skarpaKreskaPen!, Ekran(a), Ekran(b));
 
             var liniaPen = geo.RodzajSkarpy == "u" ? _skarpaGoraUPen! : _skarpaGoraKPen!;
-            var pracam = rys.Mapa(_katalogMapy)?.Dla(true);
+            var prezentacja = rys.Mapa(_katalogMapy)?.Dla(true);
             foreach (var linia in geo.LiniaGory)
-                foreach (var (a, b) in ZnakiProceduralne.LiniaGory(linia, pracam))
+                foreach (var (a, b) in ZnakiProceduralne.LiniaGory(linia, prezentacja))
                     ctx.DrawLine(liniaPen, Ekran(a), Ekran(b));
         }
     }
@@ -308,10 +308,10 @@ public sealed partial class MapView : Panel
         ctx.DrawEllipse(Brushes.White, new Pen(zielen, 1.6), p, 3.5, 3.5);
         var ft = new FormattedText(_nmtTekst, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
             Typeface.Default, 12, zielen);
-        var kap = new Rect(p.X + 10, p.Y - 26, ft.Width + 8, ft.Height + 4);
+        var ramka = new Rect(p.X + 10, p.Y - 26, ft.Width + 8, ft.Height + 4);
         ctx.DrawRectangle(new SolidColorBrush(Color.FromArgb(230, 255, 255, 255)),
-            new Pen(zielen), kap, 3, 3);
-        ctx.DrawText(ft, new Point(kap.X + 4, kap.Y + 2));
+            new Pen(zielen), ramka, 3, 3);
+        ctx.DrawText(ft, new Point(ramka.X + 4, ramka.Y + 2));
     }
 
     private void RysujPodgladOpisuFigury(DrawingContext ctx)

@@ -73,11 +73,11 @@ public sealed partial class MapView : Panel
             ctx.DrawEllipse(KaskadaBrush, null, o, 4, 4);
         }
         if (_narzedzie == Narzedzie.WstawPunktWObiekt
-            && AktywnyPunkt is { } project)
+            && AktywnyPunkt is { } aktywny)
         {
-            ctx.DrawLine(GumkaPen, Ekran(project), _kursorEkran);
-            if (NastepnyWierzcholek() is { } perpend)
-                ctx.DrawLine(GumkaPen, _kursorEkran, Ekran(perpend));
+            ctx.DrawLine(GumkaPen, Ekran(aktywny), _kursorEkran);
+            if (NastepnyWierzcholek() is { } nastepny)
+                ctx.DrawLine(GumkaPen, _kursorEkran, Ekran(nastepny));
         }
 
         if (_dawnyObrys is { } old)
@@ -110,27 +110,27 @@ public sealed partial class MapView : Panel
         if (_narzedzie == Narzedzie.PrzesunietyPrzezPunkt
             && WierzcholkiAktywnego() is { Count: >= 2 } pws)
         {
-            var swat = pws.Select(x => x.Punkt).ToList();
+            var lamana = pws.Select(x => x.Punkt).ToList();
             bool zamkn = _rysWiel.FirstOrDefault(c => c.Warstwa == _wybranaFigW) != null;
-            if (zamkn && !swat[0].Blisko(swat[^1], 0.0005)) swat.Add(swat[0]);
+            if (zamkn && !lamana[0].Blisko(lamana[^1], 0.0005)) lamana.Add(lamana[0]);
             var kw = Swiat(_kursorEkran);
-            double odsun = DalviBex.Rdzen.ObiektPrzesuniety.PrzesuniecieDo(swat, kw);
+            double odsun = DalviBex.Rdzen.ObiektPrzesuniety.PrzesuniecieDo(lamana, kw);
             if (Math.Abs(odsun) > 1e-6)
             {
-                var rownolegla = DalviBex.Rdzen.ObiektPrzesuniety.Odsun(swat, odsun, out _);
+                var rownolegla = DalviBex.Rdzen.ObiektPrzesuniety.Odsun(lamana, odsun, out _);
                 for (int i = 0; i + 1 < rownolegla.Count; i++)
                     ctx.DrawLine(GumkaPen, Ekran(rownolegla[i]), Ekran(rownolegla[i + 1]));
             }
-            var odn = NajblizszeNaLamanej(swat, kw);
+            var odn = NajblizszeNaLamanej(lamana, kw);
             var ep = Ekran(odn);
             ctx.DrawLine(ProstopadlaPen, ep, _kursorEkran);
             ctx.DrawEllipse(Brushes.White, new Pen(ProstopadlaBrush, 1.6), ep, 3.5, 3.5);
-            var etikieta = new FormattedText($"{Math.Abs(odsun):0.000} m", CultureInfo.CurrentCulture,
+            var etykieta = new FormattedText($"{Math.Abs(odsun):0.000} m", CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight, Typeface.Default, 12, ProstopadlaBrush);
-            var ram = new Rect(_kursorEkran.X + 12, _kursorEkran.Y - 28, etikieta.Width + 8, etikieta.Height + 4);
+            var ram = new Rect(_kursorEkran.X + 12, _kursorEkran.Y - 28, etykieta.Width + 8, etykieta.Height + 4);
             ctx.DrawRectangle(new SolidColorBrush(Color.FromArgb(230, 255, 255, 255)),
                 new Pen(ProstopadlaBrush, 1), ram, 3, 3);
-            ctx.DrawText(etikieta, new Point(ram.X + 4, ram.Y + 2));
+            ctx.DrawText(etykieta, new Point(ram.X + 4, ram.Y + 2));
         }
 
         if (_narzedzie == Narzedzie.Domiary)
@@ -251,7 +251,7 @@ public sealed partial class MapView : Panel
 
         if (_narzedzie == Narzedzie.ArkuszWydruku && _scale > 0)
         {
-            using var figura = Math.Abs(_arkObrot) < 1e-9
+            using var obrot = Math.Abs(_arkObrot) < 1e-9
                 ? default
                 : ctx.PushTransform(Matrix.CreateTranslation(-_kursorEkran.X, -_kursorEkran.Y)
                     * Matrix.CreateRotation(_arkObrot * Math.PI / 180.0)
@@ -419,11 +419,11 @@ public sealed partial class MapView : Panel
     private void DomknijOdswiezenie()
     {
         _timerSpoczynku.Stop();
-        bool zrealny = _interakcja || !_buforAktualny
+        bool potrzebnyOdrys = _interakcja || !_buforAktualny
             || Math.Abs(_panX - _ancPanX) > 0.01 || Math.Abs(_panY - _ancPanY) > 0.01
             || Math.Abs(_scale - _ancScale) > _ancScale * 1e-9;
         _interakcja = false;
-        if (zrealny)
+        if (potrzebnyOdrys)
             PelnyOdrys();
         OdswiezWms();
     }

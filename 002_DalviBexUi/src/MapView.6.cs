@@ -329,7 +329,7 @@ public sealed partial class MapView : Panel
                 srodek.Y + a * sinA + b * cosA);
         }
         const double dU = Math.PI / 10000;
-        var krok = new double[MaxMarkowanychPunktow + 1];
+        var sumaLuku = new double[MaxMarkowanychPunktow + 1];
         var es = polB;
         for (var i = 1; i <= MaxMarkowanychPunktow; i++)
         {
@@ -337,10 +337,10 @@ public sealed partial class MapView : Panel
             var s = Math.Sin(u);
             var c = Math.Cos(u);
             var er = Math.Sqrt(polA * polA * s * s + polB * polB * c * c);
-            krok[i] = krok[i - 1] + (es + er) / 2.0 * dU;
+            sumaLuku[i] = sumaLuku[i - 1] + (es + er) / 2.0 * dU;
             es = er;
         }
-        var obwod = krok[MaxMarkowanychPunktow];
+        var obwod = sumaLuku[MaxMarkowanychPunktow];
         var ile = Math.Max(3, (int)Math.Round(obwod / gestosc));
         var dlugosc = obwod / ile;
         var pkty = new List<Wspolrzedna>(ile) { NaElipsie(0) };
@@ -348,10 +348,10 @@ public sealed partial class MapView : Panel
         for (var i = 1; i < ile; i++)
         {
             var cel = i * dlugosc;
-            while (j < MaxMarkowanychPunktow && krok[j + 1] < cel)
+            while (j < MaxMarkowanychPunktow && sumaLuku[j + 1] < cel)
                 j++;
-            var a = krok[j + 1] - krok[j];
-            var frac = a > 1e-12 ? (cel - krok[j]) / a : 0;
+            var a = sumaLuku[j + 1] - sumaLuku[j];
+            var frac = a > 1e-12 ? (cel - sumaLuku[j]) / a : 0;
             pkty.Add(NaElipsie((j + frac) * dU));
         }
         var razem = ZastapSrodekFigura(pkty);
@@ -451,10 +451,10 @@ public sealed partial class MapView : Panel
         var wstaw = _rysWierz.Count - 2;
         foreach (var p in srodki) _rysWierz.Insert(wstaw++, Gotowa(p));
         PelnyOdrys();
-        var pzr = Math.Max(wynik.PrzesuniecieP2, wynik.PrzesuniecieP3);
+        var przesuniecie = Math.Max(wynik.PrzesuniecieP2, wynik.PrzesuniecieP3);
         return (true, $"Łuk z przecięcia: promień {wynik.Promien:0.000} m, długość {wynik.DlugoscLuku:0.000} m, " +
             $"punktów pośrednich {srodki.Count}" +
-            (pzr > 1e-3 ? $", koniec łuku przesunięty o {pzr:0.000} m" : "") +
+            (przesuniecie > 1e-3 ? $", koniec łuku przesunięty o {przesuniecie:0.000} m" : "") +
             $" — wierzchołków: {_rysWierz.Count}.");
     }
 }

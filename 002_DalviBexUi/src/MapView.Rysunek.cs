@@ -616,7 +616,7 @@ public sealed partial class MapView : Panel
             for (int i = 1; i < l.Count; i++)
                 foreach (var o in inne)
                     for (int j = 1; j < o.Count; j++)
-                        if (Przeciecie(l[i - 1], l[i], o[j - 1], o[j]) is { } x && !x.P.Blisko(l[i - 1], 0.001) && !x.P.Blisko(l[i], 0.001))
+                        if (Przeciecie(l[i - 1], l[i], o[j - 1], o[j]) is { } x && !x.P.Blisko(l[i - 1], ProgTegoSamegoPunktu) && !x.P.Blisko(l[i], ProgTegoSamegoPunktu))
                             wstawki.Add((li, i - 1, x.T, Milimetr(x.P)));
         }
         if (cel is { } c && wstawki.Count > 0) wstawki = [wstawki.MinBy(x => Odl2(x.P, c))];

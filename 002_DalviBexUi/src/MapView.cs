@@ -78,16 +78,16 @@ public sealed partial class MapView : Panel
         else
         {
             int pu = 0, nie = 0;
-            foreach (var fz in _obiekty) { var o = fz.Obwiednia; if (o.Pusta) pu++; else nie++; }
+            foreach (var obiekt in _obiekty) { var o = obiekt.Obwiednia; if (o.Pusta) pu++; else nie++; }
             Dziennik.Diag($"    obwiednie: pustych {pu}, niepustych {nie}");
-            foreach (var fz in _obiekty.Take(5))
+            foreach (var obiekt in _obiekty.Take(5))
             {
-                string o = fz.Obwiednia.Pusta ? "PUSTA" : $"N {fz.Obwiednia.MinX:0.0}..{fz.Obwiednia.MaxX:0.0} E {fz.Obwiednia.MinY:0.0}..{fz.Obwiednia.MaxY:0.0}";
-                Dziennik.Diag($"      {fz.NazwaKlasy} {fz.GmlId}: obwiednia {o}, rodzaj {ParserGeometrii.Rodzaj(fz.Element)}");
+                string o = obiekt.Obwiednia.Pusta ? "PUSTA" : $"N {obiekt.Obwiednia.MinX:0.0}..{obiekt.Obwiednia.MaxX:0.0} E {obiekt.Obwiednia.MinY:0.0}..{obiekt.Obwiednia.MaxY:0.0}";
+                Dziennik.Diag($"      {obiekt.NazwaKlasy} {obiekt.GmlId}: obwiednia {o}, rodzaj {ParserGeometrii.Rodzaj(obiekt.Element)}");
             }
         }
-        foreach (var (baz, czas) in _fazy.OrderByDescending(x => x.Value))
-            Dziennik.Diag($"    faza {czas,7:0.0} ms  {baz}");
+        foreach (var (faza, czas) in _fazy.OrderByDescending(x => x.Value))
+            Dziennik.Diag($"    faza {czas,7:0.0} ms  {faza}");
         foreach (var (nazwa, n) in _stat.OrderByDescending(x => x.Value).Take(40))
             Dziennik.Diag($"    {n,7}  {nazwa}");
     }
@@ -186,7 +186,7 @@ public sealed partial class MapView : Panel
 
     readonly HashSet<WorkFeature> _podmienioneFigury = [];
 
-    readonly (double bw, double bd, double bs, double bh, double wyspa4)?[] _sloty = new (double, double, double, double, double)?[9];
+    readonly (double cN, double cE, double skala, double szer, double wys)?[] _sloty = new (double, double, double, double, double)?[9];
 
 
     readonly HashSet<string> _podswietl = [];
