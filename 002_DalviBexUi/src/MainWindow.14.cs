@@ -179,9 +179,9 @@ public partial class MainWindow
 
     private sealed class SzukanieSekcji
     {
-        public GodloSekcji.Sekcja s2;
+        public GodloSekcji.Sekcja sekcja;
 
-        internal bool PasujeDoSekcji(WorkFeature f) => f.Numer == s2.Godlo;
+        internal bool PasujeDoSekcji(WorkFeature f) => f.Numer == sekcja.Godlo;
     }
 
     private sealed class ZapytanieWfs
@@ -405,9 +405,9 @@ public partial class MainWindow
         public KlasaRelacji klasaRel;
         public ObiektGml rzedna;
 
-        internal void Wstaw(System.Xml.Linq.XElement e2)
+        internal void Wstaw(System.Xml.Linq.XElement element)
         {
-            KatalogRelacji.Wstaw(e2, klasaRel, "rzednaObiektu", rzedna.GmlId);
+            KatalogRelacji.Wstaw(element, klasaRel, "rzednaObiektu", rzedna.GmlId);
         }
     }
 
@@ -422,7 +422,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class oj
+    private sealed partial class MenuObiektuGml
     {
         public MainWindow okno;
         public ObiektGml obiekt;

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         var skrot    = kopiaMacierzystej?.Element.Descendants()
                            .FirstOrDefault(e => e.Name.LocalName == "dokladnoscReprezentacjiPola")?.Value;
         var miejsca  = KlasouzytkiDzialki.MiejscaDlaDokladnosci(skrot);
-        var euc      = "0." + new string('0', miejsca);
+        var format   = "0." + new string('0', miejsca);
         var poleMac  = double.TryParse((dane.PoleEwidencyjneHa ?? "").Replace(',', '.'),
                            NumberStyles.Float, invariant, out var wp) && wp > 0 ? wp
                        : PoleEwidencyjneMacierzystej(kopiaMacierzystej, powierzchnie.Sum());
@@ -88,12 +88,12 @@ public partial class MainWindow : Window
         _obszar.ZapamietajRobocza(false);
 
         // Punkty nowych działek leżące na obwodzie macierzystej wstawiamy w jej obrys.
-        var zewBuf = macierzysta.Grupa
+        var celMac = macierzysta.Grupa
             ? macierzysta.Skladowe?.FirstOrDefault(sk => sk.TypPowierzchniowy)
             : macierzysta;
-        if (zewBuf?.Pierscienie is { Count: > 0 })
+        if (celMac?.Pierscienie is { Count: > 0 })
         {
-            var pier = zewBuf.Pierscienie[0];
+            var pier = celMac.Pierscienie[0];
             // GML: LinearRing zamknięty — pierścień też trzyma powtórzony punkt startowy.
             // Wpuszczanie w taki pierścień: wyrzucam powtórzenie, wstawiam punkty i domykam.
             var domkniety = pier.Count >= 2
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             foreach (var v in wyb.NaObwod)
                 PrzyjecieDzialek.WstawNaObrys(obZew, v);
             if (domkniety) obZew.Add(obZew[0]);
-            zewBuf.Pierscienie[0] = obZew;
+            celMac.Pierscienie[0] = obZew;
         }
 
         for (int i = 0; i < nowe.Count; i++)
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             f.Atrybuty["etykieta"]      = numery[i];
             f.Atrybuty["opis"]          = $"działka projektowana z podziału {numerMac ?? "—"}";
             f.Atrybuty["poleObliczone"] = powierzchnie[i].ToString("0.00", invariant);
-            f.Atrybuty["poleEwidencyjne"] = polaHa[i].ToString(euc, invariant);
+            f.Atrybuty["poleEwidencyjne"] = polaHa[i].ToString(format, invariant);
             if (!string.IsNullOrWhiteSpace(gmlIdMac))
                 f.Atrybuty["zDzialki"] = gmlIdMac!;
             else if (kopiaMacierzystej is not null)
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         KolorDaneWlasne();
         AktualizujMenu();
         _status.Text = $"Przyjęto {nowe.Count} działek: {string.Join(", ", numery)}. " +
-                       $"Suma pól ewidencyjnych {Math.Round(polaHa.Sum(), miejsca).ToString(euc, invariant)} ha; " +
+                       $"Suma pól ewidencyjnych {Math.Round(polaHa.Sum(), miejsca).ToString(format, invariant)} ha; " +
                        $"wstawiono w obrys punktów: {wyb.NaObwod.Count}, nowych graniczników: {dodanoGr}.";
     }
 
@@ -232,12 +232,12 @@ public partial class MainWindow : Window
             _status.Text = "Przesunięcie potrzebuje ostatniego odcinka — postaw najpierw co najmniej dwa punkty.";
             return;
         }
-        var odwrocony = await new OknoDlugosc("Przesuń odcinek", "O ile odsunąć [m]:",
+        var wynik = await new OknoDlugosc("Przesuń odcinek", "O ile odsunąć [m]:",
             $"Ostatni odcinek ({dl.Value:0.000} m) odsunie się równolegle, a jego końce połączą się " +
             "z nowym przebiegiem dwiema prostopadłymi wstawkami. Dodatnia wartość odsuwa w prawo " +
             "od kierunku, w którym prowadzisz obiekt, ujemna w lewo.",
             _ostatnieOdsuniecie).Pokaz(this);
-        if (odwrocony is not { } odsuniecie) return;
+        if (wynik is not { } odsuniecie) return;
         _ostatnieOdsuniecie = odsuniecie;
         var (ok, msg) = _mapa.PrzesunOstatniOdcinek(odsuniecie);
         if (!ok) Dzwiek.Blad();

@@ -132,7 +132,7 @@ namespace DalviBex.Ui
                     "OK", "", false).Pokaz(this);
                 return false;
             }
-            var dowMerytEwidTestPrz = new HashSet<string>(StringComparer.Ordinal);
+            var nowe = new HashSet<string>(StringComparer.Ordinal);
             var dowiazaneZam = new HashSet<string>(StringComparer.Ordinal);
             foreach (var b in _obszar.WczytaneBazy)
             {
@@ -142,11 +142,11 @@ namespace DalviBex.Ui
                 foreach (var o in z.Aktywne)
                 {
                     var wlasny = MennicaWersji.Wlasny(o.Id.LokalnyId);
-                    if (wlasny) dowMerytEwidTestPrz.Add(o.GmlId);
+                    if (wlasny) nowe.Add(o.GmlId);
                     else if (wczytana is not null && wczytana.Graf.MaZamknietegoPoprzednika(o)) dowiazaneZam.Add(o.GmlId);
                 }
             }
-            var doBloku = new HashSet<string>(dowMerytEwidTestPrz, StringComparer.Ordinal);
+            var doBloku = new HashSet<string>(nowe, StringComparer.Ordinal);
             doBloku.UnionWith(dowiazaneZam);
             var usuniete = ObiektyWykreslone(_obszar.WczytaneBazy.ToArray());
             if (doBloku.Count == 0 && usuniete.Count == 0
@@ -157,7 +157,7 @@ namespace DalviBex.Ui
                 return false;
             var okno = new OknoMapaZeZmianami(
                 _obszar.DataPorownania.Length > 0 ? _obszar.DataPorownania : DateTime.Now.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture),
-                dowMerytEwidTestPrz.Count, dowiazaneZam.Count, usuniete.Count);
+                nowe.Count, dowiazaneZam.Count, usuniete.Count);
             if (!await okno.Pokaz(this)) return false;
             _obszar.ZapamietajRobocza(false);
             _mapa.UstawBlokGml(doBloku);
@@ -242,13 +242,13 @@ namespace DalviBex.Ui
             if (projekt is { Length: > 0 })
                 foreach (var (nazwa, opis) in Projekt.OdczytajZalaczniki(projekt))
                 {
-                    string rolap = RolaDokumentu(nazwa, opis.Rola);
-                    if (rola(rolap) && !wpisy.ContainsKey(nazwa)
+                    string rolaDokumentu = RolaDokumentu(nazwa, opis.Rola);
+                    if (rola(rolaDokumentu) && !wpisy.ContainsKey(nazwa)
                         && (_usunieteZalaczniki.Contains(nazwa) || _przejeteZalaczniki.ContainsKey(nazwa)))
                         continue;
-                    if (rola(rolap) && !wpisy.ContainsKey(nazwa))
+                    if (rola(rolaDokumentu) && !wpisy.ContainsKey(nazwa))
                         if (Projekt.OdczytajZalacznik(projekt, nazwa) is { } bajty)
-                            wpisy[nazwa] = (nazwa, rolap, bajty);
+                            wpisy[nazwa] = (nazwa, rolaDokumentu, bajty);
                 }
             return wpisy.Values.OrderBy(x => x.Nazwa, StringComparer.CurrentCulture).ToList();
         }

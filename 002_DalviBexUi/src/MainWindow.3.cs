@@ -240,12 +240,12 @@ public partial class MainWindow : Window
         // albo połączenia wykonanego w programie, pozycji nie ma.
         if (f.TypPowierzchniowy)
         {
-            bool daneEwid = f.Kod == "działka projektowana" || !string.IsNullOrWhiteSpace(f.Atrybuty?.GetValueOrDefault("zDzialki"))
+            bool zPodzialuLubPolaczenia = f.Kod == "działka projektowana" || !string.IsNullOrWhiteSpace(f.Atrybuty?.GetValueOrDefault("zDzialki"))
                 || !string.IsNullOrWhiteSpace(f.Atrybuty?.GetValueOrDefault("zDzialek"));
             string? gidF = f.Atrybuty?.GetValueOrDefault("gmlId");
             bool zZewidPodzialu = !string.IsNullOrWhiteSpace(gidF)
                 && w.Featury.Any(x => x != f && x.GmlId == gidF);
-            if (!daneEwid && !zZewidPodzialu)
+            if (!zPodzialuLubPolaczenia && !zZewidPodzialu)
             {
                 var miPodzial = new MenuItem { Header = "Podział działki…" };
                 miPodzial.Click += (_, _) => PokazKreatorPodzialu(w, f);

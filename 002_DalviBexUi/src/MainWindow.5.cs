@@ -17,11 +17,11 @@ public partial class MainWindow
     {
         var lista = new List<WstawianieEnklaw.Kandydat>();
         if (aktywny == null) return lista;
-        var okno = new HashSet<string>(_mapa.BlokGmlId, StringComparer.Ordinal);
+        var idBloku = new HashSet<string>(_mapa.BlokGmlId, StringComparer.Ordinal);
         // Obiekty powierzchniowe z bazy (pierścień zewnętrzny).
         foreach (var obiekt in _obszar.WszystkieAktywne)
         {
-            if (!okno.Contains(obiekt.GmlId) || obiekt.Tozsamosc.Equals(aktywny.Tozsamosc)) continue;
+            if (!idBloku.Contains(obiekt.GmlId) || obiekt.Tozsamosc.Equals(aktywny.Tozsamosc)) continue;
             var czesc = 0;
             foreach (var czEx in obiekt.Element.Descendants(Ns.Gml + "exterior"))
             {

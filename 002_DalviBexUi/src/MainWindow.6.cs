@@ -44,16 +44,16 @@ public partial class MainWindow : Window
         }
         if (e.Key == Key.Escape)
         {
-            bool wPodzial = _mapa.TrybArkuszaWydruku;
-            bool wobrot = _mapa.AktualneNarzedzie == MapView.Narzedzie.KierunekPodzialu;
+            bool wArkuszu = _mapa.TrybArkuszaWydruku;
+            bool wKierunkuPodzialu = _mapa.AktualneNarzedzie == MapView.Narzedzie.KierunekPodzialu;
             _mapa.UstawNarzedzie(MapView.Narzedzie.Brak);       // Esc domyka trwający tryb
-            if (wobrot && _wznowPodzial is not null)
+            if (wKierunkuPodzialu && _wznowPodzial is not null)
             {
                 Avalonia.Threading.Dispatcher.UIThread.Post(_wznowPodzial);  // wróć do podziału
                 e.Handled = true;
                 return;
             }
-            if (wPodzial)                         // Esc odwołuje wybór arkusza wydruku
+            if (wArkuszu)                         // Esc odwołuje wybór arkusza wydruku
             {
                 if (_handlerArkusza is not null)
                 {   // zdejmij wiszące słuchacze

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
     internal static string azw(string tn)
         => tn.Contains(':') ? tn : "ms:" + tn;
 
-    internal static IEnumerable<int> azx(int pierwszy, int ile)
+    internal static IEnumerable<int> IndeksyOdPierwszego(int pierwszy, int ile)
     {
         yield return pierwszy;
         for (int j = 0; j < ile; j++) if (j != pierwszy) yield return j;
@@ -90,9 +90,9 @@ public partial class MainWindow : Window
 
     private void bao(object? sender, RoutedEventArgs e)
         => OnPokazWGeoportalu(null, new RoutedEventArgs());
-    internal static string bap(JsonObject o, string klucz)
+    internal static string TekstPola(JsonObject o, string klucz)
         => o[klucz]?.ToString() ?? "";
 
     private static string baq(string klucz, ref of kontekst, ref og wiersz)
-        => int.TryParse(bap(wiersz.p, klucz), out var v) ? v.ToString("N0", kontekst.pl) : "—";
+        => int.TryParse(TekstPola(wiersz.p, klucz), out var v) ? v.ToString("N0", kontekst.pl) : "—";
 }

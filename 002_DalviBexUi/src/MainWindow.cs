@@ -62,9 +62,9 @@ public partial class MainWindow : Window
         foreach (char c in Path.GetInvalidFileNameChars())
             podstawa = podstawa.Replace(c, '_');
         podstawa = podstawa.Trim();
-        var nazwa_projektu = podstawa.Length > 0 ? podstawa : "eksport";
-        DalviBex.Rdzen.Dziennik.Zapisz("Eksport GML bez numeru pracy — pierwszy człon nazwy: " + nazwa_projektu);
-        return nazwa_projektu;
+        var nazwaZestawu = podstawa.Length > 0 ? podstawa : "eksport";
+        DalviBex.Rdzen.Dziennik.Zapisz("Eksport GML bez numeru pracy — pierwszy człon nazwy: " + nazwaZestawu);
+        return nazwaZestawu;
     }
     /// <summary>Rozdzielczość i skala ekranów w dzienniku.</summary>
     private void ZapiszEkranyDoDziennika()
@@ -112,9 +112,9 @@ public partial class MainWindow : Window
         _miPonow.IsEnabled = _obszar.MoznaPonowic;
         _sepCofnij.IsVisible = _btnCofnij.IsVisible = _btnPonow.IsVisible = Ustawienia.PokazCofnijPonow && _projektAktywny;
         _btnCofnij.IsEnabled = _obszar.MoznaCofnac;
-        if (this.FindControl<Button>("BtnZoomIn") is { } natychmiast_powieksz) natychmiast_powieksz.IsVisible = Ustawienia.PokazPowiekszPomniejsz;
-        if (this.FindControl<Button>("BtnZoomOut") is { } natychmiast_pomniejsz) natychmiast_pomniejsz.IsVisible = Ustawienia.PokazPowiekszPomniejsz;
-        if (this.FindControl<Button>("BtnOtworz") is { } natychmiast_otworz) natychmiast_otworz.IsVisible = Ustawienia.PokazOtworzNaBelce;
+        if (this.FindControl<Button>("BtnZoomIn") is { } btnPowieksz) btnPowieksz.IsVisible = Ustawienia.PokazPowiekszPomniejsz;
+        if (this.FindControl<Button>("BtnZoomOut") is { } btnPomniejsz) btnPomniejsz.IsVisible = Ustawienia.PokazPowiekszPomniejsz;
+        if (this.FindControl<Button>("BtnOtworz") is { } btnOtworz) btnOtworz.IsVisible = Ustawienia.PokazOtworzNaBelce;
         _btnPonow.IsEnabled = _obszar.MoznaPonowic;
         _miExpAll.IsEnabled = !_obszar.Pusty;
         if (this.FindControl<MenuItem>("MiDokumenty") is { } miDok) miDok.IsEnabled = DokumentyDostepne;
@@ -264,10 +264,9 @@ public partial class MainWindow : Window
         poz.Items.Clear();
         var pola = new List<(MapView.FiltrTresci filtr, CheckBox pole)>();
         bool przestawiam = false;
-        void dkm(string nazwa, MapView.FiltrTresci f, KeyModifiers alt)
+        void DodajFiltr(string nazwa, MapView.FiltrTresci f, KeyModifiers alt)
         {
-            CheckBox? pole = null;
-            pole = new CheckBox { Content = nazwa, IsChecked = _mapa.Filtr == f };
+            var pole = new CheckBox { Content = nazwa, IsChecked = _mapa.Filtr == f };
             pole.IsCheckedChanged += (_, _) =>
             {
                 if (!przestawiam) _mapa.UstawFiltrTresci(pole.IsChecked == true ? f : MapView.FiltrTresci.Wszystko);
@@ -295,11 +294,11 @@ public partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Stretch
             });
         }
-        dkm("Wszystkie obiekty", MapView.FiltrTresci.Wszystko, KeyModifiers.None);
+        DodajFiltr("Wszystkie obiekty", MapView.FiltrTresci.Wszystko, KeyModifiers.None);
         poz.Items.Add(new Separator());
-        dkm("Tylko nowe i zmienione", MapView.FiltrTresci.NoweIZmienione, KeyModifiers.Alt | KeyModifiers.Shift);
-        dkm("Tylko nowe", MapView.FiltrTresci.Nowe, KeyModifiers.Shift);
-        dkm("Tylko zmienione", MapView.FiltrTresci.Zmienione, KeyModifiers.Alt);
+        DodajFiltr("Tylko nowe i zmienione", MapView.FiltrTresci.NoweIZmienione, KeyModifiers.Alt | KeyModifiers.Shift);
+        DodajFiltr("Tylko nowe", MapView.FiltrTresci.Nowe, KeyModifiers.Shift);
+        DodajFiltr("Tylko zmienione", MapView.FiltrTresci.Zmienione, KeyModifiers.Alt);
     }
 
     private void OdswiezMenuWidocznosciEtykiet()

@@ -79,11 +79,11 @@ public partial class MainWindow : Window
         menu.Items.Add(znak);
 
         // Relacje z obiektami bloku — bez możliwych relacji pozycja jest wyszarzona.
-        int manedzerskie = IleMozliwychRelacji();
+        int mozliweRelacje = IleMozliwychRelacji();
         var relacjaBloku = new MenuItem
         {
-            Header = $"Utwórz dozwolone relacje z obiektami bloku ({manedzerskie})",
-            IsEnabled = manedzerskie > 0,
+            Header = $"Utwórz dozwolone relacje z obiektami bloku ({mozliweRelacje})",
+            IsEnabled = mozliweRelacje > 0,
         };
         relacjaBloku.Click += (_, _) => UtworzRelacjeZObiektamiBloku();
         relacje.Items.Add(relacjaBloku);
@@ -126,18 +126,18 @@ public partial class MainWindow : Window
 
         // Podział obiektu w aktywnym punkcie — w podmenu punktu, poza trybem podglądu.
         int aktywnyNr = _mapa.AktywnyPunktNr;
-        if (!_tylkoPodglad && _aktywny is { } zarmien && aktywnyNr >= 0 &&
-            (PodzialObiektu.Przeszkoda(zarmien, aktywnyNr) is null ||
-             (PodzialObszaru.Powierzchniowy(zarmien.Element) && PodzialObszaru.WolnoDzielic(zarmien) is null)))
+        if (!_tylkoPodglad && _aktywny is { } dzielony && aktywnyNr >= 0 &&
+            (PodzialObiektu.Przeszkoda(dzielony, aktywnyNr) is null ||
+             (PodzialObszaru.Powierzchniowy(dzielony.Element) && PodzialObszaru.WolnoDzielic(dzielony) is null)))
         {
-            bool dzieliObrys = PodzialObszaru.Powierzchniowy(zarmien.Element);
-            var zarmienMenu = new MenuItem { Header = dzieliObrys ? "Podziel obiekt od tego punktu…" : "Podziel obiekt w tym punkcie" };
-            ToolTip.SetTip(zarmienMenu, dzieliObrys
+            bool dzieliObrys = PodzialObszaru.Powierzchniowy(dzielony.Element);
+            var podzialMenu = new MenuItem { Header = dzieliObrys ? "Podziel obiekt od tego punktu…" : "Podziel obiekt w tym punkcie" };
+            ToolTip.SetTip(podzialMenu, dzieliObrys
                 ? "Skrót: ukośnik (/). Wskażesz drugi wierzchołek, a cięciwa między nimi rozetnie obrys na dwie części — obie firmowane przez tę pracę."
                 : "Skrót: ukośnik (/). Obiekt zostaje wykreślony, a w jego miejsce powstają dwie części — obie firmowane przez tę pracę.");
-            zarmienMenu.Click += (_, _) => RozpocznijClipNaPunkcie(wyjmuj: true);
+            podzialMenu.Click += (_, _) => RozpocznijClipNaPunkcie(wyjmuj: true);
             punkt.Items.Add(new Separator());
-            punkt.Items.Add(zarmienMenu);
+            punkt.Items.Add(podzialMenu);
         }
 
         // Rzędna w punkcie — w podmenu punktu.
@@ -204,9 +204,9 @@ public partial class MainWindow : Window
         }
 
         var operacjeMenu = new MenuItem { Header = "Operacje na punktach obiektu", IsEnabled = _aktywny is not null };
-        var wspolMenu = new MenuItem { Header = "Zmiana kolejności punktów", InputGesture = new KeyGesture(Key.P) };
-        wspolMenu.Click += (_, _) => ZmienKolejnoscPunktow();
-        operacjeMenu.Items.Add(wspolMenu);
+        var kolejnoscMenu = new MenuItem { Header = "Zmiana kolejności punktów", InputGesture = new KeyGesture(Key.P) };
+        kolejnoscMenu.Click += (_, _) => ZmienKolejnoscPunktow();
+        operacjeMenu.Items.Add(kolejnoscMenu);
         var wspolrzedneMenu = new MenuItem { Header = "Pokaż współrzędne", InputGesture = new KeyGesture(Key.Q) };
         wspolrzedneMenu.Click += (_, _) => PokazWspolrzedne();
         operacjeMenu.Items.Add(wspolrzedneMenu);
