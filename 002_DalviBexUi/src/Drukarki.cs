@@ -47,7 +47,7 @@ public static class Drukarki
         }
     }
 
-    /// <summary>To samo z argumentami w kolejności (plik, drukarka).</summary>
+    /// <summary>To samo z argumentami w kolejności (pdf, drukarka).</summary>
     public static Wynik Drukuj(byte[] pdf, string drukarka, int kopii, double szerMm, double wysMm)
         => Drukuj(drukarka, pdf, kopii, szerMm, wysMm);
 

@@ -41,10 +41,10 @@ public sealed partial class OknoAtrybutow : Avalonia.Controls.Window
         var cele = o.Referencje.Select(r => r.CelGmlId).Where(sesja.Graf.Zawiera).Distinct().ToList();
         var wskazujace = sesja.AktywniWskazujacy(o).Select(w => w.GmlId).Distinct().ToList();
 
-        var dzialkiNaBudynku = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 10, 0, 3) };
-        dzialkiNaBudynku.Children.Add(new SelectableTextBlock { Text = "Relacje do innych obiektów", FontWeight = FontWeight.SemiBold, Foreground = NaglowekKolor, VerticalAlignment = VerticalAlignment.Center });
-        dzialkiNaBudynku.Children.Add(ZrobBlokiBtn("-->", cele, "Zaznacz jako blok obiekty WSKAZYWANE przez ten obiekt"));
-        dzialkiNaBudynku.Children.Add(ZrobBlokiBtn("<--", wskazujace, "Zaznacz jako blok obiekty WSKAZUJĄCE na ten obiekt"));
+        var naglowekRelacji = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 10, 0, 3) };
+        naglowekRelacji.Children.Add(new SelectableTextBlock { Text = "Relacje do innych obiektów", FontWeight = FontWeight.SemiBold, Foreground = NaglowekKolor, VerticalAlignment = VerticalAlignment.Center });
+        naglowekRelacji.Children.Add(ZrobBlokiBtn("-->", cele, "Zaznacz jako blok obiekty WSKAZYWANE przez ten obiekt"));
+        naglowekRelacji.Children.Add(ZrobBlokiBtn("<--", wskazujace, "Zaznacz jako blok obiekty WSKAZUJĄCE na ten obiekt"));
 
         // EGB_Budynek: ustal z geometrii, które działki zabudowuje (dzialkaZabudowana)
         if (czyBudynek)
@@ -57,15 +57,15 @@ public sealed partial class OknoAtrybutow : Avalonia.Controls.Window
                 if (UzgodnijDzialki != null) PokazKomunikat(UzgodnijDzialki(o));
             };
             var ramka = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-            Grid.SetColumn(dzialkiNaBudynku, 0);
+            Grid.SetColumn(naglowekRelacji, 0);
             Grid.SetColumn(btnDzialki, 1);
             btnDzialki.VerticalAlignment = VerticalAlignment.Center;
             btnDzialki.Margin = new Thickness(8, 10, 0, 3);
-            ramka.Children.Add(dzialkiNaBudynku);
+            ramka.Children.Add(naglowekRelacji);
             ramka.Children.Add(btnDzialki);
             _relacje.Children.Add(ramka);
         }
-        else _relacje.Children.Add(dzialkiNaBudynku);
+        else _relacje.Children.Add(naglowekRelacji);
 
         var lista = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
         _przewijanieRelacji = new ScrollViewer { Content = lista, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -135,9 +135,9 @@ public sealed partial class OknoAtrybutow : Avalonia.Controls.Window
         var info = KatalogMapyStatyczny?.Dopasuj(o.NazwaKlasy, a => o.Element.Elements().FirstOrDefault(x => x.Name.LocalName == a)?.Value);
         if (info?.Nazwa is { Length: > 0 }) wartosci.Add("(" + info.Nazwa + ")");
         var miejsca = KatalogMapyStatyczny?.Opisy.MiejscaDziesietne ?? 2;
-        var (slady, _) = OpisyMapy.WierszeRzednej(o.Element, miejsca);
-        var klasoufytek = string.Join(" / ", slady.Where(w => !string.IsNullOrEmpty(w)));
-        if (klasoufytek.Length > 0) wartosci.Add(klasoufytek);
+        var (wierszeRzednej, _) = OpisyMapy.WierszeRzednej(o.Element, miejsca);
+        var opisRzednej = string.Join(" / ", wierszeRzednej.Where(w => !string.IsNullOrEmpty(w)));
+        if (opisRzednej.Length > 0) wartosci.Add(opisRzednej);
         return wartosci.Count > 0 ? "   " + string.Join("  ", wartosci) : "";
     }
 

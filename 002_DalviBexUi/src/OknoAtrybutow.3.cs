@@ -33,7 +33,7 @@ public sealed partial class OknoAtrybutow : Window
         siatka.Children.Add(etykieta);
 
         PoleEdycji pole;
-        // wielokrotny ze zdefiniowanym zbiorem: znaczniki obok siebie (#195.4)
+        // wielokrotny ze zdefiniowanym zbiorem: znaczniki obok siebie
         if (typ?.Wielokrotny == true)
         {
             var wartosci = wartosc.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
@@ -45,7 +45,7 @@ public sealed partial class OknoAtrybutow : Window
                     if (!znaki.Contains(w))
                         znaki.Add(w);
                 // znaczniki ułożone w kafelkach zawijanych w prawo zamiast jednego
-                // wiersza ucinanego poziomym paskiem przewijania (#202.16)
+                // wiersza ucinanego poziomym paskiem przewijania
                 var zestaw = new WrapPanel { Orientation = Orientation.Horizontal };
                 var znaczniki = new List<(CheckBox Cb, string Kod)>();
                 foreach (var z in znaki)
@@ -84,7 +84,7 @@ public sealed partial class OknoAtrybutow : Window
                 };
             }
             // wielorzędowe fizycznie (wartości oddzielone '\n' — np. wszyscy użytkownicy
-            // w KMERG): pole tekstowe, nie combo o treści wielowierszowej (#203.4)
+            // w KMERG): pole tekstowe, nie combo o treści wielowierszowej
             var tbW = new TextBox { Text = wartosc, IsReadOnly = true, AcceptsReturn = true,
                 MinHeight = 56, VerticalAlignment = VerticalAlignment.Center,
                 TextWrapping = TextWrapping.NoWrap };
@@ -140,7 +140,7 @@ public sealed partial class OknoAtrybutow : Window
                     && TypAtrybutu.OpisLogicznej(wartosc) is { } opisB
                         ? $"{wartosc} ({opisB})" : $"{wartosc} (spoza słownika)");
             }
-            // pusty lub opcjonalny — placeholder w liście (#189.4/.5)
+            // pusty lub opcjonalny — placeholder w liście
             if (wartosc.Length == 0 || typ!.Opcjonalny)
             {
                 vals.Insert(0, "");
@@ -161,7 +161,7 @@ public sealed partial class OknoAtrybutow : Window
                 cb.Foreground = PismoNaTlePodpowiedzi;
                 ToolTip.SetTip(cb, "Wartość z poprzedniego obiektu — sprawdź");
             }
-            // świadomy wybór usuwa tło podpowiedzi (#189.4)
+            // świadomy wybór usuwa tło podpowiedzi
             cb.SelectionChanged += (_, _) =>
             {
                 if (cb.IsEnabled)
@@ -187,7 +187,7 @@ public sealed partial class OknoAtrybutow : Window
             {
                 // podpowiedź z danych: wolna lista wyboru, nie zbiór domeny — można
                 // wpisać coś spoza niej. AutoCompleteBox sam nie otwiera się po fokusie —
-                // strzałka otwiera listę zawsze (#197)
+                // strzałka otwiera listę zawsze
                 var acb = new AutoCompleteBox
                 {
                     Text = wartosc,

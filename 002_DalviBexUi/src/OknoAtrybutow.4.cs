@@ -147,9 +147,9 @@ public sealed partial class OknoAtrybutow : Window
             var tresc = $"Pole ewidencyjne zmienione z {(poprzednia.Length > 0 ? poprzednia : "—")} " +
                         $"na {nowa} ha.\n\n" +
                         "Rozliczyć klasoużytki do nowego pola?";
-            var confirmAlternative = await new OknoPotwierdzenie(
+            var rozliczyc = await new OknoPotwierdzenie(
                 tytul, tresc, "Rozlicz", "Nie", false).Pokaz(this);
-            if (confirmAlternative)
+            if (rozliczyc)
                 await pk.RozliczDoPola();
 
             return true;

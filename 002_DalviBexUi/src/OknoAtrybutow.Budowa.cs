@@ -326,8 +326,7 @@ public sealed partial class OknoAtrybutow
             Grid.SetRow(tn, r); Grid.SetRow(tw, r); Grid.SetRow(usun, r);
             Grid.SetColumn(tw, 1); Grid.SetColumn(usun, 2);
             siatka.Children.Add(tn); siatka.Children.Add(tw); siatka.Children.Add(usun);
-            var para = (tn, tw);
-            wiersze.Add(para);
+            wiersze.Add((tn, tw));
             usun.Click += (_, _) => { tn.Text = ""; tw.Text = ""; tn.IsEnabled = tw.IsEnabled = usun.IsEnabled = false; };
         }
         foreach (var (n, w) in figura.Atrybuty ?? []) Dodaj(n, w);

@@ -16,7 +16,7 @@ namespace DalviBex.Ui;
 
 public sealed partial class OknoAtrybutow : Window
 {
-    // ═══ 1. Buduj — okno atrybutów (§19.8): treść skanu, pola opisowe, przycisk obliczeń ═══
+    // ═══ 1. Buduj — okno atrybutów: treść skanu, pola opisowe, przycisk obliczeń ═══
     public void Buduj(ObiektGml o, SesjaEdycji sesja)
     {
         _obiekt = o;
@@ -39,16 +39,16 @@ public sealed partial class OknoAtrybutow : Window
         _relacje.Children.Clear();                       // Buduj = nowy obiekt: nowe relacje
         _pola.Clear();
         _klasouzytki = null;                             // nowa zawartość okna — nowe pola klasouzytków
-        // Edytować wolno tylko w wersjach, które tworzy ta instancja (§19.8 #8); w reszcie jest przycisk „Odblokuj”.
+        // Edytować wolno tylko w wersjach, które tworzy ta instancja; w reszcie jest przycisk „Odblokuj”.
         _odblokowane = !TylkoOdczyt && (MennicaWersji.Wlasny(o.Id.LokalnyId) || sesja.Graf.MaZamknietegoPoprzednika(o));
         _odblokuj.IsEnabled = !TylkoOdczyt && !_odblokowane;
         _wersjaZrodlowa.IsVisible = !_archiwalna && PokazWersjeZOsrodka != null
-                                    && ZmianaRzeczywista.Poprzednia(sesja.Graf, o) != null;  // §23.6: porównanie tylko tam, gdzie ma z kim
+                                    && ZmianaRzeczywista.Poprzednia(sesja.Graf, o) != null;  // porównanie tylko tam, gdzie ma z kim
         PokazKomunikat("");
         _kolorPanel.IsVisible = !_archiwalna && UstawWypelnienie != null
-                                && PodzialObszaru.Powierzchniowy(o.Element);                    // §19.7: kolor w wersji wyjściowej
+                                && PodzialObszaru.Powierzchniowy(o.Element);                    // kolor w wersji wyjściowej
         if (_kolorPanel.IsVisible) PokazKolor(WypelnieniaWlasne.Kolor(o));
-        _etykietaPanel.IsVisible = !_archiwalna;                                                // §20.4.3: etykieta solo
+        _etykietaPanel.IsVisible = !_archiwalna;                                                // etykieta solo
         _wStronieEtykiety = true;
         _cbUkryjEtykiete.IsChecked = EtykietyUkryte.Ukryta(o);
         _wStronieEtykiety = false;
@@ -188,7 +188,7 @@ public sealed partial class OknoAtrybutow : Window
             _opisowe.Children.Add(klasouzytki);
         }
         _opisowe.Children.Add(_pudelkoBledow);
-        // §19.8 #5: współrzędne w tabeli o stałej szerokości kolumn.
+        // współrzędne w tabeli o stałej szerokości kolumn.
         var formatPolozenia = "0." + new string('0', RejestrSchematow.Miejsca(o.NazwaKlasy));
         var formatPomiaru = "0." + new string('0', 3);                                        // pomiar: milimetry
         // Przy punktach granicznych i działce każdy wiersz dostaje cechy granicznika leżącego w tym punkcie.

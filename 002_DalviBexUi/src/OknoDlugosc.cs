@@ -24,9 +24,9 @@ public sealed class OknoDlugosc : Window
         _pole = new TextBox { Width = 120 };
         _pole.Text = domyslna.ToString("0.000", CultureInfo.InvariantCulture);
 
-        var przyciski = new Button { Content = "OK", IsDefault = true, MinWidth = 90 };
+        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 90 };
         var anuluj = new Button { Content = "Anuluj", IsCancel = true, MinWidth = 90 };
-        przyciski.Click += (_, _) =>
+        ok.Click += (_, _) =>
         {
             if (!double.TryParse(_pole.Text?.Replace(',', '.'), NumberStyles.Float,
                     CultureInfo.InvariantCulture, out double d) || Math.Abs(d) < 0.001)
@@ -72,7 +72,7 @@ public sealed class OknoDlugosc : Window
             Orientation = Orientation.Horizontal,
             Spacing = 8,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Children = { przyciski, anuluj },
+            Children = { ok, anuluj },
         });
         Content = panel;
 

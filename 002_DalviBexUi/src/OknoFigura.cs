@@ -26,7 +26,7 @@ public sealed class OknoFigura : Window
 
     private static readonly CultureInfo Ci = CultureInfo.InvariantCulture;
     private readonly WarstwaRobocza _warstwa;
-    private readonly WorkFeature _f;
+    private readonly WorkFeature _figura;
     private readonly Action? _poZmianie;
     private readonly TextBox _wierzcholki;
     private readonly TextBlock _atrybuty;
@@ -35,7 +35,7 @@ public sealed class OknoFigura : Window
     /// <param name="poZmianie">Wołane po zmianie figury w oknie (odświeżenie mapy, projekt do zapisu).</param>
     public OknoFigura(WarstwaRobocza warstwa, WorkFeature figura, Action? poZmianie = null)
     {
-        (_warstwa, _f, _poZmianie) = (warstwa, figura, poZmianie);
+        (_warstwa, _figura, _poZmianie) = (warstwa, figura, poZmianie);
         Title = "Obiekt warstwy „" + warstwa.Nazwa + "”";
         Width = 560;
         Height = 560;
@@ -56,7 +56,7 @@ public sealed class OknoFigura : Window
         var edytuj = new Button { Content = "Atrybuty…" };
         edytuj.Click += async (_, _) =>
         {
-            if (await OknoAtrybutow.Pokaz(this, _warstwa, _f) == true) { _poZmianie?.Invoke(); Odswiez(); }
+            if (await OknoAtrybutow.Pokaz(this, _warstwa, _figura) == true) { _poZmianie?.Invoke(); Odswiez(); }
         };
         _wierzcholki = new TextBox
         {
@@ -84,7 +84,7 @@ public sealed class OknoFigura : Window
     /// <summary>Opis i wykaz wierzchołków figury od nowa.</summary>
     public void Odswiez()
     {
-        var f = _f;
+        var f = _figura;
         string rodzaj = f.TypPunktowy ? "punkt" : f.TypLiniowy ? "linia" : f.TypPowierzchniowy ? "powierzchnia" : "obiekt";
         var opis = new StringBuilder($"{rodzaj}, wierzchołków: {f.LiczbaWierzcholkow()}");
         if (f.Numer is { Length: > 0 } n) opis.Append(", numer ").Append(n);

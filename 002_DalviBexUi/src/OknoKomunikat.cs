@@ -33,13 +33,12 @@ public sealed class OknoKomunikat : Window
         foreach (var (napis, url) in odnosniki ?? [])
         {
             if (string.IsNullOrWhiteSpace(url)) continue;
-            var cel = url;
             var przycisk = new Button { Content = napis, MinWidth = 120 };
-            ToolTip.SetTip(przycisk, cel);
+            ToolTip.SetTip(przycisk, url);
             przycisk.Click += (_, _) =>
             {
                 try { System.Diagnostics.Process.Start(
-                    new System.Diagnostics.ProcessStartInfo(cel) { UseShellExecute = true }); }
+                    new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); }
                 catch (Exception ex) { Diagnostyka.Loguj(ex, "Odnośnik z okna komunikatu"); }
             };
             odnosnikiPasek.Children.Add(przycisk);
@@ -49,11 +48,11 @@ public sealed class OknoKomunikat : Window
         Grid.SetColumn(zamknij, 1);
         stopka.Children.Add(odnosnikiPasek);
         stopka.Children.Add(zamknij);
-        var siatka = new DockPanel { Margin = new Thickness(12) };
+        var dok = new DockPanel { Margin = new Thickness(12) };
         DockPanel.SetDock(stopka, Dock.Bottom);
-        siatka.Children.Add(stopka);
-        siatka.Children.Add(przewijanie);
-        Content = siatka;
+        dok.Children.Add(stopka);
+        dok.Children.Add(przewijanie);
+        Content = dok;
     }
 
     public static OknoKomunikat Pokaz(Window? wlasciciel, string tytul, string tresc,

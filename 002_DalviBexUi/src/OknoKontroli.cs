@@ -122,30 +122,30 @@ public sealed class OknoKontroli : Avalonia.Controls.Window
         };
         if (uzupelnij != null && doUzupelnienia > 0)
         {
-            var uzupelnij_ = new Avalonia.Controls.Button
+            var przyciskUzupelnij = new Avalonia.Controls.Button
             {
                 Content = $"Uzupełnij ({doUzupelnienia})",
                 MinWidth = 120,
                 FontWeight = Avalonia.Media.FontWeight.SemiBold
             };
-            Avalonia.Controls.ToolTip.SetTip(uzupelnij_,
+            Avalonia.Controls.ToolTip.SetTip(przyciskUzupelnij,
                 "Doprowadza do porządku pozycje oznaczone jako „do uzupełnienia”: dopisuje brakujące\n" +
                 "odwołania działek do punktów granicznych i usuwa zbędne. Reszty nie dotyka.");
-            uzupelnij_.Click += (_, _) => { Close(); uzupelnij(); };
-            przyciski.Children.Add(uzupelnij_);
+            przyciskUzupelnij.Click += (_, _) => { Close(); uzupelnij(); };
+            przyciski.Children.Add(przyciskUzupelnij);
         }
         przyciski.Children.Add(kopiuj);
         przyciski.Children.Add(zamknij);
 
-        var siatka = new Avalonia.Controls.DockPanel { Margin = new Avalonia.Thickness(12) };
+        var dok = new Avalonia.Controls.DockPanel { Margin = new Avalonia.Thickness(12) };
         Avalonia.Controls.DockPanel.SetDock(naglowekTb, Avalonia.Controls.Dock.Top);
         Avalonia.Controls.DockPanel.SetDock(przyciski, Avalonia.Controls.Dock.Bottom);
         Avalonia.Controls.DockPanel.SetDock(szczegoly, Avalonia.Controls.Dock.Bottom);
-        siatka.Children.Add(naglowekTb);
-        siatka.Children.Add(przyciski);
-        siatka.Children.Add(szczegoly);
-        siatka.Children.Add(_lista);
-        Content = siatka;
+        dok.Children.Add(naglowekTb);
+        dok.Children.Add(przyciski);
+        dok.Children.Add(szczegoly);
+        dok.Children.Add(_lista);
+        Content = dok;
     }
 
     private static string Szczegoly(Rdzen.Usterka u)

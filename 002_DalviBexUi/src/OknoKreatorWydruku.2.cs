@@ -55,7 +55,7 @@ public sealed partial class OknoKreatorWydruku : Window
             return;
         }
 
-        // 0200: nie zawsze wszystko — projekt może mieć kompozycji więcej niż jedną i człowiek
+        // Nie zawsze wszystko — projekt może mieć kompozycji więcej niż jedną i człowiek
         // chce wziąć jedną. Dokument wydruku z kilkoma arkuszami jest całkiem poważny.
         var wybrane = wczytane.Count == 1 ? wczytane : await WybierzKompozycje(wczytane, Path.GetFileName(sciezka));
         if (wybrane.Count == 0) return;
@@ -79,7 +79,7 @@ public sealed partial class OknoKreatorWydruku : Window
                      "Mapy stoją w środku bieżącego widoku — przesuń je „Środek z widoku mapy” albo przeciąganiem.";
     }
 
-    /// <summary>Wybór podzbioru wczytywanych kompozycji. 0200.</summary>
+    /// <summary>Wybór podzbioru wczytywanych kompozycji.</summary>
     private async Task<List<KompozycjaWydruku>> WybierzKompozycje(List<KompozycjaWydruku> lista, string skad)
     {
         var pola = lista.Select(k => new CheckBox
@@ -91,8 +91,8 @@ public sealed partial class OknoKreatorWydruku : Window
 
         var wczytaj = new Button { Content = "Wczytaj", IsDefault = true, MinWidth = 90 };
         var anuluj = new Button { Content = "Anuluj", IsCancel = true, MinWidth = 90 };
-        var lewy = new StackPanel { Spacing = 4 };
-        foreach (var p in pola) lewy.Children.Add(p);
+        var panelPol = new StackPanel { Spacing = 4 };
+        foreach (var p in pola) panelPol.Children.Add(p);
         var okno = new Window
         {
             Title = "Kompozycje do wczytania", Width = 460, SizeToContent = SizeToContent.Height,
@@ -103,7 +103,7 @@ public sealed partial class OknoKreatorWydruku : Window
                 Children =
                 {
                     new TextBlock { Text = $"{skad} ma {lista.Count} kompozycje. Które wczytać?", TextWrapping = TextWrapping.Wrap },
-                    new ScrollViewer { MaxHeight = 360, Content = lewy },
+                    new ScrollViewer { MaxHeight = 360, Content = panelPol },
                     new StackPanel
                     {
                         Orientation = Orientation.Horizontal, Spacing = 8,
@@ -423,7 +423,7 @@ public sealed partial class OknoKreatorWydruku : Window
         ZaplanujPodglad();
     }
 
-    // 0200: powielenie elementu bez mozolnego odmierzania go od nowa na kartce.
+    // Powielenie elementu bez mozolnego odmierzania go od nowa na kartce.
     private void PowielWybrany()
     {
         var e = Wybrany();

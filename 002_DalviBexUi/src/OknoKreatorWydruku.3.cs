@@ -54,7 +54,7 @@ public sealed partial class OknoKreatorWydruku : Window
             {
                 var podpis = new TextBlock
                 {
-                    Text = e is ElementMapy rin ? $"{e.Nazwa} · 1:{rin.Skala}" : e.Nazwa,
+                    Text = e is ElementMapy mapa ? $"{e.Nazwa} · 1:{mapa.Skala}" : e.Nazwa,
                     FontSize = 11, IsHitTestVisible = false,
                     Foreground = wybrany ? KolorWybranej : KolorRamki, Background = TloPodpisu,
                     Padding = new Avalonia.Thickness(3, 0),
@@ -232,19 +232,19 @@ public sealed partial class OknoKreatorWydruku : Window
     {
         if (_nakladkaObraz == null || _nakladkaMapa == null) return;
         var (skala, srodN, srodE) = _nakladkaKadr;
-        double mPerPx = skala / 1000d;
+        double mNaMm = skala / 1000d;
         double theta = (_nakladkaMapa.ObrotStopni) * Math.PI / 180;
         double cos = Math.Cos(theta), sin = Math.Sin(theta);
         // przesunięcie środka mapy od kadru podglądu, w milimetrach kartki i z uwzględnieniem obrotu mapy
-        double mapDx = -(_nakladkaMapa.SrodekE - srodE) / mPerPx, mapDy = (_nakladkaMapa.SrodekN - srodN) / mPerPx;
-        double dproCase = cos * mapDx + sin * mapDy, dproCzasu = -sin * mapDx + cos * mapDy;
+        double mapDx = -(_nakladkaMapa.SrodekE - srodE) / mNaMm, mapDy = (_nakladkaMapa.SrodekN - srodN) / mNaMm;
+        double obrDx = cos * mapDx + sin * mapDy, obrDy = -sin * mapDx + cos * mapDy;
         // powiększenie obrazu względem skali, w której podgląd był narysowany, wokół środka mapy
         double rozmiarProc = (double)skala / Math.Max(1, _nakladkaMapa.Skala);
         double cx = _nakladkaMapa.SzerMm * _pxNaMm / 2, cy = _nakladkaMapa.WysMm * _pxNaMm / 2;
         _nakladkaObraz.Width = _kartka.Width * rozmiarProc;
         _nakladkaObraz.Height = _kartka.Height * rozmiarProc;
-        Canvas.SetLeft(_nakladkaObraz, cx + rozmiarProc * ((-_nakladkaMapa.XMm + dproCase) * _pxNaMm - cx));
-        Canvas.SetTop(_nakladkaObraz, cy + rozmiarProc * ((-_nakladkaMapa.YMm + dproCzasu) * _pxNaMm - cy));
+        Canvas.SetLeft(_nakladkaObraz, cx + rozmiarProc * ((-_nakladkaMapa.XMm + obrDx) * _pxNaMm - cx));
+        Canvas.SetTop(_nakladkaObraz, cy + rozmiarProc * ((-_nakladkaMapa.YMm + obrDy) * _pxNaMm - cy));
     }
 
     /// <summary>Zdejmuje nakładkę; w trakcie przeciągania treści mapy tylko wtedy, gdy <paramref name="wymus"/></summary>
@@ -312,12 +312,12 @@ public sealed partial class OknoKreatorWydruku : Window
         }
         else
         {
-            double minZaznaczenie = ten is ElementMapy ? 10 : 3;   // najmniejszy rozmiar: mapa 10 mm, pozostałe 3 mm
-            double szer = Math.Max(minZaznaczenie, _startProst.szer + d0), wys = Math.Max(minZaznaczenie, _startProst.wys + d1);
+            double minRozmiar = ten is ElementMapy ? 10 : 3;   // najmniejszy rozmiar: mapa 10 mm, pozostałe 3 mm
+            double szer = Math.Max(minRozmiar, _startProst.szer + d0), wys = Math.Max(minRozmiar, _startProst.wys + d1);
             // Dociąganie prawej i dolnej krawędzi, o ile nie zmniejsza elementu poniżej minimum
-            if (Dociagnij(new[] { ten.XMm + szer }, celX, zasieg) is { } dociagX && szer + dociagX.skok >= minZaznaczenie)
+            if (Dociagnij(new[] { ten.XMm + szer }, celX, zasieg) is { } dociagX && szer + dociagX.skok >= minRozmiar)
                 { szer += dociagX.skok; _prowadnice.Add((true, dociagX.cel)); }
-            if (Dociagnij(new[] { ten.YMm + wys }, celY, zasieg) is { } dociagY && wys + dociagY.skok >= minZaznaczenie)
+            if (Dociagnij(new[] { ten.YMm + wys }, celY, zasieg) is { } dociagY && wys + dociagY.skok >= minRozmiar)
                 { wys += dociagY.skok; _prowadnice.Add((false, dociagY.cel)); }
             ten.SzerMm = szer; ten.WysMm = wys;
         }

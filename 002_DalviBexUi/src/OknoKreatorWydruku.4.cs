@@ -45,9 +45,9 @@ public sealed partial class OknoKreatorWydruku : Window
         probka.PointerPressed += async (_, _) =>
         {
             if (Wybrany() is not { } e) return;
-            var ok = new OknoKolor(pobierz(e) ?? uint.MaxValue, false, zKryciem, null);
-            if (!await ok.Pokaz(this)) return;
-            zapisz(e, ok.Kolor);
+            var okno = new OknoKolor(pobierz(e) ?? uint.MaxValue, false, zKryciem, null);
+            if (!await okno.Pokaz(this)) return;
+            zapisz(e, okno.Kolor);
             Zmieniono();
             PokazWlasciwosci();
             ZaplanujPodglad();

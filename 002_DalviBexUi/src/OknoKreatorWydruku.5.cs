@@ -19,14 +19,13 @@ public sealed partial class OknoKreatorWydruku : Window
         // ---- element ----
         _wlasciwosci.Children.Add(_naglowek);
         _wlasciwosci.Children.Add(Siatka(new[] { ("Nazwa", (Control)_tNazwa, (string)null) }));
-        var polozenie = Siatka(new[]
+        _ePolozenie.Content = Siatka(new[]
         {
             ("X (od lewej)", (Control)_nX, "Od lewej krawędzi kartki"),
             ("Y (od góry)", _nY, "Od górnej krawędzi kartki"),
             ("Szerokość", _nSzer, null),
             ("Wysokość", _nWys, null),
         });
-        _ePolozenie.Content = polozenie;
 
         // ---- mapa ----
         _sMapa.Children.Add(Sekcja("Kadr w terenie"));
@@ -149,7 +148,7 @@ public sealed partial class OknoKreatorWydruku : Window
         _sRamka.Children.Add(Sekcja("Kreska"));
         _sRamka.Children.Add(Siatka(new (string, Control, string?)[]
         {
-            ("Kolor", (Control)_pKolorLinii, null),
+            ("Kolor", _pKolorLinii, null),
             ("Grubość [mm]", _nGrubosc, "Zero — bez kreski, samo tło."),
             ("Styl", _styl, null),
         }));
@@ -173,7 +172,7 @@ public sealed partial class OknoKreatorWydruku : Window
             _wyrownanie.Items.Add(s);
         foreach (var s in new[] { "do góry", "do środka", "do dołu" })
             _pionowo.Items.Add(s);
-        var zEtykietaPowtorka = new TextBlock
+        var opisPol = new TextBlock
         {
             Text = "Pola: {data}, {numer-pracy}, {nazwa}, {skala}, {wykonawca}, {geodeta}, {obreb}, " +
                    "{gmina}… — te same co w nagłówku wydruku. " +
@@ -185,7 +184,7 @@ public sealed partial class OknoKreatorWydruku : Window
         };
         _sEtykieta.Children.Add(Sekcja("Tekst"));
         _sEtykieta.Children.Add(_tTekst);
-        _sEtykieta.Children.Add(zEtykietaPowtorka);
+        _sEtykieta.Children.Add(opisPol);
         _sEtykieta.Children.Add(Siatka(new[]
         {
             ("Skala z mapy", (Control)_mapaSkali,
@@ -245,7 +244,7 @@ public sealed partial class OknoKreatorWydruku : Window
         _sPieczatka.Children.Add(_wierszOsoby);
         _sPieczatka.Children.Add(Siatka(new (string, Control, string?)[]
         {
-            ("Wielkość [pt]", (Control)_nPismoPieczatki, null),
+            ("Wielkość [pt]", _nPismoPieczatki, null),
             ("Kolor", _pKolorPieczatki, null),
         }));
         var dopasujPieczatke = new Button
@@ -316,7 +315,7 @@ public sealed partial class OknoKreatorWydruku : Window
         _sTabelka.Children.Add(Sekcja("Siatka"));
         _sTabelka.Children.Add(Siatka(new (string, Control, string?)[]
         {
-            ("Wierszy", (Control)_nWierszy, null),
+            ("Wierszy", _nWierszy, null),
             ("Kolumn", _nKolumn, null),
         }));
         // równe odstępy bez przeciągania przegródek myszą

@@ -33,7 +33,7 @@ public sealed partial class OknoKreatorWydruku : Window
             lista.Add(e.Warstwa);
             wartosci.Add(e.Warstwa + " (brak projektu)");
         }
-        // Odróżnienie „tej listy wyboru nie odświeżać" od „zaznaczenie w oknie zniknęło" (AD-155).
+        // Odróżnienie „tej listy wyboru nie odświeżać" od „zaznaczenie w oknie zniknęło".
         bool bylo = _warstwaWykazu.Items.Count == wartosci.Count;
         for (int i = 0; bylo && i < wartosci.Count; i++)
             bylo = Equals(_warstwaWykazu.Items[i], wartosci[i]);
@@ -65,7 +65,7 @@ public sealed partial class OknoKreatorWydruku : Window
         _osoba.SelectedIndex = p.Osoba.Trim().Length == 0 ? 0 : 1 + os.IndexOf(p.Osoba.Trim());
     }
 
-    /// <summary>Rozwijana lista źródła wycinka (AD-157): cały kadr, warstwy maski i warstwy projektu.</summary>
+    /// <summary>Rozwijana lista źródła wycinka: cały kadr, warstwy maski i warstwy projektu.</summary>
     private void PokazWycinek(ElementMapy m)
     {
         var pozycje = new List<(ZrodloWycinka, string)>
@@ -85,7 +85,7 @@ public sealed partial class OknoKreatorWydruku : Window
             wartosci.Add("warstwa: " + w);
         }
         // Warstwa z kopiowanego kadru zniknęła z projektu — osobna wartość, przyjęcie zostaje
-        // bez zmian (sufiks ucina odczyt), jak przy GID (AD-155).
+        // bez zmian (sufiks ucina odczyt), jak przy GID.
         if (m.Wycinek == ZrodloWycinka.Warstwa && !warstwy.Contains(m.WycinekWarstwa))
         {
             pozycje.Add((ZrodloWycinka.Warstwa, m.WycinekWarstwa));
@@ -235,15 +235,15 @@ public sealed partial class OknoKreatorWydruku : Window
                 p.Wiersze = _pieczatka(p);
             // Wykazy gruntowe — tabela z wybranej warstwy; informacja o wyniku wraca
             // do paska stanu okna kreatora.
-            var wkazy = new List<string>();
+            var uwagiWykazow = new List<string>();
             foreach (var wg in _k.Elementy.OfType<ElementWykazuGruntowego>())
             {
                 var info = new List<string>();
                 wg.Tabela = _tabela(wg.Warstwa, info);
-                if (info.Count > 0) wkazy.Add(wg.Nazwa + ": " + string.Join("; ", info) + ".");
+                if (info.Count > 0) uwagiWykazow.Add(wg.Nazwa + ": " + string.Join("; ", info) + ".");
             }
-            var wynik = SkladKompozycji.Zloz(_k, _mapaDla, _opcjePol, wkazy);
-            if (wkazy.Count > 0) _stan.Text = string.Join(" ", wkazy);
+            var wynik = SkladKompozycji.Zloz(_k, _mapaDla, _opcjePol, uwagiWykazow);
+            if (uwagiWykazow.Count > 0) _stan.Text = string.Join(" ", uwagiWykazow);
             return wynik;
         }
         catch (Exception ex)
@@ -269,12 +269,12 @@ public sealed partial class OknoKreatorWydruku : Window
         if (wersja != _wersjaPodgladu) { wynik?.Dispose(); return; }   // wyścig: nowszy podgląd wyprzedził
         // Nowe źródło podstawiane przed zwolnieniem starego; stara bitmapa, na której
         // wisi jeszcze nakładka, nie jest zwalniana.
-        var starePdf = _podglad.Source as Bitmap;
-        bool starePoRamkach = ReferenceEquals(_nakladkaObraz?.Source, starePdf);
+        var staryObraz = _podglad.Source as Bitmap;
+        bool staryWNakladce = ReferenceEquals(_nakladkaObraz?.Source, staryObraz);
         _podglad.Source = wynik;
         _kadryPodgladu = kadry;
         if (zmiany == _licznikZmian) ZdejmijNakladke(wymus: false);
-        if (!starePoRamkach) starePdf?.Dispose();   // inaczej Avalonia rysuje zwolnioną bitmapę
+        if (!staryWNakladce) staryObraz?.Dispose();   // inaczej Avalonia rysuje zwolnioną bitmapę
     }
 
     private async System.Threading.Tasks.Task ZapiszPdf()
@@ -315,13 +315,13 @@ public sealed partial class OknoKreatorWydruku : Window
     }
 
     /// <summary>„Wynik” w trybie kompozycji z operatem: zamiast zapytania o plik — PDF od razu
-    /// trafia do dokumentów projektu w sekcji kompozycji (AD-175).</summary>
+    /// trafia do dokumentów projektu w sekcji kompozycji.</summary>
     private System.Threading.Tasks.Task Wynik() =>
         FunkcjeWersji.OperatDostepny && SekcjeKompozycji.Any(x => x.Rola == _k.DoSekcji)
             ? DolaczDoOperatu() : ZapiszPdf();
 
     /// <summary>Składa PDF i wkłada go jako dokument projektu do sekcji,
-    /// którą kompozycja dostała (AD-175).</summary>
+    /// którą kompozycja dostała.</summary>
     private async System.Threading.Tasks.Task DolaczDoOperatu()
     {
         if (!SekcjeKompozycji.Any(x => x.Rola == _k.DoSekcji))
@@ -373,7 +373,7 @@ public sealed partial class OknoKreatorWydruku : Window
         _sekcja.IsVisible = ktora >= 0;
         if (ktora >= 0) _sekcja.SelectedIndex = ktora;
         _wStronie = false;
-        // Znajomość sekcji zmienia cel PDF-a — równolegle przycisk i menu Kartka (AD-175).
+        // Znajomość sekcji zmienia cel PDF-a — równolegle przycisk i menu Kartka.
         bool doOperatu = FunkcjeWersji.OperatDostepny && ktora >= 0;
         _wynik.Content = doOperatu ? "Dołącz do operatu" : "Zapisz PDF…";
         ToolTip.SetTip(_wynik, doOperatu

@@ -279,10 +279,10 @@ public sealed partial class OknoKreatorWydruku : Window
 
     private void WyborPolaZmieniony(object? n, SelectionChangedEventArgs e) => PrzyjmijPola();
 
-    private bool WykazDlaKomorkiS(DalviBex.Rdzen.ElementMapy m, int i) =>
+    private bool InnaMapaSkali(DalviBex.Rdzen.ElementMapy m, int i) =>
         !Equals(_mapaSkali.Items[i + 1], m.Nazwa);
 
-    private bool WykazDlaKomorki(DalviBex.Rdzen.ElementMapy m, int i) =>
+    private bool InnaMapaStrzalki(DalviBex.Rdzen.ElementMapy m, int i) =>
         !Equals(_mapaStrzalki.Items[i + 1], m.Nazwa);
 
     private static KompozycjaWydruku KopiaKompozycji(KompozycjaWydruku x) => x.Kopia();

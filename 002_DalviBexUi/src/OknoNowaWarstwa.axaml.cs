@@ -43,15 +43,14 @@ public sealed class OknoNowaWarstwa : Window
         foreach (var g in new[] { GrupaWarstwy.DaneWlasne, GrupaWarstwy.Szkic })
         {
             var cb = new CheckBox { Content = OknoWlasciwosciWarstwy.NazwaGrupy(g) };
-            var gg = g;
             znaczniki.Add((g, cb));
             cb.IsCheckedChanged += (_, _) =>
             {
                 if (_wStronie) return;
                 _wStronie = true;
-                Grupa = cb.IsChecked == true ? gg : GrupaWarstwy.Rysunek;
+                Grupa = cb.IsChecked == true ? g : GrupaWarstwy.Rysunek;
                 foreach (var (g2, pole) in znaczniki)
-                    if (g2 != gg) pole.IsChecked = false;
+                    if (g2 != g) pole.IsChecked = false;
                 _wStronie = false;
             };
             if (g == grupaStart) { Grupa = g; cb.IsChecked = true; }

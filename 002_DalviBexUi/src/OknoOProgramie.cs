@@ -145,8 +145,8 @@ public sealed class OknoOProgramie : Window
     private static TextBlock Znak()
     {
         var gray = new SolidColorBrush(Color.FromRgb(155, 170, 180));
-        var jasnaGraniczna = !CiemneTlo();
-        IBrush iks = jasnaGraniczna ? new SolidColorBrush(Color.FromRgb(22, 34, 43)) : Brushes.White;
+        var jasneTlo = !CiemneTlo();
+        IBrush kolorNazwy = jasneTlo ? new SolidColorBrush(Color.FromRgb(22, 34, 43)) : Brushes.White;
         return new TextBlock
         {
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -156,7 +156,7 @@ public sealed class OknoOProgramie : Window
             Inlines =
             {
                 new Avalonia.Controls.Documents.Run("<") { Foreground = gray },
-                new Avalonia.Controls.Documents.Run("Smart") { Foreground = iks },
+                new Avalonia.Controls.Documents.Run("Smart") { Foreground = kolorNazwy },
                 new Avalonia.Controls.Documents.Run("GML") { Foreground = NiebieskiZnaku },
                 new Avalonia.Controls.Documents.Run("/>") { Foreground = gray },
             },

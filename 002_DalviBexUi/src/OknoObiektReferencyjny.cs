@@ -45,15 +45,15 @@ public sealed class OknoObiektReferencyjny : Window
             FontWeight = FontWeight.SemiBold, FontSize = 14,
             Margin = new Thickness(12, 10, 12, 0)
         };
-        var pc = System.Globalization.CultureInfo.InvariantCulture;
+        var ci = System.Globalization.CultureInfo.InvariantCulture;
         var punkty = ParserGeometrii.WspolrzedneZ(obiekt.Element).Select(w => (w, w.H)).ToList();
         var pole = 0.0; var dlugosc = 0.0;
         try { pole = MiaryGeometrii.Pole(obiekt.Element); } catch { }
         try { dlugosc = MiaryGeometrii.Dlugosc(obiekt.Element); } catch { }
         var miary = new TextBlock
         {
-            Text = (pole > 0 ? $"Pole: {pole.ToString("0.00", pc)} m²  •  " : "")
-                   + (dlugosc > 0 ? $"Długość: {dlugosc.ToString("0.000", pc)} m  •  " : "")
+            Text = (pole > 0 ? $"Pole: {pole.ToString("0.00", ci)} m²  •  " : "")
+                   + (dlugosc > 0 ? $"Długość: {dlugosc.ToString("0.000", ci)} m  •  " : "")
                    + $"Punktów: {punkty.Count}",
             Foreground = Brushes.DimGray, FontSize = 12,
             Margin = new Thickness(12, 2, 12, 0)
@@ -99,14 +99,14 @@ public sealed class OknoObiektReferencyjny : Window
 
     private static Control WykazWspolrzednych(IReadOnlyList<(Wspolrzedna P, double? Z)> punkty)
     {
-        var pc = System.Globalization.CultureInfo.InvariantCulture;
+        var ci = System.Globalization.CultureInfo.InvariantCulture;
         var sb = new System.Text.StringBuilder();
         var nr = 1;
         foreach (var (p, z) in punkty)
         {
-            sb.Append(nr++.ToString().PadLeft(5)).Append("   ").Append(p.X.ToString("0.000", pc).PadLeft(14))
-              .Append("   ").Append(p.Y.ToString("0.000", pc).PadLeft(14));
-            if (z is { } h) sb.Append("   ").Append(h.ToString("0.00", pc).PadLeft(8));
+            sb.Append(nr++.ToString().PadLeft(5)).Append("   ").Append(p.X.ToString("0.000", ci).PadLeft(14))
+              .Append("   ").Append(p.Y.ToString("0.000", ci).PadLeft(14));
+            if (z is { } h) sb.Append("   ").Append(h.ToString("0.00", ci).PadLeft(8));
             sb.Append('\n');
         }
         var tekst = new TextBox

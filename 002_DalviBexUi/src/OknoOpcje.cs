@@ -304,7 +304,7 @@ public sealed class OknoOpcje : Window
     public string? Dzialki { get => Pusty(_dzialki); set => _dzialki.Text = value; }
 
     private static string? Pusty(TextBox t) => string.IsNullOrWhiteSpace(t.Text) ? null : t.Text.Trim();
-    private static double D(NumericUpDown n) => (double)(n.Value ?? 0);
+    private static double WartoscPola(NumericUpDown n) => (double)(n.Value ?? 0);
 
     // ---- Wyniki ----
     public int BiezacaZakladka => Math.Max(0, _zakladki.SelectedIndex);
@@ -314,9 +314,9 @@ public sealed class OknoOpcje : Window
         _profil.SelectedIndex >= 0 && Rejestracja.Uzytkownicy.ElementAtOrDefault(_profil.SelectedIndex) is { } u && u.Numer != Rejestracja.Numer ? u.Numer : null;
     public string? WybranyNumerPracy => Pusty(_numerPracy);
     public string WybranyNaglowek => _naglowek.Text ?? "";
-    public int WybranaKopiaMinuty => (int)D(_kopia);
+    public int WybranaKopiaMinuty => (int)WartoscPola(_kopia);
     public string? WybraneLogo => Pusty(_logo);
-    public double WybranaWysokoscLogo => D(_wysLogo);
+    public double WybranaWysokoscLogo => WartoscPola(_wysLogo);
     public uint WybranyKolorNowego => _kNowego.Wartosc;
     public uint WybranyKolorZmienionego => _kZmienionego.Wartosc;
     public uint WybranyKolorUsunietych => _kUsunietych.Wartosc;
@@ -333,9 +333,9 @@ public sealed class OknoOpcje : Window
     public bool WybranyBezWysokosciWlasnych => _bezWysokosci.IsChecked == true;
     public bool WybranaDeklaracjaWymiaru => _deklaracja.IsChecked == true;
     public bool WybraneSprawdzajWydania => _wydania.IsChecked == true;
-    public double WybraneKryciePodkladu => D(_krycie) / 100;
-    public double WybranaGruboscCienkich => D(_cienkie);
-    public double WybranaGruboscGrubych => D(_grube);
+    public double WybraneKryciePodkladu => WartoscPola(_krycie) / 100;
+    public double WybranaGruboscCienkich => WartoscPola(_cienkie);
+    public double WybranaGruboscGrubych => WartoscPola(_grube);
     public string WybranyOpisGranicznikow => _opisGr.Text ?? "";
     public bool WybranePrzejmowanieZalacznikow => _przejmuj.IsChecked == true;
     public uint WybranyKolorBloku => _kBloku.Wartosc;
@@ -344,8 +344,8 @@ public sealed class OknoOpcje : Window
     public bool WybraneBudynkiCzerwone => _budynkiCzerwone.IsChecked == true;
     public bool WybranePunktyGraniczneKolorem => _graniczneKolorem.IsChecked == true;
     public bool WybranaSiatka => _siatka.IsChecked == true;
-    public double WybranySiatkaDx => D(_siatkaDx);
-    public double WybranySiatkaDy => D(_siatkaDy);
+    public double WybranySiatkaDx => WartoscPola(_siatkaDx);
+    public double WybranySiatkaDy => WartoscPola(_siatkaDy);
     public uint WybranyKolorSiatki => _kSiatki.Wartosc;
     public bool WybranaSiatkaPelna => _siatkaPelna.IsChecked == true;
     public string WybranaStopka => _stopka.Text ?? "";
@@ -355,21 +355,21 @@ public sealed class OknoOpcje : Window
     public bool WybraneAutoRelacjeBudynku => _autoRelacje.IsChecked == true;
     public bool WybraneAutoPoleZabudowy => _autoPoleZab.IsChecked == true;
     public bool WybraneAutoPoleEwidencyjne => _autoPoleEw.IsChecked == true;
-    public int WybranaDomyslnaDokladnoscPola => (int)D(_dokladnosc);
+    public int WybranaDomyslnaDokladnoscPola => (int)WartoscPola(_dokladnosc);
     public string? WybraneDomyslneZrodlo => Pusty(_zrodlo);
     public string? WybranyDomyslnyStatus => Pusty(_status);
     public string? WybranaDomyslnaEksploatacja => Pusty(_eksploatacja);
     public string? WybraneKondygnacjePodziemne => Pusty(_kondygnacje);
     public bool? WybranaGranicaBezOgraniczen => _granicaBezOgraniczen.IsChecked;
     public bool WybranyWykazDlaGranic => _wykazDlaGranic.IsChecked == true;
-    public int WybraneMiejscaXY => (int)D(_miejscaXY);
-    public int WybraneMiejscaH => (int)D(_miejscaH);
+    public int WybraneMiejscaXY => (int)WartoscPola(_miejscaXY);
+    public int WybraneMiejscaH => (int)WartoscPola(_miejscaH);
     public bool WybranySzkicGranicy => _szkicGranicy.IsChecked == true;
     public uint WybranyKolorAktywnego => _kAktywnego.Wartosc;
     public uint WybranyKolorPunktu => _kAktywnegoPunktu.Wartosc;
     public uint WybranyKolorZakresu => _kZakresu.Wartosc;
-    public double WybranaSzerokoscZakresu => D(_szerZakresu);
-    public int WybranaSkalaRedakcyjna => (int)D(_skala);
+    public double WybranaSzerokoscZakresu => WartoscPola(_szerZakresu);
+    public int WybranaSkalaRedakcyjna => (int)WartoscPola(_skala);
     public string? WybranaSymbolizacja => _sym.SelectedIndex >= 0 ? _plikiSym[_sym.SelectedIndex] : null;
     public string? WybranyLay => _lay.SelectedIndex >= 0 ? _plikiLay[_lay.SelectedIndex] : null;
 }

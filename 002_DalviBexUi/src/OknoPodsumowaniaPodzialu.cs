@@ -47,24 +47,24 @@ public sealed class OknoPodsumowaniaPodzialu : Window
             IsChecked = dzialki.Any(d => d.Rozniace) || dzialki.Any(d => d.PoleEwidHa is not null),
         };
 
-        var sum = new StackPanel { Spacing = 3 };
+        var tabela = new StackPanel { Spacing = 3 };
         void Odswiez()
         {
-            sum.Children.Clear();
+            tabela.Children.Clear();
             bool rcn = _wyrownanie.IsChecked == true;
-            sum.Children.Add(OknoPodzialu.Wiersz(new[] { "Działka", "Pole z geometrii", rcn ? "Pole ewid. [ha]" : "" }, true, new SolidColorBrush(Color.FromRgb(243, 246, 250))));
+            tabela.Children.Add(OknoPodzialu.Wiersz(new[] { "Działka", "Pole z geometrii", rcn ? "Pole ewid. [ha]" : "" }, true, new SolidColorBrush(Color.FromRgb(243, 246, 250))));
             foreach (var d in dzialki)
             {
-                sum.Children.Add(OknoPodzialu.Wiersz(new[]
+                tabela.Children.Add(OknoPodzialu.Wiersz(new[]
                 {
                     d.Reszta ? $"{d.Numer}  (reszta)" : d.Numer,
                     d.PoleM2.ToString("0.00", ci) + " m²",
                     rcn ? d.PoleEwidHa?.ToString(wzorHa, ci) ?? "" : "",
                 }, false));
             }
-            sum.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(Color.FromRgb(210, 210, 210), 1), Margin = new Thickness(0, 3) });
+            tabela.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(Color.FromRgb(210, 210, 210), 1), Margin = new Thickness(0, 3) });
             double poleEwid = dzialki.Sum(r => r.PoleEwidHa ?? 0);
-            sum.Children.Add(OknoPodzialu.Wiersz(
+            tabela.Children.Add(OknoPodzialu.Wiersz(
                 new[]
                 {
                     $"Razem ({dzialki.Count})",
@@ -97,12 +97,12 @@ public sealed class OknoPodsumowaniaPodzialu : Window
         zatwierdz.Click += (_, _) => Zamknij(DecyzjaPodsumowania.Zatwierdz);
         wycofaj.Click += async (_, _) =>
         {
-            var tak = new OknoPotwierdzenie(
+            var potwierdzenie = new OknoPotwierdzenie(
                 "Wycofać podział?",
                 "Wyznaczone granice i punkty graniczne zostaną usunięte, a działka dzielona wróci do stanu sprzed podziału. "
                     + "Nic z tego podziału nie zostanie w warstwie.",
                 "Wycofaj podział", "Wróć", false);
-            if (await tak.Pokaz(this)) Zamknij(DecyzjaPodsumowania.Wycofaj);
+            if (await potwierdzenie.Pokaz(this)) Zamknij(DecyzjaPodsumowania.Wycofaj);
         };
 
         KeyDown += (_, e) =>
@@ -124,7 +124,7 @@ public sealed class OknoPodsumowaniaPodzialu : Window
                 new Border
                 {
                     BorderThickness = new Thickness(1), BorderBrush = Brushes.LightGray, CornerRadius = new CornerRadius(3),
-                    Padding = new Thickness(10, 8), Child = sum,
+                    Padding = new Thickness(10, 8), Child = tabela,
                 },
                 _wyrownanie,
                 przyciski,

@@ -30,16 +30,16 @@ public sealed class OknoPodzialuStart : Window
         korzen.Children.Add(OknoPodzialu.LiniaPolaEwidencyjnego(d));
 
         var poleGeom = new TextBlock { Foreground = szaro, VerticalAlignment = VerticalAlignment.Center };
-        void Narysuj() => poleGeom.Text = "Pole z geometrii: " + d.PoleM2(_redukcja.IsChecked == true).ToString("0.00", ci) + " m²";
+        void OdswiezPole() => poleGeom.Text = "Pole z geometrii: " + d.PoleM2(_redukcja.IsChecked == true).ToString("0.00", ci) + " m²";
 
         _redukcja = new CheckBox
         {
             Content = "Redukcja odwzorowawcza pola",
             IsChecked = poprzednie.Redukcja,
         };
-        _redukcja.IsCheckedChanged += (_, _) => Narysuj();
+        _redukcja.IsCheckedChanged += (_, _) => OdswiezPole();
         ToolTip.SetTip(_redukcja, "Obowiązuje dla całego podziału — w trakcie nie da się jej zmienić.");
-        Narysuj();
+        OdswiezPole();
 
         var wiersz = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         Grid.SetColumn(_redukcja, 1);
@@ -57,15 +57,15 @@ public sealed class OknoPodzialuStart : Window
 
         _numery = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 72, Watermark = "opcjonalnie, np.\n245/34\n245/35" };
         _numery.Text = string.Join("\n", poprzednie.Numery);
-        var naGorz = new StackPanel { Spacing = 6, Margin = new Thickness(0, 4, 0, 0) };
-        naGorz.Children.Add(new TextBlock { Text = "Z ośrodka, po jednym w wierszu — opcjonalnie.", Foreground = szaro });
-        naGorz.Children.Add(_numery);
-        naGorz.Children.Add(new TextBlock
+        var trescNumerow = new StackPanel { Spacing = 6, Margin = new Thickness(0, 4, 0, 0) };
+        trescNumerow.Children.Add(new TextBlock { Text = "Z ośrodka, po jednym w wierszu — opcjonalnie.", Foreground = szaro });
+        trescNumerow.Children.Add(_numery);
+        trescNumerow.Children.Add(new TextBlock
         {
             Text = "Bez numerów — kolejne od numeru działki dzielonej. Numer każdej działki można też zmienić przy jej projektowaniu.",
             TextWrapping = TextWrapping.Wrap, FontSize = 11, Foreground = szaro,
         });
-        var pudloNumerow = Ramka.Pudelko(Tytul("Numery projektowanych działek"), naGorz);
+        var pudloNumerow = Ramka.Pudelko(Tytul("Numery projektowanych działek"), trescNumerow);
         korzen.Children.Add(pudloNumerow);
 
         var notaEtykiet = new TextBlock

@@ -9,7 +9,7 @@ using DalviBex.Rdzen;
 namespace DalviBex.Ui;
 
 /// <summary>
-/// Okno „Przenieś powierzchnię” z uzgodnienia (P-31). Z listy klasoużytków użytkownik wybiera,
+/// Okno „Przenieś powierzchnię” z uzgodnienia. Z listy klasoużytków użytkownik wybiera,
 /// z której pozycji i do której przenieść podany areał, zamiast wpisywać oznaczenia ręcznie.
 /// Przenoszona powierzchnia jest liczbą całkowitą w jednostce roboczej, więc operacja
 /// nie zmienia sumy powierzchni.
@@ -60,7 +60,7 @@ public sealed class OknoPrzeniesPowierzchnie : Window
         string jedn = Jednostka(miejsca);
         var rzad = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,Auto"), RowDefinitions = new RowDefinitions("Auto,Auto") };
 
-        void Ins(int c, string podpis, Control pole)
+        void Wstaw(int c, string podpis, Control pole)
         {
             var etykieta = new TextBlock { Text = podpis, Margin = new Avalonia.Thickness(0, 0, 0, 3) };
             pole.Margin = new Avalonia.Thickness(0, 0, c < 2 ? 10 : 0, 0);
@@ -70,9 +70,9 @@ public sealed class OknoPrzeniesPowierzchnie : Window
             rzad.Children.Add(pole);
         }
 
-        Ins(0, "z pozycji", _z);
-        Ins(1, "do pozycji", _do);
-        Ins(2, $"ile [{jedn}]", _ile);
+        Wstaw(0, "z pozycji", _z);
+        Wstaw(1, "do pozycji", _do);
+        Wstaw(2, $"ile [{jedn}]", _ile);
 
         var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 90 };
         ok.Click += (_, _) => { if (Zbierz()) Close(); };
@@ -94,7 +94,7 @@ public sealed class OknoPrzeniesPowierzchnie : Window
         Podglad();
     }
 
-    /// <summary>Jednostka robocza — j., a albo m² (P-48).</summary>
+    /// <summary>Jednostka robocza — j., a albo m².</summary>
     public static string Jednostka(int miejsca) => miejsca switch { 2 => "a", 4 => "m²", _ => "j." };
 
     private double Krok => System.Math.Pow(10, -_miejsca);
@@ -106,38 +106,38 @@ public sealed class OknoPrzeniesPowierzchnie : Window
     private long? Ilosc()
     {
         return long.TryParse((_ile.Text ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long u)
-            ? u : (long?)null;
+            ? u : null;
     }
 
     private void Podglad()
     {
         _blad.IsVisible = false;
-        if (_z.SelectedIndex < 0 || _do.SelectedIndex < 0 || Ilosc() is not { } tu || tu <= 0)
+        if (_z.SelectedIndex < 0 || _do.SelectedIndex < 0 || Ilosc() is not { } ile || ile <= 0)
         {
             _podglad.Text = "";
             return;
         }
         var zrodlo = _lista[_z.SelectedIndex];
-        long zostaje = Jedn(zrodlo) - tu;
+        long zostaje = Jedn(zrodlo) - ile;
         string cel = _do.SelectedIndex >= _lista.Count
-            ? "nowa pozycja " + Ha(tu) + " ha"
-            : $"{_lista[_do.SelectedIndex].Oznaczenie} {_lista[_do.SelectedIndex].Powierzchnia} → {Ha(Jedn(_lista[_do.SelectedIndex]) + tu)} ha";
+            ? "nowa pozycja " + Ha(ile) + " ha"
+            : $"{_lista[_do.SelectedIndex].Oznaczenie} {_lista[_do.SelectedIndex].Powierzchnia} → {Ha(Jedn(_lista[_do.SelectedIndex]) + ile)} ha";
         _podglad.Text = $"{zrodlo.Oznaczenie} {zrodlo.Powierzchnia} → {Ha(zostaje)} ha" + "   ·   " + cel;
     }
 
     private bool Zbierz()
     {
-        if (_z.SelectedIndex < 0) { Pokaz("Wybierz pozycję, z której zabierasz."); return false; }
-        if (_do.SelectedIndex < 0) { Pokaz("Wybierz pozycję, do której dodajesz."); return false; }
-        if (_do.SelectedIndex == _z.SelectedIndex) { Pokaz("Pozycja źródłowa i docelowa muszą być różne."); return false; }
-        if (Ilosc() is not { } tu || tu <= 0) { Pokaz("Podaj ilość jako liczbę całkowitą dodatnią — w " + Jednostka(_miejsca) + "."); return false; }
-        if (tu > Jedn(_lista[_z.SelectedIndex])) { Pokaz($"Pozycja {_lista[_z.SelectedIndex].Oznaczenie} ma tylko {Jedn(_lista[_z.SelectedIndex])} {Jednostka(_miejsca)}."); return false; }
-        Wynik = (_z.SelectedIndex, _do.SelectedIndex >= _lista.Count ? -1 : _do.SelectedIndex, tu);
+        if (_z.SelectedIndex < 0) { PokazBlad("Wybierz pozycję, z której zabierasz."); return false; }
+        if (_do.SelectedIndex < 0) { PokazBlad("Wybierz pozycję, do której dodajesz."); return false; }
+        if (_do.SelectedIndex == _z.SelectedIndex) { PokazBlad("Pozycja źródłowa i docelowa muszą być różne."); return false; }
+        if (Ilosc() is not { } ile || ile <= 0) { PokazBlad("Podaj ilość jako liczbę całkowitą dodatnią — w " + Jednostka(_miejsca) + "."); return false; }
+        if (ile > Jedn(_lista[_z.SelectedIndex])) { PokazBlad($"Pozycja {_lista[_z.SelectedIndex].Oznaczenie} ma tylko {Jedn(_lista[_z.SelectedIndex])} {Jednostka(_miejsca)}."); return false; }
+        Wynik = (_z.SelectedIndex, _do.SelectedIndex >= _lista.Count ? -1 : _do.SelectedIndex, ile);
         return true;
     }
 
     /// <summary>Pokazuje okno modalnie; wynik w <see cref="Wynik"/> (null — anulowano).</summary>
     public System.Threading.Tasks.Task Pokaz(Window wlasciciel) => ShowDialog(wlasciciel);
 
-    private void Pokaz(string t) { _blad.Text = t; _blad.IsVisible = true; }
+    private void PokazBlad(string t) { _blad.Text = t; _blad.IsVisible = true; }
 }

@@ -260,15 +260,13 @@ public sealed class OknoUwaga : Window
                     Child = new Avalonia.Controls.Image { Source = miniatura, Stretch = Avalonia.Media.Stretch.Uniform },
                 };
                 ToolTip.SetTip(ramka, "Kliknij, żeby obejrzeć w pełnej wielkości");
-                var ten = zalacznik;
-                ramka.PointerReleased += (_, _) => PokazObraz(ten.Sciezka, ten.Nazwa);
+                ramka.PointerReleased += (_, _) => PokazObraz(zalacznik.Sciezka, zalacznik.Nazwa);
                 wiersz.Children.Add(ramka);
             }
             var tekst = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
             tekst.Children.Add(new TextBlock { Text = kB > 0 ? $"{zalacznik.Nazwa}  ({kB} kB)" : zalacznik.Nazwa, FontSize = 13 });
             var usun = new Button { Content = "usuń", FontSize = 12, Padding = new Thickness(6, 1), HorizontalAlignment = HorizontalAlignment.Left };
-            var doUsuniecia = zalacznik;
-            usun.Click += (_, _) => { _zalaczniki.Remove(doUsuniecia); OdswiezWykazZalacznikow(); };
+            usun.Click += (_, _) => { _zalaczniki.Remove(zalacznik); OdswiezWykazZalacznikow(); };
             tekst.Children.Add(usun);
             wiersz.Children.Add(tekst);
             _wykazZalacznikow.Children.Add(wiersz);
@@ -443,12 +441,12 @@ public sealed class OknoUwaga : Window
 
     private static string AdresZgloszen()
     {
-        var dane = Path.Combine(AppContext.BaseDirectory, "Konfiguracja", "Uslugi", "uwagi.txt");
+        var plik = Path.Combine(AppContext.BaseDirectory, "Konfiguracja", "Uslugi", "uwagi.txt");
         try
         {
-            if (File.Exists(dane))
+            if (File.Exists(plik))
             {
-                foreach (var linia in File.ReadAllLines(dane))
+                foreach (var linia in File.ReadAllLines(plik))
                 {
                     var t = linia.Trim();
                     if (t.StartsWith("http", StringComparison.OrdinalIgnoreCase))

@@ -105,15 +105,13 @@ public sealed class OknoWms : Window
             ? _kat.Grupy[_grupy.SelectedIndex].Id : null;
         foreach (var u in _kat.Uslugi.Where(u => gid == null || u.GrupaId == gid))
         {
-            var usluga = u; // przechwytanie w zamknięciach zdarzeń
             var cbU = new CheckBox { Content = u.Tytul, IsChecked = u.Zazn, FontWeight = FontWeight.SemiBold };
-            cbU.IsCheckedChanged += (_, _) => usluga.Zazn = cbU.IsChecked == true;
+            cbU.IsCheckedChanged += (_, _) => u.Zazn = cbU.IsChecked == true;
             var warstwy = new StackPanel { Margin = new Thickness(22, 2, 0, 6) };
             foreach (var l in u.Warstwy.Where(l => l.Aktywna))
             {
-                var lay = l;
                 var cbL = new CheckBox { Content = l.Tytul, IsChecked = l.Zazn };
-                cbL.IsCheckedChanged += (_, _) => lay.Zazn = cbL.IsChecked == true;
+                cbL.IsCheckedChanged += (_, _) => l.Zazn = cbL.IsChecked == true;
                 warstwy.Children.Add(cbL);
             }
             var exp = new Expander { Header = cbU, Content = warstwy, Margin = new Thickness(0, 1, 0, 1) };

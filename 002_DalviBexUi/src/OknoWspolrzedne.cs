@@ -113,11 +113,11 @@ public sealed class OknoWspolrzedne : Window
         {
             // H to liczba o najmniejszej wartości bezwzględnej; pozostałe dwie — X i Y
             // w kolejności wpisania.
-            int h3 = 0;
-            for (int i = 1; i < 3; i++) if (Math.Abs(liczby[i]) < Math.Abs(liczby[h3])) h3 = i;
+            int indeksH = 0;
+            for (int i = 1; i < 3; i++) if (Math.Abs(liczby[i]) < Math.Abs(liczby[indeksH])) indeksH = i;
             var reszta = new System.Collections.Generic.List<double>();
-            for (int i = 0; i < 3; i++) if (i != h3) reszta.Add(liczby[i]);
-            x = reszta[0]; y = reszta[1]; h = liczby[h3];
+            for (int i = 0; i < 3; i++) if (i != indeksH) reszta.Add(liczby[i]);
+            x = reszta[0]; y = reszta[1]; h = liczby[indeksH];
             return true;
         }
         return false;

@@ -118,8 +118,8 @@ public sealed class OknoZmianyWartosci : Window
         if (!double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture,
                 out double hektary))
             return null;
-        int znak = t.IndexOf('.');
-        if (znak >= 0 && t.Length - znak - 1 > _miejsca)
+        int kropka = t.IndexOf('.');
+        if (kropka >= 0 && t.Length - kropka - 1 > _miejsca)
             return null; // więcej miejsc po przecinku niż dopuszczalne
         return (long)Math.Round(hektary / Krok);
     }
@@ -138,13 +138,13 @@ public sealed class OknoZmianyWartosci : Window
         var u = Ilosc();
         if (u is not > 0)
         {
-            Pokaz($"Podaj liczbę dodatnią w hektarach, najwyżej {_miejsca} miejsca " +
+            PokazBlad($"Podaj liczbę dodatnią w hektarach, najwyżej {_miejsca} miejsca " +
                   "po przecinku.");
             return false;
         }
         if (!_dodaj && u.Value > Ma)
         {
-            Pokaz($"Pozycja {_poz.Oznaczenie} ma tylko {_poz.Powierzchnia} ha.");
+            PokazBlad($"Pozycja {_poz.Oznaczenie} ma tylko {_poz.Powierzchnia} ha.");
             return false;
         }
         Wynik = _dodaj ? u.Value : -u.Value;
@@ -154,7 +154,7 @@ public sealed class OknoZmianyWartosci : Window
     /// <summary>Pokazuje okno modalnie; wynik w <see cref="Wynik"/> (null — anulowano).</summary>
     public System.Threading.Tasks.Task Pokaz(Window wlasciciel) => ShowDialog(wlasciciel);
 
-    private void Pokaz(string t)
+    private void PokazBlad(string t)
     {
         _blad.Text = t;
         _blad.IsVisible = true;

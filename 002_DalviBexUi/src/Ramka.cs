@@ -18,17 +18,16 @@ public static class Ramka
     public static Control Pudelko(Control tytul, Control wnetrze,
         double polWiersza = PolWierszaZnacznik, double? szerokosc = null)
     {
-        var kreska = Kreska;
         var cokolL = new Border
         {
             Width = 10, Height = polWiersza, VerticalAlignment = VerticalAlignment.Bottom,
-            BorderThickness = new Thickness(1, 1, 0, 0), BorderBrush = kreska,
+            BorderThickness = new Thickness(1, 1, 0, 0), BorderBrush = Kreska,
             CornerRadius = new CornerRadius(4, 0, 0, 0),
         };
         var cokolP = new Border
         {
             Height = polWiersza, VerticalAlignment = VerticalAlignment.Bottom,
-            BorderThickness = new Thickness(0, 1, 1, 0), BorderBrush = kreska,
+            BorderThickness = new Thickness(0, 1, 1, 0), BorderBrush = Kreska,
             CornerRadius = new CornerRadius(0, 4, 0, 0),
         };
         tytul.Margin = new Thickness(6, 0, 6, 0);
@@ -37,9 +36,9 @@ public static class Ramka
         Grid.SetColumn(cokolL, 0); Grid.SetColumn(tytul, 1); Grid.SetColumn(cokolP, 2);
         belka.Children.Add(cokolL); belka.Children.Add(tytul); belka.Children.Add(cokolP);
 
-        var okno = new Border
+        var obramowanie = new Border
         {
-            BorderThickness = new Thickness(1, 0, 1, 1), BorderBrush = kreska,
+            BorderThickness = new Thickness(1, 0, 1, 1), BorderBrush = Kreska,
             CornerRadius = new CornerRadius(0, 0, 4, 4),
             Padding = new Thickness(12, 2, 12, 12),
             Child = wnetrze,
@@ -47,7 +46,7 @@ public static class Ramka
         var obudowa = new StackPanel { Spacing = 0, Margin = new Thickness(0, 6, 0, 0) };
         if (szerokosc is double w) { obudowa.Width = w; obudowa.HorizontalAlignment = HorizontalAlignment.Left; }
         obudowa.Children.Add(belka);
-        obudowa.Children.Add(okno);
+        obudowa.Children.Add(obramowanie);
         return obudowa;
     }
 

@@ -92,7 +92,7 @@ public static class SprawdzenieWydania
             using var klient = new HttpClient { Timeout = Limit };
             klient.DefaultRequestHeaders.UserAgent.ParseAdd("DalviBex/" + OknoOProgramie.NumerWydania());
             string numer = (await klient.GetStringAsync(Adres)).Trim();
-            return Numer(numer) ? numer : null;
+            return PoprawnyNumer(numer) ? numer : null;
         }
         catch
         {
@@ -101,7 +101,7 @@ public static class SprawdzenieWydania
     }
 
     /// Poskladany z liczb... (2-4 czlony) i nie bardziej skomplikowany - taki ma byc numer gotowki.
-    private static bool Numer(string s)
+    private static bool PoprawnyNumer(string s)
     {
         if (s.Length > 20 || s.Length == 0) return false;
         string[] czlony = s.Split('.');
@@ -120,13 +120,13 @@ public static class SprawdzenieWydania
     /// Czyta numery wydan: <0 (u nas starszy), 0 (te same), >0 (u nas nowszy).
     public static int Porownaj(string nasze, string zeStrony)
     {
-        int[] radaczki = Czlony(nasze);
-        int[] rBabycia = Czlony(zeStrony);
-        for (int i = 0; i < Math.Max(radaczki.Length, rBabycia.Length); i++)
+        int[] czlonyNasze = Czlony(nasze);
+        int[] czlonyStrony = Czlony(zeStrony);
+        for (int i = 0; i < Math.Max(czlonyNasze.Length, czlonyStrony.Length); i++)
         {
-            int radni = i < radaczki.Length ? radaczki[i] : 0;
-            int bab = i < rBabycia.Length ? rBabycia[i] : 0;
-            if (radni != bab) return radni > bab ? 1 : -1;
+            int nasz = i < czlonyNasze.Length ? czlonyNasze[i] : 0;
+            int zeStronyCzlon = i < czlonyStrony.Length ? czlonyStrony[i] : 0;
+            if (nasz != zeStronyCzlon) return nasz > zeStronyCzlon ? 1 : -1;
         }
 
         return 0;

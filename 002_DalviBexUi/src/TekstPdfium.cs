@@ -129,9 +129,9 @@ public static class TekstPdfium
             if (code == ' ' && p - l < 0.01) { if (jest) sb.Append(' '); continue; }
             if (jest)
             {
-                bool ta_sama = Math.Abs((y0 + y1) / 2 - (gy + dy) / 2) < Math.Max(pis, pismo) * 0.40;
-                bool raz = (l - x1) < Math.Max(pis, pismo) * 0.9 && l >= x1 - Math.Max(pis, pismo) * 0.6;
-                if (ta_sama && raz && Math.Abs(pis - pismo) < 0.6) { sb.Append(znak); x1 = Math.Max(x1, p); y0 = Math.Min(y0, gy); y1 = Math.Max(y1, dy); continue; }
+                bool taSamaLinia = Math.Abs((y0 + y1) / 2 - (gy + dy) / 2) < Math.Max(pis, pismo) * 0.40;
+                bool tuzObok = (l - x1) < Math.Max(pis, pismo) * 0.9 && l >= x1 - Math.Max(pis, pismo) * 0.6;
+                if (taSamaLinia && tuzObok && Math.Abs(pis - pismo) < 0.6) { sb.Append(znak); x1 = Math.Max(x1, p); y0 = Math.Min(y0, gy); y1 = Math.Max(y1, dy); continue; }
                 Zamknij();
             }
             sb.Append(znak); x0 = l; x1 = p; y0 = gy; y1 = dy; pismo = pis; jest = true;

@@ -261,9 +261,9 @@ internal sealed class Widok3DPlotno : Control
                 for (int i = 0; i < m; i++)
                 {
                     var a = _cam[i]; var b = _cam[(i + 1) % m];
-                    var naprzod = a.Z >= Blisko; var nab = b.Z >= Blisko;
-                    if (naprzod) _cam2.Add(a);
-                    if (naprzod != nab)
+                    var naprzodA = a.Z >= Blisko; var naprzodB = b.Z >= Blisko;
+                    if (naprzodA) _cam2.Add(a);
+                    if (naprzodA != naprzodB)
                     {
                         var tBlisko = (Blisko - a.Z) / (b.Z - a.Z);
                         _cam2.Add((a.X + (b.X - a.X) * tBlisko, a.Y + (b.Y - a.Y) * tBlisko, Blisko));
@@ -299,15 +299,15 @@ internal sealed class Widok3DPlotno : Control
             kolejnosc.Add((d, i));
         }
         // Elementy małe przypisane do sąsiedniego budynku o podobnej głębi; pozostałe idą do wspólnej kolejności.
-        Dictionary<int, List<MalyElement>> podBuynek = null!;
+        Dictionary<int, List<MalyElement>> przyBudynku = null!;
         if (dodatkowe is not null)
         {
             for (int i = 0; i < dodatkowe.Count; i++)
             {
                 int b = BudynekPrzyElemencie(dodatkowe[i], k);
                 if (b < 0) { kolejnosc.Add((dodatkowe[i].D, -(i + 1))); continue; }
-                podBuynek ??= new();
-                if (!podBuynek.TryGetValue(b, out var lista)) podBuynek[b] = lista = new();
+                przyBudynku ??= new();
+                if (!przyBudynku.TryGetValue(b, out var lista)) przyBudynku[b] = lista = new();
                 lista.Add(dodatkowe[i]);
             }
         }
@@ -332,7 +332,7 @@ internal sealed class Widok3DPlotno : Control
             _widoczne.Sort((a, b) => b.Srodek.CompareTo(a.Srodek));
             List<MalyElement>? mal = null;
             var pozycja = Array.Empty<int>();
-            if (podBuynek is not null && podBuynek.TryGetValue(idx, out mal))
+            if (przyBudynku is not null && przyBudynku.TryGetValue(idx, out mal))
             {
                 // Każdy element mały dostaje miejsce między ściankami, przed którym ma być narysowany.
                 pozycja = new int[mal.Count];
@@ -346,8 +346,8 @@ internal sealed class Widok3DPlotno : Control
                 while (mal is not null && nr < mal.Count && pozycja[nr] <= wid) mal[nr++].Rysuj();
                 if (wid == _widoczne.Count) break;
                 var sc = _widoczne[wid].Sc;
-                var pkt = Rzutuj(sc.Pierscienie[0], k, _pkt);
-                if (!pkt || PozaEkranem(_pkt, k)) continue;
+                var widac = Rzutuj(sc.Pierscienie[0], k, _pkt);
+                if (!widac || PozaEkranem(_pkt, k)) continue;
                 akcja(br, sc, _pkt);
             }
         }
@@ -427,12 +427,12 @@ internal sealed class Widok3DPlotno : Control
         var k = ZbudujKamere();
         RysujPodloze(ctx, k);
         // Warstwy płaskie przed bryłami; elementy małe (schody, drzewa) zbierane do wplecenia między bryły.
-        var okrasa = new List<MalyElement>();
-        RysujWarstwy(ctx, k, okrasa);
+        var maleElementy = new List<MalyElement>();
+        RysujWarstwy(ctx, k, maleElementy);
         if (!_pokazBudynki)
         {
-            okrasa.Sort((a, b) => b.D.CompareTo(a.D));
-            foreach (var m in okrasa) m.Rysuj();
+            maleElementy.Sort((a, b) => b.D.CompareTo(a.D));
+            foreach (var m in maleElementy) m.Rysuj();
             RysujKompas(ctx, k);
             return;
         }
@@ -448,7 +448,7 @@ internal sealed class Widok3DPlotno : Control
                     if (Rzutuj(s.Pierscienie[i], k, _pkt2)) DopiszPierscien(g, _pkt2);
             }
             ctx.DrawGeometry(PedzelDla(br, s, wybrana), wybrana ? PioroWybrana : Pioro, geom);
-        }, dodatkowe: okrasa);
+        }, dodatkowe: maleElementy);
         RysujKompas(ctx, k);
     }
 
@@ -548,7 +548,7 @@ internal sealed class Widok3DPlotno : Control
             if (!_wlaczone.Contains(w.Klasa)) continue;
             var st = w.Styl;
             var obrys = PioroArgb(st.Obrys, st.Grubosc);
-            var pokryciePomija = w.Klasa == "EGB_DzialkaEwidencyjna";
+            var jestDzialka = w.Klasa == "EGB_DzialkaEwidencyjna";
             foreach (var el in w.Elementy)
             {
                 if (el.Trojkaty.Count > 0)
@@ -558,8 +558,7 @@ internal sealed class Widok3DPlotno : Control
                     {
                         var dElem = (el.SrodekE - k.EyeE) * k.FE + (el.SrodekN - k.EyeN) * k.FN
                                   + (el.SrodekZ + (el.Wysokosc > 0 ? el.Wysokosc / 2 : 0.5) - k.EyeZ) * k.FZ;
-                        var elc = el; var stc = st;
-                        schodyDoZbioru.Add(new MalyElement(dElem, () => RysujPowierzchnie(ctx, k, elc, stc), el.SrodekE, el.SrodekN));
+                        schodyDoZbioru.Add(new MalyElement(dElem, () => RysujPowierzchnie(ctx, k, el, st), el.SrodekE, el.SrodekN));
                     }
                     else RysujPowierzchnie(ctx, k, el, st);
                     continue;
@@ -585,7 +584,7 @@ internal sealed class Widok3DPlotno : Control
                     if (_pokazOpisy && el.Podpis.Length > 0 && st.Opisy && maxX - minX > 8 + 6.5 * el.Podpis.Length && maxY - minY > 14)
                     {
                         var oko = DoKamery(new Wierzcholek3(el.SrodekE, el.SrodekN, el.SrodekZ), k);
-                        if (!k.Persp || oko.Z >= Blisko) opisy.Add((el.Podpis, Ekran(oko, k), pokryciePomija));
+                        if (!k.Persp || oko.Z >= Blisko) opisy.Add((el.Podpis, Ekran(oko, k), jestDzialka));
                     }
                 }
                 var miejsca = _pokazOpisy && st.Opisy && el.Podpis.Length > 0 && el.Linie.Count > 0 ? WybierzMiejscaOpisow(el) : null;
@@ -695,15 +694,15 @@ internal sealed class Widok3DPlotno : Control
         var B = DoKamery(b, k);
         if (k.Persp)
         {
-            bool zaA = A.Z >= Blisko;
-            bool zaB = B.Z >= Blisko;
-            if (!zaA && !zaB) return false;
-            if (!zaA)
+            bool przedA = A.Z >= Blisko;
+            bool przedB = B.Z >= Blisko;
+            if (!przedA && !przedB) return false;
+            if (!przedA)
             {
                 var t = (Blisko - A.Z) / (B.Z - A.Z);
                 A = (A.X + (B.X - A.X) * t, A.Y + (B.Y - A.Y) * t, Blisko);
             }
-            else if (!zaB)
+            else if (!przedB)
             {
                 var t = (Blisko - B.Z) / (A.Z - B.Z);
                 B = (B.X + (A.X - B.X) * t, B.Y + (A.Y - B.Y) * t, Blisko);

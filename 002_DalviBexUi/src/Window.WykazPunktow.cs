@@ -96,7 +96,7 @@ public partial class MainWindow
         bool doProjektuPkt = doOperatu || await PytajODolaczenieDoProjektu("wykaz współrzędnych punktów granicznych", "wykaz-wspolrzednych-granicznych");
         if (doProjektuPkt) DolaczWykazDoProjektu("wykaz-wspolrzednych-punktow-granicznych.pdf", bajty, "wykaz-wspolrzednych-granicznych", "Wykaz współrzędnych punktów granicznych");
         if (doOperatu) { _status.Text = $"Wykaz współrzędnych punktów granicznych{(dlaBloku ? " (dla bloku)" : "")} dołączony do operatu — " + $"projektowanych {projektowane.Count}, zmodyfikowanych {zmodyfikowane.Count}, " + $"niezmienionych {bezZmian.Count}. Zapisz projekt."; return true; }
-        var plik = await ((TopLevel)this).StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var plik = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         { Title = "Zapisz wykaz zmian w punktach granicznych", SuggestedFileName = ("wykaz-punktow-zmiany-" + _obszar.NumerPracyLubNazwa + ".pdf").Replace('/', '_'), DefaultExtension = "pdf", FileTypeChoices = new[] { new FilePickerFileType("Dokument PDF") { Patterns = new[] { "*.pdf" } } } });
         if (plik == null) return doProjektuPkt;
         if (!await ZapiszDoPliku(plik, bajty)) return doProjektuPkt;
@@ -123,7 +123,7 @@ public partial class MainWindow
         var pieczec = await WybierzGeodete("Wykaz właścicieli");
         byte[] bajty = WykazWlascicieli.Pdf(dok, LogoZKonfiguracji(), WysokoscLogo(),
             KonfiguracjaSystemowa.LogoGoraMm, KonfiguracjaSystemowa.LogoDolMm, pieczec == null ? null : PieczatkaOsoby(pieczec).Item2);
-        var plik = await ((TopLevel)this).StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var plik = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         { Title = "Zapisz wykaz właścicieli", SuggestedFileName = ("wykaz-wlascicieli-" + _obszar.NumerPracyLubNazwa + ".pdf").Replace('/', '_'), DefaultExtension = "pdf", FileTypeChoices = new[] { new FilePickerFileType("Dokument PDF") { Patterns = new[] { "*.pdf" } } } });
         if (plik == null) return;
         if (!await ZapiszDoPliku(plik, bajty)) return;
@@ -139,7 +139,7 @@ public partial class MainWindow
         var pieczec = await WybierzGeodete("Wykaz podmiotów władających sieciami");
         byte[] bajty = WykazWladajacych.Pdf(dok, LogoZKonfiguracji(), WysokoscLogo(),
             KonfiguracjaSystemowa.LogoGoraMm, KonfiguracjaSystemowa.LogoDolMm, pieczec == null ? null : PieczatkaOsoby(pieczec).Item2);
-        var plik = await ((TopLevel)this).StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        var plik = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         { Title = "Zapisz wykaz podmiotów władających sieciami", SuggestedFileName = ("wykaz-wladajacych-" + _obszar.NumerPracyLubNazwa + ".pdf").Replace('/', '_'), DefaultExtension = "pdf", FileTypeChoices = new[] { new FilePickerFileType("Dokument PDF") { Patterns = new[] { "*.pdf" } } } });
         if (plik == null) return;
         if (!await ZapiszDoPliku(plik, bajty)) return;
