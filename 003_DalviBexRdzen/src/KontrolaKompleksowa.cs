@@ -134,7 +134,7 @@ public static class KontrolaKompleksowa
     /// obrysem — ich pole wchodzi do pola zabudowy; null, gdy budynek nie ma obrysu.</summary>
     public static IEnumerable<IReadOnlyList<Wspolrzedna>>? BlokiPonadObrys(GrafReferencji graf, ObiektGml budynek)
     {
-        var obrys = ParserGeometrii.Piercienie(budynek.Element);
+        var obrys = ParserGeometrii.Pierscienie(budynek.Element);
         if (obrys.FirstOrDefault(r => r.Count > 0) is not { } pierwszy) return null;
         var (x0, y0) = (pierwszy[0].X, pierwszy[0].Y);
         if (PoleCzesciWspolnej.Zbuduj(obrys, y0, x0) is not { } figura) return null;
@@ -144,7 +144,7 @@ public static class KontrolaKompleksowa
         var wynik = new List<IReadOnlyList<Wspolrzedna>>();
         foreach (var b in bloki)
         {
-            var pierscienie = ParserGeometrii.Piercienie(b.Element);
+            var pierscienie = ParserGeometrii.Pierscienie(b.Element);
             if (PoleCzesciWspolnej.Zbuduj(pierscienie, y0, x0) is { } f && PoleCzesciWspolnej.Policz(f, figura) < PrzyjecieDzialek.PoleZnikome)
                 wynik.AddRange(pierscienie);
         }
@@ -244,7 +244,7 @@ public static class KontrolaKompleksowa
             && double.TryParse(t.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var ha))
         {
             var zGeometrii = MiaryGeometrii.PoleZredukowane(o.Element) ?? MiaryGeometrii.Pole(o.Element);
-            var dopuszczalna = MiaryGeometrii.OdchylkaDopuszczalnaPola(ParserGeometrii.Piercienie(o.Element));
+            var dopuszczalna = MiaryGeometrii.OdchylkaDopuszczalnaPola(ParserGeometrii.Pierscienie(o.Element));
             if (zGeometrii > 0 && Math.Abs(ha * 10000 - zGeometrii) > dopuszczalna)
             {
                 var r = new RozbieznoscPola(ha, zGeometrii, ha * 10000 - zGeometrii, dopuszczalna, o.Atrybut("dokladnoscReprezentacjiPola") == "2");

@@ -32,16 +32,16 @@ public sealed record OpcjeKontroliWysokosci(
     ];
 
     /// <summary>Klucze progów (nazwy przewodów i urządzeń).</summary>
-    public const string KlucWodociag = "wodociag";
-    public const string KlucKanalizacja = "kanalizacja";
-    public const string KlucGaz = "gaz";
-    public const string KlucElNn = "el_nn";
-    public const string KlucElSn = "el_sn";
-    public const string KlucElWn = "el_wn";
-    public const string KlucTelekom = "telekom";
-    public const string KlucCieplo = "cieplo";
-    public const string KlucInny = "inny";
-    public const string KlucUrzadzenia = "urzadzenia";
+    public const string KluczWodociag = "wodociag";
+    public const string KluczKanalizacja = "kanalizacja";
+    public const string KluczGaz = "gaz";
+    public const string KluczElNn = "el_nn";
+    public const string KluczElSn = "el_sn";
+    public const string KluczElWn = "el_wn";
+    public const string KluczTelekom = "telekom";
+    public const string KluczCieplo = "cieplo";
+    public const string KluczInny = "inny";
+    public const string KluczUrzadzenia = "urzadzenia";
 
     public IReadOnlyList<ProgGlebokosci> ListaProgow => Progi ?? Domyslne;
 

@@ -22,7 +22,7 @@ public static class KopiaGeometrii
         {
             case RodzajGeom.Powierzchniowy:
                 // łuki zagęszczone — ta sama liczba pierścieni, w tej samej kolejności
-                var pierscienie = ParserGeometrii.Piercienie(o.Element);
+                var pierscienie = ParserGeometrii.Pierscienie(o.Element);
                 if (pierscienie.Count == czesci.Count)
                     for (int i = 0; i < czesci.Count; i++) czesci[i] = (czesci[i].Wewnetrzny, pierscienie[i]);
                 var wielokaty = new List<List<List<Wspolrzedna>>>();

@@ -11,7 +11,7 @@ namespace DalviBex.Rdzen;
 public static class MiaryGeometrii
 {
     /// <summary>Pole powierzchni geometrii obiektu (m²); 0 dla punktów i linii.</summary>
-    public static double Pole(XElement el) => Pole(ParserGeometrii.Piercienie(el));
+    public static double Pole(XElement el) => Pole(ParserGeometrii.Pierscienie(el));
 
     /// <summary>Długość geometrii: suma boków wszystkich części (dla powierzchni — obwód).</summary>
     public static double Dlugosc(XElement el) =>
@@ -20,7 +20,7 @@ public static class MiaryGeometrii
     /// <summary>Pole zredukowane na elipsoidę (m²); null, gdy obiekt nie ma pola albo układu nie rozpoznano.</summary>
     public static double? PoleZredukowane(XElement el)
     {
-        var pierscienie = ParserGeometrii.Piercienie(el);
+        var pierscienie = ParserGeometrii.Pierscienie(el);
         var pole = Pole(pierscienie);
         if (pole <= 0 || Skala(pierscienie.SelectMany(r => r).ToList()) is not { } m) return null;
         return pole / (m * m);

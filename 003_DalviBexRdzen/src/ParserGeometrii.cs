@@ -47,7 +47,7 @@ public static class ParserGeometrii
     /// Pierścienie (zewnętrzne i wewnętrzne) geometrii albo sam pierścień <c>gml:exterior</c>/<c>gml:interior</c>;
     /// łuki są zagęszczone cięciwami (<see cref="LukiGeometrii.PunktyLuku"/>).
     /// </summary>
-    public static List<List<Wspolrzedna>> Piercienie(XElement el) =>
+    public static List<List<Wspolrzedna>> Pierscienie(XElement el) =>
         Czesci(el, true).Where(c => c.Pierscien).Select(c => c.Punkty.Select(p => p.Wsp).ToList()).ToList();
 
     /// <summary>Rodzaj geometrii; bez geometrii — punktowy.</summary>

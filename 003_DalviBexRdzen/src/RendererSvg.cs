@@ -256,7 +256,7 @@ public static partial class RendererSvg
         switch (ParserGeometrii.Rodzaj(ob.Element))
         {
             case RodzajGeom.Powierzchniowy:
-                var pierscienie = ParserGeometrii.Piercienie(ob.Element).Where(r => r.Count > 1).Select(r => r.Select(na).ToList()).ToList();
+                var pierscienie = ParserGeometrii.Pierscienie(ob.Element).Where(r => r.Count > 1).Select(r => r.Select(na).ToList()).ToList();
                 if (pierscienie.Count > 0) el.Add(new Sciezka(pierscienie, true, null, k, gr));
                 break;
             case RodzajGeom.Liniowy:

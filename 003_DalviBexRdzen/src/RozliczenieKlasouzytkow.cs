@@ -42,7 +42,7 @@ public static class RozliczenieKlasouzytkow
             out double poleHa) && poleHa > 0
             ? poleHa * 10000.0
             : MiaryGeometrii.PoleZredukowane(dzialka.Element) ?? poleGeometriiM2;
-        return Policz(ParserGeometrii.Piercienie(dzialka.Element), klasyfikacyjne, uzytki, miejsca,
+        return Policz(ParserGeometrii.Pierscienie(dzialka.Element), klasyfikacyjne, uzytki, miejsca,
                       poleGeometriiM2, odniesienieM2);
     }
 
@@ -193,7 +193,7 @@ public static class RozliczenieKlasouzytkow
         var wyjscie = new List<Ciety>();
         foreach (var w in warstwy)
         {
-            var f = PoleCzesciWspolnej.Zbuduj(ParserGeometrii.Piercienie(w.Element), y0, x0);
+            var f = PoleCzesciWspolnej.Zbuduj(ParserGeometrii.Pierscienie(w.Element), y0, x0);
             if (f == null) continue;
             double pole = PoleCzesciWspolnej.Policz(fd, f);
             if (pole > Szum) wyjscie.Add(new Ciety(w, f, pole));

@@ -42,10 +42,10 @@ public static class WstawianieEnklaw
             var ext = element.Element(Exterior);
             if (ext == null)
                 continue;
-            if (ParserGeometrii.Piercienie(ext).FirstOrDefault() is not { Count: >= 4 } zewn)
+            if (ParserGeometrii.Pierscienie(ext).FirstOrDefault() is not { Count: >= 4 } zewn)
                 continue;
             var dziury = element.Elements(Interior)
-                .Select(i => ParserGeometrii.Piercienie(i).FirstOrDefault())
+                .Select(i => ParserGeometrii.Pierscienie(i).FirstOrDefault())
                 .Where(r => r is { Count: >= 4 })
                 .Select(r => Domknij(r!)).ToList();
             bazowe.Add((element, Domknij(zewn), dziury));
@@ -108,7 +108,7 @@ public static class WstawianieEnklaw
     public static List<XElement> EnklawyZPunktem(XElement feature, Wspolrzedna w, double tol)
     {
         return feature.Descendants(Interior)
-            .Where(i => ParserGeometrii.Piercienie(i).FirstOrDefault()?.Any(p => p.Blisko(w, tol)) == true)
+            .Where(i => ParserGeometrii.Pierscienie(i).FirstOrDefault()?.Any(p => p.Blisko(w, tol)) == true)
             .ToList();
     }
 

@@ -52,7 +52,7 @@ public sealed class Dokument
             Obreb = ObrebDzialki(macierzysta), Miejsca = MiejscaPol(macierzysta),
         };
         d.Przed.Add(mac);
-        double wRed = ParserGeometrii.Piercienie(macierzysta.Element).FirstOrDefault() is { Count: > 2 } obrys
+        double wRed = ParserGeometrii.Pierscienie(macierzysta.Element).FirstOrDefault() is { Count: > 2 } obrys
             ? MiaryGeometrii.WspolczynnikRedukcji(obrys) : 1;
         var pola = projekt.Select(p => PolePierscieni(p.Pierscienie) * wRed).ToList();
         double poleMac = mac.PoleHa > 0 ? mac.PoleHa : Math.Round(pola.Sum() / 10000, d.Miejsca);

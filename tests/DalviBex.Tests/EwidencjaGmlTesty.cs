@@ -31,7 +31,7 @@ public class EwidencjaGmlTesty
         Assert.Equal("0.9599", MiaryGeometrii.PodpowiedzZGeometrii("EGB_DzialkaEwidencyjna", "poleEwidencyjne", el, null));
         Assert.Equal(1 / 1.00007286, MiaryGeometrii.WspolczynnikRedukcji([new(X, Y)]), 1e-8);
         Assert.Equal(480, MiaryGeometrii.Dlugosc(el), 6);
-        Assert.Equal(23.4359, MiaryGeometrii.OdchylkaDopuszczalnaPola(ParserGeometrii.Piercienie(el)), 4);
+        Assert.Equal(23.4359, MiaryGeometrii.OdchylkaDopuszczalnaPola(ParserGeometrii.Pierscienie(el)), 4);
         // Układ nierozpoznany: bez redukcji.
         var lokalny = Obiekt("EGB_DzialkaEwidencyjna", [[0, 0, 10, 10]]);
         Assert.Null(MiaryGeometrii.PoleZredukowane(lokalny));

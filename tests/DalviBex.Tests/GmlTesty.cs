@@ -119,7 +119,7 @@ public class GmlTesty
         // Łuk: w częściach tylko jego punkty z pliku, w pierścieniach zagęszczony po okręgu (środek 100,250, r = 50).
         var d2 = egib.Znajdz("D2")!.Element;
         Assert.Equal(6, Assert.Single(ParserGeometrii.CzesciWspolrzednych(d2)).Punkty.Count);
-        var pierscien = Assert.Single(ParserGeometrii.Piercienie(d2));
+        var pierscien = Assert.Single(ParserGeometrii.Pierscienie(d2));
         var naLuku = pierscien.Where(p => p.X > 100).ToList();
         Assert.True(naLuku.Count > 5);
         Assert.All(naLuku, p => Assert.Equal(50, Math.Sqrt((p.X - 100) * (p.X - 100) + (p.Y - 250) * (p.Y - 250)), 6));

@@ -103,7 +103,7 @@ public class PodzialDzialekTesty
         }
         var obrys = mac.Pierscienie[0].Take(4).ToList();
         var par = new ParametryPodzialu { Redukcja = false, Sposob = SposobPodzialu.PrzyjecieDzialekProjektowanych };
-        Wywolaj(okno, "PrzyjmijDzialkiProjektowane_Czesc2", mac, w, obrys, new DaneDzialkiDzielonej("12", "0.1200", 1200, 1), par);
+        Wywolaj(okno, "PrzyjmijDzialkiProjektowane", mac, w, obrys, new DaneDzialkiDzielonej("12", "0.1200", 1200, 1), par);
 
         Klik(Okno<OknoPrzyjeciaDzialek>(okno), "Przyjmij działki");
 
