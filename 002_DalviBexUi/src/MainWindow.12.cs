@@ -10,55 +10,55 @@ namespace DalviBex.Ui;
 
 public partial class MainWindow
 {
-    private sealed partial class jb
+    private sealed partial class PozycjeMenuRysowania
     {
         async void UruchomPrzesuniecieOdcinka()
         {
-            await dbn.PrzesunOstatniOdcinek();
+            await glowneOkno.PrzesunOstatniOdcinek();
         }
 
         async void UruchomSzkicTyczenia()
         {
-            await dbn.SzkicTyczeniaOdLinii();
+            await glowneOkno.SzkicTyczeniaOdLinii();
         }
 
         async void UruchomRasterZPliku()
         {
-            WarstwaRobocza? rys = dbn._mapa.AktywnaRysunkowa;
+            WarstwaRobocza? rys = glowneOkno._mapa.AktywnaRysunkowa;
             if (rys == null) return;
-            await dbn.WstawRasterZPliku(rys);
+            await glowneOkno.WstawRasterZPliku(rys);
         }
 
         async void UruchomRasterZeSchowka()
         {
-            WarstwaRobocza? rys = dbn._mapa.AktywnaRysunkowa;
+            WarstwaRobocza? rys = glowneOkno._mapa.AktywnaRysunkowa;
             if (rys == null) return;
-            await dbn.WstawRasterZeSchowka(rys);
+            await glowneOkno.WstawRasterZeSchowka(rys);
         }
 
         async void UruchomOkrag()
         {
-            await dbn.WstawOkrag();
+            await glowneOkno.WstawOkrag();
         }
 
         async void UruchomElipse()
         {
-            await dbn.WstawElipse();
+            await glowneOkno.WstawElipse();
         }
 
         async void UruchomLukWycinka()
         {
-            await dbn.ZacznijLukWycinka();
+            await glowneOkno.ZacznijLukWycinka();
         }
 
         async void UruchomLukZPrzeciecia()
         {
-            await dbn.WstawLukZPrzeciecia();
+            await glowneOkno.WstawLukZPrzeciecia();
         }
 
         async void UruchomPunktZDomiaru()
         {
-            await dbn.PunktZDomiaruProstokatnego();
+            await glowneOkno.PunktZDomiaruProstokatnego();
         }
     }
 
@@ -204,7 +204,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class kg
+    private sealed partial class KontekstMenuFigury
     {
         public MainWindow glowneOkno;
         public WarstwaRobocza w;
@@ -244,11 +244,11 @@ public partial class MainWindow
             glowneOkno.PrzywrocWykreslonyObiekt(gidWykr, w, f);
         }
 
-        internal void DodajPozycje(string naglowek, Key klawisz, KeyModifiers mod, Action akcja, ref kj zakres)
+        internal void DodajPozycje(string naglowek, Key klawisz, KeyModifiers mod, Action akcja, ref PozycjaWyboruPunktu zakres)
         {
-            var zamkniecie = new kk { dhp = this, akcja = akcja };
+            var zamkniecie = new AkcjaMenuFigury { kontekst = this, akcja = akcja };
             MenuItem c = new() { Header = naglowek, InputGesture = new KeyGesture(klawisz, mod) };
-            c.Click += zamkniecie.dhq;
+            c.Click += zamkniecie.Klik;
             zakres.wyborF.Items.Add(c);
         }
 

@@ -10,79 +10,79 @@ namespace DalviBex.Ui;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class kg
+    private sealed partial class KontekstMenuFigury
     {
         internal async void WybierzWarstweKlik(object? sender, RoutedEventArgs e)
-            => await dfz.WybierzWarstweDoTworzenia(w);
+            => await glowneOkno.WybierzWarstweDoTworzenia(w);
 
         internal void PodzielKlik(object? sender, RoutedEventArgs e)
-            => dfz.RozpocznijPodzial(w, f, null);
+            => glowneOkno.RozpocznijPodzial(w, f, null);
 
         internal void WstawPodzialKlik(object? sender, RoutedEventArgs e)
-            => dfz.WstawPodzialDoGml(f);
+            => glowneOkno.WstawPodzialDoGml(f);
 
         internal void WykazZmianPolaczeniaKlik(object? sender, RoutedEventArgs e)
-            => dfz.WykazZmianPolaczenia(w, f);
+            => glowneOkno.WykazZmianPolaczenia(w, f);
 
         internal void UstawZakresKlik(object? sender, RoutedEventArgs e)
-            => dfz.UstawFigureJakoZakres(w, f);
+            => glowneOkno.UstawFigureJakoZakres(w, f);
 
         internal async void ZglosPraceKlik(object? sender, RoutedEventArgs e)
-            => await dfz.ZglosPraceGeodezyjna(f);
+            => await glowneOkno.ZglosPraceGeodezyjna(f);
 
         internal void PrzesunOpisKlik(object? sender, RoutedEventArgs e)
         {
-            dfz._mapa.ZaznaczFigureZewn(w, f, null);
-            if (!dfz._mapa.PrzesunOpisFiguryStart(f, w))
+            glowneOkno._mapa.ZaznaczFigureZewn(w, f, null);
+            if (!glowneOkno._mapa.PrzesunOpisFiguryStart(f, w))
             {
-                dfz._status.Text = "Ta figura nie ma opisu do przesunięcia.";
+                glowneOkno._status.Text = "Ta figura nie ma opisu do przesunięcia.";
             }
-            dfz.AktualizujMenu();
+            glowneOkno.AktualizujMenu();
         }
 
         internal void PrzywrocOpisKlik(object? sender, RoutedEventArgs e)
         {
-            dfz._mapa.PrzywrocDomyslnyOpis(f);
-            dfz.AktualizujMenu();
+            glowneOkno._mapa.PrzywrocDomyslnyOpis(f);
+            glowneOkno.AktualizujMenu();
         }
 
         internal void MaskaWydrukuKlik(object? sender, RoutedEventArgs e)
-            => dfz.PrzelaczMaskeWydruku(w, f);
+            => glowneOkno.PrzelaczMaskeWydruku(w, f);
 
         internal void OdwrocKolejnoscKlik(object? sender, RoutedEventArgs e)
-            => dfz._mapa.OdwrocKolejnoscFigury(w, f);
+            => glowneOkno._mapa.OdwrocKolejnoscFigury(w, f);
 
         internal void WSprawozdaniuKlik(object? sender, RoutedEventArgs e)
-            => dfz.PrzelaczWSprawozdaniu(w, f);
+            => glowneOkno.PrzelaczWSprawozdaniu(w, f);
 
         internal void BlokKlik(object? sender, RoutedEventArgs e)
         {
-            var wBloku = dfz._mapa.WBloku(f);
-            dfz._mapa.PrzelaczBlok(f);
-            dfz._status.Text = (wBloku ? "Wyłączono z bloku" : "Dodano do bloku")
-                + $" — obiektów w bloku: {dfz._mapa.LiczbaBloku}.";
+            var wBloku = glowneOkno._mapa.WBloku(f);
+            glowneOkno._mapa.PrzelaczBlok(f);
+            glowneOkno._status.Text = (wBloku ? "Wyłączono z bloku" : "Dodano do bloku")
+                + $" — obiektów w bloku: {glowneOkno._mapa.LiczbaBloku}.";
         }
 
         internal void UsunKlik(object? sender, RoutedEventArgs e)
         {
-            dfz._mapa.UsunFigure(w, f);
-            dfz.AktualizujMenu();
-            dfz._status.Text = $"Usunięto {opisF} z „{w.Nazwa}”.";
+            glowneOkno._mapa.UsunFigure(w, f);
+            glowneOkno.AktualizujMenu();
+            glowneOkno._status.Text = $"Usunięto {opisF} z „{w.Nazwa}”.";
         }
 
         internal void PokazMenu()
-            => menu.ShowAt(dfz._mapa, true);
+            => menu.ShowAt(glowneOkno._mapa, true);
     }
 
     private sealed class PozycjaMenuFigury
     {
         public Action akcja = null!;
-        public kg kontekst = null!;
+        public KontekstMenuFigury kontekst = null!;
 
         internal void Klik(object? sender, RoutedEventArgs e)
         {
             akcja();
-            kontekst.dfz._mapa.Focus();
+            kontekst.glowneOkno._mapa.Focus();
         }
     }
 
@@ -91,16 +91,16 @@ public partial class MainWindow : Window
         public string? gidF;
         public WorkFeature kopiaMac = null!;
         public List<ObiektGml> laczoneAkt = null!;
-        public kg kontekst = null!;
+        public KontekstMenuFigury kontekst = null!;
 
         internal bool NalezyDoDzialki(WorkFeature x)
             => x.TypPowierzchniowy && x.Atrybuty?.GetValueOrDefault("zDzialki") == gidF;
 
         internal void WykazZmianGruntowychKlik(object? sender, RoutedEventArgs e)
-            => kontekst.dfz.WykazZmianGruntowych(kontekst.w, kopiaMac);
+            => kontekst.glowneOkno.WykazZmianGruntowych(kontekst.w, kopiaMac);
 
         internal void WstawPolaczenieKlik(object? sender, RoutedEventArgs e)
-            => kontekst.dfz.WstawPolaczenieDoGml(laczoneAkt, kontekst.f);
+            => kontekst.glowneOkno.WstawPolaczenieDoGml(laczoneAkt, kontekst.f);
     }
 
     private sealed class KierunekPodzialu
@@ -345,7 +345,7 @@ public partial class MainWindow : Window
         internal double Pole(List<Wspolrzedna> p) => PodzialDzialki.PoleGaussa(p) * wRed;
     }
 
-    private sealed partial class ls
+    private sealed partial class ZrodloWykazuPunktow
     {
         public HashSet<string> idBlokuPkt = null!;
         public WczytanaBaza wb = null!;

@@ -15,7 +15,7 @@ namespace DalviBex.Ui;
 
 public partial class MainWindow
 {
-    private sealed partial class ls
+    private sealed partial class ZrodloWykazuPunktow
     {
         internal bool JestDzialkaNowa(ObiektGml o) => o.NazwaKlasy == "EGB_DzialkaEwidencyjna"
             && (MennicaWersji.Wlasny(o.Id.LokalnyId) || wb.Graf.MaZamknietegoPoprzednika(o));
@@ -108,10 +108,10 @@ public partial class MainWindow
 
         internal (ObiektGml Dzialka, DzialkaDoLaczenia Opis, string Skladnica) Opisz(ObiektGml o)
         {
-            string tozsamosc = azu(o, "idDzialki");
+            string tozsamosc = WartoscAtrybutuObiektu(o, "idDzialki");
             int kropka = tozsamosc.LastIndexOf('.');
             string numer = kropka > 0 ? tozsamosc.Substring(kropka + 1) : (tozsamosc.Length > 0 ? tozsamosc : o.GmlId);
-            double? pole = double.TryParse(azu(o, "poleEwidencyjne").Replace(',', '.'),
+            double? pole = double.TryParse(WartoscAtrybutuObiektu(o, "poleEwidencyjne").Replace(',', '.'),
                                            NumberStyles.Float, ci, out var ph) ? ph : null;
             string kw = string.Join(", ", o.Element.Descendants()
                 .Where(x => x.Name.LocalName == "numerKW").Select(x => x.Value.Trim())
@@ -203,10 +203,10 @@ public partial class MainWindow
             ImportWfs.BudujUrl110(zrodlo, tn, qN0, qE0, qN1, qE1, null);
 
         internal string UrlWfs110Alternatywny(string tn) =>
-            ImportWfs.BudujUrl110(zrodlo, azw(tn), qN0, qE0, qN1, qE1, null);
+            ImportWfs.BudujUrl110(zrodlo, NazwaTypuZPrefiksemMs(tn), qN0, qE0, qN1, qE1, null);
 
         internal string UrlAlternatywny(string tn) =>
-            ImportWfs.BudujUrl(zrodlo, new[] { azw(tn) }, qN0, qE0, qN1, qE1, default(ImportWfs.PostacBbox), null);
+            ImportWfs.BudujUrl(zrodlo, new[] { NazwaTypuZPrefiksemMs(tn) }, qN0, qE0, qN1, qE1, default(ImportWfs.PostacBbox), null);
 
         internal string Etykieta(string tn) =>
             zrodlo.Warstwy.FirstOrDefault(x => x.Typename == tn)?.Etykieta ?? tn.Replace("ms:", "");
@@ -341,7 +341,7 @@ public partial class MainWindow
         public MainWindow okno;
         public string sciezka;
 
-        internal void ZdejmijZnacznik(ref nm stan)
+        internal void ZdejmijZnacznik(ref StanZnacznikaOtwarcia stan)
         {
             if (!stan.bylNasz && !string.Equals(okno._sciezkaProjektu, sciezka, StringComparison.OrdinalIgnoreCase))
                 ZnacznikOtwarcia.Zdejmij(sciezka);

@@ -17,7 +17,7 @@ public partial class MainWindow : Window
 {
     /// Przyjęcie działek projektowanych leżących wewnątrz macierzystej: sprawdzenie,
     /// numery, pola, wstawienie punktów w obrys i nowe graniczniki.
-    private async Task PrzyjmijDzialkiProjektowane_Czesc2(WorkFeature macierzysta, WarstwaRobocza w,
+    private async Task PrzyjmijDzialkiProjektowane(WorkFeature macierzysta, WarstwaRobocza w,
         List<Wspolrzedna> obrys, DaneDzialkiDzielonej dane, ParametryPodzialu par)
     {
         var invariant = CultureInfo.InvariantCulture;

@@ -47,7 +47,7 @@ namespace DalviBex.Ui
 
         private async System.Threading.Tasks.Task<bool> OznaczMaterial()
         {
-            var dokumenty = System.Linq.Enumerable.ToList(DokumentyORolach(RolaMaterialu2));
+            var dokumenty = System.Linq.Enumerable.ToList(DokumentyORolach(CzyRolaMaterialu));
             var skojarzone = System.Linq.Enumerable.ToDictionary(dokumenty, d => d.Nazwa, d => RolaWpisu(d.Nazwa));
             if (dokumenty.Count == 0)
             {

@@ -79,8 +79,8 @@ public partial class MainWindow : Window
                     : (new[] { "JPT", "EGIB", "ULDK", "FED" }.Select(k =>
                         atBloku.TryGetValue(k, out string? v) && !string.IsNullOrWhiteSpace(v) ? "  " + v.Trim() : "").FirstOrDefault() ?? "");
                 var brush = WygladFigury.PedzelSystemowy();
-                var wygBloku = await OknoWygladu.Pokaz(this, w, f, false, past: BitmapaPodkladu.MiniaturaPodkladu(w), podpowiedz: etBloku,
-                    art: SzkicProjektu.MiniaturaBitmapa(new[] { f }, this, brush));
+                var wygBloku = await OknoWygladu.Pokaz(this, w, f, false, podklad: BitmapaPodkladu.MiniaturaPodkladu(w), podpowiedz: etBloku,
+                    szkicObiektu: SzkicProjektu.MiniaturaBitmapa(new[] { f }, this, brush));
                 if (wygBloku is null) return;
                 if (!WygladFigury.Taki(wygBloku, przedBloku)) { _obszar.ZapamietajRobocza(false); _mapa.UstawWygladBloku(w, f, wygBloku); }
                 AktualizujMenu();
@@ -94,8 +94,8 @@ public partial class MainWindow : Window
             string et = at == null ? ""
                 : (new[] { "JPT", "EGIB", "ULDK", "FED" }.Select(k =>
                     at.TryGetValue(k, out string? v) && !string.IsNullOrWhiteSpace(v) ? "  " + v.Trim() : "").FirstOrDefault() ?? "");
-            var wyg = await OknoWygladu.Pokaz(this, w, f, past: BitmapaPodkladu.MiniaturaPodkladu(w), podpowiedz: et,
-                art: SzkicProjektu.MiniaturaBitmapa(new[] { f }, this));
+            var wyg = await OknoWygladu.Pokaz(this, w, f, podklad: BitmapaPodkladu.MiniaturaPodkladu(w), podpowiedz: et,
+                szkicObiektu: SzkicProjektu.MiniaturaBitmapa(new[] { f }, this));
             if (wyg is null) return;
             if (!WygladFigury.Taki(wyg, przed)) { _obszar.ZapamietajRobocza(false); f.Reczny = wyg; }
             AktualizujMenu();
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
                 w.UsunWierzcholek(f, k);
                 _mapa.UstawAktywny(f, k);
                 _mapa.OdswiezDaneWlasne();
-                _mapa.ZaczatekMarszutu();
+                _mapa.PoczatekTrasy();
                 AktualizujStatusAktywnego();
             };
             var miPrzesunP = new MenuItem { Header = "Przesuń punkt", InputGesture = new KeyGesture(Key.M) };
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
         if (MapView.MoznaKontynuowac(f))
         {
             var miKont = new MenuItem { Header = "Kontynuuj obiekt", InputGesture = new KeyGesture(Key.K) };
-            miKont.Click += (_, _) => _mapa.KontynujFigure(w, f);
+            miKont.Click += (_, _) => _mapa.KontynuujFigure(w, f);
             menu.Items.Add(miKont);
         }
 
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
         miBlok.InputGesture = new KeyGesture(Key.B);
         miBlok.Click += (_, _) =>
         {
-            var z = _mapa.WBloku(f) ? _mapa.WyjmijDolaczGrupa(w, f) : _mapa.DolaczDoGrupy(w, f);
+            var z = _mapa.WBloku(f) ? _mapa.WyjmijZGrupy(w, f) : _mapa.DolaczDoGrupy(w, f);
             if (z is null) { _status.Text = _mapa.WBloku(f) ? "Obiekt w bloku albo nie ma go na liście" : "Obiektu nie ma na liście"; return; }
             _obszar.ZapamietajRobocza(false);
             _mapa.ZaznaczFigureZewn(z.Value.ww, z.Value.wf);

@@ -25,7 +25,7 @@ public partial class MainWindow
             var czesc = 0;
             foreach (var czEx in obiekt.Element.Descendants(Ns.Gml + "exterior"))
             {
-                var piercien = ParserGeometrii.Piercienie(czEx).FirstOrDefault();
+                var piercien = ParserGeometrii.Pierscienie(czEx).FirstOrDefault();
                 if (piercien == null || piercien.Count < 3) continue;
                 czesc++;
                 lista.Add(new WstawianieEnklaw.Kandydat(

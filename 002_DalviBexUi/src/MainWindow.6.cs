@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         }
         if (e.Key == Key.L && _mapa.AktywneSaSchody && _aktywny is { } schody)
         {
-            _mapa.RozpocznijPolinilieKierunkowa(_katGeometrii.Klasa(schody.Baza.ToString(), schody.NazwaKlasy)?.Kolejnosc);
+            _mapa.RozpocznijPolilinieKierunkowa(_katGeometrii.Klasa(schody.Baza.ToString(), schody.NazwaKlasy)?.Kolejnosc);
             _mapa.Focus();
             e.Handled = true; return;
         }

@@ -26,9 +26,9 @@ namespace DalviBex.Ui;
 
 public partial class MainWindow : Window
 {
-    private static void azr(WorkFeature f, ref mc zbior)
+    private static void ZbierzPunktyZRzednymi(WorkFeature f, ref PunktyFigury zbior)
     {
-        if (f.Skladowe != null) { foreach (var s in f.Skladowe) azr(s, ref zbior); return; }
+        if (f.Skladowe != null) { foreach (var s in f.Skladowe) ZbierzPunktyZRzednymi(s, ref zbior); return; }
         if (!f.TypPunktowy) return;
         string et = f.Atrybuty?.GetValueOrDefault("etykieta") ?? f.Numer ?? "";
         string? rs = f.Atrybuty?.GetValueOrDefault("rzednaDna");
@@ -39,17 +39,17 @@ public partial class MainWindow : Window
                 zbior.punkty.Add((et, c, f.MiejscaWysokosci, rz));
     }
 
-    private async void azs(object? sender, RoutedEventArgs e)
+    private async void OnKopiujAktywnyDoRoboczej(object? sender, RoutedEventArgs e)
     {
         var o = _aktywny;
         if (o is not null) await KopiujDoRoboczej(new[] { o });
     }
 
-    private async void azt(object? sender, RoutedEventArgs e) => await KopiujDoRoboczej(ObiektyBloku());
-    internal static string azu(ObiektGml o, string n)
+    private async void OnKopiujBlokDoRoboczej(object? sender, RoutedEventArgs e) => await KopiujDoRoboczej(ObiektyBloku());
+    internal static string WartoscAtrybutuObiektu(ObiektGml o, string n)
         => o.Element.Descendants().FirstOrDefault(x => x.Name.LocalName == n)?.Value.Trim() ?? "";
 
-    internal static string azw(string tn)
+    internal static string NazwaTypuZPrefiksemMs(string tn)
         => tn.Contains(':') ? tn : "ms:" + tn;
 
     internal static IEnumerable<int> IndeksyOdPierwszego(int pierwszy, int ile)
@@ -58,13 +58,13 @@ public partial class MainWindow : Window
         for (int j = 0; j < ile; j++) if (j != pierwszy) yield return j;
     }
 
-    private void bah(ref no wynik)
+    private void PokazBledyPlikow(ref BledyWczytywania wynik)
     {
         if (wynik.szczegoly != null && wynik.szczegoly.Count > 0)
             new OknoWlasciwosci(string.Join("\n\n", wynik.szczegoly), "Błędy w plikach GML").Show(this);
     }
 
-    private void bak(MenuItem? menu, IReadOnlyList<string> lista)
+    private void WypelnijMenuOstatnich(MenuItem? menu, IReadOnlyList<string> lista)
     {
         if (menu is null) return;
         menu.Items.Clear();
@@ -79,20 +79,20 @@ public partial class MainWindow : Window
         menu.IsEnabled = lista.Count > 0;
     }
 
-    private void bal(object? sender, RoutedEventArgs e)
+    private void OnMojGeoportal(object? sender, RoutedEventArgs e)
         => OtworzSerwis(AdresMojGeoportal());
 
-    private void bam(object? sender, RoutedEventArgs e)
+    private void OnEmapa(object? sender, RoutedEventArgs e)
         => OtworzSerwis(AdresEmapa());
 
-    private void ban(object? sender, RoutedEventArgs e)
+    private void OnGeoportal(object? sender, RoutedEventArgs e)
         => OtworzSerwis(AdresGeoportal());
 
-    private void bao(object? sender, RoutedEventArgs e)
+    private void OnPokazWGeoportaluZMenu(object? sender, RoutedEventArgs e)
         => OnPokazWGeoportalu(null, new RoutedEventArgs());
     internal static string TekstPola(JsonObject o, string klucz)
         => o[klucz]?.ToString() ?? "";
 
-    private static string baq(string klucz, ref of kontekst, ref og wiersz)
+    private static string LiczbaZPola(string klucz, ref KulturaLiczb kontekst, ref WierszJson wiersz)
         => int.TryParse(TekstPola(wiersz.p, klucz), out var v) ? v.ToString("N0", kontekst.pl) : "—";
 }

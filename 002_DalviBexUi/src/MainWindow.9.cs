@@ -16,7 +16,7 @@ public partial class MainWindow : Window
 {
     private sealed partial class KontekstWydruku
     {
-        internal byte[] ZlozPdf(string nazwaPliku, ref fr a)
+        internal byte[] ZlozPdf(string nazwaPliku, ref DaneWydruku a)
         {
             var rzuty = a.obiekty;
             var opcje = new RendererSvg.OpcjeWydruku
@@ -27,7 +27,7 @@ public partial class MainWindow : Window
                 Skala = a.skala,
                 ObrotStopni = a.dlg.ObrotStopni,
                 Srodek = a.srodek,
-                Nazwa = a.csc._obszar.NazwaZestawu,
+                Nazwa = a.okno._obszar.NazwaZestawu,
                 MarginesLewyMm = margL,
                 MarginesPrawyMm = margP,
                 MarginesGornyMm = margG,
@@ -43,23 +43,23 @@ public partial class MainWindow : Window
                 NaglowekRozmiarMm = str.NaglowekRozmiarMm,
                 StopkaRozmiarMm = str.StopkaRozmiarMm,
                 Naglowek = naWzorcu ? "" : naglowekWzorzec,
-                NumerPracy = a.csc._obszar.NumerPracyLubNazwa,
-                Bazy = string.Join(", ", a.csc._obszar.WczytaneBazy),
+                NumerPracy = a.okno._obszar.NumerPracyLubNazwa,
+                Bazy = string.Join(", ", a.okno._obszar.WczytaneBazy),
                 Uklad = OpisUkladu(),
                 Epsg = Ustawienia.UkladEPSG,
                 Georeferencja = a.dlg.Georeferencja,
                 NazwaPliku = nazwaPliku,
-                Znaki = a.csc._mapa.BibliotekaZnakow,
-                Wiazania = a.csc._mapa.WiazaniaZnakow,
-                RozmiarZnakuMm = a.csc._mapa.RozmiarZnakuMm,
-                Redakcja = a.csc._mapa.RedakcjaZnakow,
-                SkalaRedakcyjna = a.csc._mapa.SkalaRedakcyjna,
+                Znaki = a.okno._mapa.BibliotekaZnakow,
+                Wiazania = a.okno._mapa.WiazaniaZnakow,
+                RozmiarZnakuMm = a.okno._mapa.RozmiarZnakuMm,
+                Redakcja = a.okno._mapa.RedakcjaZnakow,
+                SkalaRedakcyjna = a.okno._mapa.SkalaRedakcyjna,
                 Opisy = opisyWydruku,
-                ParametryOpisow = a.csc._mapa.ParametryOpisow,
-                Przewody = a.csc._mapa.Przewody,
-                Referencyjne = a.csc._mapa.ZestawyDoWydruku(),
-                Kropkowanie = a.csc._mapa.KatalogMapy?.Kropkowanie,
-                Katalog = a.csc._mapa.KatalogMapy,
+                ParametryOpisow = a.okno._mapa.ParametryOpisow,
+                Przewody = a.okno._mapa.Przewody,
+                Referencyjne = a.okno._mapa.ZestawyDoWydruku(),
+                Kropkowanie = a.okno._mapa.KatalogMapy?.Kropkowanie,
+                Katalog = a.okno._mapa.KatalogMapy,
                 Podzialka = a.dlg.Podzialka,
                 StrzalkaPolnocy = a.dlg.StrzalkaPolnocy,
                 Stopka = naWzorcu ? "" : stopkaWzorzec,
@@ -69,9 +69,9 @@ public partial class MainWindow : Window
                 FiguryPodmienione = wykreslone?.Id,
                 Przekreslenia = przekreslenia,
                 KolorPrzekreslenia = kolorPrzekreslenia,
-                Obrazy = a.csc._obszar.Robocza.Obrazy,
+                Obrazy = a.okno._obszar.Robocza.Obrazy,
                 Podklady = podkladyPliku,
-                KryciePodkladu = a.csc._mapa.KryciePodkladu,
+                KryciePodkladu = a.okno._mapa.KryciePodkladu,
                 PodkladyWms = kafleWms,
                 Maska = maskaWydruku,
             };

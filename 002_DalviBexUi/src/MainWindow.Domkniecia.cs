@@ -8,20 +8,20 @@ namespace DalviBex.Ui;
 /// <summary>Stany lokalne przekazywane przez <c>ref</c> do metod pomocniczych okna (MainWindow.8.cs).</summary>
 public partial class MainWindow : Window
 {
-    /// <summary>Punkty zebrane z figury i jej fragmentów (<see cref="azr"/>): etykieta, punkt, miejsca wysokości, rzędna dna.</summary>
-    private struct mc
+    /// <summary>Punkty zebrane z figury i jej fragmentów (<see cref="ZbierzPunktyZRzednymi"/>): etykieta, punkt, miejsca wysokości, rzędna dna.</summary>
+    private struct PunktyFigury
     {
         public List<(string etykieta, Wspolrzedna punkt, int? miejscaWysokosci, double? rzednaDna)> punkty;
     }
 
-    /// <summary>Kultura liczb w wierszach odczytanych z JSON (<see cref="baq"/>).</summary>
-    private struct of
+    /// <summary>Kultura liczb w wierszach odczytanych z JSON (<see cref="LiczbaZPola"/>).</summary>
+    private struct KulturaLiczb
     {
         public CultureInfo pl;
     }
 
-    /// <summary>Wiersz JSON, z którego <see cref="baq"/> czyta liczby.</summary>
-    private struct og
+    /// <summary>Wiersz JSON, z którego <see cref="LiczbaZPola"/> czyta liczby.</summary>
+    private struct WierszJson
     {
         public JsonObject p;
     }

@@ -36,7 +36,7 @@ public partial class MainWindow
     private const string WpisOperatu = "Operat techniczny.pdf";
 
     /// <summary>Czy rola jest jedną z ról materiałów zasobu.</summary>
-    private static bool RolaMaterialu2(string rola) => RodzajeMaterialow.Any(r => r.Rola == rola);
+    private static bool CzyRolaMaterialu(string rola) => RodzajeMaterialow.Any(r => r.Rola == rola);
 
     /// <summary>Wpis roli „raster”: obraz podkładu (a nie plik jego georeferencji).</summary>
     private static bool CzyWpisRastra(string wpis, string rola) => rola == "raster"
@@ -187,14 +187,14 @@ public partial class MainWindow
     }
 
     /// <summary>Domknięcie wydruku (funkcja lokalna <see cref="WydrukujAsync"/>): strumień i stan wydruku dla <see cref="KontekstWydruku.ZlozPdf"/>.</summary>
-    private struct fr
+    private struct DaneWydruku
     {
         public List<ObiektGml> obiekty;
         public IReadOnlyList<Wspolrzedna> arkusze;
         public OknoWydruku dlg;
         public int skala;
         public Wspolrzedna srodek;
-        public MainWindow csc;
+        public MainWindow okno;
     }
 
     /// <summary>Stan wydruku złożony w <see cref="WydrukujAsync"/> — marginesy, formatka, wzorzec, opisy, pieczątki i podkłady.</summary>

@@ -346,7 +346,7 @@ public partial class MainWindow
     {
         if (_tylkoPodglad || _obszar.SesjaObiektu(budynek) is not { } sesja) return "Obiekt spoza danych projektu.";
         var biezacy = sesja.Aktywna(budynek.Tozsamosc) ?? budynek;
-        var obrys = ParserGeometrii.Piercienie(biezacy.Element);
+        var obrys = ParserGeometrii.Pierscienie(biezacy.Element);
         if (obrys.Count == 0 || obrys[0].Count == 0) return "Budynek nie ma obrysu.";
         double x0 = obrys[0][0].X, y0 = obrys[0][0].Y;
         var figura = PoleCzesciWspolnej.Zbuduj(obrys, y0, x0);
@@ -355,7 +355,7 @@ public partial class MainWindow
         var dzialki = (_obszar.Sesja(Baza.EGiB)?.Aktywne ?? [])
             .Where(d => d.NazwaKlasy == "EGB_DzialkaEwidencyjna" && !d.Obwiednia.Pusta
                         && d.Obwiednia.MinX <= ob.MaxX && d.Obwiednia.MaxX >= ob.MinX && d.Obwiednia.MinY <= ob.MaxY && d.Obwiednia.MaxY >= ob.MinY)
-            .Where(d => PoleCzesciWspolnej.Zbuduj(ParserGeometrii.Piercienie(d.Element), y0, x0) is { } fd && PoleCzesciWspolnej.Policz(figura, fd) > 0.01)
+            .Where(d => PoleCzesciWspolnej.Zbuduj(ParserGeometrii.Pierscienie(d.Element), y0, x0) is { } fd && PoleCzesciWspolnej.Policz(figura, fd) > 0.01)
             .Select(d => d.GmlId).ToList();
         if (dzialki.Count == 0) return "Obrys budynku nie leży na żadnej wczytanej działce.";
         const string rola = "dzialkaZabudowana";
@@ -494,7 +494,7 @@ public partial class MainWindow
         foreach (var w in _obszar.Robocza.Warstwy.Where(w => w.Widoczna))
             foreach (var f in w.Featury)
                 if (dodaj ?? !_mapa.WBloku(f)) _mapa.DolaczDoGrupy(w, f);
-                else _mapa.WyjmijDolaczGrupa(w, f);
+                else _mapa.WyjmijZGrupy(w, f);
         AktualizujMenu();
         _status.Text = $"Figur w bloku: {_mapa.LiczbaBlokuWorkData}.";
     }

@@ -13,22 +13,22 @@ namespace DalviBex.Ui;
 /// </summary>
 public partial class MainWindow
 {
-    /// <summary>Pozycja menu „Wybór punktu” (podmenu, do którego <see cref="kg.DodajPozycje"/> dokłada pozycje).</summary>
-    private struct kj
+    /// <summary>Pozycja menu „Wybór punktu” (podmenu, do którego <see cref="KontekstMenuFigury.DodajPozycje"/> dokłada pozycje).</summary>
+    private struct PozycjaWyboruPunktu
     {
         public MenuItem wyborF;
     }
 
     /// <summary>Pozycja menu figury: akcja, po której mapa wraca do fokusu.</summary>
-    private sealed class kk
+    private sealed class AkcjaMenuFigury
     {
-        public kg dhp = null!;
+        public KontekstMenuFigury kontekst = null!;
         public Action akcja = null!;
 
-        internal void dhq(object? sender, RoutedEventArgs e)
+        internal void Klik(object? sender, RoutedEventArgs e)
         {
             akcja();
-            dhp.glowneOkno._mapa.Focus();
+            kontekst.glowneOkno._mapa.Focus();
         }
     }
 

@@ -158,7 +158,7 @@ public partial class MainWindow
                               (z is double h ? h.ToString("F2", CultureInfo.InvariantCulture) : ""));
             sb.AppendLine();
         }
-        var pierscienie = ParserGeometrii.Piercienie(o.Element);
+        var pierscienie = ParserGeometrii.Pierscienie(o.Element);
         if (pierscienie.Count > 0)
         {
             double pole = Math.Abs(PodzialDzialki.PoleGaussa(pierscienie[0])) - pierscienie.Skip(1).Sum(r => Math.Abs(PodzialDzialki.PoleGaussa(r)));
@@ -185,7 +185,7 @@ public partial class MainWindow
         if (_mapa.WybranaFigura is { } f && _mapa.WybranaFiguraWarstwa is { } w)
         {
             if (!MapView.MoznaKontynuowac(f)) { _status.Text = "Tej figury nie da się kontynuować (tylko linia albo otwarty ciąg)."; return; }
-            _mapa.KontynujFigure(w, f);
+            _mapa.KontynuujFigure(w, f);
             PokazPasekRysowania();
             _mapa.Focus();
             return;
@@ -470,7 +470,7 @@ public partial class MainWindow
     private void RozpocznijKierunkowa(bool podczasBudowania, List<string>? kolejnosc)
     {
         if (AktywnyDoZmiany() is null) return;
-        _mapa.RozpocznijPolinilieKierunkowa(kolejnosc);
+        _mapa.RozpocznijPolilinieKierunkowa(kolejnosc);
         PokazPasekRysowania();
         _mapa.Focus();
         _status.Text = (podczasBudowania ? "Schody gotowe — teraz polilinia kierunkowa: " : "Polilinia kierunkowa schodów: ") +
@@ -570,9 +570,9 @@ public partial class MainWindow
             mi.Click += klik;
             menu.Items.Add(mi);
         }
-        Poz("Geoportal krajowy", ban);
-        Poz("e-mapa", bam);
-        Poz("Mój Geoportal", bal);
+        Poz("Geoportal krajowy", OnGeoportal);
+        Poz("e-mapa", OnEmapa);
+        Poz("Mój Geoportal", OnMojGeoportal);
         return menu;
     }
 

@@ -894,7 +894,7 @@ public partial class MainWindow
         Poz("Prostokąt z ostatniego odcinka…", OnProstokatZOstatniego, S(Key.R));
         Poz("Przedłuż ostatni odcinek…", OnPrzedluzOstatni, S(Key.W));
         Poz("Wierzchołek z przecięcia", OnWierzcholekZPrzeciecia, S(Key.V));
-        new jb { dbn = this }.DodajPozycje(menu, _mapa.AktywnaRysunkowa is not null);
+        new PozycjeMenuRysowania { glowneOkno = this }.DodajPozycje(menu, _mapa.AktywnaRysunkowa is not null);
         if (_mapa.RysujePoligon) menu.Items.Add(PozycjaEnklawy(true));
         MenuItem? import = null;
         if (_mapa.TworzonyKod is not null && _mapa.WybranaFigura is not null)
@@ -908,9 +908,9 @@ public partial class MainWindow
     }
 
     /// <summary>Zakres menu rysowania: polecenia wołane z pozycji menu konstrukcji.</summary>
-    private sealed partial class jb
+    private sealed partial class PozycjeMenuRysowania
     {
-        public MainWindow dbn = null!;
+        public MainWindow glowneOkno = null!;
 
         /// <summary>Pozycje menu konstrukcji wołające polecenia okna (domiar, okręgi, łuki, szkic tyczenia, rastry).</summary>
         internal void DodajPozycje(MenuFlyout menu, bool naWarstwie)

@@ -21,12 +21,6 @@ public partial class MainWindow
     private const string KodGranicznika = "granicznik projektowany";
     private const string KodGranicy = "granica projektowana";
 
-    /// <summary>Menu figury: <c>dfz</c> to okno główne domknięcia (to samo co <c>glowneOkno</c>).</summary>
-    private sealed partial class kg
-    {
-        internal MainWindow dfz => glowneOkno;
-    }
-
     /// <summary>Trwający podział działki (stan pętli podziału); null — podziału nie ma.</summary>
     private PrzebiegPodzialu? _podzial;
 
@@ -119,7 +113,7 @@ public partial class MainWindow
         if (p is null) { _status.Text = "Podział działki anulowany."; return; }
         if (p.Sposob == SposobPodzialu.PrzyjecieDzialekProjektowanych)
         {
-            await PrzyjmijDzialkiProjektowane_Czesc2(f, w, obrys, dane, p);
+            await PrzyjmijDzialkiProjektowane(f, w, obrys, dane, p);
             return;
         }
         var kierunek = new KierunekPodzialu
@@ -326,7 +320,7 @@ public partial class MainWindow
         var opis = new OpisDzialek { okno = this, ci = CultureInfo.InvariantCulture };
         var opisy = dzialki.Select(opis.Opisz).ToList();
         var wynik = LaczenieDzialek.Polacz(
-            dzialki.Select(o => (IReadOnlyList<IReadOnlyList<Wspolrzedna>>)ParserGeometrii.Piercienie(o.Element).Cast<IReadOnlyList<Wspolrzedna>>().ToList()).ToList(),
+            dzialki.Select(o => (IReadOnlyList<IReadOnlyList<Wspolrzedna>>)ParserGeometrii.Pierscienie(o.Element).Cast<IReadOnlyList<Wspolrzedna>>().ToList()).ToList(),
             opisy.Select(x => x.Opis.Numer).ToList());
         if (!wynik.Udane) { await PustyWykaz(tytul, "Działek nie da się połączyć: " + wynik.Blad); return; }
         var warstwy = _obszar.Robocza.Warstwy.Where(w => !w.Uslugowa).ToList();

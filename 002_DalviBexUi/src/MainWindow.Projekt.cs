@@ -31,13 +31,13 @@ public partial class MainWindow
     private bool _projektPodpiety;
 
     /// <summary>Domknięcie otwierania projektu: czy znacznik otwarcia był nasz przed otwarciem.</summary>
-    private struct nm
+    private struct StanZnacznikaOtwarcia
     {
         public bool bylNasz;
     }
 
     /// <summary>Domknięcie wczytywania plików GML: opisy błędów plików.</summary>
-    private struct no
+    private struct BledyWczytywania
     {
         public List<string> szczegoly;
     }
@@ -112,7 +112,7 @@ public partial class MainWindow
             return;
 
         var otwieranie = new OtwieranieProjektu { okno = this, sciezka = sciezkaSgp };
-        var stan = new nm { bylNasz = ZnacznikOtwarcia.Nasz(sciezkaSgp) };
+        var stan = new StanZnacznikaOtwarcia { bylNasz = ZnacznikOtwarcia.Nasz(sciezkaSgp) };
         ZnacznikOtwarcia.Zaloz(sciezkaSgp);
         _wczytywanieProjektu = true;
         PostepStart();
@@ -556,7 +556,7 @@ public partial class MainWindow
             _tylkoPodglad = false;
         }
         var wczytywanie = new WczytywaniePlikuGml { sciezka = plikGml, okno = this };
-        var wynik = new no { szczegoly = [] };
+        var wynik = new BledyWczytywania { szczegoly = [] };
         try
         {
             var bazy = await Task.Run(wczytywanie.WczytajBazy);
@@ -588,7 +588,7 @@ public partial class MainWindow
         {
             wynik.szczegoly.Add(Path.GetFileName(plikGml) + ": " + ex.Message);
         }
-        bah(ref wynik);
+        PokazBledyPlikow(ref wynik);
         return false;
     }
 

@@ -173,12 +173,12 @@ public partial class MainWindow
     // ---------- wykaz punktów granicznych ----------
 
     /// <summary>Kontekst wykazu punktów granicznych bazy EGiB (graf wersji, sesja, numer zgłoszenia).</summary>
-    private ls? KontekstWykazuPunktow(string nr)
+    private ZrodloWykazuPunktow? KontekstWykazuPunktow(string nr)
     {
         var sesja = _obszar.Sesja(Baza.EGiB);
         var wb = _obszar.Wczytana(Baza.EGiB);
         return sesja == null || wb == null ? null
-            : new ls { sesja = sesja, wb = wb, nr = nr, idBlokuPkt = _mapa.BlokGmlId.ToHashSet(StringComparer.Ordinal) };
+            : new ZrodloWykazuPunktow { sesja = sesja, wb = wb, nr = nr, idBlokuPkt = _mapa.BlokGmlId.ToHashSet(StringComparer.Ordinal) };
     }
 
     /// <summary>Dopisuje punkty graniczne działki nowej albo zmienionej w tej pracy (z jej odnośników punktGranicyDzialki).</summary>

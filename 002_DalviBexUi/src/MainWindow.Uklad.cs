@@ -94,7 +94,7 @@ public partial class MainWindow
             Poz("Pochodzenie danych…", OnPochodzenie, nazwa: "MiPochodzenie"),
             S(),
             Poz("Za_kończ", (_, _) => Close()));
-        miPlik.SubmenuOpened += (_, e) => { if (ReferenceEquals(e.Source, miPlik)) bak(miOstatnie, Ustawienia.Recent); };
+        miPlik.SubmenuOpened += (_, e) => { if (ReferenceEquals(e.Source, miPlik)) WypelnijMenuOstatnich(miOstatnie, Ustawienia.Recent); };
 
         var miEdycja = Podmenu("_Edycja", "MiMenuEdycja",
             _miCofnij, _miPonow, S(),
@@ -102,8 +102,8 @@ public partial class MainWindow
             Poz("Wklej obiekt", (_, _) => WklejObiektZeSchowka(), K(Key.V, Ctrl)),
             Poz("Usuń aktywny obiekt", (_, _) => UsunAktywny(), K(Key.Delete)),
             S(),
-            Poz("Kopiuj aktywny obiekt do warstwy roboczej", azs),
-            Poz("Kopiuj blok do warstwy roboczej", azt),
+            Poz("Kopiuj aktywny obiekt do warstwy roboczej", OnKopiujAktywnyDoRoboczej),
+            Poz("Kopiuj blok do warstwy roboczej", OnKopiujBlokDoRoboczej),
             Poz("_Kontynuuj obiekt", (_, _) => KontynuujZaznaczony(), K(Key.K), "MiKontynuuj"),
             S(),
             Poz("Pokaż kosz", OnPokazKosz),
@@ -122,8 +122,8 @@ public partial class MainWindow
             Poz("Przerysuj", (_, _) => _mapa.Przerysuj(), K(Key.F6)),
             Poz("Widok 3D…", (_, _) => PokazWidok3D()),
             Podmenu("Serwisy internetowe", null,
-                Poz("Mój Geoportal", bal), Poz("e-mapa", bam), Poz("Geoportal", ban),
-                S(), Poz("Pokaż w Geoportalu", bao)),
+                Poz("Mój Geoportal", OnMojGeoportal), Poz("e-mapa", OnEmapa), Poz("Geoportal", OnGeoportal),
+                S(), Poz("Pokaż w Geoportalu", OnPokazWGeoportaluZMenu)),
             Poz("Znaki umowne…", OnZnakiUmowne, nazwa: "MiZnakiUmowne"));
         miWidok.SubmenuOpened += new KontekstMenuWidok { miWidok = miWidok, glowneOkno = this }.OdswiezMenuWidoku;
 

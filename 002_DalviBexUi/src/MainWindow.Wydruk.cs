@@ -148,7 +148,7 @@ namespace DalviBex.Ui
                     opisyWydruku = opisyWydruku, pieczatkaFirmy = pieczatkaFirmy, pieczatkaGeodety = pieczatkaGeodety, wykreslone = wykreslone,
                     przekreslenia = przekreslenia, kolorPrzekreslenia = kolorPrzekreslenia, podkladyPliku = podkladyPliku, kafleWms = kafleWms,
                     maskaWydruku = maskaWydruku, wzorzec = wzorzec, uwagaWydruku = uwagaWydruku, wskazanaDrukarka = dlg.Drukarka ?? "" };
-                var a = new fr { obiekty = obiekty, arkusze = arkusze, dlg = dlg, skala = skala, srodek = srodek, csc = this };
+                var a = new DaneWydruku { obiekty = obiekty, arkusze = arkusze, dlg = dlg, skala = skala, srodek = srodek, okno = this };
                 try { return k.ZlozPdf(nazwaPliku, ref a); } finally { uwagaWydruku = k.uwagaWydruku; }
             }
             string RenderujWydruk()

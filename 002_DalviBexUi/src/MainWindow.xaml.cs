@@ -180,7 +180,7 @@ public partial class MainWindow : Window
             var kolKier = _aktywny is null ? null : _katGeometrii.Klasa(_aktywny.Baza.ToString(), _aktywny.NazwaKlasy)?.Kolejnosc;
             var narysuj = new MenuItem { Header = "Narysuj polilinię kierunkową", InputGesture = new KeyGesture(Key.L) };
             narysuj.Click += (_, _) => RozpocznijKierunkowa(podczasBudowania: false, kolKier);
-            var usunKier = new MenuItem { Header = "Usuń polilinię kierunkową", IsEnabled = _mapa.AktywnyMaPolinilie };
+            var usunKier = new MenuItem { Header = "Usuń polilinię kierunkową", IsEnabled = _mapa.AktywnyMaPolilinie };
             usunKier.Click += (_, _) => UsunKierunkowa();
             kierunkowaMenu.Items.Add(narysuj);
             kierunkowaMenu.Items.Add(usunKier);

@@ -35,7 +35,7 @@ public sealed partial class MapView : Panel
             if (om == null) continue;
             var znak = cfg.Znak(om.Kod);
             if (znak == null) continue;
-            if (_statyka)
+            if (_statystyka)
                 Dziennik.Zapisz($"obrys wewnętrzny: kod={om.Kod} klasa={rys.O.NazwaKlasy} gmlId={rys.O.GmlId} baza={rys.Baza} " +
                     $"status={Atr("status")} rodzajObiektu={Atr("rodzajObiektu")} rodzajObiektuZwiazanegoZBudynkiem={Atr("rodzajObiektuZwiazanegoZBudynkiem")} " +
                     $"wzor={znak.Wzor}");
@@ -125,7 +125,7 @@ public sealed partial class MapView : Panel
                 StandardMapy.GruboscPx(krs[0].GruboscMm, _skalaRedakcyjna));
             foreach (var r in krs)
                 ctx.DrawLine(pen, Ekran(r.A), Ekran(r.B));
-            if (_statyka && SymbolizatorWypelnien.PunktZaczepienia(
+            if (_statystyka && SymbolizatorWypelnien.PunktZaczepienia(
                     rys.O.Element, om.Kod, _katalogMapy.Wypelnienia) is { } zacz)
                 ctx.DrawEllipse(null,
                     new Pen(Brushes.OrangeRed, 1.4), Ekran(zacz), 5, 5);

@@ -241,7 +241,7 @@ public sealed partial class MapView : Panel
         }
 
         // Rectangle rubber band from the press.
-        if (_prostakt)
+        if (_prostokat)
         {
             var r = new Rect(
                 new Point(Math.Min(_prostStart.X, _prostEnd.X), Math.Min(_prostStart.Y, _prostEnd.Y)),

@@ -36,7 +36,7 @@ public sealed partial class MapView : Panel
         PelnyOdrys();
     }
 
-    private static long Kom(Point p, double krok)
+    private static long KluczKomorkiEkranu(Point p, double krok)
     {
         var kx = (long)Math.Floor(p.X / krok);
         var ky = (long)Math.Floor(p.Y / krok);

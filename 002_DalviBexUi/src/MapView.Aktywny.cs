@@ -153,7 +153,7 @@ public sealed partial class MapView : Panel
     public bool AktywneSaSchody => AktywnyObiekt is { } o && RysObiektu(o.GmlId)?.Mapa(_katalogMapy)?.Kod is "EGBS" or "OTBS" or "OTKS";
 
     /// <summary>Czy aktywne schody mają polilinię kierunkową.</summary>
-    public bool AktywnyMaPolinilie => AktywnyObiekt is { } o && o.Element.Elements().Any(e => e.Name.LocalName == "poliliniaKierunkowa");
+    public bool AktywnyMaPolilinie => AktywnyObiekt is { } o && o.Element.Elements().Any(e => e.Name.LocalName == "poliliniaKierunkowa");
 
     public bool AktywnyJestReferencyjny => _wybranyRef is not null;
 
@@ -287,7 +287,7 @@ public sealed partial class MapView : Panel
     }
 
     /// <summary>Figura wyjęta z bloku; null, gdy nie ma jej na warstwie albo w bloku.</summary>
-    public (WarstwaRobocza ww, WorkFeature wf)? WyjmijDolaczGrupa(WarstwaRobocza w, WorkFeature f)
+    public (WarstwaRobocza ww, WorkFeature wf)? WyjmijZGrupy(WarstwaRobocza w, WorkFeature f)
     {
         if (!w.Featury.Contains(f) || !_blok.Remove(f)) return null;
         PelnyOdrys();
@@ -339,7 +339,7 @@ public sealed partial class MapView : Panel
     }
 
     /// <summary>Początek nowej trasy po wierzchołkach: mapa i okna pokazują punkt aktywny od nowa.</summary>
-    public void ZaczatekMarszutu()
+    public void PoczatekTrasy()
     {
         if (_aktywnyPkt >= WierzcholkiAktywnego().Count) _aktywnyPkt = WierzcholkiAktywnego().Count - 1;
         PoZmianiePunktu();

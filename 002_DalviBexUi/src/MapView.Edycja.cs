@@ -535,7 +535,7 @@ public sealed partial class MapView : Panel
     }
 
     /// <summary>Zaczyna rysowanie polilinii kierunkowej schodów aktywnych (od wejścia).</summary>
-    public void RozpocznijPolinilieKierunkowa(IReadOnlyList<string>? kolejnosc)
+    public void RozpocznijPolilinieKierunkowa(IReadOnlyList<string>? kolejnosc)
     {
         if (AktywnyObiekt is not { } o) return;
         _kierObiekt = o.GmlId;

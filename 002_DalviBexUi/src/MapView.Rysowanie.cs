@@ -71,7 +71,7 @@ public sealed partial class MapView : Panel
         Faza("dane własne");
         RysujWyroznienia(ctx);
         Faza("wyróżnienia");
-        if (_statyka) WypiszStatystyke();
+        if (_statystyka) WypiszStatystyke();
     }
 
     // ------------------------------------------------------------------ podkład
@@ -155,7 +155,7 @@ public sealed partial class MapView : Panel
                     var p = Ekran(w);
                     if (OdsiewZnakow)
                     {
-                        long kl = Kom(p, KomorkaZnakuPx);
+                        long kl = KluczKomorkiEkranu(p, KomorkaZnakuPx);
                         if (!_zajeteZnaki.Add(kl) && r.GmlId != _wybranyGmlId) continue;
                     }
                     if (znak is not null && px >= 4)
@@ -545,7 +545,7 @@ public sealed partial class MapView : Panel
 
     private void Zlicz(ObiektRys r, string co)
     {
-        if (_statyka) _stat[co] = _stat.GetValueOrDefault(co) + 1;
+        if (_statystyka) _stat[co] = _stat.GetValueOrDefault(co) + 1;
     }
 
     /// <summary>Pióro i konfiguracja znaku schodów, odświeżane przy zmianie stylu.</summary>

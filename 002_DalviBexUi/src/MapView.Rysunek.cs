@@ -252,7 +252,7 @@ public sealed partial class MapView : Panel
     }
 
     /// <summary>Kontynuacja linii figury: szkic zaczyna się od jej wierzchołków, po zakończeniu zastępuje figurę.</summary>
-    public void KontynujFigure(WarstwaRobocza w, WorkFeature f)
+    public void KontynuujFigure(WarstwaRobocza w, WorkFeature f)
     {
         if (!MoznaKontynuowac(f)) { Status?.Invoke("Tej figury nie da się kontynuować."); return; }
         WyczyscSzkic();

@@ -77,7 +77,7 @@ public sealed partial class MapView : Panel
         _domiarP1 = _domiarP2 = null;
         _biegP1 = _biegP2 = null;
         _zoomP1 = null;
-        _prostakt = false;
+        _prostokat = false;
         if (n != Narzedzie.BazaDomiaru) _bazaDomiaru = null;
         UstawKursorTrybu();
         PrzemalujNakladke();

@@ -400,8 +400,8 @@ internal sealed class GranicaWspolna
     /// <summary>Granica obiektów <paramref name="a"/> i <paramref name="b"/>; null, gdy nie mają co najmniej dwóch wspólnych wierzchołków.</summary>
     public static GranicaWspolna? Znajdz(ObiektGml a, ObiektGml b, double tolerancja = 0.005)
     {
-        var pa = ParserGeometrii.Piercienie(a.Element).FirstOrDefault();
-        var pb = ParserGeometrii.Piercienie(b.Element).FirstOrDefault();
+        var pa = ParserGeometrii.Pierscienie(a.Element).FirstOrDefault();
+        var pb = ParserGeometrii.Pierscienie(b.Element).FirstOrDefault();
         if (pa is null || pb is null) return null;
         var g = new GranicaWspolna { A = a, B = b };
         int n = pa.Count > 1 && pa[0].Blisko(pa[^1], 1e-9) ? pa.Count - 1 : pa.Count;

@@ -59,7 +59,7 @@ public sealed partial class MapView : Panel
         switch (_narzedzie)
         {
             case Narzedzie.ZoomProstokat or Narzedzie.ProstokatWydruku:
-                _prostakt = true;
+                _prostokat = true;
                 _prostStart = _prostEnd = p;
                 return;
             case Narzedzie.BlokProstokat or Narzedzie.ObwiedzProstakt or Narzedzie.ObwiedzOkrag or Narzedzie.ObwiedzElipsa
@@ -77,7 +77,7 @@ public sealed partial class MapView : Panel
         {
             if (mod.HasFlag(KeyModifiers.Shift) && _narzedzie is Narzedzie.Brak or Narzedzie.Pomiar)
             {
-                _prostakt = true;
+                _prostokat = true;
                 _prostStart = _prostEnd = p;
                 return;
             }
@@ -117,7 +117,7 @@ public sealed partial class MapView : Panel
         _kursorEkran = Dociagnij(p, out var h);
         if (_ortogonalnie && _rysWierz.Count >= 2 && NarzedzieRysujace(NarzedzieSzkicu))
             _kursorEkran = Ekran(Ortogonalnie(Swiat(_kursorEkran)));
-        if (_prostakt) _prostEnd = p;
+        if (_prostokat) _prostEnd = p;
         if (_zoomP1 is not null && wl.IsLeftButtonPressed) _zoomPrzeciagniete = true;
         if (_narzedzie == Narzedzie.ObrocZnak && _obrObiekt is not null)
         {
@@ -148,9 +148,9 @@ public sealed partial class MapView : Panel
             return;
         }
         if (e.InitialPressMouseButton != MouseButton.Left) return;
-        if (_prostakt)
+        if (_prostokat)
         {
-            _prostakt = false;
+            _prostokat = false;
             var r = new Rect(_prostStart, p).Normalize();
             if (r.Width > ProgPrzeciagnieciaPx || r.Height > ProgPrzeciagnieciaPx) ProstokatGotowy(r, e.KeyModifiers);
             else if (_narzedzie is Narzedzie.Brak or Narzedzie.Pomiar) KlikWskazania(p, e.KeyModifiers);

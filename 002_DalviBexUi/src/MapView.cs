@@ -43,13 +43,13 @@ public sealed partial class MapView : Panel
 
     // Pomiar czasu odmalowania całego kadru.
     readonly Dictionary<string, int> _stat = [];
-    bool _statyka;
+    bool _statystyka;
     readonly Dictionary<string, double> _fazy = [];
     System.Diagnostics.Stopwatch? _zegarFazy;
 
     void Faza(string nazwa)
     {
-        if (!_statyka) return;
+        if (!_statystyka) return;
         if (_zegarFazy is null) { _zegarFazy = System.Diagnostics.Stopwatch.StartNew(); _fazy.Clear(); return; }
         _fazy[nazwa] = _fazy.GetValueOrDefault(nazwa) + _zegarFazy.Elapsed.TotalMilliseconds;
         _zegarFazy.Restart();
@@ -169,7 +169,7 @@ public sealed partial class MapView : Panel
     double _cE, _cN;
     double _e0, _e1, _n0, _n1;
     Point _pressPos, _ostatniPtr;
-    bool _panning, _pan, _panLewy, _prostakt, _panSrodkowy;
+    bool _panning, _pan, _panLewy, _prostokat, _panSrodkowy;
     Point _prostStart, _prostEnd;
     readonly Stack<(double scale, double panX, double panY, double cE, double cN)> _historiaWidoku = new();
     Point? _zoomP1;

@@ -167,7 +167,7 @@ public sealed partial class OknoAtrybutow : Avalonia.Controls.Window
         }
         return ma;
     }
-    private static string? Wartosc0(ObiektGml o, string nazwa) =>
+    private static string? PierwszaWartosc(ObiektGml o, string nazwa) =>
         o.Element.Elements().FirstOrDefault(e => e.Name.LocalName == nazwa)?.Value;
 
     /// <summary>Odryglowanie — wszystkie pola stają się edytowalne, wolno walidować na wyjściu.</summary>

@@ -283,7 +283,7 @@ public sealed partial class OknoAtrybutow
     {
         foreach (var r in o.Referencje)
             if (sesja.Graf.Znajdz(r.CelGmlId) is { NazwaKlasy: "EGB_ObrebEwidencyjny" } obreb
-                && Wartosc0(obreb, "idObrebu")?.Trim() is { Length: > 0 } id)
+                && PierwszaWartosc(obreb, "idObrebu")?.Trim() is { Length: > 0 } id)
                 return id;
         return null;
     }

@@ -71,11 +71,11 @@ public sealed partial class OknoAtrybutow : Window
         if (string.Equals(o.NazwaKlasy, "GES_Rzedna", StringComparison.Ordinal))
         {
             if (PrzyPrzewodzie(o, sesja))
-                nazwy = nazwy.Where(n => (n != "rzednaGory" && n != "rzednaDolu") || !string.IsNullOrEmpty(Wartosc0(o, n))).ToList();
+                nazwy = nazwy.Where(n => (n != "rzednaGory" && n != "rzednaDolu") || !string.IsNullOrEmpty(PierwszaWartosc(o, n))).ToList();
             else if (PrzyUrzadzeniu(o, sesja))
             {
                 // Przy urządzeniu wartość `rzedna` przechodzi do podpowiedzi „rzednaGory”, a sam atrybut jest do usunięcia.
-                rzednaTuScina = Wartosc0(o, "rzedna")?.Trim();
+                rzednaTuScina = PierwszaWartosc(o, "rzedna")?.Trim();
                 nazwy = nazwy.Where(n => n != "rzedna").ToList();
                 _rzednaDoUsuniecia = rzednaTuScina is { Length: > 0 };
             }

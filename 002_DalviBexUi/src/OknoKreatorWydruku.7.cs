@@ -64,19 +64,19 @@ public sealed partial class OknoKreatorWydruku : Window
 
     private void ZmienNazwe(object? nadawca, RoutedEventArgs e) => ZmienNazweKompozycji();
 
-    private void KlawiaturaKompozycjiL(object? nadawca, KeyEventArgs e)
+    private void KlawiaturaNazwyKompozycji(object? nadawca, KeyEventArgs e)
     {
         if (e.Key == Key.Enter)
             ZmienNazweKompozycji();
     }
 
-    private void MapaZmieniona(object? nadawca, SelectionChangedEventArgs e)
+    private void FormatZmieniony(object? nadawca, SelectionChangedEventArgs e)
     {
         if (!_wStronie)
             UstawKartke();
     }
 
-    private void PisarnicwaZmieniona(object? nadawca, SelectionChangedEventArgs e)
+    private void OrientacjaZmieniona(object? nadawca, SelectionChangedEventArgs e)
     {
         if (!_wStronie)
             UstawKartke();
@@ -99,7 +99,7 @@ public sealed partial class OknoKreatorWydruku : Window
     }
 
     private void PowierzchniaZmieniona(object? n, SizeChangedEventArgs e) => Przeskaluj();
-    private void Przepuszczacz(object? n, EventArgs e)
+    private void KoniecZwloki(object? n, EventArgs e)
     {
         _zwloka.Stop();
         OdswiezPodglad();

@@ -54,11 +54,11 @@ public sealed partial class OknoKreatorWydruku
         _kompozycje.SelectionChanged += KompozycjaZmieniona;
         _nazwaKompozycji = new TextBox { MinWidth = 180 };
         _nazwaKompozycji.LostFocus += ZmienNazwe;
-        _nazwaKompozycji.KeyDown += KlawiaturaKompozycjiL;
+        _nazwaKompozycji.KeyDown += KlawiaturaNazwyKompozycji;
         _format = new ComboBox { ItemsSource = SkladKompozycji.Formaty.Select(f => f.Item1).ToList(), MinWidth = 70 };
-        _format.SelectionChanged += MapaZmieniona;
+        _format.SelectionChanged += FormatZmieniony;
         _orientacja = new ComboBox { ItemsSource = new[] { "pionowo", "poziomo" } };
-        _orientacja.SelectionChanged += PisarnicwaZmieniona;
+        _orientacja.SelectionChanged += OrientacjaZmieniona;
         _tryb = new ComboBox { ItemsSource = new[] { "zapis do pliku", "zapis do operatu" }, IsVisible = FunkcjeWersji.OperatDostepny };
         _tryb.SelectionChanged += TrybZmieniony;
         _sekcja = new ComboBox { ItemsSource = SekcjeKompozycji.Select(s => s.Nazwa).ToList(), MinWidth = 200, IsVisible = false };
@@ -188,7 +188,7 @@ public sealed partial class OknoKreatorWydruku
         _prowadnice = [];
         _podpisy = [];
         _zwloka = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
-        _zwloka.Tick += Przepuszczacz;
+        _zwloka.Tick += KoniecZwloki;
 
         // ---- układ okna ----
         var prawy = new DockPanel { Width = 380 };

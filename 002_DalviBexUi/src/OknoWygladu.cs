@@ -14,11 +14,11 @@ namespace DalviBex.Ui;
 public static class OknoWygladu
 {
     /// <param name="dlaFigury">Wygląd własny figury; fałsz — wygląd bloku obiektów GML.</param>
-    /// <param name="past">Miniatura podkładu warstwy.</param>
+    /// <param name="podklad">Miniatura podkładu warstwy.</param>
     /// <param name="podpowiedz">Nalepka obiektu (identyfikator albo oznaczenie).</param>
-    /// <param name="art">Szkic obiektu.</param>
+    /// <param name="szkicObiektu">Szkic obiektu.</param>
     public static async Task<StylFigury?> Pokaz(Window wlasciciel, WarstwaRobocza w, WorkFeature f, bool dlaFigury = true,
-        IImage? past = null, string podpowiedz = "", IImage? art = null)
+        IImage? podklad = null, string podpowiedz = "", IImage? szkicObiektu = null)
     {
         var kopia = new WorkFeature
         {
@@ -30,7 +30,7 @@ public static class OknoWygladu
         var naglowek = new StackPanel { Margin = new Thickness(16, 14, 16, 0), Spacing = 8 };
         if (podpowiedz.Trim().Length > 0) naglowek.Children.Add(new TextBlock { Text = podpowiedz.Trim(), FontWeight = FontWeight.SemiBold });
         var obrazy = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        foreach (var o in new[] { past, art })
+        foreach (var o in new[] { podklad, szkicObiektu })
             if (o is not null)
                 obrazy.Children.Add(new Border
                 {
