@@ -5,7 +5,7 @@ using DalviBex.Rdzen;
 
 namespace DalviBex.Ui;
 
-/// <summary>Stany lokalne przekazywane przez <c>ref</c> do metod pomocniczych okna (MainWindow.8.cs).</summary>
+/// <summary>Stany lokalne przekazywane przez <c>ref</c> do metod pomocniczych okna (MainWindow.Pomocnicze.cs).</summary>
 public partial class MainWindow : Window
 {
     /// <summary>Punkty zebrane z figury i jej fragmentów (<see cref="ZbierzPunktyZRzednymi"/>): etykieta, punkt, miejsca wysokości, rzędna dna.</summary>
