@@ -92,7 +92,7 @@ public sealed class Profil
 	/// <summary>Zakłada nowy katalog profilu na kopii źródłowego: kopiuje operat
 	/// i profil tylko wtedy, gdy ich brak w katalogu docelowym, po czym ustawia
 	/// alias (jeśli niepusty) i zapisuje profil.</summary>
-	public static void ZaloznaKopii(string katalogNowego, string katalogZrodla, string alias)
+	public static void ZalozNaKopii(string katalogNowego, string katalogZrodla, string alias)
 	{
 		try
 		{
