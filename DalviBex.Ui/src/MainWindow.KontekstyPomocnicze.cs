@@ -108,10 +108,10 @@ public partial class MainWindow
 
         internal (ObiektGml Dzialka, DzialkaDoLaczenia Opis, string Skladnica) Opisz(ObiektGml o)
         {
-            string tozsamosc = WartoscAtrybutuObiektu(o, "idDzialki");
+            string tozsamosc = WartoscElementu(o, "idDzialki");
             int kropka = tozsamosc.LastIndexOf('.');
             string numer = kropka > 0 ? tozsamosc.Substring(kropka + 1) : (tozsamosc.Length > 0 ? tozsamosc : o.GmlId);
-            double? pole = double.TryParse(WartoscAtrybutuObiektu(o, "poleEwidencyjne").Replace(',', '.'),
+            double? pole = double.TryParse(WartoscElementu(o, "poleEwidencyjne").Replace(',', '.'),
                                            NumberStyles.Float, ci, out var ph) ? ph : null;
             string kw = string.Join(", ", o.Element.Descendants()
                 .Where(x => x.Name.LocalName == "numerKW").Select(x => x.Value.Trim())

@@ -46,8 +46,6 @@ public partial class MainWindow : Window
     }
 
     private async void OnKopiujBlokDoRoboczej(object? sender, RoutedEventArgs e) => await KopiujDoRoboczej(ObiektyBloku());
-    internal static string WartoscAtrybutuObiektu(ObiektGml o, string n)
-        => o.Element.Descendants().FirstOrDefault(x => x.Name.LocalName == n)?.Value.Trim() ?? "";
 
     internal static string NazwaTypuZPrefiksemMs(string tn)
         => tn.Contains(':') ? tn : "ms:" + tn;
