@@ -400,8 +400,8 @@ public partial class MainWindow : Window
         var miUsun = new MenuItem { Header = "Usuń obiekt", InputGesture = new KeyGesture(Key.Delete) };
         miUsun.Click += (_, _) =>
         {
-            w.Featury.Remove(f);
             _obszar.ZapamietajRobocza(false);
+            w.Featury.Remove(f);
             _mapa.OdswiezDaneWlasne();
             AktualizujMenu();
             _status.Text = "Obiekt usunięty";

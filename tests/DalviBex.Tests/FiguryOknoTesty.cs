@@ -27,6 +27,16 @@ public class FiguryOknoTesty
     }
 
     [AvaloniaFact]
+    public void Usuniecie_obiektu_z_menu_figury_cofa_sie()
+    {
+        var (s, w, f) = Figura();
+        Klik(MenuFigury(s, w, f, "Usuń obiekt"));
+        Assert.Empty(w.Featury);
+        s.Wywolaj("Cofnij");
+        Assert.Equal([new(0, 0), new(10, 0), new(10, 10)], s.Obszar.Robocza.Warstwy.Single(x => x.Nazwa == "Szkic").Featury.Single().Punkty);
+    }
+
+    [AvaloniaFact]
     public void G13_punkt_aktywny_figury_klawiszem_Backspace_i_w_menu_figury()
     {
         var (s, w, f) = Figura();
